@@ -1,0 +1,6 @@
+namespace Sylavo.UI
+{
+    internal static partial class ExcelNavigator
+    {
+    }
+}
