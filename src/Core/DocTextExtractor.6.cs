@@ -29,7 +29,7 @@ public static partial class DocTextExtractor
     }
 
     /// <summary>ODF の chart:chart からタイトル・軸・分類・系列・データラベルの文字列を取り出す。</summary>
-    public static IEnumerable<ChartText> ExtractFromOdfChart(XDocument doc)
+    internal static IEnumerable<ChartText> ExtractFromOdfChart(XDocument doc)
     {
         var scope = default(OdfChartScope);
         scope.nsText = (XNamespace)"urn:oasis:names:tc:opendocument:xmlns:text:1.0";

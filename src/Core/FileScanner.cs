@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Enumeration;
+using Microsoft.IO.Enumeration;
+using EnumerationOptions = Microsoft.IO.EnumerationOptions;
 
 namespace Sylavo.Core;
 

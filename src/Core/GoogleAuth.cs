@@ -276,7 +276,7 @@ public static partial class GoogleAuth
         var dropped = 0;
         // Entries are trimmed and empty ones skipped, so "a, ,b," yields a and b. Order follows
         // the raw string, not the request.
-        foreach (var id in raw.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+        foreach (var id in raw.SplitTrimmed(','))
         {
             // Caps accepted IDs at the size of the requested set; every entry after the cap is
             // counted as dropped, even an otherwise valid one.
@@ -392,7 +392,7 @@ public static partial class GoogleAuth
         }
     }
 
-    internal static IReadOnlySet<string> GrantedFileIdsFor(GoogleAccount account)
+    internal static ISet<string> GrantedFileIdsFor(GoogleAccount account)
         => LoadGrantedFileIds(TokenDir(), account);
 
     /// <summary>読めなかった id を許可済みの記録から外す。記録が空になればファイルごと消す。</summary>
@@ -861,7 +861,7 @@ public static partial class GoogleAuth
                 return gex.HttpStatusCode switch
                 {
                     HttpStatusCode.Forbidden or HttpStatusCode.Unauthorized => "GoogleErrPermission",
-                    HttpStatusCode.TooManyRequests => "GoogleErrRateLimit",
+                    (HttpStatusCode)429 => "GoogleErrRateLimit",
                     HttpStatusCode.NotFound => "GoogleErrNotFound",
                     _ => "GoogleErrOther",
                 };
@@ -1031,7 +1031,7 @@ public static partial class GoogleAuth
     }
 
     /// <summary>認可済みの資格情報と、要求のうち読んでよいドキュメント ID。</summary>
-    public sealed record GoogleAccess(UserCredential Credential, IReadOnlySet<string> AllowedDocIds);
+    public sealed record GoogleAccess(UserCredential Credential, ISet<string> AllowedDocIds);
 
     /// <summary>OAuth クライアントの出処。</summary>
     internal enum ClientSource

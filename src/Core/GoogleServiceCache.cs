@@ -66,7 +66,7 @@ internal sealed class GoogleServiceCache<TService> where TService : BaseClientSe
                 // Only 429 is retried by this handler. Other failures follow the client's default
                 // handling.
                 HandleUnsuccessfulResponseFunc = response =>
-                    response.StatusCode == HttpStatusCode.TooManyRequests,
+                    response.StatusCode == (HttpStatusCode)429,
             }));
     }
 }

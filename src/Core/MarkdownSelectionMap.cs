@@ -117,11 +117,15 @@ public static partial class MarkdownSelectionMap
     /// <summary>A GFM table's separator row: <c>|---|:--:|--:|</c>.</summary>
     [System.Text.RegularExpressions.GeneratedRegex(@"^\s*\|?\s*:?-{2,}:?\s*(\|\s*:?-{2,}:?\s*)*\|?\s*$")]
     private static partial System.Text.RegularExpressions.Regex TableSeparator();
+    private static partial System.Text.RegularExpressions.Regex TableSeparator() => TableSeparatorRegex;
+    private static readonly System.Text.RegularExpressions.Regex TableSeparatorRegex = new(@"^\s*\|?\s*:?-{2,}:?\s*(\|\s*:?-{2,}:?\s*)*\|?\s*$");
 
     /// <summary>A list item's rendered marker: a bullet (<c>-</c>, <c>+</c>, <c>*</c>) or an ordered
     /// <c>1.</c> / <c>1)</c> up to nine digits, then whitespace (CommonMark's own limit).</summary>
     [System.Text.RegularExpressions.GeneratedRegex(@"^\s*([-+*]|\d{1,9}[.)])\s+")]
     private static partial System.Text.RegularExpressions.Regex ListMarker();
+    private static partial System.Text.RegularExpressions.Regex ListMarker() => ListMarkerRegex;
+    private static readonly System.Text.RegularExpressions.Regex ListMarkerRegex = new(@"^\s*([-+*]|\d{1,9}[.)])\s+");
 
     public sealed record Located(int Start, int Length, bool Exact);
 

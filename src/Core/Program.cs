@@ -352,8 +352,11 @@ internal static class PdfiumNative
                 return;
             }
 
+            // net48 has no resolver hook; there the exe's own folder, which LibraryPath tries too, is probed by default.
+#if NET
             NativeLibrary.SetDllImportResolver(typeof(PdfiumNative).Assembly, (name, _, _) =>
                 name == Dll && LibraryPath() is { } path ? NativeLibrary.Load(path) : nint.Zero);
+#endif
             _resolverSet = true;
         }
     }
@@ -373,7 +376,7 @@ internal static class PdfiumNative
         // folder, then the runtimes folder for this architecture; the first existing file wins.
         if (AppContext.GetData("NATIVE_DLL_SEARCH_DIRECTORIES") is string probed)
         {
-            candidates.AddRange(probed.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+            candidates.AddRange(probed.SplitTrimmed(Path.PathSeparator));
         }
 
         candidates.Add(appBase);

@@ -8,7 +8,7 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Windows.Forms;
 
-namespace Sylavo.UI
+namespace Sylavo.Core
 {
     public class AppSettings
     {

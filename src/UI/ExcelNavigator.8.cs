@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Sylavo.Core;
 using Sylavo.Core.Models;
-using static Sylavo.Core.NativeMethods;
 
 namespace Sylavo.UI;
 

@@ -42,7 +42,7 @@ public class FormatsHelpForm : HelpTableForm
 
     /// <summary>行の拡張子がすべてGoogleの形式かどうか。</summary>
     internal static bool IsGoogleRow(FormatRow r) =>
-        r.Extensions.Split('/', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+        r.Extensions.SplitTrimmed('/')
          .All(e => SearchTargets.IsGoogleExtension(e));
 
     /// <summary>

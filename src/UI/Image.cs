@@ -66,12 +66,16 @@ internal static partial class WordDocPr
 {
     [GeneratedRegex("<wp:docPr\\b[^>]*>")]
     private static partial Regex DocPrTag();
+    private static partial Regex DocPrTag() => DocPrTagRegex;
+    private static readonly Regex DocPrTagRegex = new("<wp:docPr\\b[^>]*>");
 
     /// <summary>
     /// The leading whitespace keeps attributes such as "descr" or "noname" from matching.
     /// </summary>
     [GeneratedRegex("\\s(name|id)=\"([^\"]*)\"")]
     private static partial Regex Attr();
+    private static partial Regex Attr() => AttrRegex;
+    private static readonly Regex AttrRegex = new("\\s(name|id)=\"([^\"]*)\"");
 
     /// <summary>(name, id) of the first <c>wp:docPr</c>; id 0 = none/unparsed (encoded → decoded).</summary>
     internal static (string Name, int Id) Parse(string? wordOpenXml)

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Sylavo.Core;
 using Sylavo.Core.Models;
-using Sylavo.Diagnostics;
 
 namespace Sylavo.UI;
 

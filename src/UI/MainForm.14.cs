@@ -1,13 +1,5 @@
 using System.Drawing;
 using Microsoft.Web.WebView2.WinForms;
-using Sylavo.Diagnostics;
-using Sylavo.ErrorReporting;
-using Sylavo.Batch.Excel;
-using Sylavo.Batch.Text;
-using Sylavo.Appearance;
-using Sylavo.Git.History;
-using Sylavo.Jobs;
-using Sylavo.Search;
 using Markdig;
 
 namespace Sylavo.UI;

@@ -9,10 +9,6 @@
   using Sylavo.Core;
   using Microsoft.Web.WebView2.Core;
   using Microsoft.Web.WebView2.WinForms;
-  using RWLabel = Sylavo.Dialogs.RWLabel;
-  using NameTextBox = Sylavo.Dialogs.NameTextBox;
-  using PlaceholderTextBox = Sylavo.Dialogs.PlaceholderTextBox;
-  using LabelRowPanel = Sylavo.Dialogs.LabelRowPanel;
   #pragma warning disable CA2213, CA2217
 
   namespace Sylavo.UI

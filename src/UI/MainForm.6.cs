@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Sylavo.Core;
 using Sylavo.Core.Models;
-using Sylavo.Core.Search;
 
 namespace Sylavo.UI
 {

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing.Drawing2D;
 using Sylavo.Core;
-using Sylavo.Tools;
 using Markdig;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -56,7 +55,7 @@ public partial class MainForm : Form
     /// SetConditionsExpanded. A new label added to the header must hook ToggleConditions too, or
     /// clicks on it will do nothing.
     /// </summary>
-    private Panel _conditionCard = null!;
+    private CardPanel _conditionCard = null!;
     private Panel _conditionHeader = null!;
     private Label _conditionTitle = null!;
     private Label _conditionSummary = null!;
@@ -73,7 +72,7 @@ public partial class MainForm : Form
     /// Tabs are added with All first, then table, document, text, image, name and scan. The image
     /// tab and its grid are created by BuildImageTab before this AddRange.
     /// </summary>
-    private TabControl _resultTabs = null!;
+    private ResultTabControl _resultTabs = null!;
     [SuppressMessage("Reliability", "CA2213:Disposable fields should be disposed", Justification = "WinForms hierarchy owns and disposes the contained tab page through the TabControl.")]
     private TabPage _tableTab = null!;
     [SuppressMessage("Reliability", "CA2213:Disposable fields should be disposed", Justification = "WinForms hierarchy owns and disposes the contained tab page through the TabControl.")]

@@ -1,7 +1,5 @@
 using Sylavo.Core;
-using Sylavo.Core.Export;
 using Sylavo.Core.Models;
-using Sylavo.Core.Utils;
 
 namespace Sylavo.UI;
 

@@ -45,83 +45,14 @@ namespace Sylavo.UI
         private const int ColumnAreaSlackPx = 1;
 
         private Label _folderLabel = null!;
-        private BorderedComboBox _folderBox = null!;
-        private Button _favoriteBtn = null!;
         private bool _favoriteOn;
-        private Button _browseBtn = null!;
         private Label _queryLabel = null!;
-        private BorderedComboBox _queryBox = null!;
-        private CheckBox _recursiveChk = null!;
-        private CheckBox _exactMatchChk = null!;
-        private CheckBox _caseSensitiveChk = null!;
-        private CheckBox _regexChk = null!;
-        private InfoIcon _regexHelpIcon = null!;
-        private CardPanel _conditionCard = null!;
-        private Panel _conditionHeader = null!;
-        private Label _conditionTitle = null!;
-        private Label _conditionSummary = null!;
-        private Panel _conditionBody = null!;
-        private Label _optionsHeading = null!;
-        private Label _targetHeading = null!;
-        private Panel _optionsGroup = null!;
-        private Panel _targetGroup = null!;
-        private CheckBox _cellChk = null!;
-        private CheckBox _shapeChk = null!;
-        private CheckBox _commentChk = null!;
-        private CheckBox _formulaChk = null!;
-        private CheckBox _auxPartChk = null!;
-        private CheckBox _hiddenChk = null!;
-        private Button _targetDetailBtn = null!;
 
         internal const int InitialWidth = 1180;
         internal const int InitialHeight = 725;
 
-        private Button _searchBtn = null!;
-        private Button _cancelBtn = null!;
-        private TextProgressBar _progressBar = null!;
-        private Label _statusLabel = null!;
-        private ResultTabControl _resultTabs = null!;
-        private TabPage _tableTab = null!;
-        private TabPage _docTab = null!;
-        private TabPage _textTab = null!;
-        private TabPage _nameTab = null!;
-        private TabPage _scanTab = null!;
-        private TabPage _allTab = null!;
-        private DataGridView _grid = null!;
-        private DataGridView _docGrid = null!;
-        private DataGridView _textGrid = null!;
-        private DataGridView _nameGrid = null!;
-        private DataGridView _scanGrid = null!;
-        private DataGridView _allGrid = null!;
-        private Button _clearBtn = null!;
-        private Button _exportBtn = null!;
-        private Button _tableBtn = null!;
-        private Panel _separator = null!;      // top border of the bottom action bar
-        private bool _kindUpsellShown;
         private bool _applyingEdition;
-        private ToolStrip _toolbar = null!;
-        private ToolStripButton _optionsBtn = null!;
-        private ToolStripDropDownButton _targetsBtn = null!;
-        private ToolStripMenuItem _targetsTargetsItem = null!;
-        private ToolStripMenuItem _targetsLaunchItem = null!;
-        private ToolStripButton _themeBtn = null!;
-        private ToolStripDropDownButton _langBtn = null!;
-        private ToolStripMenuItem[] _langItems = null!;
-        private ToolStripDropDownButton _helpBtn = null!;
-        private ToolStripMenuItem _sampleItem = null!;
-        private ToolStripMenuItem _welcomeItem = null!;
-        private ToolStripMenuItem _helpItem = null!;
-        private ToolStripMenuItem _formatsItem = null!;
-        private ToolStripMenuItem _dblClickItem = null!;
-        private ToolStripMenuItem _licensesItem = null!;
-        private ToolStripMenuItem _privacyItem = null!;
-        private ToolStripMenuItem _aboutItem = null!;
 
-        private CheckBox _fullWidthChk = null!;
-        private CheckBox _unifyKanaChk = null!;
-        private Panel _adBanner = null!;
-        private Label _adLabel = null!;
-        private PictureBox _adImage = null!;
         private Button _upgradeBtn = null!;
         private int _adSlotIndex;
         private const int AdBannerHeightMin = 72;
@@ -189,28 +120,6 @@ namespace Sylavo.UI
         // while a deadline is active.
         private const int TimeLimitRefreshIntervalMs = 60_000;
 
-        // UI-thread cache of decoded / resized AdImages by their relative
-        // path. The format is small (≤ AdImageSize=56 px bitmaps), so the
-        // cache stays in the single-digit MB range even across many files.
-        private static readonly Dictionary<string, Image> _adImageCache =
-            new(StringComparer.OrdinalIgnoreCase);
-        internal static readonly string[] IdentityHeaderKeys =
-        {
-            "ColFolder",
-            "ColFile",
-            "ColCreated",
-            "ColModified",
-        };
-
-        internal static readonly string[] NameExportHeaderKeys =
-        {
-            "ColFolder",
-            "ColFile",
-            "ColItem",
-            "ColCreated",
-            "ColModified",
-        };
-
         // Page count of the first-use guide balloon.
         private const int GuideStepCount = 3;
         private const int GuidePadding = 12;
@@ -242,26 +151,6 @@ namespace Sylavo.UI
         internal const int ImageColModified = 4;
         internal const int ImageColText = 5;
 
-        internal static readonly ColumnDef[] ImageColumns =
-        {
-            new(ImageColFolder, 300, false),
-            new(ImageColFile, 180, false),
-            new(ImageColExt, 80, false),
-            new(ImageColCreated, 140, false),
-            new(ImageColModified, 140, false),
-            new(ImageColText, 400, false),
-        };
-
-        internal static readonly string[] ImageExportHeaderKeys =
-        {
-            "ColFolder",
-            "ColFile",
-            "ColExt",
-            "ColCreated",
-            "ColModified",
-            "ColImageText",
-        };
-
         // Kind value for the OCR result tab (0-based).
         internal const int ImageKindIndex = 4;
 
@@ -273,70 +162,12 @@ namespace Sylavo.UI
         private const int MinWindowHeight = 360;
         private const int AutoScrollBottomMargin = 10;
 
-        private static readonly Dictionary<Font, ComboMetrics>
-            _comboMetricsCache = new();
         private const double NoticeTextFade = 0.45;
-        private static readonly Color FavoriteStarColor =
-            Color.FromArgb(254, 191, 4);
         private const int FavoriteGlyphMargin = 5;
         private const int FavoriteItemGlyphPad = 3;
 
-        // Column definitions also drive table header-text export
-        // (Column.HeaderText). Keys are the Strings locale names.
-        internal static readonly ColumnDef[] TableColumns =
-        {
-            new(ColFileName, 220, false),
-            new(ColExt, 80, false),
-            new(ColFolder, 420, false),
-            new(ColSheet, 120, false),
-            new(ColCell, 80, false),
-            new(ColCategory, 120, false),
-            new(ColType, 120, false),
-            new(ColValueFmt, 300, false),
-            new(ColValueRaw, 300, false),
-            new(ColCreated, 140, false),
-            new(ColModified, 140, false),
-        };
-
         internal const int DateColumnWidthDate = 90;
         internal const int DateColumnWidthDateTime = 140;
-
-        internal static readonly ColumnDef[] TextColumns =
-        {
-            new(0, 220, false), new(1, 80, false), new(2, 420, false),
-            new(3, 80, false), new(4, 80, false), new(5, 800, false),
-            new(6, 140, false), new(7, 140, false),
-        };
-
-        internal static readonly ColumnDef[] DocColumns =
-        {
-            new(0, 220, false), new(1, 80, false), new(2, 420, false),
-            new(3, 80, false), new(4, 140, false), new(5, 140, false),
-        };
-
-        internal static readonly ColumnDef[] ScanColumns =
-        {
-            new(0, 220, false), new(1, 80, false), new(2, 420, false),
-            new(3, 120, false), new(4, 120, false), new(5, 400, false),
-        };
-
-        internal static readonly ColumnDef[] NameColumns =
-        {
-            new(0, 220, false), new(1, 80, false), new(2, 420, false),
-            new(3, 100, false), new(4, 100, false),
-        };
-
-        internal static readonly ColumnDef[] AllColumns =
-        {
-            new(AllColFolder, 300, false),     // フォルダー
-            new(AllColFile, 180, false),       // ファイル名
-            new(AllColExt, 80, false),         // 拡張子
-            new(AllColCreated, 140, false),    // 作成日時
-            new(AllColModified, 140, false),   // 更新日時
-            new(AllColPlace, 150, false),      // シート/段落/スライド/行
-            new(AllColCategory, 160, false),   // 項目カテゴリ
-            new(AllColContent, 400, false),    // 内容
-        };
 
         private const int HintMargin = 16;
         private const int HintPadding = 12;
@@ -391,28 +222,6 @@ namespace Sylavo.UI
         private CheckBox _simpleRecursiveChk = null!;
         private ToolStripButton _modeBtn = null!;
         private InfoIcon _modeInfoIcon = null!;
-
-        private static readonly string[] SimpleAllColumns =
-        {
-            TableColumnModeSettings.FolderModeName, // フォルダー
-            TableColumnModeSettings.FileModeName,   // ファイル名
-            TableColumnModeSettings.ExtensionModeName, // 拡張子
-            TableColumnModeSettings.PlaceModeName,  // シート/段落/スライド/行
-            TableColumnModeSettings.CategoryModeName, // 項目カテゴリ
-        };
-
-        // Kinds and content sources excluded in the restricted mode.
-        internal static readonly SearchContentKind[] SimpleDisabledKinds =
-        {
-            SearchContentKind.Directories,
-        };
-
-        internal static readonly string[] SimpleDisabledContents =
-        {
-            ContentSources.Images,
-            ContentSources.Charts,
-            ContentSources.DocumentFig,
-        };
 
         // Number of leading data rows sampled to fit columns to their content.
         private const int SimpleFitSampleRows = 200;

@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
-using Sylavo.AI;
 using Sylavo.Core;
-using Sylavo.Platform;
 
 namespace Sylavo.UI;
 

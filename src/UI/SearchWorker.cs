@@ -1,10 +1,7 @@
 using System.Collections.Concurrent;
 using Sylavo.Core;
-using Sylavo.Core.Excel;
-using Sylavo.Core.Doc;
 using Sylavo.Core.Models;
 using Sylavo.Core.Ocr;
-using Sylavo.Core.Text;
 using Google.Apis.Auth.OAuth2;
 
 namespace Sylavo.UI;
@@ -352,7 +349,7 @@ public class SearchWorker : IDisposable
                 UserCredential? credential = null;
                 // The empty default means that if access could not be obtained, no id counts as
                 // allowed; with a null credential the else branch handles the group anyway.
-                IReadOnlySet<string> allowed = new HashSet<string>();
+                ISet<string> allowed = new HashSet<string>();
                 if (!token.IsCancellationRequested)
                 {
                     // Every known Google id of this account's files.

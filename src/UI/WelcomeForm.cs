@@ -1,3 +1,4 @@
+using Sylavo.Core;
 namespace Sylavo.UI;
 
 /// <summary>

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using Sylavo.Core;
 using Sylavo.Core.Models;
-using Sylavo.Core.Services;
 
 namespace Sylavo.UI;
 

@@ -4,7 +4,7 @@ namespace Sylavo.UI;
 /// Muta selectia din Word (late-binding COM) la locul cerut: content control dupa
 /// Title/Tag, altfel comentariul al carui text corespunde numelui.
 /// </summary>
-internal static class WordNavigator
+internal static partial class WordNavigator
 {
     // Selecteaza content control-ul dupa Title/Tag (= nume canonic al locului).
     private static bool TrySelectContentControl(dynamic doc, string name)

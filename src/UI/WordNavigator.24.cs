@@ -9,7 +9,6 @@ using NPOI.XSSF.UserModel;
 using Sylavo.Core;
 using Sylavo.Core.Models;
 using Sylavo.UI;
-using Sylavo.UI.Navigation;
 using AppLog = Sylavo.Core.AppLog;
 
 namespace Sylavo.UI;

@@ -1,5 +1,5 @@
 namespace Sylavo.UI;
-internal static class WordNavigator
+internal static partial class WordNavigator
 {
     private static System.Collections.Generic.List<string> ReadSmartArtNodeTexts(object smartArt)
     {

@@ -1,7 +1,6 @@
 namespace Sylavo.UI;
 
 using Sylavo.Core.Models;
-using Sylavo.Word;
 
 /// <summary>指摘にジャンプして本文を選択する</summary>
 internal static partial class WordNavigator

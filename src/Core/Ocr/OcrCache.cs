@@ -140,12 +140,18 @@ public sealed partial class OcrCache
     /// </summary>
     [GeneratedRegex("^[0-9a-f]{2}$", RegexOptions.CultureInvariant)]
     private static partial Regex BucketName();
+    private static partial Regex BucketName() => BucketNameRegex;
+    private static readonly Regex BucketNameRegex = new("^[0-9a-f]{2}$", RegexOptions.CultureInvariant);
 
     [GeneratedRegex("^[0-9a-f]{64}\\.ocr$", RegexOptions.CultureInvariant)]
     private static partial Regex EntryName();
+    private static partial Regex EntryName() => EntryNameRegex;
+    private static readonly Regex EntryNameRegex = new("^[0-9a-f]{64}\\.ocr$", RegexOptions.CultureInvariant);
 
     [GeneratedRegex("^[0-9a-f]{64}\\.[0-9a-f]{32}\\.tmp$", RegexOptions.CultureInvariant)]
     private static partial Regex TempName();
+    private static partial Regex TempName() => TempNameRegex;
+    private static readonly Regex TempNameRegex = new("^[0-9a-f]{64}\\.[0-9a-f]{32}\\.tmp$", RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Two trim calls over one cap would evict twice; one at a time is enough,

@@ -56,7 +56,7 @@ internal static class OcrModels
         // Directories the host added to the native probing path come first, then the app folder,
         // then the per-architecture runtimes folder.
         if (AppContext.GetData("NATIVE_DLL_SEARCH_DIRECTORIES") is string paths)
-            foreach (var path in paths.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var path in paths.SplitTrimmed(Path.PathSeparator))
                 yield return path;
         yield return AppContext.BaseDirectory;
         var architecture = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant();
