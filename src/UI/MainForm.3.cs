@@ -590,7 +590,7 @@ public partial class MainForm : Form
             catch (Exception ex)
             {
                 AppLog.Error("MainForm.ExportResults", ex);
-                Msg.ErrorLocalized(this, L(""));
+                Msg.ErrorLocalized(this, L("MsgExportFailed"));
             }
         }
         finally

@@ -32,7 +32,7 @@ public partial class MainForm
                 if (rows.Count == 0) return (string?)null;
                 // Measure uses the supplied modes.
                 var (estCells, estBytes) = HitRowTableWriter.Measure(
-                    rows, directoriesOnly: false, modes, false);
+                    rows, includeCol2: false, modes, false);
                 // Limits of 300,000 estimated cells or 3,000,000 estimated bytes; either one alone
                 // blocks the export before any file is written.
                 if (estCells > 300_000 || estBytes > 3_000_000L)

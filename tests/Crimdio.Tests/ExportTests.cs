@@ -1,0 +1,45 @@
+using System.Text.Json;
+using NPOI.XSSF.UserModel;
+using Sylavo.Core;
+
+namespace Crimdio.Tests;
+
+public class ExportTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "crimdio-export-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static readonly string[] Headers = { "File", "Text" };
+    private static readonly List<string[]> Rows = new() { new[] { "a.xlsx", "=HYPERLINK(\"x\")" }, new[] { "b, c.txt", "line\nbreak" } };
+
+    // D9: the format follows the chosen extension, and every format carries the rows with formulas defused.
+    [Fact]
+    public void ExportWritesEachFormatWithFormulasDefused()
+    {
+        Assert.Equal(ResultExportWriter.Format.Markdown, ResultExportWriter.FormatFromExtension(".MD"));
+
+        string csv = Path.Combine(_dir, "r.csv");
+        ResultExportWriter.Write(csv, ResultExportWriter.FormatFromExtension(".csv"), Headers, Rows);
+        Assert.Equal("File,Text\r\na.xlsx,\"'=HYPERLINK(\"\"x\"\")\"\r\n\"b, c.txt\",\"line\nbreak\"\r\n",
+            File.ReadAllText(csv));
+
+        string xlsx = Path.Combine(_dir, "r.xlsx");
+        ResultExportWriter.Write(xlsx, ResultExportWriter.FormatFromExtension(".xlsx"), Headers, Rows);
+        using (var stream = File.OpenRead(xlsx))
+        {
+            var sheet = new XSSFWorkbook(stream).GetSheetAt(0);
+            Assert.Equal("Text", sheet.GetRow(0).GetCell(1).StringCellValue);
+            Assert.Equal("'=HYPERLINK(\"x\")", sheet.GetRow(1).GetCell(1).StringCellValue);
+        }
+
+        string json = Path.Combine(_dir, "r.json");
+        ResultExportWriter.Write(json, ResultExportWriter.FormatFromExtension(".json"), Headers, Rows);
+        using var doc = JsonDocument.Parse(File.ReadAllText(json));
+        Assert.Equal("line\nbreak", doc.RootElement[1].GetProperty("Text").GetString());
+
+        string md = Path.Combine(_dir, "r.md");
+        ResultExportWriter.Write(md, ResultExportWriter.Format.Markdown, Headers, Rows);
+        Assert.Contains("| b, c.txt | line<br>break |", File.ReadAllText(md));
+    }
+}
