@@ -52,6 +52,14 @@ namespace Sylavo
             public static FileAttributes None => 0;
         }
 
+        extension(Array)
+        {
+            public static void Fill<T>(T[] array, T value)
+            {
+                for (int i = 0; i < array.Length; i++) array[i] = value;
+            }
+        }
+
         /// <summary>Split with TrimEntries | RemoveEmptyEntries, which net48's Split rejects.</summary>
         public static string[] SplitTrimmed(this string value, char separator)
             => value.Split(separator).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();

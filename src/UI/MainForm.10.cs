@@ -618,7 +618,7 @@ public partial class MainForm : Form
             finally
             {
                 // The finally block ends the width change even when a width assignment throws.
-                EndCodeColumnWidths(g, preserveCached: true);
+                EndCodeColumnWidths(g, keepManual: true);
             }
             g.Invalidate();
         }

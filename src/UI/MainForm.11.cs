@@ -379,7 +379,7 @@ public partial class MainForm : Form
             // If the jump fails for any other reason, the file is opened in the given executable
             // with no position, and the status bar says so.
             ShowJumpFallback("LibreOffice");
-            ExternalOpener.OpenWithExe(exePath, r.FilePath);
+            ExternalOpener.OpenWithExe(exePath, r.FilePath, 0, 0, 0);
         }
     }
 
@@ -447,7 +447,7 @@ public partial class MainForm : Form
         else
         {
             ShowJumpFallback("LibreOffice");
-            ExternalOpener.OpenWithExe(exePath, r.FilePath);
+            ExternalOpener.OpenWithExe(exePath, r.FilePath, 0, 0, 0);
         }
     }
 

@@ -267,7 +267,7 @@ public partial class MainForm : Form
         _searchBtn.Enabled = true;
         _cancelBtn.Enabled = false;
         UpdateSimpleSearchButtons();
-        _lastOcrOutcome = _worker.LastOcrOutcome;
+        _lastOcrOutcome = _worker.LastOcrOutcome ?? default;
         _statusLabel.Text = _searchCancelled
             ? L("StatusCancelled")
             : CompletedStatusText(TotalCount, _lastOcrOutcome);

@@ -102,15 +102,15 @@ public partial class MainForm
         bool kind = Enumerable.Range(0, _kind.Length).Any(i => !_kind[i] && KindAvailable(i));
         bool image = ImageTabAvailable();
         return new NoHitHints.State(
-            Searched: searched,
-            Regex: regex,
+            NoFilesScanned: searched,
+            UseRegex: regex,
             ExactMatch: exact,
-            KindDeselected: kind,
+            SomeKindOff: kind,
             RecursiveOff: !_recursiveChk.Checked,
-            ProfileOff: _settings.DisabledSearchTargets.Count > 0,
-            IgnoreCaseOn: _caseSensitiveChk.Checked,
-            FullWidthNormalized: _fullWidthChk.Visible && _fullWidthChk.Checked,
-            ImageSplitOff: !_cellChk.Checked || !_shapeChk.Checked || !_commentChk.Checked,
-            ImageReachable: image);
+            SomeFormatOff: _settings.DisabledSearchTargets.Count > 0,
+            CaseSensitive: _caseSensitiveChk.Checked,
+            DistinguishWidth: _fullWidthChk.Visible && _fullWidthChk.Checked,
+            SomeCellTargetOff: !_cellChk.Checked || !_shapeChk.Checked || !_commentChk.Checked,
+            ImageTabShown: image);
     }
 }

@@ -188,7 +188,7 @@ namespace Sylavo.UI
         private int _ocrProgressDone;
         private int _ocrProgressTotal;
         private const int OcrProgressMinWidthLogical = 120;    // don't let the (?/?) label crowd the status text
-        private OcrSearchOutcome? _lastOcrOutcome;
+        private OcrSearchOutcome _lastOcrOutcome;
 
         // Hover-preview CancellationTokenSource: new hover cancels the previous one.
         private CancellationTokenSource? _previewCts;
@@ -665,7 +665,7 @@ namespace Sylavo.UI
 
             // The panes are kept in lockstep, so the first one stands for all of them. With no
             // panes built yet, the saved settings are left unchanged.
-            CellDetailPane pane = _cellDetails[0].Detail;
+            CellDetailPane pane = _cellDetails[0].Pane;
             s.CellDetailExpanded = pane.Expanded;
             s.CellDetailHeight = pane.ExpandedLogicalHeight;
         }
@@ -683,7 +683,7 @@ namespace Sylavo.UI
             if (_cellDetailRefreshPending
                 || !IsHandleCreated
                 || _cellDetails.Count == 0
-                || !_cellDetails[0].Detail.Expanded)
+                || !_cellDetails[0].Pane.Expanded)
             {
                 return;
             }
