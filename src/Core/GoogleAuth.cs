@@ -34,7 +34,9 @@ public static partial class GoogleAuth
     internal const int GrantedFileRecordMaxCount = 100000;
     private const string TokenUserKey = "user";
     internal const string PendingTokenUserKey = TokenUserKey + "-pending";
-    private const string RevokeEndpoint = "https://oauth2.googleapis.com/revoke";
+    // Unset means Google's own sign-in; set, the sign-in, token and revoke steps go to a stand-in server.
+    private static readonly string? SignInBase = Environment.GetEnvironmentVariable("CRIMDIO_GOOGLE_API_BASE");
+    private static readonly string RevokeEndpoint = (SignInBase ?? "https://oauth2.googleapis.com/") + "revoke";
     private const int RevokeTimeoutSeconds = 15;
     internal const string EmbeddedClientResourceName = "Sylavo.google_oauth_client.json";
 
@@ -50,7 +52,11 @@ public static partial class GoogleAuth
 
     /// <summary>認可フローの呼び出し口（既定は <c>GoogleWebAuthorizationBroker.AuthorizeAsync</c>）。</summary>
     internal static Func<ClientSecrets, IEnumerable<string>, string, CancellationToken, IDataStore, ICodeReceiver, Task<UserCredential>> AuthorizeHook
-        = GoogleWebAuthorizationBroker.AuthorizeAsync;
+        = (secrets, scopes, user, ct, store, receiver) => SignInBase is null
+            ? GoogleWebAuthorizationBroker.AuthorizeAsync(secrets, scopes, user, ct, store, receiver)
+            : GoogleWebAuthorizationBroker.AuthorizeAsync(new Google.Apis.Auth.OAuth2.Flows.GoogleAuthorizationCodeFlow.Initializer(
+                SignInBase + "o/oauth2/v2/auth", SignInBase + "token", SignInBase + "revoke") { ClientSecrets = secrets },
+                scopes, user, ct, store, receiver);
 
     // ---------------- 状態 ----------------
 

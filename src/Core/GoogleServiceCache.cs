@@ -41,6 +41,8 @@ internal sealed class GoogleServiceCache<TService> where TService : BaseClientSe
                 {
                     HttpClientInitializer = cred,
                     ApplicationName = "Crimdio",
+                    // Unset means Google's own address; set, it points at a stand-in server.
+                    BaseUri = Environment.GetEnvironmentVariable("CRIMDIO_GOOGLE_API_BASE"),
                 });
 
                 // Retry is set up before the instance is published, so no caller ever gets a
