@@ -54,9 +54,12 @@ public static partial class GoogleAuth
     internal static Func<ClientSecrets, IEnumerable<string>, string, CancellationToken, IDataStore, ICodeReceiver, Task<UserCredential>> AuthorizeHook
         = (secrets, scopes, user, ct, store, receiver) => SignInBase is null
             ? GoogleWebAuthorizationBroker.AuthorizeAsync(secrets, scopes, user, ct, store, receiver)
-            : GoogleWebAuthorizationBroker.AuthorizeAsync(new Google.Apis.Auth.OAuth2.Flows.GoogleAuthorizationCodeFlow.Initializer(
-                SignInBase + "o/oauth2/v2/auth", SignInBase + "token", SignInBase + "revoke") { ClientSecrets = secrets },
+            : GoogleWebAuthorizationBroker.AuthorizeAsync(new SignInAt(SignInBase) { ClientSecrets = secrets },
                 scopes, user, ct, store, receiver);
+
+    /// <summary>Google のサインインを <paramref name="b"/> の下の同じパスへ向ける。</summary>
+    private sealed class SignInAt(string b) : Google.Apis.Auth.OAuth2.Flows.GoogleAuthorizationCodeFlow.Initializer(
+        b + "o/oauth2/v2/auth", b + "token", b + "revoke");
 
     // ---------------- 状態 ----------------
 

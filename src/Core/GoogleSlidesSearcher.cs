@@ -226,7 +226,7 @@ public static class GoogleSlidesSearcher
                 for (int j = firstIndex; j < result.Count; j++)
                 {
                     DocLine line = result[j].Line;
-                    line.OnHiddenSlide = true;
+                    line = line with { OnHiddenSlide = true };
                     // DocLine is written back into the list because the tuple element is a copy;
                     // the slide's objectId is kept unchanged.
                     result[j] = (line, result[j].ElementId);

@@ -4,6 +4,7 @@
 //   <folder>/documents/<id>.json, <folder>/spreadsheets/<id>.json, <folder>/presentations/<id>.json
 // Paths as Google's: GET v1/documents/{id}, v4/spreadsheets/{id}, v1/presentations/{id} (Bearer token
 // required), GET o/oauth2/v2/auth (consents at once and redirects with a code), POST token, POST revoke.
+#nullable disable
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Specialized;
