@@ -23,6 +23,21 @@ namespace System.Text.RegularExpressions
     }
 }
 
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>What the compiler calls for a range on an array (<c>raw[n..]</c>); net48 lacks it.</summary>
+    internal static class RuntimeHelpers
+    {
+        public static T[] GetSubArray<T>(T[] array, Range range)
+        {
+            var (offset, length) = range.GetOffsetAndLength(array.Length);
+            var result = new T[length];
+            Array.Copy(array, offset, result, 0, length);
+            return result;
+        }
+    }
+}
+
 namespace Sylavo
 {
     internal static class Compat
@@ -47,6 +62,14 @@ namespace Sylavo
             public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
         }
 
+        extension(FileSystemInfo info)
+        {
+            /// <summary>The target of a symbolic link or junction, null for anything else.</summary>
+            public string? LinkTarget => Path.DirectorySeparatorChar == '/'
+                ? LinkNative.ReadLinkUnix(info.FullName)
+                : LinkNative.ReadLinkWindows(info.FullName);
+        }
+
         extension(FileAttributes)
         {
             public static FileAttributes None => 0;
@@ -55,5 +78,50 @@ namespace Sylavo
         /// <summary>Split with TrimEntries | RemoveEmptyEntries, which net48's Split rejects.</summary>
         public static string[] SplitTrimmed(this string value, char separator)
             => value.Split(separator).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
+    }
+
+    /// <summary>Reads link targets for <see cref="Compat"/>'s FileSystemInfo.LinkTarget.</summary>
+    internal static class LinkNative
+    {
+        private const uint IoReparseTagMountPoint = 0xA0000003;
+        private const uint IoReparseTagSymlink = 0xA000000C;
+
+        public static string? ReadLinkUnix(string path)
+        {
+            var buffer = new byte[4096];
+            long length = (long)readlink(path, buffer, (IntPtr)buffer.Length);
+            return length < 0 ? null : System.Text.Encoding.UTF8.GetString(buffer, 0, (int)length);
+        }
+
+        public static string? ReadLinkWindows(string path)
+        {
+            // FILE_FLAG_BACKUP_SEMANTICS | FILE_FLAG_OPEN_REPARSE_POINT opens the link itself, folders too.
+            using var handle = CreateFileW(path, 0, 7, IntPtr.Zero, 3, 0x02000000 | 0x00200000, IntPtr.Zero);
+            if (handle.IsInvalid) return null;
+            var data = new byte[16 * 1024];
+            // FSCTL_GET_REPARSE_POINT
+            if (!DeviceIoControl(handle, 0x000900A8, IntPtr.Zero, 0, data, data.Length, out _, IntPtr.Zero)) return null;
+            uint tag = BitConverter.ToUInt32(data, 0);
+            // Symbolic links carry a 4-byte Flags field before the names; junctions do not.
+            int pathBuffer = tag == IoReparseTagSymlink ? 20 : tag == IoReparseTagMountPoint ? 16 : -1;
+            if (pathBuffer < 0) return null;
+            int substituteOffset = BitConverter.ToUInt16(data, 8), substituteLength = BitConverter.ToUInt16(data, 10);
+            int printOffset = BitConverter.ToUInt16(data, 12), printLength = BitConverter.ToUInt16(data, 14);
+            if (printLength > 0)
+                return System.Text.Encoding.Unicode.GetString(data, pathBuffer + printOffset, printLength);
+            string target = System.Text.Encoding.Unicode.GetString(data, pathBuffer + substituteOffset, substituteLength);
+            return target.StartsWith(@"\??\", StringComparison.Ordinal) ? target.Substring(4) : target;
+        }
+
+        [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
+        private static extern IntPtr readlink(string path, byte[] buffer, IntPtr size);
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
+        private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFileW(string name, uint access, uint share,
+            IntPtr security, uint creation, uint flags, IntPtr template);
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool DeviceIoControl(Microsoft.Win32.SafeHandles.SafeFileHandle device, uint code, IntPtr inBuffer,
+            int inSize, byte[] outBuffer, int outSize, out int returned, IntPtr overlapped);
     }
 }

@@ -59,7 +59,7 @@ namespace Sylavo.Core
         internal static bool ShouldDisable(int consecutiveFailures)
             => consecutiveFailures > MaxConsecutiveFailures;
 
-        public static string EnvVarName { get; } = $"{AppInfo.Name.ToUpperInvariant()}_LOG";
+        public static string EnvVarName { get; } = $"{AppInfo.StorageId.ToUpperInvariant()}_LOG";
         private static readonly object Sync = new();
         /// <summary>
         /// Read once when the type is first used, so changing the environment variable later has no

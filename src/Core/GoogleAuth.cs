@@ -1027,6 +1027,8 @@ public static partial class GoogleAuth
     /// <summary>Google 連携の失敗。呼び出し側は <see cref="Kind"/> を見て利用者に出す案内を決める。</summary>
     public sealed partial class GoogleAuthException : Exception
     {
+        public GoogleAuthException(GoogleError kind, Exception? inner) : base("Google: " + kind, inner) => Kind = kind;
+
         public GoogleError Kind { get; }
     }
 

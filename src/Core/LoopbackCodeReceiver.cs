@@ -201,7 +201,7 @@ public sealed class LoopbackCodeReceiver : ICodeReceiver
                         // else is caller cancellation and is rethrown as is.
                         context = await listener.GetContextAsync().WaitAsync(timeoutCts.Token).ConfigureAwait(false);
                     }
-                    catch (global::System.OperationCanceledException) when (Volatile.Read(in cancelledByUser) && !taskCancellationToken.IsCancellationRequested)
+                    catch (global::System.OperationCanceledException) when (Volatile.Read(ref cancelledByUser) && !taskCancellationToken.IsCancellationRequested)
                     {
                         AppLog.Info("LoopbackCodeReceiver", "認可の待受を中止しました（説明画面のキャンセル）。");
                         throw;
@@ -391,6 +391,9 @@ public sealed class LoopbackCodeReceiver : ICodeReceiver
 /// <summary>認可がタイムアウトした。</summary>
 public sealed partial class AuthorizationTimeoutException : global::System.Exception
 {
+    public AuthorizationTimeoutException(global::System.TimeSpan timeout)
+        : base($"Authorization timed out after {timeout.TotalSeconds:0} s.") => Timeout = timeout;
+
     public global::System.TimeSpan Timeout
     { get; }
 }

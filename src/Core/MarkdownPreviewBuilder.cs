@@ -84,7 +84,7 @@ public static class MarkdownPreviewBuilder
         }
         // オートリンク（<https://...>）は安全なスキームだけ許し、外れたら生テキストに戻す。
         foreach (var auto in doc.Descendants<AutolinkInline>().Where(a => !a.IsEmail && !IsAllowedLinkUrl(a.Url)).ToList())
-            auto.ReplaceBy(new LiteralInline(auto.Url), newOwnSlice: true);
+            auto.ReplaceBy(new LiteralInline(auto.Url));
     }
 
     /// <summary>

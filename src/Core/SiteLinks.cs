@@ -35,7 +35,7 @@ public static class SiteLinks
     /// <summary>入口 URL の言語セグメント。日本語は /ja/、それ以外は無印。</summary>
     internal static string LangSegment(AppLanguage lang) => lang switch
     {
-        AppLanguage.Ja => "ja/",
+        AppLanguage.Japanese => "ja/",
         _ => "",
     };
 }

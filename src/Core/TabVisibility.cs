@@ -7,6 +7,9 @@ namespace Sylavo.Core;
 /// </summary>
 public static class TabVisibility
 {
+    /// <summary>Every tab key, in <see cref="TabOrder.Default"/>'s order (nothing hidden).</summary>
+    public static IReadOnlyList<string> AllKeys => TabOrder.Default;
+
     /// True if <paramref name="key"/> is one of the per-kind tabs — the default slots
     /// other than "scan", "all" and "image".
     public static bool IsKindTab(string key)

@@ -48,5 +48,5 @@ public static class TermsConsent
     /// <summary>Display-only reshaping of a "yyyyMMdd" version into "yyyy-MM-dd" plus any
     /// suffix. Returned unchanged for anything that is not well-formed.</summary>
     internal static string FormatVersion(string version)
-        => IsWellFormed(version) ? $"{version[..4]}-{version.AsSpan(4, 2)}-{version.AsSpan(6, 2)}{version[8..]}" : version;
+        => IsWellFormed(version) ? $"{version[..4]}-{version.Substring(4, 2)}-{version.Substring(6, 2)}{version[8..]}" : version;
 }

@@ -46,7 +46,7 @@ internal static partial class ExcelNavigator
             // Read the comment state after Select, so the check sees the state Excel is left in.
             var restore = CommentShown(excel, cell)
                 ? AppSettingRequest.None
-                : AppSettingRequest.RestoreExcel;
+                : AppSettingRequest.ExcelComment;
             FinishForeground(excel, maximize);
 
             return new ExcelJumpOutcome(ExcelJumpResult.Jumped, restore);

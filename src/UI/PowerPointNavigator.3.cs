@@ -25,7 +25,7 @@ internal static partial class PowerPointNavigator
             // happens but link selection is skipped and the needed view setting is reported.
             var request = (notes ? AppSettingCheck.PptNotesOk(ViewTypeOf(window)) : AppSettingCheck.PptNormalOk(ViewTypeOf(window)))
                 ? AppSettingRequest.None
-                : (notes ? AppSettingRequest.PptNotesView : AppSettingRequest.PptNormalView);
+                : (notes ? AppSettingRequest.PptNotes : AppSettingRequest.PptNormal);
 
             GotoSlide(window, slideNumber);
             if (request == AppSettingRequest.None)

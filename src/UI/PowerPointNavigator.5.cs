@@ -29,7 +29,7 @@ internal static partial class PowerPointNavigator
             // asks for a view change.
             Sylavo.Core.Models.AppSettingRequest how = AppSettingCheck.PptNormalOk(ViewTypeOf(win))
                 ? Sylavo.Core.Models.AppSettingRequest.None
-                : Sylavo.Core.Models.AppSettingRequest.NormalViewRequired;
+                : Sylavo.Core.Models.AppSettingRequest.PptNormal;
             GotoSlide(win, slideNumber);
             // チャートの選択は Normal ビューでのみ行う。
             if (how == Sylavo.Core.Models.AppSettingRequest.None)

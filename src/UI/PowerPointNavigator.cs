@@ -25,7 +25,7 @@ internal static partial class PowerPointNavigator
             // Selecting a shape is attempted only when the view passes PptNormalOk; otherwise the
             // outcome carries WindowActivate so the caller can report that the window needs a
             // different view.
-            var setting = AppSettingCheck.PptNormalOk(ViewTypeOf(win)) ? AppSettingRequest.None : AppSettingRequest.WindowActivate;
+            var setting = AppSettingCheck.PptNormalOk(ViewTypeOf(win)) ? AppSettingRequest.None : AppSettingRequest.PptNormal;
 
             // Go to the label's slide first.
             GotoSlide(win, slideNumber);

@@ -123,8 +123,8 @@ internal static partial class WordNavigator
                 {
                     handled = TrySelectImageInParagraph(doc, spot.ParagraphNumber, shapeName, shapeId, imageNo);
                 }
-                else if (part is Sylavo.Core.Models.DocPartKind.Headers
-                    or Sylavo.Core.Models.DocPartKind.Footers)
+                else if (part is Sylavo.Core.Models.DocPartKind.Header
+                    or Sylavo.Core.Models.DocPartKind.Footer)
                 {
                     // ヘッダー/フッターの図形を選択できるよう、印刷レイアウト表示へ切り替える
                     try { wordApp.ActiveWindow.View.Type = 3; } catch (Exception ex) { Sylavo.Core.AppLog.Debug("WordNavigator.OpenAtImage/ViewType", ex); }

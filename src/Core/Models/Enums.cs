@@ -15,7 +15,7 @@ public enum AppSettingRequest
 /// <summary>
 /// Hit kinds are spread across the chart, pivot and table fields of SearchResult.
 /// </summary>
-public enum HitKind { Cell, Shape, Comment, Formula, HeaderFooter, DataValidation, DefinedName, DocumentProperty, Chart, Pivot, Slicer, Table, ExternalLink, CondFormat, SheetName, ImageText }
+public enum HitKind { Cell, Shape, Comment, Formula, HeaderFooter, DataValidation, DefinedName, DocumentProperty, Chart, Pivot, Slicer, Table, ExternalLink, CondFormat, SheetName, ImageText, AutoShape, Equation, AutoNumber, HeadingNo, DateField, TocDepth }
 
 public enum DocPartKind { Body, Header, Footer, Footnote, Endnote, Notes, Property }
 

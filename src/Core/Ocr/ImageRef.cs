@@ -64,7 +64,7 @@ public sealed record ImageRef(
 
     public DocAnchorUnit AnchorUnit =>
         DocUnit ?? (PageCount > 1 || Kind is ImageRefKind.PdfPage or ImageRefKind.XlsxRenderedSheet
-            ? DocAnchorUnit.Page0
+            ? DocAnchorUnit.Page
             : DocAnchorUnit.None);
 
     /// <summary>
