@@ -2,25 +2,33 @@ using System.Drawing;
 
 namespace Sylavo.Core;
 
+/// <summary>配色の系統</summary>
+public enum ColorThemeKind { Professional, Paper, WorkTool, Assistant, Retro }
+
 /// <summary>アプリケーション全体に適用する配色</summary>
 public sealed class ColorTheme
 {
-    public string Key { get; }
-    public Color Window { get; }
-    public Color Surface { get; }
-    public Color AltRow { get; }
-    public Color Text { get; }
-    public Color Accent { get; }
-    public Color AccentText { get; }
-    public Color ButtonBack { get; }
-    public Color ButtonText { get; }
-    public Color Header { get; }
-    public Color HeaderText { get; }
-    public Color Border { get; }
-    public Color MenuHover { get; }
-    public Color ProgressFill { get; }
-    public Color ProgressTrack { get; }
-    public Color SortGlyph { get; }
+    public string Key { get; init; }
+    public string Title { get; init; } = "";
+    public ColorThemeKind Kind { get; init; }
+    public Color MirrorColor { get; init; }
+    public Color Window { get; init; }
+    public Color Surface { get; init; }
+    public Color AltRow { get; init; }
+    public Color Text { get; init; }
+    public Color Accent { get; init; }
+    public Color AccentText { get; init; }
+    public Color ButtonBack { get; init; }
+    public Color ButtonText { get; init; }
+    public Color Header { get; init; }
+    public Color HeaderText { get; init; }
+    public Color Border { get; init; }
+    public Color MenuHover { get; init; }
+    public Color ProgressFill { get; init; }
+    public Color ProgressTrack { get; init; }
+    public Color SortGlyph { get; init; }
+
+    public ColorTheme() { }
 
     public ColorTheme(
         string key,

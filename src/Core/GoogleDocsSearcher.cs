@@ -41,8 +41,8 @@ public static class GoogleDocsSearcher
     {
         // 検索対象の種別集合。null のときは本文・表・スマートチップを対象とし、
         // 補助部分はフラグどおりとする既定を作る。
-        scope ??= SearchScope.FromFlags(bodyText: true, tables: true,
-            smartChips: true, linkUrls: false, auxParts: searchAuxParts);
+        scope ??= SearchScope.FromFlags(cells: true, shapes: false, comments: false, auxParts: searchAuxParts)
+            .With(SearchContentKind.SmartChips).Without(SearchContentKind.LinkUrls);
         // A path that yields no document ID ends the search quietly, with no results and no error.
         string? docId = GoogleAuth.ParseDocId(filePath);
         if (string.IsNullOrEmpty(docId)) return;
@@ -178,8 +178,8 @@ public static class GoogleDocsSearcher
     /// 識別子の無いタブは、最初に見つかった識別子を代わりに使う。
     /// </summary>
     internal static List<(DocLine Line, string TabId)> ExtractLines(Document doc, bool includeAuxParts)
-        => ExtractLines(doc, SearchScope.FromFlags(
-            bodyText: true, tables: true, smartChips: true, linkUrls: false, auxParts: includeAuxParts));
+        => ExtractLines(doc, SearchScope.FromFlags(cells: true, shapes: false, comments: false, auxParts: includeAuxParts)
+            .With(SearchContentKind.SmartChips).Without(SearchContentKind.LinkUrls));
 
     /// <param name="scope">検索対象の種別集合。</param>
     internal static List<(DocLine Line, string TabId)> ExtractLines(Document doc, SearchScope scope)

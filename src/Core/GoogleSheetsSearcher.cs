@@ -135,9 +135,9 @@ public static class GoogleSheetsSearcher
                             {
                                 emit(new SearchResult(filePath, sheetTitle, a1,
                                     shown, HitKind.Cell,
-                                    locationUrl: CellUrl(docId, gid, a1),
-                                    previousValue: prev, valueType: vtype,
-                                    sheetHidden: sheetHidden, cellHidden: hiddenRow || hiddenCol));
+                                    WebUrl: CellUrl(docId, gid, a1),
+                                    FormattedValue: prev, ValueType: vtype,
+                                    HiddenSheet: sheetHidden, HiddenCell: hiddenRow || hiddenCol));
                             }
                         }
 
@@ -149,9 +149,9 @@ public static class GoogleSheetsSearcher
                                 emit(new SearchResult(filePath, sheetTitle,
                                     ExcelSearcher.FormulaMarker(a1), fv,
                                     HitKind.Formula, a1,
-                                    locationUrl: CellUrl(docId, gid, a1),
-                                    previousValue: null, valueType: CellValueType.String,
-                                    sheetHidden: sheetHidden, cellHidden: hiddenRow || hiddenCol));
+                                    WebUrl: CellUrl(docId, gid, a1),
+                                    FormattedValue: null, ValueType: CellValueType.String,
+                                    HiddenSheet: sheetHidden, HiddenCell: hiddenRow || hiddenCol));
                             }
                         }
 
@@ -168,8 +168,8 @@ public static class GoogleSheetsSearcher
                             emit(new SearchResult(filePath, sheetTitle,
                                 a1 + "(" + LocaleManager.Get("CellNoteGoogle") + ")", noteSrc,
                                 HitKind.Comment, a1,
-                                locationUrl: CellUrl(docId, gid, a1),
-                                sheetHidden: sheetHidden, cellHidden: hiddenRow || hiddenCol));
+                                WebUrl: CellUrl(docId, gid, a1),
+                                HiddenSheet: sheetHidden, HiddenCell: hiddenRow || hiddenCol));
                         }
                     }
                 }
@@ -203,7 +203,7 @@ public static class GoogleSheetsSearcher
 
             if (scope.Has(SearchContentKind.SheetNames) && matches(title))
                 yield return new SearchResult(filePath, title, Marker("CellSheetName"), title,
-                    HitKind.SheetName, locationUrl: GoogleUrls.Sheet(docId, gid), sheetHidden: hidden);
+                    HitKind.SheetName, WebUrl: GoogleUrls.Sheet(docId, gid), HiddenSheet: hidden);
 
             if (scope.Has(SearchContentKind.ChartText) && sheet.Charts != null)
                 foreach (var ch in sheet.Charts)
@@ -215,8 +215,8 @@ public static class GoogleSheetsSearcher
                     foreach (var text in ChartTexts(ch.Spec))
                         if (matches(text))
                             yield return new SearchResult(filePath, title, RangeMarker(at, "CellChart"), text,
-                                HitKind.Cell, locationA1: at ?? string.Empty,
-                                locationUrl: CoordUrl(docId, gid, ch.Position?.OverlayPosition?.AnchorCell) ?? GoogleUrls.Sheet(docId, gid), sheetHidden: hidden);
+                                HitKind.Cell, NavCell: at ?? string.Empty,
+                                WebUrl: CoordUrl(docId, gid, ch.Position?.OverlayPosition?.AnchorCell) ?? GoogleUrls.Sheet(docId, gid), HiddenSheet: hidden);
                 }
 
             if (scope.Has(SearchContentKind.PivotSlicerTable) && sheet.Slicers != null)
@@ -226,8 +226,8 @@ public static class GoogleSheetsSearcher
                     if (name.Length == 0 || !matches(name)) continue;
                     var at = CoordTopLeft(sl?.Position?.OverlayPosition?.AnchorCell);
                     yield return new SearchResult(filePath, title, RangeMarker(at, "CellSlicer"), name,
-                        HitKind.Cell, locationA1: at ?? string.Empty,
-                        locationUrl: CoordUrl(docId, gid, sl?.Position?.OverlayPosition?.AnchorCell) ?? GoogleUrls.Sheet(docId, gid), sheetHidden: hidden);
+                        HitKind.Cell, NavCell: at ?? string.Empty,
+                        WebUrl: CoordUrl(docId, gid, sl?.Position?.OverlayPosition?.AnchorCell) ?? GoogleUrls.Sheet(docId, gid), HiddenSheet: hidden);
                 }
 
             // テーブルの名前・列名
@@ -245,8 +245,8 @@ public static class GoogleSheetsSearcher
                     foreach (var name in names)
                         if (matches(name))
                             yield return new SearchResult(filePath, title, RangeMarker(ranges, "CellTable"), name,
-                                HitKind.Cell, locationA1: at ?? string.Empty,
-                                locationUrl: RangeUrl(docId, gid, tb.Range) ?? GoogleUrls.Sheet(docId, gid), sheetHidden: hidden);
+                                HitKind.Cell, NavCell: at ?? string.Empty,
+                                WebUrl: RangeUrl(docId, gid, tb.Range) ?? GoogleUrls.Sheet(docId, gid), HiddenSheet: hidden);
                 }
 
             if (scope.Has(SearchContentKind.ConditionalFormat) && sheet.ConditionalFormats != null)
@@ -264,8 +264,8 @@ public static class GoogleSheetsSearcher
                         var text = cv?.UserEnteredValue ?? string.Empty;
                         if (text.Length == 0 || !matches(text)) continue;
                         yield return new SearchResult(filePath, title, RangeMarker(ranges, "CellCondFormat"), text,
-                            HitKind.Cell, locationA1: at ?? string.Empty,
-                            locationUrl: RangeUrl(docId, gid, first) ?? GoogleUrls.Sheet(docId, gid), sheetHidden: hidden);
+                            HitKind.Cell, NavCell: at ?? string.Empty,
+                            WebUrl: RangeUrl(docId, gid, first) ?? GoogleUrls.Sheet(docId, gid), HiddenSheet: hidden);
                     }
                 }
 
@@ -278,8 +278,8 @@ public static class GoogleSheetsSearcher
                     var at = RangeTopLeft(pr!.Range);
                     yield return new SearchResult(filePath, title,
                         RangeMarker(ExcelSearcher.RangeList(new[] { RangeA1(pr.Range) }), "CellProtectedRange"),
-                        desc, HitKind.Cell, locationA1: at ?? string.Empty,
-                        locationUrl: RangeUrl(docId, gid, pr.Range) ?? GoogleUrls.Sheet(docId, gid), sheetHidden: hidden);
+                        desc, HitKind.Cell, NavCell: at ?? string.Empty,
+                        WebUrl: RangeUrl(docId, gid, pr.Range) ?? GoogleUrls.Sheet(docId, gid), HiddenSheet: hidden);
                 }
         }
 
@@ -295,8 +295,8 @@ public static class GoogleSheetsSearcher
                 var at = RangeTopLeft(nr.Range);
                 yield return new SearchResult(filePath, s?.Properties?.Title ?? string.Empty,
                     RangeMarker(ExcelSearcher.RangeList(new[] { RangeA1(nr.Range) }), "CellNamedRange"), name,
-                    HitKind.Cell, locationA1: at ?? string.Empty,
-                    locationUrl: RangeUrl(docId, nSheetId ?? 0, nr.Range) ?? GoogleUrls.Spreadsheet(docId), sheetHidden: s?.Properties?.Hidden ?? false);
+                    HitKind.Cell, NavCell: at ?? string.Empty,
+                    WebUrl: RangeUrl(docId, nSheetId ?? 0, nr.Range) ?? GoogleUrls.Spreadsheet(docId), HiddenSheet: s?.Properties?.Hidden ?? false);
             }
     }
 
@@ -395,9 +395,9 @@ public static class GoogleSheetsSearcher
         SearchResult Ctx(string kindKey, string text, int count = 1) => new(
             filePath, sheetTitle, a1 + ExcelSearcher.KindMarker(kindKey)
                 + (count > 1 ? string.Format(LocaleManager.Get("LocOccurrences"), count) : string.Empty),
-            text, HitKind.Cell, locationA1: a1,
-            locationUrl: CellUrl(docId, gid, a1),
-            sheetHidden: sheetHidden, cellHidden: cellHidden);
+            text, HitKind.Cell, NavCell: a1,
+            WebUrl: CellUrl(docId, gid, a1),
+            HiddenSheet: sheetHidden, HiddenCell: cellHidden);
     }
 
     /// <summary>グラフ項目から検索対象文字列を取り出す（空は除外）</summary>

@@ -1,6 +1,8 @@
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 
 namespace Sylavo.Core;
 
@@ -9,6 +11,9 @@ public static class TimeLimitService
     public const int MaxFileBytes = 4096;
 
     public static readonly string FileName = "Crimdio.timelimit.json";
+
+    // ECDSA (P-256) over SHA-256, the signature DER-encoded.
+    private const string SignatureAlgorithm = "SHA-256withECDSA";
 
     public static TimeSpan DefaultDuration(TimeLimitKind kind) => kind switch
     {
@@ -108,15 +113,21 @@ public static class TimeLimitService
 
         try
         {
-            using ECDsa ecdsa = ECDsa.Create();
-            ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKeyBase64), out _);
+            // net48 has no SubjectPublicKeyInfo import and Mono's ECDsa throws, so BouncyCastle
+            // reads the key and checks the DER (RFC 3279) ECDSA signature over SHA-256.
+            if (PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKeyBase64)) is not ECPublicKeyParameters key)
+                return TimeLimitStatus.BadSignature;
+            ISigner verifier = SignerUtilities.GetSigner(SignatureAlgorithm);
+            verifier.Init(false, key);
             // The signature covers the exact decoded payload bytes, so the payload is verified
             // before it is parsed as JSON.
-            if (!ecdsa.VerifyData(payloadBytes, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
+            verifier.BlockUpdate(payloadBytes, 0, payloadBytes.Length);
+            if (!verifier.VerifySignature(signature))
                 return TimeLimitStatus.BadSignature;
         }
-        catch (Exception ex) when (ex is CryptographicException or FormatException)
+        catch (Exception)
         {
+            // Any failure to read the key or the signature refuses the file.
             return TimeLimitStatus.BadSignature;
         }
 
@@ -182,11 +193,14 @@ public static class TimeLimitService
     internal static byte[] BuildPayload(Payload p) =>
         Encoding.UTF8.GetBytes($"{{\"kind\":\"{p.Kind}\",\"issued\":\"{p.Issued:o}\",\"expires\":\"{p.Expires:o}\",\"number\":{p.Number}}}");
 
-    internal static byte[] BuildFile(Payload p, ECDsa privateKey)
+    internal static byte[] BuildFile(Payload p, ECPrivateKeyParameters privateKey)
     {
         byte[] payloadBytes = BuildPayload(p);
-        // This must use the same hash and DER signature format as VerifyData in Evaluate.
-        byte[] sig = privateKey.SignData(payloadBytes, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+        // This must use the same hash and DER signature format as the verifier in Evaluate.
+        ISigner signer = SignerUtilities.GetSigner(SignatureAlgorithm);
+        signer.Init(true, privateKey);
+        signer.BlockUpdate(payloadBytes, 0, payloadBytes.Length);
+        byte[] sig = signer.GenerateSignature();
         return Encoding.UTF8.GetBytes($"{{\"payload\":\"{Convert.ToBase64String(payloadBytes)}\",\"signature\":\"{Convert.ToBase64String(sig)}\"}}");
     }
 }

@@ -101,25 +101,20 @@ internal static class ProcessLauncher
     }
 
     /// <summary>
-    /// Quotes one argument so that the Windows command-line parser and Mono's both read it back
-    /// unchanged: backslashes before a quote are doubled and quotes are escaped.
+    /// Quotes one argument so that the launched program reads it back unchanged: Windows programs
+    /// split the command line by the MSVCRT rules, Mono splits it like a shell.
     /// </summary>
     internal static string Quote(string arg)
     {
-        if (arg.Length > 0 && arg.IndexOfAny([' ', '\t', '"', '\'']) < 0) return arg;
+        if (arg.Length > 0 && arg.IndexOfAny([' ', '\t', '"', '\'', '\\']) < 0) return arg;
+        if (IsUnix) return "\"" + arg.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
         var sb = new StringBuilder("\"");
         int backslashes = 0;
         foreach (char c in arg)
         {
             if (c == '\\') { backslashes++; continue; }
-            if (c == '"')
-            {
-                sb.Append('\\', backslashes * 2 + 1).Append('"');
-            }
-            else
-            {
-                sb.Append('\\', backslashes).Append(c);
-            }
+            // Backslashes count only before a quote: there they are doubled and the quote escaped.
+            sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes).Append(c);
             backslashes = 0;
         }
         return sb.Append('\\', backslashes * 2).Append('"').ToString();

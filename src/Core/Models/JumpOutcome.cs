@@ -4,7 +4,7 @@ namespace Sylavo.Core.Models;
 /// The result of a highlighted open: whether the file was opened and, when
 /// it was not, the <see cref="Request" /> that says why.
 /// </summary>
-public readonly record struct JumpOutcome(bool Opened, AppSettingRequest Request)
+public readonly record struct JumpOutcome(bool Opened, AppSettingRequest Request = AppSettingRequest.None)
 {
     /// <summary>
     /// Each check also requires Opened to be false, so an opened outcome never reads as busy, timed
