@@ -4,7 +4,7 @@ using Sylavo.UI;
 
 namespace Crimdio.Tests;
 
-public class CoreGapsTests : IDisposable
+public partial class CoreGapsTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "crimdio-gaps-" + Guid.NewGuid().ToString("N"));
 
