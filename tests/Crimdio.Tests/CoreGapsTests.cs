@@ -61,6 +61,40 @@ public partial class CoreGapsTests : IDisposable
         Assert.Equal(new[] { "last" }, rows[2]);
     }
 
+    // C10: a zip-format failure on a password-protected Office file reads as encrypted, not corrupt.
+    [Fact]
+    public void EncryptedOfficeFileIsToldFromACorruptOne()
+    {
+        string encrypted = Path.Combine(_dir, "locked.xlsx");
+        var cfb = new NPOI.POIFS.FileSystem.POIFSFileSystem();
+        cfb.CreateDocument(new MemoryStream(new byte[64]), "EncryptedPackage");
+        using (var stream = File.Create(encrypted)) cfb.WriteFileSystem(stream);
+        string corrupt = Path.Combine(_dir, "broken.xlsx");
+        File.WriteAllText(corrupt, "not a zip");
+
+        Assert.Equal(SkipReason.Encrypted, SkipReason.Classify(encrypted, new InvalidDataException()));
+        Assert.Equal(SkipReason.Corrupt, SkipReason.Classify(corrupt, new InvalidDataException()));
+    }
+
+    // E10: the Markdown preview keeps safe autolinks and turns others into plain text.
+    [Fact]
+    public void MarkdownPreviewTurnsUnsafeAutolinksIntoText()
+    {
+        string html = MarkdownPreviewBuilder.BuildHtml("see <ftp://host/x> and <https://ok.example/>",
+            -1, -1, null, "#fff", "#000", "#ff0", "#000", "sans-serif");
+        Assert.Contains("href=\"https://ok.example/\"", html);
+        Assert.DoesNotContain("href=\"ftp:", html);
+        Assert.Contains("ftp://host/x", html);
+    }
+
+    // A3: the accepted terms version is shown as a date.
+    [Fact]
+    public void TermsVersionIsShownAsADate()
+    {
+        Assert.Equal("2026-08-13", TermsConsent.FormatVersion("20260813"));
+        Assert.Equal("bad", TermsConsent.FormatVersion("bad"));
+    }
+
     // D7: only searchable kinds and the user's own extensions go to the shell; URLs only over http(s).
     [Fact]
     public void ShellOpenPolicyPassesKnownAndUserExtensionsOnly()
