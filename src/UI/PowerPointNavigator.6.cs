@@ -16,7 +16,7 @@ internal static partial class PowerPointNavigator {
 
             // The notes selection is attempted only when AppSettingCheck accepts the window's view
             // type; otherwise the window is still opened at the slide and the outcome carries
-            // JumpOpenedWindow.
+            // PptNotes.
             AppSettingRequest req = AppSettingCheck.PptNotesOk(ViewTypeOf(window)) ? AppSettingRequest.None : AppSettingRequest.PptNotes;
             // A failed GotoSlide is only logged, so the jump still reports success with the window
             // at whatever slide it showed.

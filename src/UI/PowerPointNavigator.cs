@@ -23,7 +23,7 @@ internal static partial class PowerPointNavigator
             var (app, pres, win) = ok.Value;
 
             // Selecting a shape is attempted only when the view passes PptNormalOk; otherwise the
-            // outcome carries WindowActivate so the caller can report that the window needs a
+            // outcome carries PptNormal so the caller can report that the window needs a
             // different view.
             var setting = AppSettingCheck.PptNormalOk(ViewTypeOf(win)) ? AppSettingRequest.None : AppSettingRequest.PptNormal;
 
