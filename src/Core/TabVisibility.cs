@@ -7,7 +7,7 @@ namespace Sylavo.Core;
 /// </summary>
 public static class TabVisibility
 {
-    /// Every tab key, in <see cref="TabOrder.Default"/> order: the set that "show all" makes visible.
+    /// <summary>Every tab key, in <see cref="TabOrder.Default"/>'s order (nothing hidden).</summary>
     public static IReadOnlyList<string> AllKeys => TabOrder.Default;
 
     /// True if <paramref name="key"/> is one of the per-kind tabs — the default slots

@@ -13,6 +13,9 @@ public static class TextEncoding
     {
         // A failure is logged rather than thrown, so this type still works; Cp932 then falls back
         // to UTF-8.
+        // Mono has CP932 built in, and the provider asks Windows for the system code page there,
+        // which breaks every later GetEncoding(0) (zip writers use it), so it is Windows-only.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
         try { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); }
         catch (Exception ex) { AppLog.Warn(nameof(TextEncoding) + "." + nameof(Encoding.RegisterProvider), ex); }
     }
