@@ -142,3 +142,63 @@ namespace Sylavo
             int inSize, byte[] outBuffer, int outSize, out int returned, IntPtr overlapped);
     }
 }
+
+namespace System.IO.Enumeration
+{
+    // net48 has no System.IO.Enumeration; this walks the tree with DirectoryInfo, which Mono runs
+    // too, with only the members FileScanner uses.
+
+    internal ref struct FileSystemEntry
+    {
+        internal FileSystemInfo Info;
+
+        public readonly bool IsDirectory => Info is DirectoryInfo;
+        public readonly FileAttributes Attributes => Info.Attributes;
+        public readonly ReadOnlySpan<char> FileName => Info.Name.AsSpan();
+        public readonly string ToFullPath() => Info.FullName;
+    }
+
+    internal sealed class FileSystemEnumerable<TResult>(string directory, FileSystemEnumerable<TResult>.FindTransform transform, EnumerationOptions? options = null)
+        : IEnumerable<TResult>
+    {
+        public delegate TResult FindTransform(ref FileSystemEntry entry);
+        public delegate bool FindPredicate(ref FileSystemEntry entry);
+
+        private readonly EnumerationOptions _options = options ?? new EnumerationOptions();
+
+        public FindPredicate? ShouldIncludePredicate { get; set; }
+        public FindPredicate? ShouldRecursePredicate { get; set; }
+
+        public IEnumerator<TResult> GetEnumerator()
+        {
+            var pending = new Queue<DirectoryInfo>();
+            pending.Enqueue(new DirectoryInfo(directory));
+            while (pending.Count > 0)
+            {
+                var dir = pending.Dequeue();
+                FileSystemInfo[] infos;
+                try { infos = dir.GetFileSystemInfos(); }
+                catch (Exception ex) when (_options.IgnoreInaccessible && ex is UnauthorizedAccessException or IOException or Security.SecurityException)
+                { continue; }
+                foreach (var info in infos)
+                {
+                    var (include, result, recurse) = Visit(info);
+                    if (include) yield return result;
+                    if (recurse) pending.Enqueue((DirectoryInfo)info);
+                }
+            }
+        }
+
+        private (bool Include, TResult Result, bool Recurse) Visit(FileSystemInfo info)
+        {
+            var entry = new FileSystemEntry { Info = info };
+            if ((entry.Attributes & _options.AttributesToSkip) != 0) return (false, default!, false);
+            bool include = ShouldIncludePredicate?.Invoke(ref entry) ?? true;
+            bool recurse = _options.RecurseSubdirectories && entry.IsDirectory
+                && (ShouldRecursePredicate?.Invoke(ref entry) ?? true);
+            return (include, include ? transform(ref entry) : default!, recurse);
+        }
+
+        Collections.IEnumerator Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Microsoft.IO.Enumeration;
-using EnumerationOptions = Microsoft.IO.EnumerationOptions;
+using System.IO.Enumeration;
 
 namespace Sylavo.Core;
 
