@@ -6,6 +6,7 @@ public static class AppInfo
     public const string HpAppId = "sylavo";
     public const string StoreProductId = "YOUR_STORE_PRODUCT_ID";
     public const string StoreAddonId = "YOUR_STORE_ADDON_ID";
+    public const string Name = "Crimdio";
     public const string StorageId = "Crimdio";
     public const string Publisher = "Lorvivex";
 

@@ -32,9 +32,9 @@ internal static partial class ExcelNavigator
             try { refersTo = (string)nameObj.RefersTo; }
             catch (Exception ex) { AppLog.Debug("ExcelNavigator.TrySelectNamedRange/RefersTo", ex); }
 
-            DefinedNameJumpPlan plan = ExcelDefinedNameJump.PlanForReference(refersTo, navCell);
+            DefinedNameJumpStep plan = ExcelDefinedNameJump.PlanForReference(refersTo, navCell);
             // The first scope that has the name decides the outcome; other scopes are not tried.
-            if (plan != DefinedNameJumpPlan.SelectNamedRange) return false;
+            if (plan != DefinedNameJumpStep.SelectNamedRange) return false;
 
             try
             {

@@ -44,15 +44,15 @@ internal static partial class ExcelNavigator
                     else
                         chart.SeriesCollection(ExcelChartPivotJump.ComIndex(seriesIndex)).Select();
                     return true;
-                case ChartJumpStep.SelectPoint:
+                case ChartJumpStep.SelectSeriesPoint:
                     chart.SeriesCollection(ExcelChartPivotJump.ComIndex(seriesIndex))
                         .Points(ExcelChartPivotJump.ComIndex(pointIndex)).Select();
                     return true;
-                case ChartJumpStep.SelectPointDataLabel:
+                case ChartJumpStep.SelectSeriesPointDataLabel:
                     chart.SeriesCollection(ExcelChartPivotJump.ComIndex(seriesIndex))
                         .Points(ExcelChartPivotJump.ComIndex(pointIndex)).DataLabel.Select();
                     return true;
-                case ChartJumpStep.SelectSeriesDataLabels:
+                case ChartJumpStep.SelectSeriesDataLabel:
                     chart.SeriesCollection(ExcelChartPivotJump.ComIndex(seriesIndex)).DataLabels().Select();
                     return true;
             }

@@ -19,7 +19,7 @@ public enum HitKind { Cell, Shape, Comment, Formula, HeaderFooter, DataValidatio
 
 public enum DocPartKind { Body, Header, Footer, Footnote, Endnote, Notes, Property }
 
-public enum DocAnchorUnit { None, Paragraph, Slide, Page }
+public enum DocAnchorUnit { None, Paragraph, Slide, Page, Page0 }
 
 public enum PivotElement { None, Name, Field, DataField, Item }
 

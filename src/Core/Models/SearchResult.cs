@@ -43,7 +43,7 @@ public record SearchResult(
     /// </summary>
     public string SheetDisplay => HiddenSheet ? ExcelSearcher.WithHiddenMark(SheetName) : SheetName;
     public string CellDisplay => (HiddenCell || HiddenShape) ? ExcelSearcher.WithHiddenMark(CellAddress) : CellAddress;
-    public string CellColumn => CellLabelSplit.Split(CellAddress).Column;
+    public string CellColumn => CellLabelSplit.Split(CellAddress).Cell;
     public string CategoryColumn
     {
         get

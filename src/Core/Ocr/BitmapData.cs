@@ -1,6 +1,6 @@
 namespace Sylavo.Core.Ocr;
 
-public enum ImageRefKind { ImageFile, ZipEntry, PdfPage, PdfPageImage }
+public enum ImageRefKind { ImageFile, ZipEntry, PdfPage, PdfPageImage, XlsxRenderedSheet }
 
 public enum OcrImageFormat { Unknown, Png, Jpeg, Bmp, Gif, Tiff }
 
