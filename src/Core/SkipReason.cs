@@ -95,7 +95,7 @@ public static partial class SkipReason
         // failure may really mean a password rather than corruption.
         if (ex is InvalidDataException)
             return LooksLikeEncryptedOfficeFile(filePath) ? Encrypted : Corrupt;
-        if (ex is XmlException or NPOI.POIFS.FileSystem.NotOLE2FileException or EmptyFileException
+        if (ex is XmlException or NPOI.POIFS.FileSystem.NotOLE2FileException or EmptyFileException or NPOI.OpenXml4Net.Exceptions.InvalidFormatException
             or NPOI.Util.BufferUnderrunException or UnsupportedFileFormatException or PdfDocumentFormatException)
             return Corrupt;
         // Checked after the specific format exceptions, which may also derive from IOException, so
