@@ -48,6 +48,8 @@ public static partial class ExcelSearcher
                 SearchDrawing(sheet, name, hidden, ctx);
             if (sheet is XSSFSheet xs && ctx.HasAny(SearchContentKind.PivotSlicerTable, SearchContentKind.TableCalcColumn))
                 SearchTables(xs, name, hidden, ctx);
+            if (sheet is XSSFSheet ps && ctx.Has(SearchContentKind.PivotSlicerTable))
+                SearchPivots(ps, name, hidden, ctx);
         }
     }
 
@@ -227,10 +229,11 @@ public static partial class ExcelSearcher
             int sheetIndex = sheetName.Length > 0 ? wb.GetSheetIndex(sheetName) : -1;
             bool hidden = sheetIndex >= 0 && (wb.IsSheetHidden(sheetIndex) || wb.IsSheetVeryHidden(sheetIndex));
             var label = RangeMarker(range, "CellNamedRange");
-            foreach (var value in new[] { text, refersTo }.Distinct())
-                if (ctx.Hit(value))
-                    ctx.Emit(new SearchResult(ctx.FilePath, sheetName, label, value, HitKind.DefinedName, nav,
-                        HiddenSheet: hidden, DefinedName: text));
+            // One hit per name: the name itself, else what it refers to.
+            var value = ctx.Hit(text) ? text : ctx.Hit(refersTo) ? refersTo : null;
+            if (value != null)
+                ctx.Emit(new SearchResult(ctx.FilePath, sheetName, label, value, HitKind.DefinedName, nav,
+                    HiddenSheet: hidden, DefinedName: text));
         }
     }
 
@@ -363,6 +366,48 @@ public static partial class ExcelSearcher
                         ctx.Emit(new SearchResult(ctx.FilePath, sheetName, label, formula!, HitKind.Table, nav,
                             HiddenSheet: hiddenSheet, TableName: name));
                 }
+        }
+    }
+
+    /// <summary>ピボットテーブルの名前・行/列/フィルターのフィールド名とその項目・値フィールド名。</summary>
+    private static void SearchPivots(XSSFSheet sheet, string sheetName, bool hiddenSheet, Context ctx)
+    {
+        foreach (var pivot in sheet.GetPivotTables())
+        {
+            var def = pivot.GetCTPivotTableDefinition();
+            if (def == null) continue;
+            var name = def.name ?? string.Empty;
+            var location = def.location?.@ref ?? string.Empty;
+            var nav = location.Split(':')[0];
+            var label = RangeMarker(location, "CellPivot");
+            // A pivot read from a file reaches its cache only through its relations.
+            var cache = pivot.GetPivotCacheDefinition() ?? pivot.GetRelations().OfType<XSSFPivotCacheDefinition>().FirstOrDefault();
+            var cacheFields = cache?.GetCTPivotCacheDefinition()?.cacheFields?.cacheField;
+            string FieldName(long index) =>
+                cacheFields != null && index >= 0 && index < cacheFields.Count ? cacheFields[(int)index].name ?? string.Empty : string.Empty;
+
+            var texts = new List<(string Text, PivotElement Element, string Field)> { (name, PivotElement.Name, string.Empty) };
+            var axisFields = (def.rowFields?.field?.Select(f => (long)f.x) ?? Enumerable.Empty<long>())
+                .Concat(def.colFields?.field?.Select(f => (long)f.x) ?? Enumerable.Empty<long>())
+                .Concat(def.pageFields?.pageField?.Select(f => (long)f.fld) ?? Enumerable.Empty<long>())
+                .Distinct();
+            foreach (var index in axisFields)
+            {
+                var field = FieldName(index);
+                if (field.Length == 0) continue;
+                texts.Add((field, PivotElement.Field, field));
+                var items = cacheFields![(int)index].sharedItems?.Items;
+                if (items != null)
+                    foreach (var item in items.OfType<NPOI.OpenXmlFormats.Spreadsheet.CT_String>())
+                        texts.Add((item.v ?? string.Empty, PivotElement.Item, field));
+            }
+            if (def.dataFields?.dataField != null)
+                texts.AddRange(def.dataFields.dataField.Select(d => (d.name ?? FieldName(d.fld), PivotElement.DataField, string.Empty)));
+
+            foreach (var (text, element, field) in texts.Distinct())
+                if (ctx.Hit(text))
+                    ctx.Emit(new SearchResult(ctx.FilePath, sheetName, label, text, HitKind.Pivot, nav, HiddenSheet: hiddenSheet,
+                        PivotName: name, PivotElement: element, PivotFieldName: field));
         }
     }
 

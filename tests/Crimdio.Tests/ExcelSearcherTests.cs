@@ -83,6 +83,53 @@ public sealed class ExcelSearcherTests : IDisposable
     }
 
     [Fact]
+    public void PartsBesideCellsAreFoundOnlyWhenTheScopeAsks()
+    {
+        var path = Path.Combine(_dir, "parts.xlsx");
+        using (var wb = new XSSFWorkbook())
+        {
+            var sheet = (XSSFSheet)wb.CreateSheet("Kiwi list");
+            for (int r = 0; r < 3; r++)
+            {
+                var row = sheet.CreateRow(r);
+                row.CreateCell(0).SetCellValue(r == 0 ? "Fruit" : "kiwi " + r);
+                if (r == 0) row.CreateCell(1).SetCellValue("Count");
+                else row.CreateCell(1).SetCellValue(r);
+            }
+            var name = wb.CreateName();
+            name.NameName = "KiwiRange";
+            name.RefersToFormula = "'Kiwi list'!$A$2:$A$3";
+            var helper = sheet.GetDataValidationHelper();
+            var dv = helper.CreateValidation(helper.CreateExplicitListConstraint(new[] { "x", "y" }),
+                new NPOI.SS.Util.CellRangeAddressList(1, 2, 1, 1));
+            dv.CreatePromptBox("Pick", "choose a kiwi count");
+            dv.ShowPromptBox = true;
+            sheet.AddValidationData(dv);
+            sheet.Header.Center = "&\"Arial\"Kiwi report";
+            var pivot = sheet.CreatePivotTable(new NPOI.SS.Util.AreaReference("A1:B3", NPOI.SS.SpreadsheetVersion.EXCEL2007),
+                new NPOI.SS.Util.CellReference("E2"));
+            pivot.AddRowLabel(0);
+            wb.GetProperties().CoreProperties.Title = "Kiwi audit";
+            using var fs = File.Create(path);
+            wb.Write(fs);
+        }
+
+        var cellHits = Search(path, "kiwi", scope: SearchScope.None.With(SearchContentKind.CellValue)).Hits;
+        Assert.Equal(new[] { "A2", "A3" }, cellHits.Select(h => h.CellAddress));
+
+        var hits = Search(path, "kiwi").Hits;
+        var byKind = hits.ToLookup(h => h.Kind);
+        Assert.Equal(("Kiwi list", "KiwiRange", "A2"), (byKind[HitKind.DefinedName].Single().SheetName,
+            byKind[HitKind.DefinedName].Single().DefinedName, byKind[HitKind.DefinedName].Single().NavCell));
+        Assert.Equal(("choose a kiwi count", "B2"), (byKind[HitKind.DataValidation].Single().CellValue, byKind[HitKind.DataValidation].Single().NavCell));
+        Assert.Equal("Kiwi report", byKind[HitKind.HeaderFooter].Single().CellValue);
+        Assert.Equal("Kiwi list", byKind[HitKind.SheetName].Single().CellValue);
+        Assert.Equal("Kiwi audit", byKind[HitKind.DocumentProperty].Single().CellValue);
+        var pivotHit = Assert.Single(Search(path, "fruit").Hits, h => h.Kind == HitKind.Pivot);
+        Assert.Equal((PivotElement.Field, "Fruit", "E2"), (pivotHit.PivotElement, pivotHit.PivotFieldName, pivotHit.NavCell));
+    }
+
+    [Fact]
     public void ExactCaseWidthAndRegexOptionsAreHonoured()
     {
         var path = Path.Combine(_dir, "opts.xlsx");
