@@ -15,26 +15,28 @@ public static partial class ExcelSearcher
     private static readonly XNamespace NsDraw = "urn:oasis:names:tc:opendocument:xmlns:drawing:1.0";
     private static readonly XNamespace NsDc = "http://purl.org/dc/elements/1.1/";
     private static readonly XNamespace NsMeta = "urn:oasis:names:tc:opendocument:xmlns:meta:1.0";
-
-    /// <summary>
-    /// Repeated rows or cells that carry content are expanded up to this count; longer runs are
-    /// the trailing filler a spreadsheet writes and hold nothing worth listing.
-    /// </summary>
-    private const int MaxOdsRepeat = 1000;
+    private static readonly XNamespace NsXlink = "http://www.w3.org/1999/xlink";
 
     /// <summary>.ods の 1 セル。行・列は 0 始まり。</summary>
     private sealed record OdsCell(int Row, int Column, string Text, string Formula, CellValueType Type,
-        string Note, string NoteAuthor, bool Hidden);
+        string Note, string NoteAuthor, bool Hidden, IReadOnlyList<string> Links);
 
     /// <summary>.ods の 1 シート。</summary>
-    private sealed record OdsSheet(string Name, bool Hidden, List<OdsCell> Cells, List<(string Name, string Text, int Row, int Column, bool Hidden)> Shapes);
+    private sealed record OdsSheet(string Name, bool Hidden, List<OdsCell> Cells, List<(string Name, string Text, int Row, int Column, bool Hidden)> Shapes,
+        Dictionary<string, List<string>> ValidationCells);
 
     private static XDocument LoadXml(ZipArchive zip, string entryName)
     {
         var entry = zip.GetEntry(entryName);
         if (entry == null) return new XDocument();
         using var s = entry.Open();
-        using var reader = XmlReader.Create(s, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+        using var reader = XmlReader.Create(s, new XmlReaderSettings
+        {
+            DtdProcessing = DtdProcessing.Prohibit,
+            XmlResolver = null,
+            MaxCharactersFromEntities = Limits.XmlMaxCharactersFromEntities,
+            MaxCharactersInDocument = Limits.XmlMaxCharactersInDocument,
+        });
         return XDocument.Load(reader);
     }
 
@@ -72,6 +74,8 @@ public static partial class ExcelSearcher
         bool formulas = ctx.Has(SearchContentKind.CellFormula);
         bool notes = ctx.HasAny(SearchContentKind.Notes, SearchContentKind.Comments);
         bool authors = ctx.Has(SearchContentKind.CommentAuthor);
+        bool links = ctx.Has(SearchContentKind.LinkUrls);
+        var validations = ctx.Has(SearchContentKind.DataValidation) ? OdsValidationTexts(content) : new();
         foreach (var sheet in sheets)
         {
             ctx.Token.ThrowIfCancellationRequested();
@@ -93,6 +97,20 @@ public static partial class ExcelSearcher
                 if (authors && ctx.Hit(c.NoteAuthor))
                     ctx.Emit(new SearchResult(ctx.FilePath, sheet.Name, a1 + KindMarker("CellCommentAuthor"), c.NoteAuthor, HitKind.Comment, a1,
                         HiddenSheet: sheet.Hidden, HiddenCell: c.Hidden));
+                if (links)
+                    foreach (var url in c.Links.Distinct())
+                        if (ctx.Hit(url))
+                            ctx.Emit(new SearchResult(ctx.FilePath, sheet.Name, a1 + KindMarker("CellHyperlink"), url, HitKind.Cell, a1,
+                                HiddenSheet: sheet.Hidden, HiddenCell: c.Hidden));
+            }
+            foreach (var pair in sheet.ValidationCells)
+            {
+                if (!validations.TryGetValue(pair.Key, out var texts)) continue;
+                var label = RangeMarker(RangeList(pair.Value), "CellValidation");
+                foreach (var text in texts)
+                    if (ctx.Hit(text))
+                        ctx.Emit(new SearchResult(ctx.FilePath, sheet.Name, label, text, HitKind.DataValidation, pair.Value[0],
+                            HiddenSheet: sheet.Hidden));
             }
             if (ctx.Has(SearchContentKind.Shapes))
                 foreach (var shape in sheet.Shapes)
@@ -132,12 +150,14 @@ public static partial class ExcelSearcher
             var name = (string?)table.Attribute(NsTable + "name") ?? string.Empty;
             bool hiddenSheet = hiddenTableStyles.Contains((string?)table.Attribute(NsTable + "style-name") ?? string.Empty);
             var cells = new List<OdsCell>();
+            var validationCells = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+            int validationCount = 0;
             var shapes = new List<(string, string, int, int, bool)>();
 
             var hiddenColumns = new List<bool>();
             foreach (var col in table.Descendants(NsTable + "table-column"))
             {
-                int repeat = Math.Min(Repeat(col, "number-columns-repeated"), MaxOdsRepeat);
+                int repeat = Math.Min(Repeat(col, "number-columns-repeated"), Limits.OdsRepeatedCellsMax);
                 bool hidden = (string?)col.Attribute(NsTable + "visibility") is "collapse" or "filter";
                 hiddenColumns.AddRange(Enumerable.Repeat(hidden, repeat));
             }
@@ -158,15 +178,21 @@ public static partial class ExcelSearcher
                 {
                     if (tc.Name != NsTable + "table-cell" && tc.Name != NsTable + "covered-table-cell") continue;
                     int colRepeat = Repeat(tc, "number-columns-repeated");
-                    if (tc.HasElements || tc.Attribute(NsTable + "formula") != null)
-                        for (int k = 0; k < Math.Min(colRepeat, MaxOdsRepeat); k++) rowCells.Add((col + k, tc));
+                    if (tc.HasElements || tc.Attribute(NsTable + "formula") != null || tc.Attribute(NsTable + "content-validation-name") != null)
+                        for (int k = 0; k < Math.Min(colRepeat, Limits.OdsRepeatedCellsMax); k++) rowCells.Add((col + k, tc));
                     col += colRepeat;
                 }
                 if (rowCells.Count > 0)
-                    for (int k = 0; k < Math.Min(rowRepeat, MaxOdsRepeat); k++)
+                    for (int k = 0; k < Math.Min(rowRepeat, Limits.OdsRepeatedCellsMax); k++)
                         foreach (var (c, tc) in rowCells)
                         {
                             bool hidden = hiddenRow || (c < hiddenColumns.Count && hiddenColumns[c]);
+                            var validation = (string?)tc.Attribute(NsTable + "content-validation-name");
+                            if (validation != null && validationCount++ < Limits.OdsValidationCellsMax)
+                            {
+                                if (!validationCells.TryGetValue(validation, out var list)) validationCells[validation] = list = new List<string>();
+                                list.Add(CellReference(row + k, c));
+                            }
                             var cell = OdsCellOf(tc, row + k, c, hidden);
                             if (cell.Text.Length > 0 || cell.Formula.Length > 0 || cell.Note.Length > 0) cells.Add(cell);
                             foreach (var shape in tc.Elements().Where(e => e.Name.Namespace == NsDraw))
@@ -174,7 +200,7 @@ public static partial class ExcelSearcher
                         }
                 row += rowRepeat;
             }
-            result.Add(new OdsSheet(name, hiddenSheet, cells, shapes));
+            result.Add(new OdsSheet(name, hiddenSheet, cells, shapes, validationCells));
         }
         return result;
     }
@@ -200,7 +226,28 @@ public static partial class ExcelSearcher
         var note = annotation == null ? string.Empty
             : string.Join("\n", annotation.Elements(NsText + "p").Select(OdfParagraphText));
         var author = (string?)annotation?.Element(NsDc + "creator") ?? string.Empty;
-        return new OdsCell(row, column, text, formula, type, note, author, hidden);
+        var links = tc.Elements(NsText + "p").Descendants(NsText + "a")
+            .Select(a => (string?)a.Attribute(NsXlink + "href") ?? string.Empty).Where(h => h.Length > 0).ToList();
+        return new OdsCell(row, column, text, formula, type, note, author, hidden, links);
+    }
+
+    /// <summary>入力規則の名前ごとに、検索する文字列（条件・入力時メッセージ・エラーメッセージ）。</summary>
+    private static Dictionary<string, List<string>> OdsValidationTexts(XDocument content)
+    {
+        var result = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+        foreach (var v in content.Descendants(NsTable + "content-validation"))
+        {
+            var name = (string?)v.Attribute(NsTable + "name");
+            if (name == null) continue;
+            var texts = new List<string> { (string?)v.Attribute(NsTable + "condition") ?? string.Empty };
+            foreach (var message in v.Elements(NsTable + "help-message").Concat(v.Elements(NsTable + "error-message")))
+            {
+                texts.Add((string?)message.Attribute(NsTable + "title") ?? string.Empty);
+                texts.Add(string.Join("\n", message.Elements(NsText + "p").Select(OdfParagraphText)));
+            }
+            result[name] = texts.Where(t => t.Length > 0).Distinct().ToList();
+        }
+        return result;
     }
 
     private static void AddOdsShape(XElement shape, int row, int column,

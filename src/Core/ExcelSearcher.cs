@@ -23,9 +23,6 @@ public static partial class ExcelSearcher
     /// </summary>
     internal static readonly TimeSpan RegexTimeout = TimeSpan.FromSeconds(1);
 
-    /// <summary>Timeouts a single file may take before the rest of it is skipped.</summary>
-    private const int RegexTimeoutsPerFile = 10;
-
     /// <summary>RangeList names at most this many ranges before the "and N more" note.</summary>
     private const int MaxListedRanges = 3;
 
@@ -256,7 +253,7 @@ public static partial class ExcelSearcher
         Action<ImageRef>? onImage = null, RegexTimeoutBudget? budget = null)
     {
         scope ??= SearchScope.Default;
-        budget ??= new RegexTimeoutBudget(RegexTimeoutsPerFile);
+        budget ??= new RegexTimeoutBudget(Limits.RegexTimeoutsPerFileMax);
         // A query that cannot be searched (a broken pattern) finds nothing, as in the other searchers.
         if (useRegex && LineMatcher.Create(query, exactMatch, caseSensitive, ignoreWidth, useRegex, unifyKana) is null)
             return;
@@ -266,10 +263,19 @@ public static partial class ExcelSearcher
                 CreateLocator(query, exactMatch, caseSensitive, ignoreWidth, useRegex, unifyKana, budget)),
             scope, token, scope.ImageFilter(onImage!));
 
+        var ext = Path.GetExtension(filePath).ToLowerInvariant();
+        long? cap = ext switch { ".csv" => Limits.CsvMaxBytes, ".xls" => Limits.XlsMaxBytes, _ => null };
+        if (cap is { } size && Limits.ExceedsSizeLimit(filePath, size))
+        {
+            AppLog.Info($"ExcelSearcher.SearchFile: {filePath}", $"size limit exceeded ({size} bytes)");
+            onSkipped?.Invoke(filePath, SkipReason.TooLarge);
+            return;
+        }
+
         try
         {
             using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            switch (Path.GetExtension(filePath).ToLowerInvariant())
+            switch (ext)
             {
                 case ".csv":
                     SearchCsv(stream, ctx);

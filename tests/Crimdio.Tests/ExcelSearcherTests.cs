@@ -185,6 +185,7 @@ public sealed class ExcelSearcherTests : IDisposable
         var o = Search(ods, "needle").Hits;
         Assert.Contains(o, h => h.Kind == HitKind.Cell && h.SheetName == "Calc" && h.CellAddress == "C2" && h.CellValue == "the  needle");
         Assert.Contains(o, h => h.Kind == HitKind.Comment && h.NavCell == "A1");
+        Assert.Contains(o, h => h.Kind == HitKind.DataValidation && h.NavCell == "A2" && h.CellAddress.StartsWith("A2, B2("));
         Assert.Contains(o, h => h.Kind == HitKind.Cell && h.SheetName == "Back" && h.HiddenSheet && h.CellAddress == "B1");
         var f = Assert.Single(Search(ods, "SUM(", scope: SearchScope.FromGroups(false, false, false, true, false)).Hits);
         Assert.Equal((HitKind.Formula, "D3", "=SUM([.A1:.A2])"), (f.Kind, f.NavCell, f.CellValue));
@@ -229,6 +230,11 @@ public sealed class ExcelSearcherTests : IDisposable
                 <style:style style:name="ta2" style:family="table"><style:table-properties table:display="false"/></style:style>
               </office:automatic-styles>
               <office:body><office:spreadsheet>
+                <table:content-validations>
+                  <table:content-validation table:name="val1" table:condition="of:cell-content-is-in-list(&quot;x&quot;)">
+                    <table:help-message table:title="Hint"><text:p>type a needle count</text:p></table:help-message>
+                  </table:content-validation>
+                </table:content-validations>
                 <table:table table:name="Calc">
                   <table:table-column table:number-columns-repeated="4"/>
                   <table:table-row>
@@ -238,7 +244,7 @@ public sealed class ExcelSearcherTests : IDisposable
                     <table:table-cell table:number-columns-repeated="3"/>
                   </table:table-row>
                   <table:table-row>
-                    <table:table-cell table:number-columns-repeated="2"/>
+                    <table:table-cell table:number-columns-repeated="2" table:content-validation-name="val1"/>
                     <table:table-cell office:value-type="string"><text:p>the<text:s/> needle</text:p></table:table-cell>
                   </table:table-row>
                   <table:table-row>
