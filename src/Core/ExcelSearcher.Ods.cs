@@ -30,6 +30,12 @@ public static partial class ExcelSearcher
         var entry = zip.GetEntry(entryName);
         if (entry == null) return new XDocument();
         using var s = entry.Open();
+        return LoadXml(s);
+    }
+
+    /// <summary>DTD を読まず、文字数に上限を付けて XML を読む。</summary>
+    private static XDocument LoadXml(Stream s)
+    {
         using var reader = XmlReader.Create(s, new XmlReaderSettings
         {
             DtdProcessing = DtdProcessing.Prohibit,

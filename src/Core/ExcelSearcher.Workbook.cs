@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
@@ -23,6 +24,13 @@ public static partial class ExcelSearcher
             SearchDocProperties(wb, ctx);
         if (ctx.Has(SearchContentKind.DefinedNames))
             SearchDefinedNames(wb, ctx);
+        if (ctx.Has(SearchContentKind.ExternalLinks) && wb is XSSFWorkbook linked)
+            foreach (var link in linked.ExternalLinksTable)
+            {
+                var target = link.LinkedFileName;
+                if (ctx.Hit(target))
+                    ctx.Emit(new SearchResult(ctx.FilePath, string.Empty, BareMarker("CellExternalLink"), target, HitKind.ExternalLink));
+            }
 
         for (int i = 0; i < wb.NumberOfSheets; i++)
         {
@@ -49,7 +57,10 @@ public static partial class ExcelSearcher
             if (sheet is XSSFSheet xs && ctx.HasAny(SearchContentKind.PivotSlicerTable, SearchContentKind.TableCalcColumn))
                 SearchTables(xs, name, hidden, ctx);
             if (sheet is XSSFSheet ps && ctx.Has(SearchContentKind.PivotSlicerTable))
+            {
                 SearchPivots(ps, name, hidden, ctx);
+                SearchSlicers(ps, name, hidden, ctx);
+            }
         }
     }
 
@@ -408,6 +419,29 @@ public static partial class ExcelSearcher
                 if (ctx.Hit(text))
                     ctx.Emit(new SearchResult(ctx.FilePath, sheetName, label, text, HitKind.Pivot, nav, HiddenSheet: hiddenSheet,
                         PivotName: name, PivotElement: element, PivotFieldName: field));
+        }
+    }
+
+    private const string SlicerRelationship = "http://schemas.microsoft.com/office/2007/relationships/slicer";
+
+    /// <summary>スライサーの名前と見出し。NPOI は読まないので、シートから張られたスライサーの部品を直に読む。</summary>
+    private static void SearchSlicers(XSSFSheet sheet, string sheetName, bool hiddenSheet, Context ctx)
+    {
+        var part = sheet.GetPackagePart();
+        foreach (var rel in part.GetRelationshipsByType(SlicerRelationship))
+        {
+            var slicerPart = part.GetRelatedPart(rel);
+            XDocument doc;
+            using (var s = slicerPart.GetInputStream())
+                doc = LoadXml(s);
+            foreach (var slicer in doc.Descendants().Where(e => e.Name.LocalName == "slicer"))
+            {
+                var name = (string?)slicer.Attribute("name") ?? string.Empty;
+                foreach (var text in new[] { name, (string?)slicer.Attribute("caption") ?? string.Empty }.Distinct())
+                    if (ctx.Hit(text))
+                        ctx.Emit(new SearchResult(ctx.FilePath, sheetName, BareMarker("CellSlicer"), text, HitKind.Slicer,
+                            ShapeName: name, HiddenSheet: hiddenSheet));
+            }
         }
     }
 
