@@ -83,7 +83,7 @@ public static partial class ExcelSearcher
             }
             default:
             {
-                using var wb = WorkbookFactory.Create(stream);
+                using var wb = WorkbookFactory.Create(stream, true);
                 var formatter = new DataFormatter(CultureInfo.CurrentCulture);
                 foreach (var (sheetName, r) in wanted)
                 {

@@ -17,7 +17,7 @@ public static partial class ExcelSearcher
     /// <summary>.xlsx/.xlsm/.xls を NPOI で読んで検索する。</summary>
     private static void SearchWorkbook(Stream stream, Context ctx)
     {
-        using var wb = WorkbookFactory.Create(stream);
+        using var wb = WorkbookFactory.Create(stream, true);
         var formatter = new DataFormatter(CultureInfo.CurrentCulture);
 
         if (ctx.Has(SearchContentKind.DocProperties))

@@ -250,10 +250,11 @@ public static partial class ExcelSearcher
     public static void SearchFile(string filePath, string query, bool exactMatch, bool caseSensitive, bool ignoreWidth,
         bool useRegex, SearchScope scope, Action<SearchResult> onMatch, Action<string>? onLocked = null,
         Action<string, string>? onSkipped = null, CancellationToken token = default, bool unifyKana = false,
-        Action<ImageRef>? onImage = null, RegexTimeoutBudget? budget = null)
+        Action<ImageRef>? onImage = null)
     {
         scope ??= SearchScope.Default;
-        budget ??= new RegexTimeoutBudget(Limits.RegexTimeoutsPerFileMax);
+        // Regex timeouts are counted per file; past the limit the rest of the file is skipped.
+        var budget = new RegexTimeoutBudget(Limits.RegexTimeoutsPerFileMax);
         // A query that cannot be searched (a broken pattern) finds nothing, as in the other searchers.
         if (useRegex && LineMatcher.Create(query, exactMatch, caseSensitive, ignoreWidth, useRegex, unifyKana) is null)
             return;
@@ -261,7 +262,7 @@ public static partial class ExcelSearcher
             CreateMatcher(query, exactMatch, caseSensitive, ignoreWidth, useRegex, unifyKana, budget),
             WithOccurrences(scope.HiddenFilter(onMatch),
                 CreateLocator(query, exactMatch, caseSensitive, ignoreWidth, useRegex, unifyKana, budget)),
-            scope, token, scope.ImageFilter(onImage!));
+            scope, token);
 
         var ext = Path.GetExtension(filePath).ToLowerInvariant();
         long? cap = ext switch { ".csv" => Limits.CsvMaxBytes, ".xls" => Limits.XlsMaxBytes, _ => null };
@@ -309,14 +310,13 @@ public static partial class ExcelSearcher
 
     /// <summary>1 ファイルの検索中に持ち回る状態。</summary>
     private sealed class Context(string filePath, CellMatcher matches, Action<SearchResult> emit, SearchScope scope,
-        CancellationToken token, Action<ImageRef>? onImage)
+        CancellationToken token)
     {
         public string FilePath { get; } = filePath;
         public CellMatcher Matches { get; } = matches;
         public Action<SearchResult> Emit { get; } = emit;
         public SearchScope Scope { get; } = scope;
         public CancellationToken Token { get; } = token;
-        public Action<ImageRef>? OnImage { get; } = onImage;
 
         public bool Has(SearchContentKind kind) => Scope.Has(kind);
         public bool HasAny(params SearchContentKind[] kinds) => Scope.HasAny(kinds);
