@@ -5,20 +5,21 @@ namespace Sylavo.Core;
 public static partial class SkipReason
 {
     /// <summary>
-    /// A password-protected OOXML file is a CFB container holding an "EncryptedPackage" stream.
-    /// Files over <see cref="EncryptedProbeMaxBytes"/>, and anything that cannot be read as such, answer false.
+    /// パスワード付きの Office ファイルに見えるか。OOXML の暗号化ファイルは CFB（OLE2）の入れ物に
+    /// EncryptedPackage を持つ。読めない・大きすぎるときは false。
     /// </summary>
-    private static bool LooksLikeEncryptedOfficeFile(string? filePath)
+    internal static bool LooksLikeEncryptedOfficeFile(string? filePath)
     {
         if (string.IsNullOrEmpty(filePath)) return false;
         try
         {
-            using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             if (stream.Length > EncryptedProbeMaxBytes) return false;
             var head = new byte[CfbSignature.Length];
             if (stream.Read(head, 0, head.Length) != head.Length || !head.SequenceEqual(CfbSignature)) return false;
             stream.Position = 0;
-            return new POIFSFileSystem(stream).Root.HasEntry(EncryptedPackageEntry);
+            var fs = new POIFSFileSystem(stream);
+            return fs.Root.HasEntry(EncryptedPackageEntry);
         }
         catch (Exception ex)
         {
