@@ -52,6 +52,15 @@ namespace Sylavo
             public static FileAttributes None => 0;
         }
 
+        extension(System.IO.Compression.ZipArchiveEntry entry)
+        {
+            /// <summary>The CRC-32 the central directory records; net48 keeps it in a private field. 0 when unknown.</summary>
+            public uint Crc32 => ZipEntryCrc?.GetValue(entry) is uint crc ? crc : 0;
+        }
+
+        private static readonly System.Reflection.FieldInfo? ZipEntryCrc = typeof(System.IO.Compression.ZipArchiveEntry)
+            .GetField("_crc32", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
         /// <summary>Split with TrimEntries | RemoveEmptyEntries, which net48's Split rejects.</summary>
         public static string[] SplitTrimmed(this string value, char separator)
             => value.Split(separator).Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();

@@ -151,7 +151,7 @@ public static class DocSearcher
                         dl.IsHidden, dl.IsRuby, rubySpans,
                         dl.IsAltText, dl.AltShapeName, dl.Kind == SearchContentKind.FormControls,
                         dl.IsMathObject, dl.Kind == SearchContentKind.LinkUrls,
-                        kind: dl.Kind, onHiddenSlide: dl.OnHiddenSlide, inHiddenShape: dl.InHiddenShape));
+                        ContentKind: dl.Kind, OnHiddenSlide: dl.OnHiddenSlide, InHiddenShape: dl.InHiddenShape));
                 });
             }
         }

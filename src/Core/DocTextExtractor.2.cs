@@ -307,7 +307,7 @@ public static partial class DocTextExtractor
         if (text.Trim().Length == 0) return;
         string loc = string.Format(LocaleManager.Get("LocChart"), chartNo, ChartElementLabel.Get(element));
         AddLines(lines, text, loc, order, true, false, -1, DocPartKind.Body, chartNo, 0, 0, anchorUnit,
-            (byte[]?)null, false, true, true, element, seriesIndex, pointIndex);
+            null, false, true, true, element, seriesIndex, pointIndex);
     }
 
     private static string ChartTitleText(XElement? owner)

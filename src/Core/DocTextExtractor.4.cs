@@ -115,7 +115,7 @@ public static partial class DocTextExtractor
                     foreach (var ann in page.Descendants(nso + "annotation"))
                     {
                         int seq = commentSeq++;
-                        OdfCommentAuthor(ann, slide, DocAnchorUnit.Slide, seq);
+                        OdfCommentAuthor(lines, ann, slide, DocAnchorUnit.Slide, seq);
                         if (scope.Has(SearchContentKind.Comments))
                             AddLines(lines, OdfAnnotationText(ann), LocaleManager.Get("LocComment"), slide, false, true, seq, DocPartKind.Body, -1, 0, 0, DocAnchorUnit.Slide, domCapped: true);
                     }
@@ -162,7 +162,7 @@ public static partial class DocTextExtractor
                     MarkHiddenSlide(lines, pageLineBefore, pageHidden);
                     if (onImage != null)
                         EmitOdfImages(za, page.Descendants(nsd + "image").Where(OdfImageInTextHost), filePath, nsd, nxl,
-                            _ => (slide, DocAnchorUnit.Slide), onImage, hidden: pageHidden);
+                            _ => (slide, DocAnchorUnit.Slide), onImage, onHiddenSlide: pageHidden);
                 }
                 if (scope.Has(SearchContentKind.MasterLayout)) ExtractOdpMasterText(za, ns, nsd, nsp, lines);
                 // Presentations return here. The paragraph-based text-document path below never
@@ -294,7 +294,7 @@ public static partial class DocTextExtractor
                     int seq = commentSeq++;
                     // DocAnchorUnit.Paragraph is passed here even when at is 0, unlike the comment
                     // line below, which falls back to None.
-                    OdfCommentAuthor(ann, at, DocAnchorUnit.Paragraph, seq);
+                    OdfCommentAuthor(lines, ann, at, DocAnchorUnit.Paragraph, seq);
                     if (scope.Has(SearchContentKind.Comments))
                         AddLines(lines, OdfAnnotationText(ann), LocaleManager.Get("LocComment"), at, false, true,
                             seq, DocPartKind.Body, -1, 0, 0, at > 0 ? DocAnchorUnit.Paragraph : DocAnchorUnit.None, domCapped: true);
@@ -336,7 +336,7 @@ public static partial class DocTextExtractor
                     img => paraIndex.TryGetValue(img.Ancestors().FirstOrDefault(OdtBodyParagraph) ?? img, out int n)
                         ? (n, n > 0 ? DocAnchorUnit.Paragraph : DocAnchorUnit.None)
                         : (0, DocAnchorUnit.None),
-                    onImage, hidden: false);
+                    onImage, onHiddenSlide: false);
             }
         }
         catch (OperationCanceledException)

@@ -88,9 +88,9 @@ public static class FileScanner
         string fullPath = entry.ToFullPath();
         try
         {
-            FileSystemInfo info = entry.IsDirectory
-                ? new DirectoryInfo(fullPath)
-                : new FileInfo(fullPath);
+            Microsoft.IO.FileSystemInfo info = entry.IsDirectory
+                ? new Microsoft.IO.DirectoryInfo(fullPath)
+                : new Microsoft.IO.FileInfo(fullPath);
             // Reparse points with no link target are kept, unlike symbolic links and junctions.
             return info.LinkTarget != null;
         }

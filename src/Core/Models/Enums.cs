@@ -37,4 +37,5 @@ public enum ChartElement
     Category,
     Value,
     DataLabel,
+    CategoryLabel = Category,
 }

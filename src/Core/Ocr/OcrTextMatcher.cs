@@ -98,7 +98,7 @@ internal static class ZipImageRefs
         // Missing or zero-length entries are skipped so that empty images never reach OCR.
         if (entry is null || entry.Length <= 0) return null;
         // The CRC and length identify the entry's exact content.
-        return new ImageRef(filePath, ImageRefKind.ZipEntry, 0, 1, entry.FullName, EntryCrc: entry.Crc32, EntryLength: entry.Length);
+        return new ImageRef(filePath, ImageRefKind.ZipEntry, 0, 1, entry.FullName, Crc32: entry.Crc32, Length: entry.Length);
     }
 
     internal static string? OdfHrefToEntry(string? href)
