@@ -31,7 +31,7 @@ public static partial class DocTextExtractor
             LocFieldMarker(name, para < 0 ? "0001" : FmtPara(para), listText, out bool isField, out string text);
             // The helper decides whether the marker counts as field-derived text or as a form
             // control, and only the matching scope kind lets it through.
-            if (isField ? sideText : formCtl) AddLines(lines, text, loc, paraNo, false, false, para, DocPartKind.Body);
+            if (isField ? sideText : formCtl) AddLines(lines, text, LocaleManager.Get(loc), paraNo, false, false, para, DocPartKind.Body);
         }
         void FieldEntries(string instr, int para)
         {

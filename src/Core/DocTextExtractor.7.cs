@@ -303,6 +303,7 @@ public static partial class DocTextExtractor
             string shapeLoc = LocaleManager.Get("LocShape");
             string hiddenLoc = LocaleManager.Get("LocHidden");
             string rubyLoc = LocaleManager.Get("LocRuby");
+            var hyperlinks = scope.Has(SearchContentKind.LinkUrls) ? LoadPptHyperlinks(zip, "word/document.xml") : null;
             var paraNo = new Dictionary<XElement, int>();
             int para = 0;
             foreach (XElement p in doc.Descendants(NsW + "p"))
@@ -357,6 +358,13 @@ public static partial class DocTextExtractor
                 foreach (XElement rt in p.Descendants(NsW + "rt").Where(r => !r.Ancestors(txbx).Except(p.Ancestors(txbx)).Any()))
                     AddLines(lines, string.Concat(rt.Descendants(NsW + "t").Select(t => t.Value)), rubyLoc, order, inBox, false, -1,
                         DocPartKind.Body, -1, row, row > 0 ? col : 0, unit, isRuby: true);
+                // External hyperlinks of this paragraph's own runs, one line per target.
+                if (hyperlinks is { Count: > 0 })
+                    AddOdfLinkLines(lines, p.Descendants(NsW + "hyperlink")
+                            .Where(h => !h.Ancestors(txbx).Except(p.Ancestors(txbx)).Any())
+                            .Select(h => (string?)h.Attribute(NsR + "id") is { } rid && hyperlinks.TryGetValue(rid, out var url) ? url : null)
+                            .OfType<string>().ToList(),
+                        loc, order, DocPartKind.Body, unit, row, row > 0 ? col : 0);
                 if (inBox && p.Ancestors().Any(a => (a.Name == NsWp + "anchor" || a.Name == NsWp + "inline")
                         && IsXmlTrue((string?)a.Element(NsWp + "docPr")?.Attribute("hidden"))))
                     MarkHiddenShape(lines, before);

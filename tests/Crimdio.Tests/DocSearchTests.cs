@@ -197,4 +197,19 @@ public sealed class DocSearchTests : IDisposable
         Assert.Empty(hits);
         Assert.Equal(new[] { SkipReason.Corrupt }, skips);
     }
+
+    [Fact]
+    public void DtdsAndZipBombsAreRefused()
+    {
+        // An entity would put the word into the text if DTDs were processed.
+        string dtd = Zip("dtd.docx", ("word/document.xml",
+            $@"<!DOCTYPE d [<!ENTITY e ""needle"">]><w:document xmlns:w=""{W}""><w:body><w:p><w:r><w:t>&e;</w:t></w:r></w:p></w:body></w:document>"));
+        var many = Enumerable.Range(0, 10_001).Select(i => ($"ppt/media/x{i}.xml", "<x/>")).ToArray();
+        string bomb = Zip("many.pptx", many);
+
+        var (hits, skips) = Search(dtd);
+        Assert.Empty(hits);
+        Assert.Equal(new[] { SkipReason.Corrupt }, skips);
+        Assert.Equal(new[] { SkipReason.TooLarge }, Search(bomb).Skips);
+    }
 }
