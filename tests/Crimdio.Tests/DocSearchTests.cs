@@ -27,7 +27,7 @@ public sealed class DocSearchTests : IDisposable
         "xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\" " +
         "xmlns:table=\"urn:oasis:names:tc:opendocument:xmlns:table:1.0\" xmlns:draw=\"urn:oasis:names:tc:opendocument:xmlns:drawing:1.0\" " +
         "xmlns:presentation=\"urn:oasis:names:tc:opendocument:xmlns:presentation:1.0\" xmlns:style=\"urn:oasis:names:tc:opendocument:xmlns:style:1.0\" " +
-        "xmlns:dc=\"http://purl.org/dc/elements/1.1/\"";
+        "xmlns:dc=\"http://purl.org/dc/elements/1.1/\" xmlns:drawooo=\"http://openoffice.org/2010/draw\"";
 
     private string Zip(string name, params (string Entry, string Xml)[] parts)
     {
@@ -140,7 +140,7 @@ public sealed class DocSearchTests : IDisposable
 <office:automatic-styles><style:style style:name=""dpHidden""><style:drawing-page-properties presentation:visibility=""hidden""/></style:style></office:automatic-styles>
 <office:body><office:presentation>
 <draw:page draw:name=""p1""><draw:frame presentation:class=""title""><draw:text-box><text:p>needle title</text:p></draw:text-box></draw:frame>
-<draw:custom-shape draw:display=""none""><text:p>needle shape</text:p></draw:custom-shape>
+<draw:custom-shape drawooo:display=""none""><text:p>needle shape</text:p></draw:custom-shape>
 <presentation:notes><draw:frame presentation:class=""notes""><draw:text-box><text:p>needle note</text:p></draw:text-box></draw:frame></presentation:notes></draw:page>
 <draw:page draw:name=""p2"" draw:style-name=""dpHidden""><draw:frame><draw:text-box><text:p>needle two</text:p></draw:text-box></draw:frame></draw:page>
 </office:presentation></office:body></office:document-content>"));
