@@ -96,7 +96,7 @@ public static partial class DocTextExtractor
                             continue;
                         }
                         var ph = OdpPresentationClassOf(tf);
-                        var kind = ph != null ? SearchContentKind.Placeholder : SearchContentKind.Shapes;
+                        var kind = ph != null ? SearchContentKind.BodyText : SearchContentKind.Shapes;
                         var placeholderLabel = ph != null ? PlaceholderLabel(OdpPlaceholderOf(ph)) : LocaleManager.Get("LocShape");
                         if (scope.Has(kind))
                         {

@@ -83,7 +83,7 @@ public static partial class DocTextExtractor
                .FirstOrDefault(c => c is not null);
         var categoryIndex = 0;
         foreach (var text in ParseRange(categories?.Attribute(nsTable + "cell-range-address")?.Value, ref scope))
-            yield return new ChartText(ChartElement.CategoryLabel, -1, categoryIndex++, text);
+            yield return new ChartText(ChartElement.Category, -1, categoryIndex++, text);
 
         {
             var seriesIndex = 0;

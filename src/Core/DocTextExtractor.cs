@@ -297,7 +297,7 @@ namespace Sylavo.Core
                                             // Shapes without a placeholder are free-drawn shapes
                                             // and are searched under Shape; placeholder and loose
                                             // text under BodyText.
-                                            var pk = inShape && !shapeHasPh ? SearchContentKind.Shape   // 枠付き図形
+                                            var pk = inShape && !shapeHasPh ? SearchContentKind.Shapes  // 枠付き図形
                                                 : SearchContentKind.BodyText;                              // プレースホルダ・その他の本文
                                             // The position label is empty outside shapes, the
                                             // placeholder kind for placeholders, and a generic

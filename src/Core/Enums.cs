@@ -23,8 +23,6 @@ public enum SearchContentKind
     MasterLayout, ParagraphSideText, DataValidation, DefinedNames, HiddenCells,
     HiddenSheets, HiddenSlides, HiddenShapes, HiddenText, InvisibleText,
     FormControls, PdfBookmarks, ImageText,
-    // Names the slide code uses: placeholder text is body text, free shapes are shapes.
-    Placeholder = BodyText, Shape = Shapes,
 }
 
 public enum TimeLimitKind { None, Tester, Trial }

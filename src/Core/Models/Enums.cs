@@ -37,5 +37,4 @@ public enum ChartElement
     Category,
     Value,
     DataLabel,
-    CategoryLabel = Category,
 }
