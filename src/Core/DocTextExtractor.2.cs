@@ -31,7 +31,7 @@ public static partial class DocTextExtractor
             LocFieldMarker(name, para < 0 ? "0001" : FmtPara(para), listText, out bool isField, out string text);
             // The helper decides whether the marker counts as field-derived text or as a form
             // control, and only the matching scope kind lets it through.
-            if (isField ? sideText : formCtl) AddLines(lines, text, loc, paraNo, false, false, para, DocPartKind.Body);
+            if (isField ? sideText : formCtl) AddLines(lines, text, LocaleManager.Get(loc), paraNo, false, false, para, DocPartKind.Body);
         }
         void FieldEntries(string instr, int para)
         {
@@ -307,7 +307,7 @@ public static partial class DocTextExtractor
         if (text.Trim().Length == 0) return;
         string loc = string.Format(LocaleManager.Get("LocChart"), chartNo, ChartElementLabel.Get(element));
         AddLines(lines, text, loc, order, true, false, -1, DocPartKind.Body, chartNo, 0, 0, anchorUnit,
-            (byte[]?)null, false, true, true, element, seriesIndex, pointIndex);
+            null, false, true, true, element, seriesIndex, pointIndex);
     }
 
     private static string ChartTitleText(XElement? owner)
