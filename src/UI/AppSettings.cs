@@ -1,4 +1,5 @@
 using Sylavo.Core;
+using Sylavo.UI;
 using System;
 using System.Collections.Generic;
 using System.IO;

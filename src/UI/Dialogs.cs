@@ -321,8 +321,16 @@ namespace Sylavo.UI
             {
                 // The handle exists only from this point on. Passing false returns the window's
                 // own menu for editing, not a reset copy.
-                IntPtr hMenu = GetSystemMenu(Handle, false);
-                EnableMenuItem(hMenu, SC_CLOSE, MF_BYCOMMAND | MF_GRAYED);
+                try
+                {
+                    IntPtr hMenu = GetSystemMenu(Handle, false);
+                    EnableMenuItem(hMenu, SC_CLOSE, MF_BYCOMMAND | MF_GRAYED);
+                }
+                catch (Exception ex) when (ex is EntryPointNotFoundException or DllNotFoundException)
+                {
+                    // No user32 system menu on this platform (Mono): the box still refuses
+                    // UserClosing in FormClosing.
+                }
             }
         }
 

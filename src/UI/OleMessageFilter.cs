@@ -107,3 +107,19 @@ public sealed class OleMessageFilter : IOleMessageFilter
         return PendingMsgWaitDefProcess;
     }
 }
+
+/// <summary>COM の IMessageFilter（呼び出しの受け付け・拒否された呼び出しの再試行・待機中メッセージの扱い）。</summary>
+[ComImport]
+[Guid("00000016-0000-0000-C000-000000000046")]
+[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+public interface IOleMessageFilter
+{
+    [PreserveSig]
+    int HandleInComingCall(int dwCallType, nint hTaskCaller, int dwTickCount, nint lpInterfaceInfo);
+
+    [PreserveSig]
+    int RetryRejectedCall(nint hTaskCallee, int dwTickCount, int dwRejectType);
+
+    [PreserveSig]
+    int MessagePending(nint hTaskCallee, int dwTickCount, int dwPendingType);
+}

@@ -472,7 +472,7 @@ public class SearchTargetsForm : Form {
         AutoSize = true, MaximumSize = new Size(UiLayout.Px(380), 0),
         Padding = new Padding(UiLayout.Px(8), UiLayout.Px(5), UiLayout.Px(8), UiLayout.Px(5)),
         Anchor = AnchorStyles.Left,
-        Text = cells.Length > 1 ? cells[1].Replace("\r", Environment.NewLine, StringComparison.Ordinal) : ""
+        Text = cells.Length > 1 ? cells[1].Replace("\r", Environment.NewLine) : ""
       };
       table.Controls.Add(heading, 0, row);
       table.Controls.Add(body, 1, row);

@@ -93,7 +93,7 @@ public class UiModeCompareForm : HelpTableForm
         for (int c = 0; c < headers.Length; c++)
         {
             table.Controls.Add(
-                CellText(headers[c], HorizontalAlignment.Center, boldText: true, theme.Header, theme.HeaderText),
+                CellText(headers[c], HorizontalAlignment.Center, boldText: true, fill: theme.Header, fore: theme.HeaderText),
                 c, 0);
         }
 

@@ -285,7 +285,7 @@ public class WelcomeForm : Form
             using var extentHead = new SolidBrush(Blue);
             var tip = new PointF(sheet.X + cw * 2.7f, sheet.Y + rh * 2.7f);
             var bulb = new PointF(w * 0.93f, ht * 0.90f);
-            float dx = tip.X - bulb.X, dy = tip.Y - bulb.Y, len = MathF.Sqrt(dx * dx + dy * dy);
+            float dx = tip.X - bulb.X, dy = tip.Y - bulb.Y, len = (float)Math.Sqrt(dx * dx + dy * dy);
             // (ux, uy) is the unit vector from the bulb to the tip, and (px, py) is perpendicular
             // to it for the arrowhead width.
             float ux = dx / len, uy = dy / len, px = -uy, py = ux;
