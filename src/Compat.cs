@@ -75,6 +75,12 @@ namespace Sylavo
             public static FileAttributes None => 0;
         }
 
+        extension(string)
+        {
+            /// <summary>An interpolated string formatted with the given provider.</summary>
+            public static string Create(IFormatProvider? provider, FormattableString text) => text.ToString(provider);
+        }
+
         extension(Array)
         {
             public static void Fill<T>(T[] array, T value)

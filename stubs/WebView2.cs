@@ -51,6 +51,12 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public CoreWebView2? CoreWebView2 { get; private set; }
 
+        public Color DefaultBackgroundColor
+        {
+            get => _text.BackColor;
+            set => _text.BackColor = value;
+        }
+
         /// <summary>The HTML last given to <see cref="NavigateToString"/>.</summary>
         public string Html { get; private set; } = "";
 

@@ -385,12 +385,12 @@ public partial class MainForm : Form
         // Properties are checked first, so a property hit never opens as comments or bookmarks;
         // image text goes to the image only with an image number or line, and otherwise to the
         // page.
-        var target = r.Part == DocPartKind.Property ? PdfViewerForm.Target.Property
-            : r.ContentKind == SearchContentKind.PdfBookmarks ? PdfViewerForm.Target.Bookmarks
+        var target = r.Part == DocPartKind.Property ? PdfViewerForm.Target.Properties
+            : r.ContentKind == SearchContentKind.PdfBookmarks ? PdfViewerForm.Target.Bookmark
             : r.ContentKind == SearchContentKind.Comments ? PdfViewerForm.Target.Comment
             : r.ContentKind == SearchContentKind.CommentAuthor ? PdfViewerForm.Target.CommentAuthor
-            : r.ContentKind == SearchContentKind.LinkUrls ? PdfViewerForm.Target.Annotation
-            : r.ContentKind == SearchContentKind.FormControls ? PdfViewerForm.Target.Form
+            : r.ContentKind == SearchContentKind.LinkUrls ? PdfViewerForm.Target.Link
+            : r.ContentKind == SearchContentKind.FormControls ? PdfViewerForm.Target.FormField
             : r.ContentKind == SearchContentKind.ImageText && (r.ImageNo > 0 || r.ImageLine != null) ? PdfViewerForm.Target.Image
             : PdfViewerForm.Target.Page;
         var request = new PdfViewerForm.Request(r.FilePath, r.Order, target, r.LineText, _lastSearchOptions, r.ImageNo, r.ImageLine);

@@ -243,7 +243,7 @@ public sealed class PdfViewerForm : Form
         // 検索条件からコアと同じマッチャを作る（本文・プロパティ・しおりの強調に使う）。
         _matcher = req.Options is { Query.Length: > 0 } o
             ? LineMatcher.Create(o.Query, o.ExactMatch, o.CaseSensitive,
-                distinguishWidth: !o.DistinguishWidth, isRegex: o.UseRegex, unifyKana: o.UnifyKana)
+                ignoreWidth: !o.DistinguishWidth, useRegex: o.UseRegex, unifyKana: o.UnifyKana)
             : null;
 
         _pathLabel.Text = req.FilePath;
