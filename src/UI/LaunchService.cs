@@ -19,11 +19,11 @@ public static class LaunchService
         /// through OfficeExe.
         /// </summary>
         public Func<bool> Excel { get; set; } =
-            () => Type.GetTypeFromProgID("Excel.Application") != null;
+            () => OfficeProgId.TypeFor("Excel.Application") != null;
         public Func<bool> Word { get; set; } =
-            () => Type.GetTypeFromProgID("Word.Application") != null;
+            () => OfficeProgId.TypeFor("Word.Application") != null;
         public Func<bool> PowerPoint { get; set; } =
-            () => Type.GetTypeFromProgID("PowerPoint.Application") != null;
+            () => OfficeProgId.TypeFor("PowerPoint.Application") != null;
         public Func<string, string, string> OfficeExe { get; set; } = DetectOfficeExe;
         public Func<string> LibreOffice { get; set; } = DetectLibreOffice;
         public Func<string, bool> IsLibreOffice { get; set; } = DetectIsLibreOffice;

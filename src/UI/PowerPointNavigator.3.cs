@@ -8,7 +8,7 @@ internal static partial class PowerPointNavigator
 {
     static JumpOutcome TryOpenAtSlideLink(string filePath, int slideNumber, string url, bool notes)
     {
-        var pptType = Type.GetTypeFromProgID("PowerPoint.Application");
+        var pptType = OfficeProgId.TypeFor("PowerPoint.Application");
         // No registered PowerPoint means nothing can open the file.
         if (pptType == null)
             return JumpOutcome.NotOpened;

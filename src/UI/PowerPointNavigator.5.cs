@@ -17,7 +17,7 @@ internal static partial class PowerPointNavigator
 
     private static Sylavo.Core.Models.JumpOutcome TryOpenAtSlideChart(string filePath, int slideNumber, int chartNo)
     {
-        var t = Type.GetTypeFromProgID("PowerPoint.Application");
+        var t = OfficeProgId.TypeFor("PowerPoint.Application");
         // A null type means PowerPoint is not registered on this machine.
         if (t is null) return Sylavo.Core.Models.JumpOutcome.NotOpened;
         try

@@ -7,7 +7,7 @@ namespace Sylavo.UI;
 
 internal static partial class PowerPointNavigator {
     private static JumpOutcome TryOpenAtNotes(string filePath, int slideNumber, MatchSpot spot) {
-        Type? type = Type.GetTypeFromProgID("PowerPoint.Application");
+        Type? type = OfficeProgId.TypeFor("PowerPoint.Application");
         if (type is null) return JumpOutcome.NotOpened;
         try {
             var snapshot = EnsureOpen(type, filePath);

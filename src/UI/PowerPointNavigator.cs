@@ -12,7 +12,7 @@ internal static partial class PowerPointNavigator
         string shapeName, int shapeId, int imageNo)
     {
         // A null type means the ProgID is not registered, so no automation is attempted.
-        var t = Type.GetTypeFromProgID("PowerPoint.Application");
+        var t = OfficeProgId.TypeFor("PowerPoint.Application");
         if (t is null)
             return JumpOutcome.NotOpened; // PowerPoint not installed
         try

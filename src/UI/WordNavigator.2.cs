@@ -25,7 +25,7 @@ internal static partial class WordNavigator
     /// </summary>
     private static Sylavo.Core.Models.JumpOutcome TryOpenAtAltTextShape(string filePath, Sylavo.Core.Models.MatchSpot spot)
     {
-        var app = Type.GetTypeFromProgID("Word.Application");
+        var app = OfficeProgId.TypeFor("Word.Application");
         if (app is null)
             return Sylavo.Core.Models.JumpOutcome.NotOpened;
 
@@ -104,7 +104,7 @@ internal static partial class WordNavigator
     private static Sylavo.Core.Models.JumpOutcome TryOpenAtImage(string filePath, Sylavo.Core.Models.MatchSpot spot,
         Sylavo.Core.Models.DocPartKind part, string shapeName, int shapeId, int imageNo)
     {
-        var app = Type.GetTypeFromProgID("Word.Application");
+        var app = OfficeProgId.TypeFor("Word.Application");
         if (app is null)
             return Sylavo.Core.Models.JumpOutcome.NotOpened;
 

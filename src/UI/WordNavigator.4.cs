@@ -58,7 +58,7 @@ internal static partial class WordNavigator
                     metas.Add(FloatingCandidate(shp));
                 }
 
-                int idx = ImageShapePick.Pick(metas, shapeName, shapeId);
+                int idx = ImageShapePick.Pick(metas, shapeName, shapeId, 0);
                 // If selection fails, the search continues with the next header or footer kind and
                 // section.
                 if (idx != -1 && TrySelectWordShape(candidates[idx]))

@@ -30,7 +30,7 @@ internal static partial class WordNavigator
 
   private static JumpOutcome TryOpenAtParagraph(string filePath, MatchSpot spot)
   {
-    var t = Type.GetTypeFromProgID("Word.Application");
+    var t = OfficeProgId.TypeFor("Word.Application");
     // Returns NotOpened when Word is not registered on this machine.
     if (t == null)
       return JumpOutcome.NotOpened;
@@ -57,7 +57,7 @@ internal static partial class WordNavigator
 
   private static JumpOutcome TryOpenAtLink(string filePath, MatchSpot spot)
   {
-    var t = Type.GetTypeFromProgID("Word.Application");
+    var t = OfficeProgId.TypeFor("Word.Application");
     if (t == null)
       return JumpOutcome.NotOpened;
     try

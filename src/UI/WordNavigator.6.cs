@@ -9,7 +9,7 @@ internal static partial class WordNavigator
     /// <summary>在 Word 中打开文件，并选中第 <paramref name="chartNo"/> 个图表（1 基）。编号只计 <c>HasChart</c> 的形状，先数 InlineShapes，再数 Shapes。没有该编号时选中第一个图表，然后把 Word 窗口提到前台。取不到 Word 或打不开文件时返回 <see cref="JumpOutcome.NotOpened"/>。</summary>
     private static JumpOutcome TryOpenAtChart(string filePath, int chartNo)
     {
-        var wordType = Type.GetTypeFromProgID("Word.Application");
+        var wordType = OfficeProgId.TypeFor("Word.Application");
         if (wordType == null) return JumpOutcome.NotOpened;
         try
         {

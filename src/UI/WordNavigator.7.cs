@@ -15,7 +15,7 @@ internal static partial class WordNavigator
     {
         // A missing Word registration is reported as NotOpened instead of throwing, so callers
         // never see a COM activation error for an absent install.
-        var wordType = Type.GetTypeFromProgID("Word.Application");
+        var wordType = OfficeProgId.TypeFor("Word.Application");
         if (wordType is null) return JumpOutcome.NotOpened;
 
         try

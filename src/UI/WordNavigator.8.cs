@@ -13,7 +13,7 @@ internal static partial class WordNavigator
     /// </summary>
     private static JumpOutcome TryOpenAtComment(string filePath, int commentIndex, string searchText)
     {
-        var wordType = Type.GetTypeFromProgID("Word.Application");
+        var wordType = OfficeProgId.TypeFor("Word.Application");
         if (wordType == null) return JumpOutcome.NotOpened;
 
         try
@@ -145,6 +145,6 @@ internal static partial class WordNavigator
     /// <summary>
     /// Opens the DOCX at the given document part and index, optionally at a matched spot.
     /// </summary>
-    public static JumpOutcome OpenAtPart(string filePath, DocPartKind part, int partIndex, MatchSpot? spot)
+    public static JumpOutcome OpenAtPart(string filePath, DocPartKind part, int partIndex, MatchSpot spot)
         => ComRelease.Run(() => TryOpenAtPart(filePath, part, partIndex, spot));
 }

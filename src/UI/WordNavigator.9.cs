@@ -14,7 +14,7 @@ internal static partial class WordNavigator
     {
         // A null type means Word is not registered on this machine, so the jump reports NotOpened
         // without creating anything.
-        var t = Type.GetTypeFromProgID("Word.Application");
+        var t = OfficeProgId.TypeFor("Word.Application");
         if (t is null) return JumpOutcome.NotOpened;
 
         dynamic app;

@@ -1,0 +1,44 @@
+// Stand-in support for the Office host programs (Excel, Word, PowerPoint), which are not
+// served here: reads what the stand-ins need (sheet names, paragraph and shape texts) out of
+// the OOXML package that a stand-in "opens".
+using System.IO.Compression;
+using System.Xml.Linq;
+
+namespace Sylavo.Stubs.OfficeHosts;
+
+internal static class OfficeFile
+{
+    public static readonly XNamespace Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+    public static readonly XNamespace PkgRel = "http://schemas.openxmlformats.org/package/2006/relationships";
+
+    /// <summary>The XML part at path inside the package, or null when the file or part is missing.</summary>
+    public static XDocument? Part(string filePath, string partPath)
+    {
+        try
+        {
+            using var zip = new ZipArchive(File.OpenRead(filePath), ZipArchiveMode.Read);
+            var entry = zip.GetEntry(partPath);
+            if (entry == null) return null;
+            using var s = entry.Open();
+            return XDocument.Load(s);
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or System.Xml.XmlException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Relationship id → target part path (resolved against the part's folder).</summary>
+    public static Dictionary<string, string> Rels(string filePath, string folder, string relsPath)
+    {
+        var map = new Dictionary<string, string>();
+        var doc = Part(filePath, relsPath);
+        if (doc == null) return map;
+        foreach (var r in doc.Root!.Elements(PkgRel + "Relationship"))
+        {
+            string target = (string?)r.Attribute("Target") ?? "";
+            map[(string?)r.Attribute("Id") ?? ""] = target.StartsWith("/") ? target.TrimStart('/') : folder + target;
+        }
+        return map;
+    }
+}

@@ -1,0 +1,147 @@
+using System.IO.Compression;
+using System.Text;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
+using Sylavo.Core.Models;
+using Sylavo.Stubs.OfficeHosts;
+using Sylavo.UI;
+
+namespace Crimdio.Tests;
+
+// E2–E4: jumps into Excel, Word and PowerPoint, driven as MainForm drives them; the Office
+// programs are the stand-ins in stubs/OfficeHosts, found through their ProgIDs.
+public class OfficeJumpTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "crimdio-office-" + Guid.NewGuid().ToString("N"));
+
+    public OfficeJumpTests() => Directory.CreateDirectory(_dir);
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    // E2: a cell hit opens the book in Excel with the sheet's cell selected.
+    [Fact]
+    public void ExcelCellJumpSelectsTheCellOnItsSheet()
+    {
+        var path = MakeBook();
+        Assert.True(ExcelNavigator.IsExcelInstalled);
+
+        Assert.Equal(ExcelJumpResult.Jumped, ExcelNavigator.OpenAtCell(path, "Data", "B3", false));
+
+        var excel = ExcelApplication.Current!;
+        Assert.Equal(path, excel.OpenedPath);
+        Assert.Equal("Data", excel.SelectedSheet);
+        Assert.Equal("B3", excel.SelectedAddress);
+    }
+
+    // E2: a hidden sheet cannot be shown; the book comes up and the form is told why.
+    [Fact]
+    public void ExcelJumpToAHiddenSheetReportsIt()
+    {
+        var path = MakeBook();
+
+        Assert.Equal(ExcelJumpResult.HiddenSheet, ExcelNavigator.OpenAtCell(path, "Secret", "A1", true));
+
+        var excel = ExcelApplication.Current!;
+        Assert.NotEqual("Secret", excel.SelectedSheet);
+        Assert.Equal(-4137, excel.WindowState); // maximized as asked
+    }
+
+    // E3: a body hit selects the match in Word at its column, not an earlier copy of the word.
+    [Fact]
+    public void WordTextJumpSelectsTheMatchAtItsColumn()
+    {
+        var path = MakeDocx("brown bread", "The brown fox and the brown dog");
+        Assert.True(WordNavigator.IsWordInstalled);
+
+        var outcome = WordNavigator.OpenAtText(path, new MatchSpot("The brown fox and the brown dog", 23, 5));
+
+        Assert.Equal(new JumpOutcome(true, AppSettingRequest.None), outcome);
+        var word = WordApplication.Current!;
+        Assert.Equal(path, word.OpenedPath);
+        Assert.Equal("brown", word.SelectedText);
+        Assert.Equal("brown bread\r".Length + 22, word.SelectionStart);
+    }
+
+    // E4: a slide hit goes to the slide and selects the matched characters in the shape.
+    [Fact]
+    public void PowerPointShapeJumpSelectsTheTextOnItsSlide()
+    {
+        var path = MakePptx(("Title 1", "Agenda"), ("Body 2", "Quarterly results are up"));
+        Assert.True(PowerPointNavigator.IsPowerPointInstalled);
+
+        var outcome = PowerPointNavigator.OpenAtSlideShape(path, 2, new MatchSpot("Quarterly results are up", 11, 7));
+
+        Assert.True(outcome.Opened);
+        var ppt = PowerPointApplication.Current!;
+        Assert.Equal(2, ppt.CurrentSlide);
+        Assert.Equal("Body 2", ppt.SelectedShape);
+        Assert.Equal("results", ppt.SelectedText);
+    }
+
+    // E4: in a view where shapes cannot be selected (slide sorter) only the slide is shown and
+    // the form is asked to tell the user about the normal view.
+    [Fact]
+    public void PowerPointJumpInSlideSorterAsksForTheNormalView()
+    {
+        var path = MakePptx(("Title 1", "Agenda"), ("Body 2", "Quarterly results are up"));
+        PowerPointNavigator.OpenAtSlideOnly(path, 1);
+        var ppt = PowerPointApplication.Current!;
+        ppt.ActiveWindow!.ViewType = 7; // ppViewSlideSorter
+
+        var outcome = PowerPointNavigator.OpenAtSlideShape(path, 2, new MatchSpot("Quarterly results are up", 11, 7));
+
+        Assert.Equal(new JumpOutcome(true, AppSettingRequest.PptNormal), outcome);
+        Assert.Equal(2, ppt.CurrentSlide);
+        Assert.Null(ppt.SelectedShape);
+    }
+
+    private string MakeBook()
+    {
+        var path = Path.Combine(_dir, "book.xlsx");
+        using var wb = new XSSFWorkbook();
+        wb.CreateSheet("Data").CreateRow(2).CreateCell(1).SetCellValue("hit");
+        wb.CreateSheet("Secret");
+        wb.SetSheetHidden(1, SheetState.Hidden);
+        using var fs = File.Create(path);
+        wb.Write(fs);
+        return path;
+    }
+
+    private string MakeDocx(params string[] paragraphs)
+    {
+        var body = string.Concat(paragraphs.Select(p => $"<w:p><w:r><w:t xml:space=\"preserve\">{p}</w:t></w:r></w:p>"));
+        return MakeZip("doc.docx",
+            ("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>"),
+            ("word/document.xml", $"<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>{body}</w:body></w:document>"));
+    }
+
+    private string MakePptx(params (string Name, string Text)[] slides)
+    {
+        const string p = "http://schemas.openxmlformats.org/presentationml/2006/main";
+        const string a = "http://schemas.openxmlformats.org/drawingml/2006/main";
+        const string r = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        var parts = new List<(string, string)>
+        {
+            ("ppt/presentation.xml", $"<p:presentation xmlns:p=\"{p}\" xmlns:r=\"{r}\"><p:sldIdLst>"
+                + string.Concat(slides.Select((_, i) => $"<p:sldId id=\"{256 + i}\" r:id=\"rId{i + 1}\"/>")) + "</p:sldIdLst></p:presentation>"),
+            ("ppt/_rels/presentation.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
+                + string.Concat(slides.Select((_, i) => $"<Relationship Id=\"rId{i + 1}\" Type=\"{r}/slide\" Target=\"slides/slide{i + 1}.xml\"/>")) + "</Relationships>"),
+        };
+        for (int i = 0; i < slides.Length; i++)
+            parts.Add(($"ppt/slides/slide{i + 1}.xml", $"<p:sld xmlns:p=\"{p}\" xmlns:a=\"{a}\"><p:cSld><p:spTree><p:sp><p:nvSpPr><p:cNvPr id=\"2\" name=\"{slides[i].Name}\"/></p:nvSpPr>"
+                + $"<p:txBody><a:p><a:r><a:t>{slides[i].Text}</a:t></a:r></a:p></p:txBody></p:sp></p:spTree></p:cSld></p:sld>"));
+        return MakeZip("deck.pptx", [.. parts]);
+    }
+
+    private string MakeZip(string name, params (string Path, string Xml)[] parts)
+    {
+        var path = Path.Combine(_dir, name);
+        using var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create);
+        foreach (var (entry, xml) in parts)
+        {
+            using var w = new StreamWriter(zip.CreateEntry(entry).Open(), new UTF8Encoding(false));
+            w.Write(xml);
+        }
+        return path;
+    }
+}
