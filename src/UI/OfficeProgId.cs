@@ -5,9 +5,8 @@ using Sylavo.Core;
 namespace Sylavo.UI;
 
 /// <summary>
-/// Finds the type behind an Office ProgID ("Excel.Application" and so on). Where COM has no
-/// answer (not registered, or a runtime without COM such as Mono), a loaded type carrying
-/// [ProgId] with that name is used instead.
+/// Finds the type behind an Office ProgID ("Excel.Application" and so on). Where the runtime has
+/// no COM lookup (Mono throws), a loaded type carrying [ProgId] with that name is used instead.
 /// </summary>
 internal static class OfficeProgId
 {
@@ -15,8 +14,8 @@ internal static class OfficeProgId
     {
         try
         {
-            var t = Type.GetTypeFromProgID(progId);
-            if (t != null) return t;
+            // Where COM answers, its answer stands: null means the program is not installed.
+            return Type.GetTypeFromProgID(progId);
         }
         catch (Exception ex)
         {
