@@ -18,10 +18,10 @@ internal static partial class ExcelNavigator
     /// <summary>The Excel instance this program drives; dropped when it dies.</summary>
     private static object? _excel;
 
-    private static readonly Lazy<bool> s_installed = new(() => OfficeProgId.TypeFor("Excel.Application") != null);
+    private static readonly Lazy<bool> _installed = new(() => OfficeProgId.TypeFor("Excel.Application") != null);
 
     /// <summary>Whether Excel can be automated here (checked once).</summary>
-    public static bool IsExcelInstalled => s_installed.Value;
+    public static bool IsExcelInstalled => _installed.Value;
 
     /// <summary>Opens the file the plain way (its associated app), without a jump.</summary>
     public static void OpenFile(string filePath) =>

@@ -18,10 +18,10 @@ internal static partial class PowerPointNavigator
     /// <summary>The PowerPoint instance this program drives; dropped when it dies.</summary>
     private static dynamic? _ppt;
 
-    private static readonly Lazy<bool> s_installed = new(() => OfficeProgId.TypeFor("PowerPoint.Application") != null);
+    private static readonly Lazy<bool> _installed = new(() => OfficeProgId.TypeFor("PowerPoint.Application") != null);
 
     /// <summary>Whether PowerPoint can be automated here (checked once).</summary>
-    public static bool IsPowerPointInstalled => s_installed.Value;
+    public static bool IsPowerPointInstalled => _installed.Value;
 
     /// <summary>Opens the presentation at the slide, selecting nothing.</summary>
     public static JumpOutcome OpenAtSlideOnly(string filePath, int slideNumber)

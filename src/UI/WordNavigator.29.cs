@@ -20,10 +20,10 @@ internal static partial class WordNavigator
     /// <summary>The Word instance this program drives; dropped when it dies.</summary>
     private static object? _word;
 
-    private static readonly Lazy<bool> s_installed = new(() => OfficeProgId.TypeFor("Word.Application") != null);
+    private static readonly Lazy<bool> _installed = new(() => OfficeProgId.TypeFor("Word.Application") != null);
 
     /// <summary>Whether Word can be automated here (checked once).</summary>
-    public static bool IsWordInstalled => s_installed.Value;
+    public static bool IsWordInstalled => _installed.Value;
 
     /// <summary>Opens the document and selects the match in the body text.</summary>
     public static JumpOutcome OpenAtText(string filePath, MatchSpot spot)
