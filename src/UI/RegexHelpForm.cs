@@ -43,7 +43,7 @@ internal static class HelpTables
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, width));
         table.RowCount = 1 + rows.Length;
         for (int c = 0; c < headers.Length; c++)
-            table.Controls.Add(form.CellText(headers[c], HorizontalAlignment.Center, boldText: true, theme.Header, theme.HeaderText), c, 0);
+            table.Controls.Add(form.CellText(headers[c], HorizontalAlignment.Center, boldText: true, fill: theme.Header, fore: theme.HeaderText), c, 0);
         for (int r = 0; r < rows.Length; r++)
         {
             var bg = r % 2 == 0 ? theme.Surface : theme.AltRow;
