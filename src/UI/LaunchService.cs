@@ -75,14 +75,14 @@ public static class LaunchService
     {
         string p = AppPath("soffice.exe");
         if (p != null && IsLibreOfficeExe(p)) return p;
-        foreach (string cand in new[] { Path.Combine(Pf, "LibreOffice\\program\\soffice.exe"), Path.Combine(PfX86, "LibreOffice\\program\\soffice.exe") })
+        foreach (string cand in new[] { Path.Combine(Pf, "LibreOffice\\program\\soffice.exe"), Path.Combine(PfX86, "LibreOffice\\program\\soffice.exe"), "/usr/bin/soffice", "/usr/lib/libreoffice/program/soffice" })
             if (File.Exists(cand) && IsLibreOfficeExe(cand)) return cand;
         // The App Paths entry is used only if that soffice.exe passes the LibreOffice check;
         // otherwise the usual install folders are tried.
         return null;
     }
 
-    private static string LibreOffice() => Env.LibreOffice();
+    internal static string LibreOffice() => Env.LibreOffice();
 
     public static bool LibreOfficeInstalled => LibreOffice() != null;
 
@@ -90,7 +90,10 @@ public static class LaunchService
 
     internal static bool DetectIsLibreOffice(string exePath)
     {
-        if (!string.Equals(Path.GetFileName(exePath), "soffice.exe", StringComparison.OrdinalIgnoreCase)) return false;
+        // Outside Windows the launcher has no extension.
+        string name = Path.GetFileName(exePath);
+        if (!string.Equals(name, "soffice.exe", StringComparison.OrdinalIgnoreCase)
+            && !(Environment.OSVersion.Platform == PlatformID.Unix && name == "soffice")) return false;
         try
         {
             FileVersionInfo v = FileVersionInfo.GetVersionInfo(exePath);
