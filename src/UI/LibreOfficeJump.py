@@ -197,6 +197,17 @@ def control_shape(shapes, name, text):
     return None
 
 
+def focus_control(doc, shape):
+    # Outside design mode a control is not selected but focused; where the view has no control
+    # for it (Impress), the shape is selected.
+    view = doc.CurrentController.getControl(shape.Control)
+    if view is not None:
+        dispatch(doc, ".uno:Escape")
+        view.setFocus()
+    else:
+        select(doc, shape)
+
+
 def image_shape(shapes, name, number):
     images = [s for s in shapes if s.supportsService("com.sun.star.drawing.GraphicObjectShape")
               or s.supportsService("com.sun.star.text.TextGraphicObject")]
@@ -269,7 +280,7 @@ def slide_control(doc, req, fresh):
     page = slide_page(doc, req)
     s = control_shape(list(iterate(page)), req["name"], req["text"])
     if s is not None:
-        select(doc, s)
+        focus_control(doc, s)
     return "ok"
 
 
@@ -391,7 +402,7 @@ def writer_image(doc, req, fresh):
 def writer_control(doc, req, fresh):
     s = control_shape(list(iterate(doc.DrawPage)), req["name"], req["text"])
     if s is not None:
-        select(doc, s)
+        focus_control(doc, s)
     return "ok"
 
 
