@@ -19,7 +19,9 @@ namespace Sylavo.UI;
 /// the request as one JSON line on stdin, connects, loads the document (or takes the open one),
 /// jumps, and prints "connected", "registered" and "result NAME" on stdout; a failure exits
 /// non-zero. LibreOfficeWaitForm shows until the document is registered, then the jump itself
-/// gets <see cref="JumpTimeoutMs" /> more.
+/// gets <see cref="JumpTimeoutMs" /> more. A hidden sheet, a CSV reopened with the search's import
+/// settings, a hidden comment or hidden text come back as the request the callers show; a CSV
+/// that would need reopening but holds unsaved edits is Busy.
 /// </remarks>
 internal static class LibreOfficeNavigator
 {
