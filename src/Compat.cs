@@ -208,3 +208,26 @@ namespace System.IO.Enumeration
         Collections.IEnumerator Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
+
+namespace Sylavo.UI
+{
+    /// <summary>
+    /// Per-monitor DPI members (Control.DeviceDpi, LogicalToDeviceUnits, DpiChanged) came with
+    /// .NET Framework 4.7 and are missing from Mono's WinForms; there the one DPI is UiLayout's.
+    /// The framework's members are touched only in methods that run where they exist.
+    /// </summary>
+    internal static class DpiCompat
+    {
+        public static readonly bool Supported = typeof(Control).GetProperty("DeviceDpi") != null;
+
+        public static int DeviceDpi(Control control)
+            => Supported ? FrameworkDeviceDpi(control) : (int)Math.Round(96 * UiLayout.DpiScale);
+
+        public static int LogicalToDeviceUnits(Control control, int value)
+            => Supported ? FrameworkLogicalToDeviceUnits(control, value) : (int)Math.Round(value * UiLayout.DpiScale);
+
+        private static int FrameworkDeviceDpi(Control control) => control.DeviceDpi;
+
+        private static int FrameworkLogicalToDeviceUnits(Control control, int value) => control.LogicalToDeviceUnits(value);
+    }
+}

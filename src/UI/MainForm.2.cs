@@ -132,6 +132,7 @@ public partial class MainForm : Form
             AppLog.Debug("MainForm.MainForm", ex);
         } // window icon: file keeps the default
         WireEvents();
+        if (DpiCompat.Supported) HookDpiChanged();
 
         InitSimpleMode();
         // The value is read and discarded only to run the Excel-installed check once at startup.
@@ -519,9 +520,12 @@ public partial class MainForm : Form
 
     private static int HeaderRowPadding => UiLayout.Px(7);
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    // Mono's WinForms has no per-monitor DPI (no DpiChanged and no OnDpiChanged to override), so the
+    // handler is hooked only where the framework raises it.
+    private void HookDpiChanged() => DpiChanged += OnDpiChanged;
+
+    private void OnDpiChanged(object? sender, DpiChangedEventArgs e)
     {
-        base.OnDpiChanged(e);
         // A zero old DPI would divide by zero, and an unchanged DPI needs no relayout.
         if (e.DeviceDpiOld == e.DeviceDpiNew || e.DeviceDpiOld <= 0) return;
         // The factor multiplies across successive DPI changes: 96 to 144 gives 1.5, then 144 to
@@ -531,6 +535,9 @@ public partial class MainForm : Form
         UiLayout.DpiScale = Math.Max(1f, e.DeviceDpiNew / 96f);
         RelayoutForDpi();
     }
+
+    private new int DeviceDpi => DpiCompat.DeviceDpi(this);
+    private new int LogicalToDeviceUnits(int value) => DpiCompat.LogicalToDeviceUnits(this, value);
 
     private static AppSettings LoadSettingsWithOutcome(out LoadOutcome outcome) => AppSettings.Load(out outcome);
 }

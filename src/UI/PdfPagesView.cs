@@ -9,6 +9,9 @@ namespace Sylavo.UI;
 /// </summary>
 internal sealed class PdfPagesView : ScrollableControl
 {
+    private new int DeviceDpi => DpiCompat.DeviceDpi(this);
+    private new int LogicalToDeviceUnits(int value) => DpiCompat.LogicalToDeviceUnits(this, value);
+
     const int PageGapLogical = 12;
 
     /// <summary>1ページのビットマップの画素数の上限（超えたら倍率を下げる）。</summary>

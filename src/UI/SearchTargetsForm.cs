@@ -10,6 +10,8 @@ namespace Sylavo.UI;
 /// Core.SearchTargets/SearchTargets.Disabled.
 /// </summary>
 public class SearchTargetsForm : Form {
+  private new int DeviceDpi => DpiCompat.DeviceDpi(this);
+
   private readonly Core.AppSettings _settings;
   private readonly HashSet<string> _disabled;   // keys of Core.SearchTargets.Key(group, ext)
   private readonly List<(CheckBox GroupChk, List<CheckBox> Exts)> _rows = new();
