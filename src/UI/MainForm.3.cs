@@ -65,7 +65,7 @@ public partial class MainForm : Form
         {
             _folderBox.Text = _startupPath;
         }
-        SampleTimestamps.Align(Path.Combine(Path.GetDirectoryName(Environment.ProcessPath) ?? AppDomain.CurrentDomain.BaseDirectory, SampleFolderName));
+        SampleTimestamps.Align(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SampleFolderName));
         AdaptLayout();
         ApplyResultColumnWidths();
         if (!_windowBoundsRestored)
@@ -202,7 +202,7 @@ public partial class MainForm : Form
     /// <summary>同梱のサンプルフォルダで検索を実行する。</summary>
     private void TrySampleSearch()
     {
-        string sampleDir = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath) ?? AppDomain.CurrentDomain.BaseDirectory, SampleFolderName);
+        string sampleDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SampleFolderName);
         if (!Directory.Exists(sampleDir))
         {
             Msg.WarnWithHeading(this, "SampleNotFound", "MsgError");
@@ -220,7 +220,7 @@ public partial class MainForm : Form
 
     private void HelpBtn_Click(object? sender, EventArgs e)
     {
-        string manualDir = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath) ?? AppDomain.CurrentDomain.BaseDirectory, "manual");
+        string manualDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "manual");
         string manualPath = Path.Combine(manualDir, GetManualFileName(_settings.Language));
         if (!File.Exists(manualPath))
         {
@@ -239,7 +239,7 @@ public partial class MainForm : Form
 
     private void LicensesBtn_Click(object? sender, EventArgs e)
     {
-        string noticesPath = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath) ?? AppDomain.CurrentDomain.BaseDirectory, "THIRD-PARTY-NOTICES.txt");
+        string noticesPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "THIRD-PARTY-NOTICES.txt");
         if (!File.Exists(noticesPath))
         {
             Msg.WarnWithHeading(this, "HelpNotFound", "MsgError");
