@@ -28,29 +28,36 @@ public class StartTests : IDisposable
         // A saved settings file: not a first run, so no first-run dialogs open over the window.
         AppSettings.Load().Update(s => s.WelcomeShown = true);
 
-        var settings = AppSettings.Load(out var outcome);
-        settings.Apply();
-        using var form = new MainForm(settings, outcome, StartupArgs.Parse([folder]).StartupPath);
-        form.Show();
-        Application.DoEvents();
-
-        var boxes = All(form).OfType<BorderedComboBox>().ToList();
-        Assert.Contains(boxes, b => b.Text == folder);
-        boxes.Single(b => b.Text != folder && b.Visible).Text = "budget";
-        All(form).OfType<Button>().First(b => b.Text == LocaleManager.Get("SearchBtn")).PerformClick();
-
-        // The hit shows in a result grid (the scan tab lists the file too, without the text).
-        static IEnumerable<string> Texts(DataGridView g) => Enumerable.Range(0, g.RowCount)
-            .SelectMany(r => Enumerable.Range(0, g.ColumnCount).Select(c => g[c, r].FormattedValue?.ToString() ?? ""));
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        DataGridView? hits = null;
-        while (hits == null && DateTime.UtcNow < deadline)
+        // As under Application.Run: the search's continuations come back through the UI queue.
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
         {
+            var settings = AppSettings.Load(out var outcome);
+            settings.Apply();
+            using var form = new MainForm(settings, outcome, StartupArgs.Parse([folder]).StartupPath);
+            form.Show();
             Application.DoEvents();
-            Thread.Sleep(20);
-            hits = All(form).OfType<DataGridView>().FirstOrDefault(g => Texts(g).Any(t => t.Contains("budget total")));
+
+            var boxes = All(form).OfType<BorderedComboBox>().ToList();
+            Assert.Contains(boxes, b => b.Text == folder);
+            boxes.Single(b => b.Text != folder && b.Visible).Text = "budget";
+            All(form).OfType<Button>().First(b => b.Text == LocaleManager.Get("SearchBtn")).PerformClick();
+
+            // The hit shows in a result grid (the scan tab lists the file too, without the text).
+            static IEnumerable<string> Texts(DataGridView g) => Enumerable.Range(0, g.RowCount)
+                .SelectMany(r => Enumerable.Range(0, g.ColumnCount).Select(c => g[c, r].FormattedValue?.ToString() ?? ""));
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            DataGridView? hits = null;
+            while (hits == null && DateTime.UtcNow < deadline)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+                hits = All(form).OfType<DataGridView>().FirstOrDefault(g => Texts(g).Any(t => t.Contains("budget total")));
+            }
+            Assert.NotNull(hits);
+            Assert.Contains("costs.csv", Texts(hits!));
         }
-        Assert.NotNull(hits);
-        Assert.Contains("costs.csv", Texts(hits!));
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
     }
 }
