@@ -194,7 +194,10 @@ namespace Sylavo.UI
                 Font = Font,
                 Text = text
             };
-            Size labelSize = label.PreferredSize;
+            // Asking with the wrap width wraps under Mono too, whose PreferredSize ignores MaximumSize;
+            // the minimum keeps Mono's AutoSize from cutting the label back to one line.
+            Size labelSize = label.GetPreferredSize(new Size(label.MaximumSize.Width, 0));
+            label.MinimumSize = labelSize;
             if (iconBox != null && labelSize.Height < iconEdge)
             {
                 // Short body text: centre it vertically against the icon.
