@@ -663,7 +663,9 @@ namespace Sylavo.UI
             MaximumSize = new Size(Width, Math.Max(Height, work.Height));
             // The close button is anchored right, but it is placed again because the width may
             // have just grown by the scrollbar width.
-            _closeBtn.Left = ClientSize.Width - UiLayout.FormMargin - _closeBtn.Width;
+            // Placed against the footer's own width: while a rebuild holds layout suspended the
+            // footer is not docked yet, and its anchor carries the button along when it is.
+            _closeBtn.Left = _footer.ClientSize.Width - UiLayout.FormMargin - _closeBtn.Width;
         }
 
         private void UpdateGoogleState()
