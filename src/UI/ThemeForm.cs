@@ -251,6 +251,9 @@ public class ThemeForm : Form
         // Each switch raises CheckedChanged twice, once for the radio being cleared and once for
         // the one being set; only the newly checked one acts.
         if (_suppress || sender is not RadioButton radio || !radio.Checked) return;
+        // Mono's RadioButton checks itself on a click even with AutoCheck off: a locked row is
+        // cleared again, and only its upsell runs.
+        if (!radio.AutoCheck) { radio.Checked = false; return; }
         string key = (string)radio.Tag!;
 
         // Saved before the theme is applied, so the choice is remembered even though it takes
