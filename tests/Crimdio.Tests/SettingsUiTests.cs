@@ -1,0 +1,70 @@
+using System.Windows.Forms;
+using Sylavo.Core;
+using Sylavo.UI;
+
+namespace Crimdio.Tests;
+
+public class SettingsUiTests : IDisposable
+{
+    private readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "crimdio-settingsui-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public SettingsUiTests() => Environment.SetEnvironmentVariable(AppInfo.DataDirOverrideEnv, _root);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable(AppInfo.DataDirOverrideEnv, null);
+        Directory.Delete(_root, true);
+    }
+
+    private static IEnumerable<Control> All(Control parent)
+        => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    // F1: choosing another text size rebuilds the Options window; its Close button stays inside the footer.
+    [Fact]
+    public void OptionsCloseButtonStaysInViewAfterTextSizeChange()
+    {
+        var settings = AppSettings.Load();
+        using var form = new OptionsForm(settings, SearchHistory.Load(), () => { }, _ => { });
+        form.Show();
+        Application.DoEvents();
+        try
+        {
+            All(form).OfType<RadioButton>().Single(r => r.Text == LocaleManager.Get("OptFontSizeLarge")).Checked = true;
+            Application.DoEvents();
+            var close = All(form).OfType<Button>().Single(b => b.Text == LocaleManager.Get("OptClose"));
+            Assert.True(close.Parent!.ClientRectangle.Contains(close.Bounds), $"{close.Bounds} outside {close.Parent.ClientRectangle}");
+            Assert.Equal(UiFont.KeyOf(UiFont.Scale.Large), AppSettings.Load().FontSizeKey);
+        }
+        finally
+        {
+            UiFont.ApplyScale(UiFont.Scale.Standard);
+        }
+    }
+
+    // F3/H1: a theme the free edition locks never takes effect, even when its row gets checked.
+    [Fact]
+    public void LockedThemeRowDoesNotApplyTheTheme()
+    {
+        var settings = AppSettings.Load();
+        ThemeManager.SetTheme("Light");
+        using var form = new ThemeForm(settings, () => { });
+        form.Show();
+        var locked = All(form).OfType<RadioButton>().First(r => !EditionService.IsThemeAllowed((string)r.Tag!));
+        locked.Checked = true;
+        Assert.Equal("Light", ThemeManager.Current.Key);
+        Assert.False(locked.Checked);
+        Assert.NotEqual(locked.Tag, AppSettings.Load().ThemeKey);
+    }
+
+    // A7: the settings-recovery notice shows its whole text, wrapped, above the button.
+    [Fact]
+    public void MessageBoxWrapsLongTextAboveItsButton()
+    {
+        string text = LocaleManager.Get("MsgSettingsRecovered") + " " + LocaleManager.Get("MsgSettingsRecovered");
+        using var box = new LocalizedMessageBox(text, "", MessageBoxIcon.Warning);
+        var label = box.Controls.OfType<Label>().Single();
+        var ok = box.Controls.OfType<Button>().Single();
+        Assert.True(label.Height >= label.Font.Height * 2, $"label {label.Size}");
+        Assert.True(label.Bottom <= ok.Top);
+    }
+}
