@@ -623,6 +623,8 @@ public partial class MainForm : Form
         _modeBtn = new ToolStripButton { DisplayStyle = ToolStripItemDisplayStyle.Text, Alignment = ToolStripItemAlignment.Right };
         _modeBtn.Click += (_, _) => SetSimpleMode(!_simpleMode, true);
         var info = _modeInfoIcon = new InfoIcon { Width = UiLayout.Px(18), Height = UiLayout.Px(18) };
+        // Mono's tool strip host squeezes a hosted Label to zero width; the minimum keeps the icon.
+        info.MinimumSize = info.Size;
         info.Click += (_, _) => { using var dlg = new UiModeCompareForm(); dlg.ShowDialog(this); };
         _toolbar.Items.Add(new ToolStripControlHost(info)
         {
