@@ -26,17 +26,16 @@ public class SettingsUiTests : IDisposable
         var settings = AppSettings.Load();
         using var form = new OptionsForm(settings, SearchHistory.Load(), () => { }, _ => { });
         form.Show();
-        Application.DoEvents();
         try
         {
             All(form).OfType<RadioButton>().Single(r => r.Text == LocaleManager.Get("OptFontSizeLarge")).Checked = true;
-            Application.DoEvents();
             var close = All(form).OfType<Button>().Single(b => b.Text == LocaleManager.Get("OptClose"));
             Assert.True(close.Parent!.ClientRectangle.Contains(close.Bounds), $"{close.Bounds} outside {close.Parent.ClientRectangle}");
-            Assert.Equal(UiFont.KeyOf(UiFont.Scale.Large), AppSettings.Load().FontSizeKey);
+            Assert.Equal(UiFont.KeyOf(UiFont.Scale.Large), settings.FontSizeKey);
         }
         finally
         {
+            settings.Update(s => s.FontSizeKey = UiFont.KeyOf(UiFont.Scale.Standard));
             UiFont.ApplyScale(UiFont.Scale.Standard);
         }
     }
@@ -46,6 +45,7 @@ public class SettingsUiTests : IDisposable
     public void LockedThemeRowDoesNotApplyTheTheme()
     {
         var settings = AppSettings.Load();
+        settings.ThemeKey = "Light";
         ThemeManager.SetTheme("Light");
         using var form = new ThemeForm(settings, () => { });
         form.Show();
@@ -53,7 +53,7 @@ public class SettingsUiTests : IDisposable
         locked.Checked = true;
         Assert.Equal("Light", ThemeManager.Current.Key);
         Assert.False(locked.Checked);
-        Assert.NotEqual(locked.Tag, AppSettings.Load().ThemeKey);
+        Assert.Equal("Light", settings.ThemeKey);
     }
 
     // A7: the settings-recovery notice shows its whole text, wrapped, above the button.
@@ -66,5 +66,37 @@ public class SettingsUiTests : IDisposable
         var ok = box.Controls.OfType<Button>().Single();
         Assert.True(label.Height >= label.Font.Height * 2, $"label {label.Size}");
         Assert.True(label.Bottom <= ok.Top);
+    }
+
+    // B8/G8: in simple mode the browse and search buttons keep the row height, so their captions
+    // show, and the mode-comparison icon beside the mode switch keeps its size in the toolbar.
+    [Fact]
+    public void SimpleModeKeepsButtonRowAndModeInfoIcon()
+    {
+        AppSettings.Load().Update(s => { s.WelcomeShown = true; s.UiMode = "advanced"; });
+        var settings = AppSettings.Load(out var outcome);
+        settings.Apply();
+        using var form = new MainForm(settings, outcome, null);
+        form.Show();
+        var search = All(form).OfType<Button>().First(b => b.Text == LocaleManager.Get("SearchBtn"));
+        var browse = All(form).OfType<Button>().First(b => b.Text == LocaleManager.Get("BrowseBtn"));
+        int rowHeight = search.Height;
+        var toolbar = All(form).OfType<ToolStrip>().First();
+        toolbar.Items.OfType<ToolStripButton>().Single(b => b.Text == LocaleManager.Get("UiModeToSimple")).PerformClick();
+        try
+        {
+            Assert.Equal(rowHeight, search.Height);
+            Assert.Equal(rowHeight, browse.Height);
+            var icon = toolbar.Controls.OfType<InfoIcon>().Single();
+            Assert.True(icon.Width > 0 && icon.Visible);
+            Assert.Equal("simple", settings.UiMode);
+        }
+        finally
+        {
+            // The settings path is fixed per process: later tests start in advanced mode again.
+            settings.Update(s => s.UiMode = "advanced");
+            // Closing (not only disposing) stops the window's timers and static event hooks.
+            form.Close();
+        }
     }
 }
