@@ -278,7 +278,8 @@ namespace Sylavo.UI
                 // button still closes the box.
                 FormClosing += (_, e) =>
                 {
-                    if (e.CloseReason == CloseReason.UserClosing)
+                    // Mono closes on a button's Yes/No as UserClosing too; that close stands.
+                    if (e.CloseReason == CloseReason.UserClosing && DialogResult is not (DialogResult.Yes or DialogResult.No))
                     {
                         e.Cancel = true;
                     }
