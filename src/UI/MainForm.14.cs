@@ -78,11 +78,14 @@ public partial class MainForm : Form
         int rightEdge = _searchBtn.Right;
         int w = Math.Max(_searchBtn.Width, _browseBtn.Width);
         int left = rightEdge - w;
-        _browseBtn.SetBounds(left, _folderBox.Top, w, _folderBox.Height);
-        _searchBtn.SetBounds(left, _queryBox.Top, w, _queryBox.Height);
+        // The buttons keep the row height (InitSearchRowGeometry): Mono's combo box stays shorter than
+        // that, and a button as short as the box loses its caption there.
+        int rowH = Math.Max(_searchBtn.Height, _folderBox.Height);
+        _browseBtn.SetBounds(left, _folderBox.Top, w, rowH);
+        _searchBtn.SetBounds(left, _queryBox.Top, w, rowH);
         // The cancel button shares the search button's bounds, because only one of the two is
         // visible at a time in simple mode.
-        _cancelBtn.SetBounds(left, _queryBox.Top, w, _queryBox.Height);
+        _cancelBtn.SetBounds(left, _queryBox.Top, w, rowH);
         // Both input boxes end SearchRowColGap to the left of the button column.
         int inputW = left - SearchRowColGap - _folderBox.Left;
         _folderBox.Width = inputW;

@@ -1,0 +1,57 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Sylavo.Core;
+using Sylavo.UI;
+
+namespace Crimdio.Tests;
+
+public class UiJobsTests : IDisposable
+{
+    private readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "crimdio-ui-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable(AppInfo.DataDirOverrideEnv, null);
+        Directory.Delete(_root, true);
+    }
+
+    private static IEnumerable<Control> All(Control parent)
+        => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    private static T Field<T>(MainForm form, string name)
+        => (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
+
+    private static void Raise(Control c, string method, EventArgs e)
+        => c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, [e.GetType()], null)!.Invoke(c, [e]);
+
+    // Opens the main window behind the gates, as Program.Main does after them.
+    private MainForm OpenMainForm(Action<AppSettings> saved)
+    {
+        Environment.SetEnvironmentVariable(AppInfo.DataDirOverrideEnv, Directory.CreateDirectory(Path.Combine(_root, "data")).FullName);
+        AppSettings.Load().Update(s => { s.WelcomeShown = true; saved(s); });
+        var settings = AppSettings.Load(out var outcome);
+        settings.Apply();
+        var form = new MainForm(settings, outcome, _root);
+        form.Show();
+        Application.DoEvents();
+        return form;
+    }
+
+    // B8: in simple mode Browse and Search keep the row height they have in the advanced layout, so
+    // their captions still fit (Mono's combo box is shorter than that row).
+    [Fact]
+    public void SimpleModeButtonsKeepTheRowHeight()
+    {
+        using var form = OpenMainForm(s => s.FirstRunGuideDone = true);
+        var browse = Field<Button>(form, "_browseBtn");
+        var search = Field<Button>(form, "_searchBtn");
+        int rowH = search.Height;
+
+        Field<ToolStripButton>(form, "_modeBtn").PerformClick();
+        Application.DoEvents();
+
+        Assert.True(browse.Visible && search.Visible);
+        Assert.Equal(rowH, browse.Height);
+        Assert.Equal(rowH, search.Height);
+    }
+}
