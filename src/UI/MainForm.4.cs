@@ -343,7 +343,8 @@ public partial class MainForm
         LayoutGuideStep();
     }
 
-    private void GuideSkip_Click(object? sender, EventArgs e) => FinishGuide();
+    // Deferred: Mono's link label still repaints itself after its Click, and the balloon is disposed by then.
+    private void GuideSkip_Click(object? sender, EventArgs e) => BeginInvoke(new Action(FinishGuide));
 
     /// <summary>
     /// Deferred with BeginInvoke so the sample search starts after the click handler returns.

@@ -54,4 +54,22 @@ public class UiJobsTests : IDisposable
         Assert.Equal(rowH, browse.Height);
         Assert.Equal(rowH, search.Height);
     }
+
+    // A6: Skip closes the first-run guide for good; the link's own mouse-up after the click must
+    // not touch the disposed balloon.
+    [Fact]
+    public void GuideSkipClosesTheGuide()
+    {
+        using var form = OpenMainForm(s => s.FirstRunGuideDone = false);
+        var guide = Field<GuideBalloon>(form, "_guide");
+        var skip = guide.SkipLink;
+        var at = new MouseEventArgs(MouseButtons.Left, 1, 2, skip.Height / 2, 0);
+        Raise(skip, "OnMouseDown", at);
+        Raise(skip, "OnClick", EventArgs.Empty);
+        Raise(skip, "OnMouseUp", at);
+        Application.DoEvents();
+
+        Assert.Null(Field<GuideBalloon?>(form, "_guide"));
+        Assert.True(AppSettings.Load().FirstRunGuideDone);
+    }
 }
