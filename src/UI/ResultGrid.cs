@@ -111,6 +111,19 @@ public sealed class ResultGrid : DataGridView
         base.OnMouseUp(e);
     }
 
+    // Mono's grid never raises CellContextMenuStripNeeded; there a right click asks for the cell menu itself.
+    private static readonly bool RuntimeRaisesCellMenu = Type.GetType("Mono.Runtime") == null;
+
+    protected override void OnCellMouseClick(DataGridViewCellMouseEventArgs e)
+    {
+        base.OnCellMouseClick(e);
+        if (RuntimeRaisesCellMenu || e.Button != MouseButtons.Right || e.RowIndex < 0 || e.ColumnIndex < 0) return;
+        if (!VirtualMode && DataSource == null) return;
+        var args = new DataGridViewCellContextMenuStripNeededEventArgs(e.ColumnIndex, e.RowIndex);
+        OnCellContextMenuStripNeeded(args);
+        args.ContextMenuStrip?.Show(this, PointToClient(MousePosition));
+    }
+
     protected override void OnMouseCaptureChanged(EventArgs e)
     {
         base.OnMouseCaptureChanged(e);

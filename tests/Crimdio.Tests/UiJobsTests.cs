@@ -72,4 +72,16 @@ public class UiJobsTests : IDisposable
         Assert.Null(Field<GuideBalloon?>(form, "_guide"));
         Assert.True(AppSettings.Load().FirstRunGuideDone);
     }
+
+    // D5/D6/D7: a right click on a result cell asks for the cell menu (copy, open, cell text).
+    [Fact]
+    public void RightClickOnAResultCellAsksForTheCellMenu()
+    {
+        using var grid = new ResultGrid { VirtualMode = true, ColumnCount = 2, RowCount = 3 };
+        int asked = 0;
+        grid.CellContextMenuStripNeeded += (_, e) => { asked++; Assert.Equal((1, 2), (e.ColumnIndex, e.RowIndex)); };
+        Raise(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(1, 2, 0, 0, new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0)));
+        Raise(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(1, 2, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+        Assert.Equal(Type.GetType("Mono.Runtime") != null ? 1 : 0, asked);
+    }
 }
