@@ -24,15 +24,20 @@ public class UiJobsTests : IDisposable
     private static void Raise(Control c, string method, EventArgs e)
         => c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, [e.GetType()], null)!.Invoke(c, [e]);
 
-    // Opens the main window behind the gates, as Program.Main does after them.
+    // Opens the main window behind the gates, as Program.Main does after them (the settings file is
+    // shared by the whole test run, so the layout is set each time).
     private MainForm OpenMainForm(Action<AppSettings> saved)
     {
         Environment.SetEnvironmentVariable(AppInfo.DataDirOverrideEnv, Directory.CreateDirectory(Path.Combine(_root, "data")).FullName);
-        AppSettings.Load().Update(s => { s.WelcomeShown = true; saved(s); });
+        AppSettings.Load().Update(s => { s.WelcomeShown = true; s.UiMode = AppSettings.UiModeAdvanced; saved(s); });
         var settings = AppSettings.Load(out var outcome);
         settings.Apply();
         var form = new MainForm(settings, outcome, _root);
+        bool shown = false;
+        form.Shown += (_, _) => shown = true;
         form.Show();
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); !shown && DateTime.UtcNow < deadline; Thread.Sleep(10))
+            Application.DoEvents();
         Application.DoEvents();
         return form;
     }
@@ -53,6 +58,7 @@ public class UiJobsTests : IDisposable
         Assert.True(browse.Visible && search.Visible);
         Assert.Equal(rowH, browse.Height);
         Assert.Equal(rowH, search.Height);
+        Field<ToolStripButton>(form, "_modeBtn").PerformClick();
     }
 
     // A6: Skip closes the first-run guide for good; the link's own mouse-up after the click must
