@@ -26,7 +26,9 @@ public sealed class ColorTheme
     public Color MenuHover { get; init; }
     public Color ProgressFill { get; init; }
     public Color ProgressTrack { get; init; }
-    public Color SortGlyph { get; init; }
+    /// <summary>Sort arrows; a theme that gives none draws them in its header text colour.</summary>
+    public Color SortGlyph { get => _sortGlyph.IsEmpty ? HeaderText : _sortGlyph; init => _sortGlyph = value; }
+    private readonly Color _sortGlyph;
 
     public ColorTheme() { }
 

@@ -90,4 +90,11 @@ public class UiJobsTests : IDisposable
         Raise(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(1, 2, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
         Assert.Equal(Type.GetType("Mono.Runtime") != null ? 1 : 0, asked);
     }
+
+    // D3: every theme draws the sort arrow of a sorted column in a visible colour.
+    [Fact]
+    public void EveryThemeHasVisibleSortArrows()
+    {
+        Assert.All(ThemeManager.All, t => Assert.Equal(255, t.SortGlyph.A));
+    }
 }
