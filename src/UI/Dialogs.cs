@@ -275,7 +275,8 @@ namespace Sylavo.UI
                 // button still closes the box.
                 FormClosing += (_, e) =>
                 {
-                    if (e.CloseReason == CloseReason.UserClosing)
+                    // Mono reports a button's own answer as UserClosing too; only that answer may close.
+                    if (e.CloseReason == CloseReason.UserClosing && DialogResult is not (DialogResult.Yes or DialogResult.No))
                     {
                         e.Cancel = true;
                     }

@@ -97,4 +97,36 @@ public class UiJobsTests : IDisposable
     {
         Assert.All(ThemeManager.All, t => Assert.Equal(255, t.SortGlyph.A));
     }
+
+    // B9/B10/C1: a Yes/No question (reset targets, reset launch apps, system folder) closes on its
+    // buttons and returns the answer.
+    [Fact]
+    public void YesNoQuestionClosesOnItsButtons()
+    {
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        DateTime? clickedAt = null;
+        bool stuck = false;
+        timer.Tick += (_, _) =>
+        {
+            var box = Application.OpenForms.OfType<LocalizedMessageBox>().FirstOrDefault();
+            if (box == null) return;
+            if (clickedAt == null)
+            {
+                clickedAt = DateTime.UtcNow;
+                box.Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.Yes).PerformClick();
+            }
+            else if (DateTime.UtcNow - clickedAt > TimeSpan.FromSeconds(2))
+            {
+                stuck = true;
+                timer.Stop();
+                box.Dispose();
+            }
+        };
+        timer.Start();
+        var answer = LocalizedMessageBox.Show(null, "Reset?", "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.None, MessageBoxDefaultButton.Button2);
+        timer.Stop();
+
+        Assert.False(stuck);
+        Assert.Equal(DialogResult.Yes, answer);
+    }
 }
