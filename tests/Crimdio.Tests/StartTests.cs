@@ -25,8 +25,9 @@ public class StartTests : IDisposable
         Environment.SetEnvironmentVariable(AppInfo.DataDirOverrideEnv, Directory.CreateDirectory(Path.Combine(_root, "data")).FullName);
         string folder = Directory.CreateDirectory(Path.Combine(_root, "docs")).FullName;
         File.WriteAllText(Path.Combine(folder, "costs.csv"), "item,amount\nbudget total,42\n");
-        // A saved settings file: not a first run, so no first-run dialogs open over the window.
-        AppSettings.Load().Update(s => s.WelcomeShown = true);
+        // A saved default settings file (the run shares one): not a first run, so no first-run
+        // dialogs or guide open over the window.
+        new AppSettings().Update(s => { s.WelcomeShown = true; s.FirstRunGuideDone = true; });
 
         // As under Application.Run: the search's continuations come back through the UI queue.
         var previous = SynchronizationContext.Current;
@@ -36,13 +37,19 @@ public class StartTests : IDisposable
             var settings = AppSettings.Load(out var outcome);
             settings.Apply();
             using var form = new MainForm(settings, outcome, StartupArgs.Parse([folder]).StartupPath);
+            bool shown = false;
+            form.Shown += (_, _) => shown = true;
             form.Show();
-            Application.DoEvents();
+            for (var until = DateTime.UtcNow.AddSeconds(10); !shown && DateTime.UtcNow < until; Thread.Sleep(10))
+                Application.DoEvents();
 
             var boxes = All(form).OfType<BorderedComboBox>().ToList();
             Assert.Contains(boxes, b => b.Text == folder);
             boxes.Single(b => b.Text != folder && b.Visible).Text = "budget";
-            All(form).OfType<Button>().First(b => b.Text == LocaleManager.Get("SearchBtn")).PerformClick();
+            var search = All(form).OfType<Button>().First(b => b.Text == LocaleManager.Get("SearchBtn"));
+            for (var until = DateTime.UtcNow.AddSeconds(10); !search.CanSelect && DateTime.UtcNow < until; Thread.Sleep(10))
+                Application.DoEvents();
+            search.PerformClick();
 
             // The hit shows in a result grid (the scan tab lists the file too, without the text).
             static IEnumerable<string> Texts(DataGridView g) => Enumerable.Range(0, g.RowCount)
@@ -57,6 +64,7 @@ public class StartTests : IDisposable
             }
             Assert.NotNull(hits);
             Assert.Contains("costs.csv", Texts(hits!));
+            form.Close();
         }
         finally { SynchronizationContext.SetSynchronizationContext(previous); }
     }
