@@ -43,7 +43,9 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     using Microsoft.Web.WebView2.Core;
 
-    public class WebView2 : Control
+    // A Panel rather than a bare Control: under Mono a bare Control does not lay out its docked
+    // child, so the text box would keep a one-line height.
+    public class WebView2 : Panel
     {
         private readonly TextBox _text = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both };
 
