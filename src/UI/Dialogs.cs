@@ -272,10 +272,11 @@ namespace Sylavo.UI
                 // No close button on YES/NO boxes: only the buttons close it.
                 _disableCloseButton = true;
                 // Alt+F4 and the title-bar close arrive as UserClosing and are refused. Clicking a
-                // button still closes the box.
+                // button still closes the box (Mono reports that close as UserClosing too, with the
+                // button's Yes/No already set).
                 FormClosing += (_, e) =>
                 {
-                    if (e.CloseReason == CloseReason.UserClosing)
+                    if (e.CloseReason == CloseReason.UserClosing && DialogResult is not (DialogResult.Yes or DialogResult.No))
                     {
                         e.Cancel = true;
                     }

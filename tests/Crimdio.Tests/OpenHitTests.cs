@@ -1,0 +1,37 @@
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using Sylavo.Core;
+using Sylavo.Core.Models;
+using Sylavo.UI;
+
+namespace Crimdio.Tests;
+
+// E: opening a hit — the launch choice, the built-in Markdown viewer and the confirm box on the way.
+public sealed class OpenHitTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "crimdio-open-" + Guid.NewGuid().ToString("N"));
+
+    public OpenHitTests() => Directory.CreateDirectory(_dir);
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    [Fact]
+    public void YesNoBoxClosesByItsButtonsButNotByTheCloseBox()
+    {
+        using var box = new LocalizedMessageBox("Use it?", "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
+        var onClosing = typeof(Form).GetMethod("OnFormClosing", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        bool Refused(DialogResult result)
+        {
+            // Mono reports a button's close as UserClosing too, with the button's result set.
+            box.DialogResult = result;
+            var e = new FormClosingEventArgs(CloseReason.UserClosing, false);
+            onClosing.Invoke(box, new object[] { e });
+            return e.Cancel;
+        }
+
+        Assert.False(Refused(DialogResult.Yes));
+        Assert.False(Refused(DialogResult.No));
+        Assert.True(Refused(DialogResult.Cancel));
+    }
+}
