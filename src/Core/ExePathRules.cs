@@ -19,7 +19,9 @@ public static class ExePathRules
         // Quotes are stripped so a pasted path like "C:\Tools\x.exe" is judged by its content; a
         // bare name such as cmd.exe still fails the fully qualified check below.
         path = path.Trim().Trim('"');
-        if (!path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) return false;
+        // Unix programs carry no .exe; there LibreOffice's soffice is taken as LaunchService finds it.
+        if (!path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
+            && !(Environment.OSVersion.Platform == PlatformID.Unix && Path.GetFileName(path) == "soffice")) return false;
         try
         {
             return Path.IsPathFullyQualified(path);

@@ -17,6 +17,25 @@ public sealed class OpenHitTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
+    public void LibreOfficePickedForTheExcelGroupTakesItsHits()
+    {
+        // Unix programs have no .exe: LibreOffice's soffice picked under Search targets ▸ Open with.
+        string soffice = Path.Combine(_dir, "soffice");
+        File.WriteAllText(soffice, "");
+        var settings = new AppSettings();
+        settings.LaunchApps["g1"] = soffice;
+
+        Assert.Equal(soffice, LaunchService.LibreOfficeExeFor("g1", settings));
+    }
+
+    [Fact]
+    public void OtherUnixProgramsWithoutExeStayRefused()
+    {
+        Assert.False(ExePathRules.IsAllowed(Path.Combine(_dir, "code")));
+        Assert.False(ExePathRules.IsAllowed("soffice"));
+    }
+
+    [Fact]
     public void YesNoBoxClosesByItsButtonsButNotByTheCloseBox()
     {
         using var box = new LocalizedMessageBox("Use it?", "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
