@@ -230,4 +230,13 @@ namespace Sylavo.UI
 
         private static int FrameworkLogicalToDeviceUnits(Control control, int value) => control.LogicalToDeviceUnits(value);
     }
+
+    /// <summary>
+    /// Mono's RichTextBox keeps SelectionBackColor but never paints it, so a match marked by a
+    /// back colour alone does not show there; its selection (with HideSelection off) does.
+    /// </summary>
+    internal static class RichTextCompat
+    {
+        public static readonly bool PaintsSelectionBackColor = Type.GetType("Mono.Runtime") == null;
+    }
 }

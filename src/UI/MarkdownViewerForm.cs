@@ -635,7 +635,9 @@ public partial class MarkdownViewerForm : Form
         var start = PaintHitSource(hit);
         if (start < 0)
             return;
-        _sourceBox.Select(start, 0);
+        // Where the back colour is not painted (Mono), the match stays selected instead.
+        if (RichTextCompat.PaintsSelectionBackColor)
+            _sourceBox.Select(start, 0);
         _sourceBox.ScrollToCaret();
     }
 

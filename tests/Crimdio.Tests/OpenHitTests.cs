@@ -36,6 +36,23 @@ public sealed class OpenHitTests : IDisposable
     }
 
     [Fact]
+    public void MarkdownHitIsMarkedInTheSourcePane()
+    {
+        string md = Path.Combine(_dir, "notes.md");
+        File.WriteAllText(md, "# Title\n\nSome text with zebracorn inside.\n");
+        using var viewer = new MarkdownViewerForm(new AppSettings());
+
+        viewer.LoadHit(new TextSearchResult(md, 3, 16, 9, "Some text with zebracorn inside."));
+
+        var source = (RichTextBox)typeof(MarkdownViewerForm).GetField("_sourceBox", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(viewer)!;
+        // The back colour marks it where it is painted; elsewhere (Mono) the match stays selected.
+        if (RichTextCompat.PaintsSelectionBackColor)
+            Assert.Equal(ThemeManager.Current.Accent, BackColorAt(source, source.SelectionStart, 9));
+        else
+            Assert.Equal("zebracorn", source.SelectedText);
+    }
+
+    [Fact]
     public void YesNoBoxClosesByItsButtonsButNotByTheCloseBox()
     {
         using var box = new LocalizedMessageBox("Use it?", "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
@@ -52,5 +69,11 @@ public sealed class OpenHitTests : IDisposable
         Assert.False(Refused(DialogResult.Yes));
         Assert.False(Refused(DialogResult.No));
         Assert.True(Refused(DialogResult.Cancel));
+    }
+
+    private static Color BackColorAt(RichTextBox box, int start, int length)
+    {
+        box.Select(start, length);
+        return box.SelectionBackColor;
     }
 }
