@@ -464,7 +464,8 @@ public sealed class PdfViewerForm : Form
             text.Append(value).Append('\n');
         }
         _propsBox.Text = text.ToString();
-        using Font sectionFont = new(_propsBox.Font, FontStyle.Bold);
+        // Not disposed here: Mono's RichTextBox keeps this Font itself and measures with it later.
+        Font sectionFont = new(_propsBox.Font, FontStyle.Bold);
 
         // 見出し行だけを太字にする
         ColorTheme theme = ThemeManager.Current;
