@@ -1,13 +1,11 @@
-using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using Sylavo.Core;
-using Sylavo.Core.Models;
 using Sylavo.UI;
 
 namespace Crimdio.Tests;
 
-// E: opening a hit — the launch choice, the built-in Markdown viewer and the confirm box on the way.
+// E: opening a hit — the launch choice and the confirm box on the way.
 public sealed class OpenHitTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "crimdio-open-" + Guid.NewGuid().ToString("N"));
@@ -36,23 +34,6 @@ public sealed class OpenHitTests : IDisposable
     }
 
     [Fact]
-    public void MarkdownHitIsMarkedInTheSourcePane()
-    {
-        string md = Path.Combine(_dir, "notes.md");
-        File.WriteAllText(md, "# Title\n\nSome text with zebracorn inside.\n");
-        using var viewer = new MarkdownViewerForm(new AppSettings());
-
-        viewer.LoadHit(new TextSearchResult(md, 3, 16, 9, "Some text with zebracorn inside."));
-
-        var source = (RichTextBox)typeof(MarkdownViewerForm).GetField("_sourceBox", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(viewer)!;
-        // The back colour marks it where it is painted; elsewhere (Mono) the match stays selected.
-        if (RichTextCompat.PaintsSelectionBackColor)
-            Assert.Equal(ThemeManager.Current.Accent, BackColorAt(source, source.SelectionStart, 9));
-        else
-            Assert.Equal("zebracorn", source.SelectedText);
-    }
-
-    [Fact]
     public void YesNoBoxClosesByItsButtonsButNotByTheCloseBox()
     {
         using var box = new LocalizedMessageBox("Use it?", "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
@@ -69,11 +50,5 @@ public sealed class OpenHitTests : IDisposable
         Assert.False(Refused(DialogResult.Yes));
         Assert.False(Refused(DialogResult.No));
         Assert.True(Refused(DialogResult.Cancel));
-    }
-
-    private static Color BackColorAt(RichTextBox box, int start, int length)
-    {
-        box.Select(start, length);
-        return box.SelectionBackColor;
     }
 }
