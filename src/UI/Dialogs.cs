@@ -194,7 +194,11 @@ namespace Sylavo.UI
                 Font = Font,
                 Text = text
             };
-            Size labelSize = label.PreferredSize;
+            // The size wrapped at the maximum width is set outright: Mono's PreferredSize and AutoSize
+            // keep one line and cut the rest.
+            Size labelSize = label.GetPreferredSize(label.MaximumSize);
+            label.AutoSize = false;
+            label.Size = labelSize;
             if (iconBox != null && labelSize.Height < iconEdge)
             {
                 // Short body text: centre it vertically against the icon.
