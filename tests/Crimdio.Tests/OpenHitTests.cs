@@ -15,7 +15,7 @@ public sealed class OpenHitTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
-    public void LibreOfficePickedForTheExcelGroupTakesItsHits()
+    public void LibreOfficePickedForTheExcelGroupTakesItsHits() => UiThread.Run(() =>
     {
         // Unix programs have no .exe: LibreOffice's soffice picked under Search targets ▸ Open with.
         string soffice = Path.Combine(_dir, "soffice");
@@ -24,17 +24,17 @@ public sealed class OpenHitTests : IDisposable
         settings.LaunchApps["g1"] = soffice;
 
         Assert.Equal(soffice, LaunchService.LibreOfficeExeFor("g1", settings));
-    }
+    });
 
     [Fact]
-    public void OtherUnixProgramsWithoutExeStayRefused()
+    public void OtherUnixProgramsWithoutExeStayRefused() => UiThread.Run(() =>
     {
         Assert.False(ExePathRules.IsAllowed(Path.Combine(_dir, "code")));
         Assert.False(ExePathRules.IsAllowed("soffice"));
-    }
+    });
 
     [Fact]
-    public void YesNoBoxClosesByItsButtonsButNotByTheCloseBox()
+    public void YesNoBoxClosesByItsButtonsButNotByTheCloseBox() => UiThread.Run(() =>
     {
         using var box = new LocalizedMessageBox("Use it?", "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
         var onClosing = typeof(Form).GetMethod("OnFormClosing", BindingFlags.Instance | BindingFlags.NonPublic)!;
@@ -50,5 +50,5 @@ public sealed class OpenHitTests : IDisposable
         Assert.False(Refused(DialogResult.Yes));
         Assert.False(Refused(DialogResult.No));
         Assert.True(Refused(DialogResult.Cancel));
-    }
+    });
 }

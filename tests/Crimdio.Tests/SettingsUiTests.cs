@@ -21,7 +21,7 @@ public class SettingsUiTests : IDisposable
 
     // F1: choosing another text size rebuilds the Options window; its Close button stays inside the footer.
     [Fact]
-    public void OptionsCloseButtonStaysInViewAfterTextSizeChange()
+    public void OptionsCloseButtonStaysInViewAfterTextSizeChange() => UiThread.Run(() =>
     {
         var settings = AppSettings.Load();
         using var form = new OptionsForm(settings, SearchHistory.Load(), () => { }, _ => { });
@@ -38,11 +38,11 @@ public class SettingsUiTests : IDisposable
             settings.Update(s => s.FontSizeKey = UiFont.KeyOf(UiFont.Scale.Standard));
             UiFont.ApplyScale(UiFont.Scale.Standard);
         }
-    }
+    });
 
     // F3/H1: a theme the free edition locks never takes effect, even when its row gets checked.
     [Fact]
-    public void LockedThemeRowDoesNotApplyTheTheme()
+    public void LockedThemeRowDoesNotApplyTheTheme() => UiThread.Run(() =>
     {
         var settings = AppSettings.Load();
         settings.ThemeKey = "Light";
@@ -54,11 +54,11 @@ public class SettingsUiTests : IDisposable
         Assert.Equal("Light", ThemeManager.Current.Key);
         Assert.False(locked.Checked);
         Assert.Equal("Light", settings.ThemeKey);
-    }
+    });
 
     // A7: the settings-recovery notice shows its whole text, wrapped, above the button.
     [Fact]
-    public void MessageBoxWrapsLongTextAboveItsButton()
+    public void MessageBoxWrapsLongTextAboveItsButton() => UiThread.Run(() =>
     {
         string text = LocaleManager.Get("MsgSettingsRecovered") + " " + LocaleManager.Get("MsgSettingsRecovered");
         using var box = new LocalizedMessageBox(text, "", MessageBoxIcon.Warning);
@@ -66,12 +66,12 @@ public class SettingsUiTests : IDisposable
         var ok = box.Controls.OfType<Button>().Single();
         Assert.True(label.Height >= label.Font.Height * 2, $"label {label.Size}");
         Assert.True(label.Bottom <= ok.Top);
-    }
+    });
 
     // B8/G8: in simple mode the browse and search buttons keep the row height, so their captions
     // show, and the mode-comparison icon beside the mode switch keeps its size in the toolbar.
     [Fact]
-    public void SimpleModeKeepsButtonRowAndModeInfoIcon()
+    public void SimpleModeKeepsButtonRowAndModeInfoIcon() => UiThread.Run(() =>
     {
         AppSettings.Load().Update(s => { s.WelcomeShown = true; s.UiMode = "advanced"; });
         var settings = AppSettings.Load(out var outcome);
@@ -98,11 +98,11 @@ public class SettingsUiTests : IDisposable
             // Closing (not only disposing) stops the window's timers and static event hooks.
             form.Close();
         }
-    }
+    });
 
     // F5 and every yes/no question: the clicked answer closes the box and comes back.
     [Fact]
-    public void YesNoBoxClosesWithTheClickedAnswer()
+    public void YesNoBoxClosesWithTheClickedAnswer() => UiThread.Run(() =>
     {
         using var box = new LocalizedMessageBox("?", "", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
         var yes = box.Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.Yes);
@@ -114,5 +114,5 @@ public class SettingsUiTests : IDisposable
         var result = box.ShowDialog();
         Assert.Equal(DialogResult.Yes, result);
         Assert.Equal(1, ticks);
-    }
+    });
 }

@@ -20,7 +20,7 @@ public class StartTests : IDisposable
     // A1/A4 then B4/C1/D1: behind the gates, as Program.Main opens the window: it starts on the path
     // given on the command line, and a search typed there fills the results.
     [Fact]
-    public void MainWindowStartsOnTheGivenFolderAndSearchesIt()
+    public void MainWindowStartsOnTheGivenFolderAndSearchesIt() => UiThread.Run(() =>
     {
         Environment.SetEnvironmentVariable(AppInfo.DataDirOverrideEnv, Directory.CreateDirectory(Path.Combine(_root, "data")).FullName);
         string folder = Directory.CreateDirectory(Path.Combine(_root, "docs")).FullName;
@@ -67,5 +67,5 @@ public class StartTests : IDisposable
             form.Close();
         }
         finally { SynchronizationContext.SetSynchronizationContext(previous); }
-    }
+    });
 }

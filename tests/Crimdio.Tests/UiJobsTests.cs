@@ -45,7 +45,7 @@ public class UiJobsTests : IDisposable
     // B8: in simple mode Browse and Search keep the row height they have in the advanced layout, so
     // their captions still fit (Mono's combo box is shorter than that row).
     [Fact]
-    public void SimpleModeButtonsKeepTheRowHeight()
+    public void SimpleModeButtonsKeepTheRowHeight() => UiThread.Run(() =>
     {
         using var form = OpenMainForm(s => s.FirstRunGuideDone = true);
         var browse = Field<Button>(form, "_browseBtn");
@@ -59,12 +59,12 @@ public class UiJobsTests : IDisposable
         Assert.Equal(rowH, browse.Height);
         Assert.Equal(rowH, search.Height);
         Field<ToolStripButton>(form, "_modeBtn").PerformClick();
-    }
+    });
 
     // A6: Skip closes the first-run guide for good; the link's own mouse-up after the click must
     // not touch the disposed balloon.
     [Fact]
-    public void GuideSkipClosesTheGuide()
+    public void GuideSkipClosesTheGuide() => UiThread.Run(() =>
     {
         using var form = OpenMainForm(s => s.FirstRunGuideDone = false);
         var guide = Field<GuideBalloon>(form, "_guide");
@@ -77,11 +77,11 @@ public class UiJobsTests : IDisposable
 
         Assert.Null(Field<GuideBalloon?>(form, "_guide"));
         Assert.True(AppSettings.Load().FirstRunGuideDone);
-    }
+    });
 
     // D5/D6/D7: a right click on a result cell asks for the cell menu (copy, open, cell text).
     [Fact]
-    public void RightClickOnAResultCellAsksForTheCellMenu()
+    public void RightClickOnAResultCellAsksForTheCellMenu() => UiThread.Run(() =>
     {
         using var grid = new ResultGrid { VirtualMode = true, ColumnCount = 2, RowCount = 3 };
         int asked = 0;
@@ -89,19 +89,19 @@ public class UiJobsTests : IDisposable
         Raise(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(1, 2, 0, 0, new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0)));
         Raise(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(1, 2, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
         Assert.Equal(Type.GetType("Mono.Runtime") != null ? 1 : 0, asked);
-    }
+    });
 
     // D3: every theme draws the sort arrow of a sorted column in a visible colour.
     [Fact]
-    public void EveryThemeHasVisibleSortArrows()
+    public void EveryThemeHasVisibleSortArrows() => UiThread.Run(() =>
     {
         Assert.All(ThemeManager.All, t => Assert.Equal(255, t.SortGlyph.A));
-    }
+    });
 
     // B9/B10/C1: a Yes/No question (reset targets, reset launch apps, system folder) closes on its
     // buttons and returns the answer.
     [Fact]
-    public void YesNoQuestionClosesOnItsButtons()
+    public void YesNoQuestionClosesOnItsButtons() => UiThread.Run(() =>
     {
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         DateTime? clickedAt = null;
@@ -128,5 +128,5 @@ public class UiJobsTests : IDisposable
 
         Assert.False(stuck);
         Assert.Equal(DialogResult.Yes, answer);
-    }
+    });
 }

@@ -16,7 +16,7 @@ public class UiLayoutTests
     // D2: dragging a result tab along the strip moves it; the drop raises TabReordered once and
     // the moved tab stays selected. A plain click is a TabClick and reorders nothing.
     [Fact]
-    public void DraggingATabReordersAndAPlainClickDoesNot()
+    public void DraggingATabReordersAndAPlainClickDoesNot() => UiThread.Run(() =>
     {
         using var form = new Form { ClientSize = new Size(600, 300) };
         var tabs = new ResultTabControl { Dock = DockStyle.Fill, SizeMode = TabSizeMode.Fixed, ItemSize = new Size(100, 24) };
@@ -47,7 +47,7 @@ public class UiLayoutTests
         Assert.Equal(1, clicks);
         Assert.Equal(1, reordered);
         Assert.Equal(new[] { "table", "doc", "all" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
-    }
+    });
 
     // A saved text-size key that is unknown or from another version reads as Standard.
     [Theory]
