@@ -1,11 +1,12 @@
 using System.Reflection;
 using System.Windows.Forms;
 using Sylavo.Core;
+using Sylavo.Core.Models;
 using Sylavo.UI;
 
 namespace Crimdio.Tests;
 
-// E: opening a hit — the launch choice and the confirm box on the way.
+// E: opening a hit — the launch choice, the built-in Markdown viewer and the confirm box on the way.
 public sealed class OpenHitTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "crimdio-open-" + Guid.NewGuid().ToString("N"));
@@ -31,6 +32,27 @@ public sealed class OpenHitTests : IDisposable
     {
         Assert.False(ExePathRules.IsAllowed(Path.Combine(_dir, "code")));
         Assert.False(ExePathRules.IsAllowed("soffice"));
+    });
+
+    // E10: the Markdown viewer opens on the hit and marks it in the source pane.
+    [Fact]
+    public void MarkdownHitIsMarkedInTheSourcePane() => UiThread.Run(() =>
+    {
+        string md = Path.Combine(_dir, "notes.md");
+        File.WriteAllText(md, "# Title\n\nSome text with zebracorn inside.\n");
+        using var viewer = new MarkdownViewerForm(new AppSettings());
+
+        viewer.LoadHit(new TextSearchResult(md, 3, 16, 9, "Some text with zebracorn inside."));
+
+        var source = (RichTextBox)typeof(MarkdownViewerForm).GetField("_sourceBox", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(viewer)!;
+        // The back colour marks it where it is painted; elsewhere (Mono) the match stays selected.
+        if (RichTextCompat.PaintsSelectionBackColor)
+        {
+            source.Select(source.SelectionStart, 9);
+            Assert.Equal(ThemeManager.Current.Accent, source.SelectionBackColor);
+        }
+        else
+            Assert.Equal("zebracorn", source.SelectedText);
     });
 
     [Fact]
