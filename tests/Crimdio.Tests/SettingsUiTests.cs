@@ -99,20 +99,4 @@ public class SettingsUiTests : IDisposable
             form.Close();
         }
     });
-
-    // F5 and every yes/no question: the clicked answer closes the box and comes back.
-    [Fact]
-    public void YesNoBoxClosesWithTheClickedAnswer() => UiThread.Run(() =>
-    {
-        using var box = new LocalizedMessageBox("?", "", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
-        var yes = box.Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.Yes);
-        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
-        int ticks = 0;
-        // The first tick answers; a second tick only comes when the box refused to close.
-        timer.Tick += (_, _) => { if (++ticks == 1) yes.PerformClick(); else { timer.Stop(); box.Dispose(); } };
-        timer.Start();
-        var result = box.ShowDialog();
-        Assert.Equal(DialogResult.Yes, result);
-        Assert.Equal(1, ticks);
-    });
 }

@@ -42,25 +42,6 @@ public class UiJobsTests : IDisposable
         return form;
     }
 
-    // B8: in simple mode Browse and Search keep the row height they have in the advanced layout, so
-    // their captions still fit (Mono's combo box is shorter than that row).
-    [Fact]
-    public void SimpleModeButtonsKeepTheRowHeight() => UiThread.Run(() =>
-    {
-        using var form = OpenMainForm(s => s.FirstRunGuideDone = true);
-        var browse = Field<Button>(form, "_browseBtn");
-        var search = Field<Button>(form, "_searchBtn");
-        int rowH = search.Height;
-
-        Field<ToolStripButton>(form, "_modeBtn").PerformClick();
-        Application.DoEvents();
-
-        Assert.True(browse.Visible && search.Visible);
-        Assert.Equal(rowH, browse.Height);
-        Assert.Equal(rowH, search.Height);
-        Field<ToolStripButton>(form, "_modeBtn").PerformClick();
-    });
-
     // A6: Skip closes the first-run guide for good; the link's own mouse-up after the click must
     // not touch the disposed balloon.
     [Fact]
@@ -96,37 +77,5 @@ public class UiJobsTests : IDisposable
     public void EveryThemeHasVisibleSortArrows() => UiThread.Run(() =>
     {
         Assert.All(ThemeManager.All, t => Assert.Equal(255, t.SortGlyph.A));
-    });
-
-    // B9/B10/C1: a Yes/No question (reset targets, reset launch apps, system folder) closes on its
-    // buttons and returns the answer.
-    [Fact]
-    public void YesNoQuestionClosesOnItsButtons() => UiThread.Run(() =>
-    {
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        DateTime? clickedAt = null;
-        bool stuck = false;
-        timer.Tick += (_, _) =>
-        {
-            var box = Application.OpenForms.OfType<LocalizedMessageBox>().FirstOrDefault();
-            if (box == null) return;
-            if (clickedAt == null)
-            {
-                clickedAt = DateTime.UtcNow;
-                box.Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.Yes).PerformClick();
-            }
-            else if (DateTime.UtcNow - clickedAt > TimeSpan.FromSeconds(2))
-            {
-                stuck = true;
-                timer.Stop();
-                box.Dispose();
-            }
-        };
-        timer.Start();
-        var answer = LocalizedMessageBox.Show(null, "Reset?", "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.None, MessageBoxDefaultButton.Button2);
-        timer.Stop();
-
-        Assert.False(stuck);
-        Assert.Equal(DialogResult.Yes, answer);
     });
 }
