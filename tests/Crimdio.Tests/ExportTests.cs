@@ -1,6 +1,7 @@
 using System.Text.Json;
 using NPOI.XSSF.UserModel;
 using Sylavo.Core;
+using Sylavo.Core.Models;
 
 namespace Crimdio.Tests;
 
@@ -41,5 +42,28 @@ public class ExportTests : IDisposable
         string md = Path.Combine(_dir, "r.md");
         ResultExportWriter.Write(md, ResultExportWriter.Format.Markdown, Headers, Rows);
         Assert.Contains("| b, c.txt | line<br>break |", File.ReadAllText(md));
+    }
+
+    // D10: "Collect rows" writes the hit rows, whole, under the file columns into a temporary
+    // sylavo_hits_*.xlsx that the cleaner later finds.
+    [Fact]
+    public void CollectedRowsGoToATemporaryWorkbook()
+    {
+        var rows = new List<HitRow> { new(Path.Combine(_dir, "costs.xlsx"), "Q1", 3, new[] { "budget", "=42" }) };
+        var modes = new ResultColumnModes.Options(false, false, false);
+        Assert.Equal(8, HitRowTableWriter.Measure(rows, true, modes, false).Cells);
+
+        string path = HitRowTableWriter.WriteXlsx(rows, null, true, null, modes: modes)!;
+        try
+        {
+            Assert.StartsWith("sylavo_hits_", Path.GetFileName(path));
+            using var stream = File.OpenRead(path);
+            var sheet = new XSSFWorkbook(stream).GetSheetAt(0);
+            var values = Enumerable.Range(0, 8).Select(c => sheet.GetRow(1).GetCell(c)?.ToString()).ToList();
+            Assert.Equal(new[] { "costs.xlsx", "Q1", "3" }, values.Skip(1).Take(3));
+            Assert.Equal(new[] { "budget", "'=42" }, values.Skip(6));
+            Assert.Equal("A", sheet.GetRow(0).GetCell(6).StringCellValue);
+        }
+        finally { File.Delete(path); }
     }
 }
