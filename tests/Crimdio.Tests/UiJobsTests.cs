@@ -15,9 +15,6 @@ public class UiJobsTests : IDisposable
         Directory.Delete(_root, true);
     }
 
-    private static IEnumerable<Control> All(Control parent)
-        => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
     private static T Field<T>(MainForm form, string name)
         => (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
 
