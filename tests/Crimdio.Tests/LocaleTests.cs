@@ -17,13 +17,13 @@ public class LocaleTests
     }
 
     // Every key the code looks up by literal (L, LocaleManager.Get, Msg.*, ColumnDef headers)
-    // is in the Japanese and the English table.
+    // is in every language's table.
     [Fact]
-    public void EveryLiteralKeyInTheCodeIsInJaAndEn()
+    public void EveryLiteralKeyInTheCodeIsInEveryTable()
     {
         var keys = LiteralKeys(SourceFolder());
         Assert.True(keys.Count > 300, "too few keys found: " + keys.Count);
-        foreach (var lang in new[] { AppLanguage.Japanese, AppLanguage.English })
+        foreach (var lang in LocaleManager.AllStrings.Keys)
         {
             var table = LocaleManager.AllStrings[lang];
             var missing = keys.Where(k => !table.ContainsKey(k)).OrderBy(k => k, StringComparer.Ordinal).ToList();
@@ -31,24 +31,26 @@ public class LocaleTests
         }
     }
 
-    // ja and en hold the same keys, and each pair uses the same {n} placeholders, so the
-    // string.Format at the call site works in both languages.
+    // Every table holds ja's keys with the same {n} placeholders, so the string.Format at the
+    // call site works in every language.
     [Fact]
-    public void JaAndEnAgreeOnKeysAndPlaceholders()
+    public void TablesAgreeWithJaOnKeysAndPlaceholders()
     {
         var ja = LocaleManager.AllStrings[AppLanguage.Japanese];
-        var en = LocaleManager.AllStrings[AppLanguage.English];
-        Assert.Equal(ja.Keys.OrderBy(k => k, StringComparer.Ordinal), en.Keys.OrderBy(k => k, StringComparer.Ordinal));
-        var differ = ja.Keys.Where(k => Placeholders(ja[k]) != Placeholders(en[k])).ToList();
-        Assert.True(differ.Count == 0, "placeholders differ: " + string.Join(", ", differ));
+        foreach (var table in LocaleManager.AllStrings.Values)
+        {
+            Assert.Equal(ja.Keys.OrderBy(k => k, StringComparer.Ordinal), table.Keys.OrderBy(k => k, StringComparer.Ordinal));
+            var differ = ja.Keys.Where(k => Placeholders(ja[k]) != Placeholders(table[k])).ToList();
+            Assert.True(differ.Count == 0, "placeholders differ: " + string.Join(", ", differ));
+        }
     }
 
     // The "and N more" and occurrence-count texts are parsed back out of hit labels in every
-    // language, so cell lists built in either UI language split into cell and place.
+    // language, so cell lists built in any UI language split into cell and place.
     [Fact]
-    public void CellListsWithMoreAndCountSplitInBothLanguages()
+    public void CellListsWithMoreAndCountSplitInEveryLanguage()
     {
-        foreach (var lang in new[] { AppLanguage.Japanese, AppLanguage.English })
+        foreach (var lang in LocaleManager.AllStrings.Keys)
         {
             string more = string.Format(LocaleManager.Get("CellRangeMore", lang), 3);
             string count = string.Format(LocaleManager.Get("LocOccurrences", lang), 2);
