@@ -186,6 +186,16 @@ public sealed class OcrTests : IDisposable
         Assert.Equal(OcrLanguage.Korean, OcrSettings.Languages(settings, AppLanguage.ChineseSimplified));
     }
 
+    // C13: the model files in ocr/ and the native libraries this build lays beside the exe make
+    // OCR available.
+    [Fact]
+    public void ModelFilesWithTheBuiltNativeLibrariesArePresent()
+    {
+        foreach (var model in OcrModels.All) Write(model.Name, [0]);
+
+        Assert.True(OcrModels.FilesPresent(_dir));
+    }
+
     // C13: without its model files the engine reports itself unavailable, so the search stops
     // the image stage once instead of failing every image.
     [Fact]

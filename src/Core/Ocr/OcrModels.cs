@@ -42,7 +42,8 @@ internal static class OcrModels
         { AppLog.Debug("OcrModels.FilesPresent", ex); return false; }
     }
 
-    public static IReadOnlyList<string> NativeLibraries { get; } = ["onnxruntime.dll", "libSkiaSharp.dll"];
+    public static IReadOnlyList<string> NativeLibraries { get; } = Environment.OSVersion.Platform == PlatformID.Win32NT
+        ? ["onnxruntime.dll", "libSkiaSharp.dll"] : ["libonnxruntime.so", "libSkiaSharp.so"];
 
     private static bool NativeLibraryExists(string fileName)
     {
