@@ -2,6 +2,7 @@
 // (accounts.google.com, oauth2.googleapis.com), on 127.0.0.1, for trying and testing Crimdio here.
 // Documents, spreadsheets and presentations are JSON files in a folder:
 //   <folder>/documents/<id>.json, <folder>/spreadsheets/<id>.json, <folder>/presentations/<id>.json
+// A file <folder>/forbidden/<id> (any content) marks that document forbidden: reading it answers 403 PERMISSION_DENIED.
 // Paths as Google's: GET v1/documents/{id}, v4/spreadsheets/{id}, v1/presentations/{id} (Bearer token
 // required), GET o/oauth2/v2/auth (consents at once and redirects with a code), POST token, POST revoke.
 #nullable disable
@@ -28,7 +29,7 @@ namespace GoogleApiStandIn
 
         private readonly string _folder;
         private readonly HttpListener _listener = new HttpListener();
-        // code / refresh token / access token -> granted scope
+        // code / refresh token -> granted scope; access token -> the refresh token it was minted from
         private readonly ConcurrentDictionary<string, string> _codes = new ConcurrentDictionary<string, string>();
         private readonly ConcurrentDictionary<string, string> _refreshTokens = new ConcurrentDictionary<string, string>();
         private readonly ConcurrentDictionary<string, string> _accessTokens = new ConcurrentDictionary<string, string>();
@@ -113,6 +114,11 @@ namespace GoogleApiStandIn
                 ApiError(res, 404, "NOT_FOUND", "Requested entity was not found.");
                 return;
             }
+            if (File.Exists(Path.Combine(Path.Combine(_folder, "forbidden"), id)))
+            {
+                ApiError(res, 403, "PERMISSION_DENIED", "The caller does not have permission");
+                return;
+            }
             Write(res, 200, File.ReadAllText(file, Encoding.UTF8));
         }
 
@@ -157,7 +163,7 @@ namespace GoogleApiStandIn
                     return;
             }
             string access = NewToken("access");
-            _accessTokens[access] = scope;
+            _accessTokens[access] = refresh ?? form["refresh_token"];
             Write(res, 200, "{\"access_token\":\"" + access + "\",\"expires_in\":3599,\"token_type\":\"Bearer\""
                 + ",\"scope\":\"" + Escape(scope) + "\""
                 + (refresh != null ? ",\"refresh_token\":\"" + refresh + "\"" : "") + "}");
@@ -173,6 +179,8 @@ namespace GoogleApiStandIn
                 Write(res, 400, "{\"error\":\"invalid_token\",\"error_description\":\"Token expired or revoked\"}");
                 return;
             }
+            foreach (string access in _accessTokens.Where(pair => pair.Value == token).Select(pair => pair.Key).ToList())
+                _accessTokens.TryRemove(access, out _);
             Write(res, 200, "{}");
         }
 

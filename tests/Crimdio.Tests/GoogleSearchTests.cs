@@ -5,6 +5,7 @@ using Google.Apis.Auth.OAuth2.Flows;
 using GoogleApiStandIn;
 using Sylavo.Core;
 using Sylavo.Core.Models;
+using Sylavo.UI;
 
 namespace Crimdio.Tests;
 
@@ -110,6 +111,27 @@ public sealed class GoogleSearchTests : IDisposable
         Assert.Equal(("Ask for review", 2, true), (hit.LineText, hit.Order, hit.OnHiddenSlide));
         Assert.Equal(LocaleManager.Get("LocNotes"), hit.Location);
         Assert.Equal(GoogleUrls.Slide("pres1", "p2"), hit.WebUrl);
+    }
+
+    [Fact]
+    public async Task ForbiddenDocumentIsAPermissionFailureOfItsAccount()
+    {
+        string file = Put("documents", "secret1", ".gdoc", "{\"body\":{\"content\":[]}}");
+        Directory.CreateDirectory(Path.Combine(_dir, "api", "forbidden"));
+        File.WriteAllText(Path.Combine(_dir, "api", "forbidden", "secret1"), "");
+        var credential = await SignInAsync();
+        using var worker = new SearchWorker(new SearchBackends
+        {
+            EnsureGoogleAccess = (account, ids, t) => Task.FromResult(new GoogleAuth.GoogleAccess(credential, new HashSet<string>(ids))),
+            ForgetGoogleFiles = (account, ids, t) => Task.CompletedTask,
+        });
+        List<GoogleFileFailure> failures = null;
+        worker.GoogleFilesFailed += f => failures = f;
+
+        await worker.StartAsync(new SearchOptions { Folder = _dir, Query = "review" });
+
+        var failure = Assert.Single(failures);
+        Assert.Equal((file, "GoogleErrPermission", "user@example.com"), (failure.FilePath, failure.ReasonKey, failure.Account.Email));
     }
 
     /// <summary>Keeps the API's JSON in the stand-in's folder and writes the Drive shortcut file for it.</summary>
