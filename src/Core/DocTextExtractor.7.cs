@@ -10,6 +10,9 @@ using UglyToad.PdfPig;
 using UglyToad.PdfPig.AcroForms;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Parser.Parts;
+using UglyToad.PdfPig.Tokens;
+using UglyToad.PdfPig.Util;
 
 namespace Sylavo.Core;
 
@@ -456,13 +459,18 @@ public static partial class DocTextExtractor
                 if (scope.Has(SearchContentKind.InvisibleText) && visible.Count < page.Letters.Count)
                     AddLines(lines, PdfText(page.Letters.Where(IsInvisibleLetter)), invisibleLoc, n,
                         anchorUnit: DocAnchorUnit.Page, kindOverride: SearchContentKind.InvisibleText);
-                if (scope.Has(SearchContentKind.Comments))
+                // Each annotation is read by itself, not through PdfPig's GetAnnotations, which throws on one
+                // without /Rect (LibreOffice's comment popups): an unreadable annotation costs only itself.
+                if (scope.Has(SearchContentKind.Comments)
+                    && page.Dictionary.TryGetOptionalTokenDirect(NameToken.Annots, pdf.Structure.TokenScanner, out ArrayToken annots))
                 {
                     int idx = 0;
-                    foreach (var annot in page.GetAnnotations())
+                    foreach (var item in annots.Data)
                     {
-                        if (annot.Type is UglyToad.PdfPig.Annotations.AnnotationType.Link) continue;
-                        AddLines(lines, annot.Content, commentLoc, n, false, true, idx++, DocPartKind.Body, -1, 0, 0,
+                        if (!DirectObjectFinder.TryGet(item, pdf.Structure.TokenScanner, out DictionaryToken annot)
+                            || annot.GetNameOrDefault(NameToken.Subtype) == NameToken.Link) continue;
+                        annot.TryGetOptionalStringDirect(NameToken.Contents, pdf.Structure.TokenScanner, out string? content);
+                        AddLines(lines, content, commentLoc, n, false, true, idx++, DocPartKind.Body, -1, 0, 0,
                             DocAnchorUnit.Page, domCapped: true);
                     }
                 }

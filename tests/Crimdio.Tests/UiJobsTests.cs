@@ -57,6 +57,28 @@ public class UiJobsTests : IDisposable
         Assert.True(AppSettings.Load().FirstRunGuideDone);
     });
 
+    // B5/F4: the width box ticked in Japanese is hidden in English, so it no longer applies there:
+    // a half-width query finds the full-width text.
+    [Fact]
+    public void HiddenWidthBoxDoesNotApply() => UiThread.Run(() =>
+    {
+        File.WriteAllText(Path.Combine(_root, "wide.csv"), "ＡＢＣ,1\n");
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
+        {
+            using var form = OpenMainForm(s => { s.Language = AppLanguage.Japanese; s.DistinguishWidth = true; });
+            Field<ToolStripMenuItem[]>(form, "_langItems").Single(i => Equals(i.Tag, AppLanguage.English)).PerformClick();
+            Field<BorderedComboBox>(form, "_queryBox").Text = "ABC";
+            Field<Button>(form, "_searchBtn").PerformClick();
+            var grid = Field<DataGridView>(form, "_grid");
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); grid.RowCount == 0 && DateTime.UtcNow < deadline; Thread.Sleep(20))
+                Application.DoEvents();
+            Assert.Equal(1, grid.RowCount);
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    });
+
     // D5/D6/D7: a right click on a result cell asks for the cell menu (copy, open, cell text).
     [Fact]
     public void RightClickOnAResultCellAsksForTheCellMenu() => UiThread.Run(() =>
