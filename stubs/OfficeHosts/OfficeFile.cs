@@ -1,6 +1,6 @@
 // Stand-in support for the Office host programs (Excel, Word, PowerPoint), which are not
-// served here: reads what the stand-ins need (sheet names, paragraph and shape texts) out of
-// the OOXML package that a stand-in "opens".
+// served here: reads what the stand-ins need (sheet names, paragraph, note and shape texts, names,
+// anchors) out of the OOXML package that a stand-in "opens".
 using System.IO.Compression;
 using System.Xml.Linq;
 
@@ -35,10 +35,21 @@ internal static class OfficeFile
         var doc = Part(filePath, relsPath);
         if (doc == null) return map;
         foreach (var r in doc.Root!.Elements(PkgRel + "Relationship"))
-        {
-            string target = (string?)r.Attribute("Target") ?? "";
-            map[(string?)r.Attribute("Id") ?? ""] = target.StartsWith("/") ? target.TrimStart('/') : folder + target;
-        }
+            map[(string?)r.Attribute("Id") ?? ""] = Resolve(folder, (string?)r.Attribute("Target") ?? "");
         return map;
     }
+
+    /// <summary>The parts that partPath points to by relationships whose type ends in "/" + type.</summary>
+    public static List<string> Related(string filePath, string partPath, string type)
+    {
+        string folder = partPath.Substring(0, partPath.LastIndexOf('/') + 1);
+        var doc = Part(filePath, folder + "_rels/" + partPath.Substring(folder.Length) + ".rels");
+        return (doc?.Root?.Elements(PkgRel + "Relationship") ?? [])
+            .Where(r => ((string?)r.Attribute("Type") ?? "").EndsWith("/" + type))
+            .Select(r => Resolve(folder, (string?)r.Attribute("Target") ?? "")).ToList();
+    }
+
+    /// <summary>A target ("../x.xml" or "/a/b.xml") as a path inside the package.</summary>
+    private static string Resolve(string folder, string target)
+        => Uri.UnescapeDataString(new Uri(new Uri("pkg://p/" + folder), target).AbsolutePath.TrimStart('/'));
 }

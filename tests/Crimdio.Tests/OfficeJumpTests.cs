@@ -1,6 +1,8 @@
 using System.IO.Compression;
 using System.Text;
+using NPOI.SS;
 using NPOI.SS.UserModel;
+using NPOI.SS.Util;
 using NPOI.XSSF.UserModel;
 using Sylavo.Core.Models;
 using Sylavo.Stubs.OfficeHosts;
@@ -44,6 +46,61 @@ public class OfficeJumpTests : IDisposable
         var excel = ExcelApplication.Current!;
         Assert.NotEqual("Secret", excel.SelectedSheet);
         Assert.Equal(-4137, excel.WindowState); // maximized as asked
+    }
+
+    // E2: a shape hit selects the matched characters in the shape's text.
+    [Fact]
+    public void ExcelShapeJumpSelectsTheMatchInTheShape()
+    {
+        Assert.Equal(ExcelJumpResult.Jumped, ExcelNavigator.OpenAtShape(MakeRichBook(), "Data", "Shape 1", "D6", false, new("Call about the plum order", 16, 4)));
+
+        Assert.Equal(("Shape 1", "plum"), (ExcelApplication.Current!.SelectedObject, ExcelApplication.Current.SelectedText));
+    }
+
+    // E2: a chart title hit selects the title of the chart the hit names.
+    [Fact]
+    public void ExcelChartJumpSelectsTheChartTitle()
+    {
+        Assert.Equal(ExcelJumpResult.Jumped, ExcelNavigator.OpenAtChartElement(MakeRichBook(), "Data", "Diagramm0", "", ChartElement.Title, -1, -1, "Plum sales"));
+
+        Assert.Equal("Diagramm0.ChartTitle", ExcelApplication.Current!.SelectedObject);
+    }
+
+    // E2: a defined-name hit selects the whole range the name refers to, not only its first cell.
+    [Fact]
+    public void ExcelDefinedNameJumpSelectsTheNamedRange()
+    {
+        Assert.Equal(ExcelJumpResult.Jumped, ExcelNavigator.OpenAtDefinedName(MakeRichBook(), "Data", "PlumCells", "A2"));
+
+        Assert.Equal(("Data", "A2:A3"), (ExcelApplication.Current!.SelectedSheet, ExcelApplication.Current.SelectedAddress));
+    }
+
+    // E2: a comment hit selects the cell and, the note being hidden, asks for comments to be shown.
+    [Fact]
+    public void ExcelCommentJumpSelectsTheCellAndSeesTheHiddenNote()
+    {
+        var outcome = ExcelNavigator.OpenAtComment(MakeRichBook(), "Data", "B3");
+
+        Assert.Equal(new ExcelJumpOutcome(ExcelJumpResult.Jumped, AppSettingRequest.ExcelComment), outcome);
+        Assert.Equal("B3", ExcelApplication.Current!.SelectedAddress);
+    }
+
+    // E2: a pivot field hit selects the field's label in the named pivot table.
+    [Fact]
+    public void ExcelPivotJumpSelectsTheField()
+    {
+        Assert.Equal(ExcelJumpResult.Jumped, ExcelNavigator.OpenAtPivot(MakeRichBook(), "Data", "PivotTable2", PivotElement.Field, "Fruit", "Fruit", "E12"));
+
+        Assert.Equal("PivotTable2: Fruit", ExcelApplication.Current!.SelectedObject);
+    }
+
+    // E2: a table hit on a column name selects that column's header cell.
+    [Fact]
+    public void ExcelTableJumpSelectsTheColumnHeader()
+    {
+        Assert.Equal(ExcelJumpResult.Jumped, ExcelNavigator.OpenAtTable(MakeRichBook(), "Data", "PlumTable", "Count", "A1"));
+
+        Assert.Equal("B1", ExcelApplication.Current!.SelectedAddress);
     }
 
     // E3: a body hit selects the match in Word at its column, not an earlier copy of the word.
@@ -102,6 +159,38 @@ public class OfficeJumpTests : IDisposable
         wb.CreateSheet("Data").CreateRow(2).CreateCell(1).SetCellValue("hit");
         wb.CreateSheet("Secret");
         wb.SetSheetHidden(1, SheetState.Hidden);
+        using var fs = File.Create(path);
+        wb.Write(fs);
+        return path;
+    }
+
+    /// <summary>A sheet with a text box, a titled chart, a defined name, a hidden note, a table and a pivot table.</summary>
+    private string MakeRichBook()
+    {
+        var path = Path.Combine(_dir, "rich.xlsx");
+        using var wb = new XSSFWorkbook();
+        var sheet = (XSSFSheet)wb.CreateSheet("Data");
+        for (int r = 0; r < 3; r++)
+        {
+            var row = sheet.CreateRow(r);
+            row.CreateCell(0).SetCellValue(r == 0 ? "Fruit" : "plum " + r);
+            row.CreateCell(1).SetCellValue(r == 0 ? "Count" : r.ToString());
+        }
+        var drawing = (XSSFDrawing)sheet.CreateDrawingPatriarch();
+        drawing.CreateTextbox(new XSSFClientAnchor(0, 0, 0, 0, 3, 5, 6, 8)).SetText(new XSSFRichTextString("Call about the plum order"));
+        drawing.CreateChart(new XSSFClientAnchor(0, 0, 0, 0, 8, 1, 14, 12)).SetTitle("Plum sales");
+        var name = wb.CreateName();
+        name.NameName = "PlumCells";
+        name.RefersToFormula = "Data!$A$2:$A$3";
+        var note = drawing.CreateCellComment(wb.GetCreationHelper().CreateClientAnchor());
+        note.String = new XSSFRichTextString("plum note");
+        sheet.GetRow(2).GetCell(1).CellComment = note;
+        var table = sheet.CreateTable();
+        table.Name = table.DisplayName = "PlumTable";
+        table.SetCellReferences(new AreaReference("A1:B3", SpreadsheetVersion.EXCEL2007));
+        table.CreateColumn("Fruit");
+        table.CreateColumn("Count");
+        sheet.CreatePivotTable(new AreaReference("A1:B3", SpreadsheetVersion.EXCEL2007), new CellReference("E12")).AddRowLabel(0);
         using var fs = File.Create(path);
         wb.Write(fs);
         return path;
