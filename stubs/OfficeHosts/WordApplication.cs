@@ -1,7 +1,9 @@
 // Stand-in for Microsoft Word's automation server ("Word.Application"), which is not served here.
-// Only the members WordNavigator calls to open a document and find and select text in its body;
-// the body is the paragraph text of word/document.xml, each paragraph ended by "\r" as in Word.
-// It keeps what was opened and selected (OpenedPath, SelectedText, SelectionStart) and shows nothing.
+// Only the members WordNavigator calls to open a document and find and select text in its body, a
+// comment's scope, a header or footer, a footnote or an endnote; each story is the paragraph text of
+// its part (word/document.xml, comments, headers, footers, notes), each paragraph ended by "\r" as
+// in Word. It keeps what was opened and selected (OpenedPath, SelectedStory, SelectedText,
+// SelectionStart) and shows nothing.
 using System.Collections;
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
@@ -28,12 +30,15 @@ public class WordApplication
     public WordDocuments Documents { get; }
     public WordDocument? ActiveDocument { get; internal set; }
     public WordSelection Selection { get; }
+    public WordWindow ActiveWindow { get; } = new();
     public bool Activated { get; private set; }
 
     public void Activate() => Activated = true;
 
     public string? OpenedPath { get; internal set; }
-    public string? SelectedText => ActiveDocument?.Slice(Selection.Start, Selection.End);
+    /// <summary>"Body", "Footnote 1", "Section 1 primary footer" and so on.</summary>
+    public string? SelectedStory => Selection.Story?.Name;
+    public string? SelectedText => Selection.Story?.Slice(Selection.Start, Selection.End);
     public int SelectionStart => Selection.Start;
 }
 
@@ -57,42 +62,36 @@ public class WordDocuments : IEnumerable
     public IEnumerator GetEnumerator() => _docs.GetEnumerator();
 }
 
-public class WordDocument
+/// <summary>One story's text (the body, a comment, a header or footer, a note); selecting in it records it.</summary>
+public class WordStory
 {
-    private readonly WordApplication _app;
-    private readonly List<(int Start, int End)> _paragraphs = [];
+    internal static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+    private readonly WordDocument? _doc;
 
-    internal WordDocument(WordApplication app, string fullName)
+    internal WordStory(WordDocument? doc, string name, XElement? part, Dictionary<(string, string), int>? marks = null)
     {
-        _app = app;
-        FullName = fullName;
-        XNamespace w = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
-        var body = OfficeFile.Part(fullName, "word/document.xml")?.Root?.Element(w + "body");
+        _doc = doc ?? (WordDocument)this; // the body is the document's own story
+        Name = name;
         var text = new System.Text.StringBuilder();
-        foreach (var p in body?.Descendants(w + "p") ?? [])
+        foreach (var p in part?.Descendants(W + "p") ?? [])
         {
             int start = text.Length;
             foreach (var e in p.Descendants())
             {
-                if (e.Name == w + "t") text.Append(e.Value);
-                else if (e.Name == w + "tab") text.Append('\t');
+                if (e.Name == W + "t") text.Append(e.Value);
+                else if (e.Name == W + "tab") text.Append('\t');
+                else if (marks != null && (string?)e.Attribute(W + "id") is { } id) marks[(e.Name.LocalName, id)] = text.Length;
             }
             text.Append('\r');
-            _paragraphs.Add((start, text.Length));
+            ParagraphRanges.Add((start, text.Length));
         }
         Text = text.ToString();
-        Paragraphs = new WordParagraphs(this, _paragraphs);
     }
 
-    public string FullName { get; }
+    public string Name { get; }
     internal string Text { get; }
-    public WordParagraphs Paragraphs { get; }
-
-    public WordRange Content => new(this, 0, Text.Length);
-
-    public WordRange Range(int start, int end) => new(this, start, end);
-
-    public void Activate() => _app.ActiveDocument = this;
+    internal List<(int Start, int End)> ParagraphRanges { get; } = [];
+    internal WordRange Whole => new(this, 0, Text.Length);
 
     internal string Slice(int start, int end)
     {
@@ -103,17 +102,164 @@ public class WordDocument
 
     internal void Select(int start, int end)
     {
-        _app.ActiveDocument = this;
-        _app.Selection.Start = start;
-        _app.Selection.End = end;
+        _doc!.App.ActiveDocument = _doc;
+        _doc.App.Selection.Story = this;
+        _doc.App.Selection.Start = start;
+        _doc.App.Selection.End = end;
     }
+}
+
+public class WordDocument : WordStory
+{
+    private static readonly string[] HeaderFooterTypes = ["default", "first", "even"];
+
+    internal WordDocument(WordApplication app, string fullName) : this(app, fullName, [],
+        OfficeFile.Part(fullName, "word/document.xml")?.Root?.Element(W + "body"))
+    { }
+
+    private WordDocument(WordApplication app, string fullName, Dictionary<(string, string), int> marks, XElement? body)
+        : base(null, "Body", body, marks)
+    {
+        App = app;
+        FullName = fullName;
+        Paragraphs = new WordParagraphs(this, ParagraphRanges);
+        var rels = OfficeFile.Rels(fullName, "word/", "word/_rels/document.xml.rels");
+
+        // Comments in word/comments.xml order, their scope between the body's range marks.
+        var comments = new List<WordComment>();
+        foreach (var c in OfficeFile.Part(fullName, "word/comments.xml")?.Root?.Elements(W + "comment") ?? [])
+        {
+            string id = (string?)c.Attribute(W + "id") ?? "";
+            int start = marks.TryGetValue(("commentRangeStart", id), out int s) ? s : marks.TryGetValue(("commentReference", id), out s) ? s : 0;
+            int end = marks.TryGetValue(("commentRangeEnd", id), out int e) ? e : start;
+            comments.Add(new WordComment(new WordStory(this, "Comment " + (comments.Count + 1), c), (string?)c.Attribute(W + "author") ?? "",
+                new WordRange(this, start, end), new WordRange(this, end, end)));
+        }
+        Comments = new WordCollection<WordComment>(comments);
+
+        // Notes in the order of their references in the body, as Word numbers them.
+        WordCollection<WordNote> Notes(string kind, string part)
+        {
+            var byId = OfficeFile.Part(fullName, part)?.Root?.Elements(W + kind).ToDictionary(n => (string?)n.Attribute(W + "id") ?? "") ?? [];
+            var order = body?.Descendants(W + kind + "Reference").Select(r => (string?)r.Attribute(W + "id") ?? "").Distinct() ?? [];
+            return new WordCollection<WordNote>(order.Where(byId.ContainsKey)
+                .Select((id, i) => new WordNote(new WordStory(this, char.ToUpperInvariant(kind[0]) + kind.Substring(1) + " " + (i + 1), byId[id]))).ToList());
+        }
+        Footnotes = Notes("footnote", "word/footnotes.xml");
+        Endnotes = Notes("endnote", "word/endnotes.xml");
+
+        // One section per w:sectPr, each with its header and footer references by type.
+        var sections = new List<WordSection>();
+        foreach (var sect in body?.Descendants(W + "sectPr") ?? [])
+        {
+            int n = sections.Count + 1;
+            WordHeadersFooters Parts(string kind) => new(HeaderFooterTypes.Select(t =>
+            {
+                string? rid = (string?)sect.Elements(W + kind + "Reference").FirstOrDefault(r => (string?)r.Attribute(W + "type") == t)?.Attribute(OfficeFile.Rel + "id");
+                bool exists = rid != null && rels.ContainsKey(rid);
+                return new WordHeaderFooter(new WordStory(this, $"Section {n} {t} {kind}", exists ? OfficeFile.Part(fullName, rels[rid!])?.Root : null), exists);
+            }).ToList());
+            sections.Add(new WordSection(Parts("header"), Parts("footer")));
+        }
+        Sections = new WordCollection<WordSection>(sections);
+    }
+
+    internal WordApplication App { get; }
+    public string FullName { get; }
+    public WordParagraphs Paragraphs { get; }
+    public WordCollection<WordComment> Comments { get; }
+    public WordCollection<WordNote> Footnotes { get; }
+    public WordCollection<WordNote> Endnotes { get; }
+    public WordCollection<WordSection> Sections { get; }
+
+    public WordRange Content => new(this, 0, Text.Length);
+
+    public WordRange Range(int start, int end) => new(this, start, end);
+
+    public void Activate() => App.ActiveDocument = this;
+}
+
+/// <summary>A 1-based collection, indexed as coll[n] and enumerable.</summary>
+public class WordCollection<T> : IEnumerable
+{
+    private readonly List<T> _items;
+    internal WordCollection(List<T> items) => _items = items;
+
+    public int Count => _items.Count;
+
+    public T this[int index] => index >= 1 && index <= _items.Count
+        ? _items[index - 1]
+        : throw new COMException("The requested member of the collection does not exist.", unchecked((int)0x800A1745));
+
+    public IEnumerator GetEnumerator() => _items.GetEnumerator();
+}
+
+public class WordComment
+{
+    internal WordComment(WordStory text, string author, WordRange scope, WordRange reference)
+    {
+        Range = text.Whole;
+        Author = author;
+        Scope = scope;
+        Reference = reference;
+    }
+
+    public WordRange Range { get; }
+    public string Author { get; }
+    /// <summary>The commented body text.</summary>
+    public WordRange Scope { get; }
+    public WordRange Reference { get; }
+}
+
+public class WordNote
+{
+    internal WordNote(WordStory story) => Range = story.Whole;
+    public WordRange Range { get; }
+}
+
+public class WordSection
+{
+    internal WordSection(WordHeadersFooters headers, WordHeadersFooters footers) { Headers = headers; Footers = footers; }
+    public WordHeadersFooters Headers { get; }
+    public WordHeadersFooters Footers { get; }
+}
+
+/// <summary>Indexed by wdHeaderFooterPrimary (1), FirstPage (2) and EvenPages (3).</summary>
+public class WordHeadersFooters
+{
+    private readonly List<WordHeaderFooter> _items;
+    internal WordHeadersFooters(List<WordHeaderFooter> items) => _items = items;
+
+    public WordHeaderFooter this[int index] => index >= 1 && index <= _items.Count
+        ? _items[index - 1]
+        : throw new COMException("The requested member of the collection does not exist.", unchecked((int)0x800A1745));
+}
+
+public class WordHeaderFooter
+{
+    private readonly WordStory _story;
+    internal WordHeaderFooter(WordStory story, bool exists) { _story = story; Exists = exists; }
+
+    public bool Exists { get; }
+    public WordRange Range => _story.Whole;
+}
+
+public class WordWindow
+{
+    public WordView View { get; } = new();
+}
+
+public class WordView
+{
+    /// <summary>wdPrintView is 3.</summary>
+    public int Type { get; set; } = 3;
 }
 
 public class WordParagraphs : IEnumerable
 {
-    private readonly WordDocument _doc;
+    private readonly WordStory _doc;
     private readonly List<(int Start, int End)> _items;
-    internal WordParagraphs(WordDocument doc, List<(int Start, int End)> items) { _doc = doc; _items = items; }
+    internal WordParagraphs(WordStory doc, List<(int Start, int End)> items) { _doc = doc; _items = items; }
 
     public int Count => _items.Count;
 
@@ -135,9 +281,9 @@ public class WordParagraph
 
 public class WordRange
 {
-    private readonly WordDocument _doc;
+    private readonly WordStory _doc;
 
-    internal WordRange(WordDocument doc, int start, int end)
+    internal WordRange(WordStory doc, int start, int end)
     {
         _doc = doc;
         Start = start;
@@ -163,6 +309,7 @@ public class WordSelection
 
     public int Start { get; internal set; }
     public int End { get; internal set; }
+    internal WordStory? Story { get; set; }
     public string Text => _app.SelectedText ?? string.Empty;
     public WordFind Find { get; }
 }

@@ -119,6 +119,33 @@ public class OfficeJumpTests : IDisposable
         Assert.Equal("brown bread\r".Length + 22, word.SelectionStart);
     }
 
+    // E3: a comment hit selects the body text the comment is on.
+    [Fact]
+    public void WordCommentJumpSelectsTheCommentedText()
+    {
+        Assert.True(WordNavigator.OpenAtComment(MakeRichDocx(), 0, "check the plum").Opened);
+
+        Assert.Equal(("Body", "plum pie"), (WordApplication.Current!.SelectedStory, WordApplication.Current.SelectedText));
+    }
+
+    // E3: a header hit selects the match in the section's header, not a copy of it in the body.
+    [Fact]
+    public void WordHeaderJumpSelectsTheMatchInTheHeader()
+    {
+        Assert.True(WordNavigator.OpenAtPart(MakeRichDocx(), DocPartKind.Header, -1, new MatchSpot("Plum pie menu", 1, 4)).Opened);
+
+        Assert.Equal(("Section 1 default header", "Plum"), (WordApplication.Current!.SelectedStory, WordApplication.Current.SelectedText));
+    }
+
+    // E3: a footnote hit selects the match in the note its reference numbers.
+    [Fact]
+    public void WordFootnoteJumpSelectsTheMatchInTheNote()
+    {
+        Assert.True(WordNavigator.OpenAtPart(MakeRichDocx(), DocPartKind.Footnote, 0, new MatchSpot("\tA plum from the garden", 4, 4)).Opened);
+
+        Assert.Equal(("Footnote 1", "plum"), (WordApplication.Current!.SelectedStory, WordApplication.Current.SelectedText));
+    }
+
     // E4: a slide hit goes to the slide and selects the matched characters in the shape.
     [Fact]
     public void PowerPointShapeJumpSelectsTheTextOnItsSlide()
@@ -202,6 +229,22 @@ public class OfficeJumpTests : IDisposable
         return MakeZip("doc.docx",
             ("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>"),
             ("word/document.xml", $"<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>{body}</w:body></w:document>"));
+    }
+
+    /// <summary>A body with a commented "plum pie" and a footnote reference, a header and the footnote.</summary>
+    private string MakeRichDocx()
+    {
+        const string w = "xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"";
+        return MakeZip("rich.docx",
+            ("word/document.xml", $"<w:document {w}><w:body><w:p><w:r><w:t xml:space=\"preserve\">Bake a plum tart, then a </w:t></w:r><w:commentRangeStart w:id=\"0\"/>"
+                + "<w:r><w:t>plum pie</w:t></w:r><w:commentRangeEnd w:id=\"0\"/><w:r><w:footnoteReference w:id=\"1\"/></w:r></w:p>"
+                + "<w:sectPr><w:headerReference w:type=\"default\" r:id=\"rH\"/></w:sectPr></w:body></w:document>"),
+            ("word/_rels/document.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rH\" "
+                + "Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/header\" Target=\"header1.xml\"/></Relationships>"),
+            ("word/header1.xml", $"<w:hdr {w}><w:p><w:r><w:t>Plum pie menu</w:t></w:r></w:p></w:hdr>"),
+            ("word/comments.xml", $"<w:comments {w}><w:comment w:id=\"0\" w:author=\"Ann\"><w:p><w:r><w:t>check the plum</w:t></w:r></w:p></w:comment></w:comments>"),
+            ("word/footnotes.xml", $"<w:footnotes {w}><w:footnote w:type=\"separator\" w:id=\"0\"><w:p><w:r><w:separator/></w:r></w:p></w:footnote>"
+                + "<w:footnote w:id=\"1\"><w:p><w:r><w:footnoteRef/></w:r><w:r><w:tab/><w:t>A plum from the garden</w:t></w:r></w:p></w:footnote></w:footnotes>"));
     }
 
     private string MakePptx(params (string Name, string Text)[] slides)
