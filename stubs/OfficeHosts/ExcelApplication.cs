@@ -33,6 +33,7 @@ public class ExcelApplication
     public ExcelWorkbook? ActiveWorkbook { get; internal set; }
     public ExcelWindow ActiveWindow { get; } = new();
 
+    /// <summary>The book opened or brought up last.</summary>
     public string? OpenedPath { get; internal set; }
     public string? SelectedSheet { get; internal set; }
     public string? SelectedAddress { get; internal set; }
@@ -104,7 +105,11 @@ public class ExcelWorkbook
     public ExcelWorksheet? ActiveSheet => _app.ActiveWorkbook == this ? _activeSheet ?? _sheets.FirstOrDefault() : _sheets.FirstOrDefault();
     internal ExcelWorksheet? _activeSheet;
 
-    public void Activate() => _app.ActiveWorkbook = this;
+    public void Activate()
+    {
+        _app.ActiveWorkbook = this;
+        _app.OpenedPath = FullName;
+    }
 }
 
 public class ExcelSheets : IEnumerable

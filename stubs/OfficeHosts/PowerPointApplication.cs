@@ -1,8 +1,8 @@
 // Stand-in for Microsoft PowerPoint's automation server ("PowerPoint.Application"), which is not
 // served here. Only the members PowerPointNavigator calls to open a presentation, go to a slide
-// and select a shape, a picture or characters in a shape's text; slides and shapes come from the
-// .pptx (text boxes and pictures). It keeps what was opened and selected (OpenedPath,
-// CurrentSlide, SelectedShape, SelectedText) and shows nothing.
+// and select a shape, a picture or characters in a shape's text, on the slide or its notes page;
+// slides, notes pages and shapes come from the .pptx (text boxes and pictures). It keeps what was
+// opened and selected (OpenedPath, CurrentSlide, SelectedShape, SelectedText) and shows nothing.
 using System.Collections;
 using System.Runtime.InteropServices;
 using System.Xml.Linq;
@@ -30,6 +30,7 @@ public class PowerPointApplication
 
     public void Activate() { }
 
+    /// <summary>The presentation opened or brought up last.</summary>
     public string? OpenedPath { get; internal set; }
     public int CurrentSlide { get; internal set; }
     public string? SelectedShape { get; internal set; }
@@ -70,13 +71,14 @@ public class PptPresentation
         {
             string rid = (string?)id.Attribute(OfficeFile.Rel + "id") ?? "";
             if (rels.TryGetValue(rid, out var part))
-                slides.Add(new PptSlide(app, slides.Count + 1, OfficeFile.Part(fullName, part)));
+                slides.Add(new PptSlide(app, slides.Count + 1, OfficeFile.Part(fullName, part),
+                    OfficeFile.Related(fullName, part, "notesSlide").Select(n => OfficeFile.Part(fullName, n)).FirstOrDefault()));
         }
         Slides = new PptCollection<PptSlide>(slides);
         var windows = new List<PptWindow>();
         if (withWindow)
         {
-            var win = new PptWindow(app);
+            var win = new PptWindow(app, fullName);
             windows.Add(win);
             app.ActiveWindow = win;
         }
@@ -106,13 +108,18 @@ public class PptCollection<T> : IEnumerable
 public class PptWindow
 {
     private readonly PowerPointApplication _app;
-    internal PptWindow(PowerPointApplication app) { _app = app; View = new PptView(app); }
+    private readonly string _path;
+    internal PptWindow(PowerPointApplication app, string path) { _app = app; _path = path; View = new PptView(app); }
 
     /// <summary>ppViewNormal.</summary>
     public int ViewType { get; set; } = 9;
     public PptView View { get; }
 
-    public void Activate() => _app.ActiveWindow = this;
+    public void Activate()
+    {
+        _app.ActiveWindow = this;
+        _app.OpenedPath = _path;
+    }
 }
 
 public class PptView
@@ -131,8 +138,11 @@ public class PptView
 
 public class PptSlide
 {
-    internal PptSlide(PowerPointApplication app, int index, XDocument? xml)
+    private readonly Lazy<PptSlide> _notesPage;
+
+    internal PptSlide(PowerPointApplication app, int index, XDocument? xml, XDocument? notes = null)
     {
+        _notesPage = new(() => new PptSlide(app, index, notes));
         SlideIndex = index;
         XNamespace p = "http://schemas.openxmlformats.org/presentationml/2006/main";
         XNamespace a = "http://schemas.openxmlformats.org/drawingml/2006/main";
@@ -153,6 +163,8 @@ public class PptSlide
 
     public int SlideIndex { get; }
     public PptCollection<PptShape> Shapes { get; }
+    /// <summary>The slide's notes page; its shapes are selected while the slide is the current one.</summary>
+    public PptSlide NotesPage => _notesPage.Value;
 }
 
 public class PptShape

@@ -35,6 +35,7 @@ public class WordApplication
 
     public void Activate() => Activated = true;
 
+    /// <summary>The document opened or brought up last.</summary>
     public string? OpenedPath { get; internal set; }
     /// <summary>"Body", "Footnote 1", "Section 1 primary footer" and so on.</summary>
     public string? SelectedStory => Selection.Story?.Name;
@@ -176,7 +177,11 @@ public class WordDocument : WordStory
 
     public WordRange Range(int start, int end) => new(this, start, end);
 
-    public void Activate() => App.ActiveDocument = this;
+    public void Activate()
+    {
+        App.ActiveDocument = this;
+        App.OpenedPath = FullName;
+    }
 }
 
 /// <summary>A 1-based collection, indexed as coll[n] and enumerable.</summary>

@@ -162,6 +162,18 @@ public class OfficeJumpTests : IDisposable
         Assert.Equal("results", ppt.SelectedText);
     }
 
+    // E4: a notes hit selects the match in the slide's notes, not the slide's own copy of the word.
+    [Fact]
+    public void PowerPointNotesJumpSelectsTheTextInTheNotes()
+    {
+        var path = MakePptx("Say the results in detail", ("Title 1", "Agenda"), ("Body 2", "Quarterly results are up"));
+
+        Assert.True(PowerPointNavigator.OpenAtNotes(path, 2, new MatchSpot("Say the results in detail", 9, 7)).Opened);
+
+        var ppt = PowerPointApplication.Current!;
+        Assert.Equal(("Notes Placeholder 2", "results"), (ppt.SelectedShape, ppt.SelectedText));
+    }
+
     // E4: in a view where shapes cannot be selected (slide sorter) only the slide is shown and
     // the form is asked to tell the user about the normal view.
     [Fact]
@@ -247,7 +259,10 @@ public class OfficeJumpTests : IDisposable
                 + "<w:footnote w:id=\"1\"><w:p><w:r><w:footnoteRef/></w:r><w:r><w:tab/><w:t>A plum from the garden</w:t></w:r></w:p></w:footnote></w:footnotes>"));
     }
 
-    private string MakePptx(params (string Name, string Text)[] slides)
+    private string MakePptx(params (string Name, string Text)[] slides) => MakePptx(null, slides);
+
+    /// <summary>lastSlideNotes, when given, is the text of the last slide's notes page.</summary>
+    private string MakePptx(string? lastSlideNotes, params (string Name, string Text)[] slides)
     {
         const string p = "http://schemas.openxmlformats.org/presentationml/2006/main";
         const string a = "http://schemas.openxmlformats.org/drawingml/2006/main";
@@ -262,6 +277,13 @@ public class OfficeJumpTests : IDisposable
         for (int i = 0; i < slides.Length; i++)
             parts.Add(($"ppt/slides/slide{i + 1}.xml", $"<p:sld xmlns:p=\"{p}\" xmlns:a=\"{a}\"><p:cSld><p:spTree><p:sp><p:nvSpPr><p:cNvPr id=\"2\" name=\"{slides[i].Name}\"/></p:nvSpPr>"
                 + $"<p:txBody><a:p><a:r><a:t>{slides[i].Text}</a:t></a:r></a:p></p:txBody></p:sp></p:spTree></p:cSld></p:sld>"));
+        if (lastSlideNotes != null)
+        {
+            parts.Add(($"ppt/slides/_rels/slide{slides.Length}.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
+                + $"<Relationship Id=\"rId1\" Type=\"{r}/notesSlide\" Target=\"../notesSlides/notesSlide1.xml\"/></Relationships>"));
+            parts.Add(("ppt/notesSlides/notesSlide1.xml", $"<p:notes xmlns:p=\"{p}\" xmlns:a=\"{a}\"><p:cSld><p:spTree><p:sp><p:nvSpPr><p:cNvPr id=\"3\" name=\"Notes Placeholder 2\"/></p:nvSpPr>"
+                + $"<p:txBody><a:p><a:r><a:t>{lastSlideNotes}</a:t></a:r></a:p></p:txBody></p:sp></p:spTree></p:cSld></p:notes>"));
+        }
         return MakeZip("deck.pptx", [.. parts]);
     }
 
