@@ -312,10 +312,11 @@ def matched_of(req):
 
 
 def in_document(doc, req):
-    # The line is found whole (body, headers, footers, notes) and the match selected inside it;
-    # else the matched text alone.
+    # The line is found whole (body, headers, footers, notes) and the match selected inside it; else
+    # without its leading tabs (Writer drops the one after a .docx note's reference); else the matched text alone.
     matched, offset = matched_of(req)
-    for needle, skip in ((req["line"], offset), (matched, 0)):
+    line = req["line"].lstrip("\t")
+    for needle, skip in ((req["line"], offset), (line, offset - len(req["line"]) + len(line)), (matched, 0)):
         if not needle:
             continue
         desc = doc.createSearchDescriptor()
