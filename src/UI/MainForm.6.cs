@@ -396,7 +396,7 @@ namespace Sylavo.UI
                     // applies.
                     var col = g.Columns[names[i]];
                     if (col != null)
-                        col.DisplayIndex = i;
+                        ResultGrid.MoveColumn(col, i);
                 }
             }
             finally

@@ -64,6 +64,8 @@ public sealed class ResultGrid : DataGridView
                 // Presses on the divider zone belong to column resizing.
                 int edge = UiLayout.Px(5);
                 bool onDivider = x < edge || x > cell.Width - edge;
+                // Mono raises a header click for a press on the divider too; .NET does not.
+                _suppressHeaderClick = onDivider;
                 if (!onDivider && !(DragExcluded?.Invoke(hit.ColumnIndex, x) ?? false))
                 {
                     _dragColumn = hit.ColumnIndex;
@@ -102,7 +104,7 @@ public sealed class ResultGrid : DataGridView
             EndDrag();
             // The release after a drag is not a header click (no sort menu).
             _suppressHeaderClick = true;
-            if (newPos is { } pos) column.DisplayIndex = pos;
+            if (newPos is { } pos) MoveColumn(column, pos);
         }
         else if (e.Button == MouseButtons.Left)
         {
@@ -111,13 +113,47 @@ public sealed class ResultGrid : DataGridView
         base.OnMouseUp(e);
     }
 
-    // Mono's grid never raises CellContextMenuStripNeeded; there a right click asks for the cell menu itself.
-    private static readonly bool RuntimeRaisesCellMenu = Type.GetType("Mono.Runtime") == null;
+    // Mono's grid never raises CellContextMenuStripNeeded or ColumnDividerDoubleClick; there a right click
+    // asks for the cell menu and a double click on a header divider raises the divider event itself.
+    private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
+    /// <summary>
+    /// Moves <paramref name="column"/> to <paramref name="displayIndex"/> and shifts the others, as .NET
+    /// does for one DisplayIndex. Mono stores the number, re-sorts all columns and keeps the older column
+    /// first on a tie, so the columns from that place on go past the last one in turn.
+    /// </summary>
+    public static void MoveColumn(DataGridViewColumn column, int displayIndex)
+    {
+        var columns = column.DataGridView!.Columns;
+        var order = columns.Cast<DataGridViewColumn>().Where(c => c != column).OrderBy(c => c.DisplayIndex).ToList();
+        order.Insert(displayIndex, column);
+        for (int i = displayIndex; i < order.Count; i++)
+            order[i].DisplayIndex = OnMono ? columns.Count + i : columns.Count - 1;
+        // Mono repaints only the headers after a DisplayIndex change.
+        column.DataGridView.Invalidate();
+    }
+
+    protected override void OnMouseDoubleClick(MouseEventArgs e)
+    {
+        base.OnMouseDoubleClick(e);
+        if (!OnMono || e.Button != MouseButtons.Left) return;
+        var hit = HitTest(e.X, e.Y);
+        if (hit.Type != DataGridViewHitTestType.ColumnHeader || hit.ColumnIndex < 0) return;
+        var cell = GetColumnDisplayRectangle(hit.ColumnIndex, false);
+        // As for a press (OnMouseDown), the divider zone reaches into the columns on both sides.
+        int edge = UiLayout.Px(5);
+        int displayIndex = Columns[hit.ColumnIndex].DisplayIndex;
+        var column = e.X - cell.Left < edge
+            ? Columns.Cast<DataGridViewColumn>().Where(c => c.Visible && c.DisplayIndex < displayIndex).OrderBy(c => c.DisplayIndex).LastOrDefault()
+            : e.X > cell.Right - edge ? Columns[hit.ColumnIndex] : null;
+        if (column != null)
+            OnColumnDividerDoubleClick(new DataGridViewColumnDividerDoubleClickEventArgs(column.Index, new HandledMouseEventArgs(e.Button, e.Clicks, e.X, e.Y, e.Delta)));
+    }
 
     protected override void OnCellMouseClick(DataGridViewCellMouseEventArgs e)
     {
         base.OnCellMouseClick(e);
-        if (RuntimeRaisesCellMenu || e.Button != MouseButtons.Right || e.RowIndex < 0 || e.ColumnIndex < 0) return;
+        if (!OnMono || e.Button != MouseButtons.Right || e.RowIndex < 0 || e.ColumnIndex < 0) return;
         if (!VirtualMode && DataSource == null) return;
         var args = new DataGridViewCellContextMenuStripNeededEventArgs(e.ColumnIndex, e.RowIndex);
         OnCellContextMenuStripNeeded(args);
@@ -140,7 +176,8 @@ public sealed class ResultGrid : DataGridView
 
     protected override void OnColumnHeaderMouseClick(DataGridViewCellMouseEventArgs e)
     {
-        if (_suppressHeaderClick)
+        // Mono raises the click of a drop before OnMouseUp, while the drag still runs.
+        if (_suppressHeaderClick || _dragging)
         {
             _suppressHeaderClick = false;
             return;

@@ -69,6 +69,17 @@ public class UiJobsTests : IDisposable
         Assert.Equal(Type.GetType("Mono.Runtime") != null ? 1 : 0, asked);
     });
 
+    // D4: every result grid shows its saved column order, or ColumnOrder's default when none is saved.
+    [Fact]
+    public void ResultGridsShowTheSavedOrDefaultColumnOrder() => UiThread.Run(() =>
+    {
+        string[] doc = ["DText", "DFolder", "DFile", "DExt", "DCreated", "DModified", "DPage", "DLoc"];
+        using var form = OpenMainForm(s => { s.ResultColumnOrder.Clear(); s.SetResultColumnOrder("doc", doc); });
+        foreach (var (grid, key) in new[] { ("_grid", "table"), ("_textGrid", "text"), ("_docGrid", "doc"), ("_imageGrid", "image"), ("_nameGrid", "name"), ("_scanGrid", "scan"), ("_allGrid", "all") })
+            Assert.Equal(key == "doc" ? doc : ColumnOrder.Default(key),
+                Field<DataGridView>(form, grid).Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex).Select(c => c.Name));
+    });
+
     // D3: every theme draws the sort arrow of a sorted column in a visible colour.
     [Fact]
     public void EveryThemeHasVisibleSortArrows() => UiThread.Run(() =>
