@@ -306,7 +306,11 @@ public static partial class ExcelSearcher
                 {
                     var title = ChartTitleText(chart.GetCTChart()?.title);
                     if (!ctx.Hit(title)) continue;
-                    var frame = chart.GetGraphicFrame();
+                    // A chart read from a file has no frame of its own; find its frame by the chart's relationship id.
+                    var relId = "\"" + drawing.GetRelationId(chart) + "\"";
+                    var frame = chart.GetGraphicFrame() ?? drawing.GetShapes().OfType<XSSFGraphicFrame>().FirstOrDefault(f =>
+                        drawing.GetCTDrawing().CellAnchors.Any(x => x.graphicFrame?.nvGraphicFramePr?.cNvPr?.id == f.ID
+                            && x.graphicFrame.graphic?.graphicData?.Any?.Any(e => e.Contains(relId)) == true));
                     var nav = frame?.GetAnchor() is XSSFClientAnchor a ? CellReference(a.Row1, a.Col1) : string.Empty;
                     ctx.Emit(new SearchResult(ctx.FilePath, sheetName, RangeMarker(nav, "CellChart"), title, HitKind.Chart, nav,
                         ShapeName: frame?.Name ?? string.Empty, HiddenSheet: hiddenSheet, ChartElement: ChartElement.Title));

@@ -4,6 +4,7 @@ using NPOI.SS;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
 using NPOI.XSSF.UserModel;
+using Sylavo.Core;
 using Sylavo.Core.Models;
 using Sylavo.Stubs.OfficeHosts;
 using Sylavo.UI;
@@ -57,11 +58,16 @@ public class OfficeJumpTests : IDisposable
         Assert.Equal(("Shape 1", "plum"), (ExcelApplication.Current!.SelectedObject, ExcelApplication.Current.SelectedText));
     }
 
-    // E2: a chart title hit selects the title of the chart the hit names.
+    // E2: a chart title hit found by the search selects the title of the chart the hit names, passed as MainForm passes it.
     [Fact]
     public void ExcelChartJumpSelectsTheChartTitle()
     {
-        Assert.Equal(ExcelJumpResult.Jumped, ExcelNavigator.OpenAtChartElement(MakeRichBook(), "Data", "Diagramm0", "", ChartElement.Title, -1, -1, "Plum sales"));
+        var hits = new List<SearchResult>();
+        ExcelSearcher.SearchFile(MakeRichBook(), "plum sales", false, false, true, false, SearchScope.FromGroups(true, true, true, true, true, true, Array.Empty<string>()),
+            hits.Add, _ => { }, (_, _) => { }, CancellationToken.None, false, null);
+        var r = Assert.Single(hits, h => h.Kind == HitKind.Chart);
+
+        Assert.Equal(ExcelJumpResult.Jumped, ExcelNavigator.OpenAtChartElement(r.FilePath, r.SheetName, r.ShapeName, r.NavCell, r.ChartElement, r.ChartSeriesIndex, r.ChartPointIndex, r.CellValue));
 
         Assert.Equal("Diagramm0.ChartTitle", ExcelApplication.Current!.SelectedObject);
     }
