@@ -632,9 +632,11 @@ namespace Sylavo.UI
                     continue; // 右クリックメニューを使えない版ではカードを置かない
                 }
                 card.Left = UiLayout.FormMargin;
-                card.Top = y;
+                // y counts from the top of the content; the body may be scrolled, and
+                // AutoScrollPosition (zero or negative) turns it into view coordinates.
+                card.Top = y + _body.AutoScrollPosition.Y;
                 card.Width = CardWidth;
-                y = card.Bottom + UiLayout.CardGap;
+                y += card.Height + UiLayout.CardGap;
             }
 
             // The total content height is the last card's bottom plus one margin, with the final
