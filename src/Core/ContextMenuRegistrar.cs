@@ -54,7 +54,8 @@ public static class ContextMenuRegistrar
     /// <summary>現在のプロセスから登録に使う実行ファイルを求める（取れなければ null）</summary>
     public static string? CurrentCommandExe(bool storePackaged)
     {
-        var processPath = Environment.ProcessPath;
+        // The program's own exe: under Mono the process is the runtime, not Crimdio.exe.
+        var processPath = typeof(ContextMenuRegistrar).Assembly.Location;
         // A Store build builds its path from LocalApplicationData, so a missing process path
         // matters only outside Store builds.
         if (!storePackaged && string.IsNullOrEmpty(processPath)) return null;
@@ -81,9 +82,9 @@ public static class ContextMenuRegistrar
     {
         try
         {
-            // The icon comes from the running process, while the command may point to a different
+            // The icon comes from the program's own exe, while the command may point to a different
             // executable, such as the Store alias.
-            foreach (var entry in BuildEntries(settings, displayName, commandExe, Environment.ProcessPath))
+            foreach (var entry in BuildEntries(settings, displayName, commandExe, typeof(ContextMenuRegistrar).Assembly.Location))
             {
                 // CreateSubKey opens the key if it already exists, so registering again overwrites
                 // the values in place.
