@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Sylavo.Core;
 using Sylavo.UI;
 
@@ -38,6 +39,40 @@ public class SettingsUiTests : IDisposable
             settings.Update(s => s.FontSizeKey = UiFont.KeyOf(UiFont.Scale.Standard));
             UiFont.ApplyScale(UiFont.Scale.Standard);
         }
+    });
+
+    // F6: clearing the OCR cache lays the cards out again; scrolled down, they stay where they were.
+    [Fact]
+    public void OcrClearCacheWhileScrolledKeepsTheCardsInPlace() => UiThread.Run(() =>
+    {
+        using var ocr = AppFeatures.OverrideOcrForTest(true);
+        using var form = new OptionsForm(AppSettings.Load(), SearchHistory.Load(), () => { }, _ => { });
+        form.Show();
+        var body = All(form).OfType<Panel>().First(p => p.AutoScroll);
+        body.AutoScrollPosition = new System.Drawing.Point(0, body.AutoScrollMinSize.Height);
+        var before = body.Controls.Cast<Control>().Select(c => c.Top).ToList();
+        form.ClearOcrCache();
+        Assert.Equal(before, body.Controls.Cast<Control>().Select(c => c.Top));
+    });
+
+    // F2: ticking the context-menu box registers Crimdio.exe itself (not the Mono runtime) for
+    // files and folders ("%1") and for a folder's background ("%V").
+    [Fact]
+    public void ContextMenuBoxRegistersTheProgramsExe() => UiThread.Run(() =>
+    {
+        using var form = new OptionsForm(AppSettings.Load(), SearchHistory.Load(), () => { }, _ => { });
+        form.Show();
+        All(form).OfType<CheckBox>().Single(c => c.Text == LocaleManager.Get("OptContextMenuEnabled")).Checked = true;
+        try
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Crimdio.exe");
+            foreach (var (keyPath, background) in ContextMenuRegistrar.VerbKeyPaths)
+            {
+                using var command = Registry.CurrentUser.OpenSubKey(keyPath + @"\command")!;
+                Assert.Equal($"\"{exe}\" \"{(background ? "%V" : "%1")}\"", command.GetValue(""));
+            }
+        }
+        finally { ContextMenuRegistrar.Unregister(); }
     });
 
     // F3/H1: a theme the free edition locks never takes effect, even when its row gets checked.
