@@ -109,7 +109,7 @@ public partial class MainForm
             RecursiveOff: !_recursiveChk.Checked,
             SomeFormatOff: _settings.DisabledSearchTargets.Count > 0,
             CaseSensitive: _caseSensitiveChk.Checked,
-            DistinguishWidth: _fullWidthChk.Visible && _fullWidthChk.Checked,
+            DistinguishWidth: IsLaidOut(_fullWidthChk) && _fullWidthChk.Checked,
             SomeCellTargetOff: !_cellChk.Checked || !_shapeChk.Checked || !_commentChk.Checked,
             ImageTabShown: image);
     }

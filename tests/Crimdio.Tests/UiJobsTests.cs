@@ -79,6 +79,30 @@ public class UiJobsTests : IDisposable
         finally { SynchronizationContext.SetSynchronizationContext(previous); }
     });
 
+    // C1/B5: after a search with no hit the conditions card is folded; the hint still names the
+    // width box that is ticked and shown in Japanese.
+    [Fact]
+    public void NoHitHintNamesTheTickedWidthBox() => UiThread.Run(() =>
+    {
+        File.WriteAllText(Path.Combine(_root, "wide.csv"), "ＡＢＣ,1\n");
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
+        {
+            using var form = OpenMainForm(s => { s.Language = AppLanguage.Japanese; s.DistinguishWidth = true; });
+            Field<BorderedComboBox>(form, "_queryBox").Text = "nothing here";
+            Field<Button>(form, "_searchBtn").PerformClick();
+            HintPanel? hint = null;
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); hint == null && DateTime.UtcNow < deadline; Thread.Sleep(20))
+            {
+                Application.DoEvents();
+                hint = Field<HintPanel?>(form, "_noHitHint");
+            }
+            Assert.Contains(LocaleManager.Get("HintWidthOn"), hint!.Body.Text);
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    });
+
     // D5/D6/D7: a right click on a result cell asks for the cell menu (copy, open, cell text).
     [Fact]
     public void RightClickOnAResultCellAsksForTheCellMenu() => UiThread.Run(() =>
