@@ -450,6 +450,7 @@ public static partial class DocTextExtractor
             int pageCount = pdf.NumberOfPages;
             string invisibleLoc = LocaleManager.Get("LocInvisibleText");
             string commentLoc = LocaleManager.Get("LocComment");
+            string authorLoc = LocaleManager.Get("LocCommentAuthor");
             for (int n = 1; n <= pageCount; n++)
             {
                 token.ThrowIfCancellationRequested();
@@ -461,18 +462,36 @@ public static partial class DocTextExtractor
                         anchorUnit: DocAnchorUnit.Page, kindOverride: SearchContentKind.InvisibleText);
                 // Each annotation is read by itself, not through PdfPig's GetAnnotations, which throws on one
                 // without /Rect (LibreOffice's comment popups): an unreadable annotation costs only itself.
-                if (scope.Has(SearchContentKind.Comments)
+                // Links give their addresses, the other annotations their text and author.
+                if ((scope.Has(SearchContentKind.Comments) || scope.Has(SearchContentKind.CommentAuthor) || scope.Has(SearchContentKind.LinkUrls))
                     && page.Dictionary.TryGetOptionalTokenDirect(NameToken.Annots, pdf.Structure.TokenScanner, out ArrayToken annots))
                 {
                     int idx = 0;
+                    var uris = new List<string>();
+                    var authors = new HashSet<string>(StringComparer.Ordinal);
                     foreach (var item in annots.Data)
                     {
-                        if (!DirectObjectFinder.TryGet(item, pdf.Structure.TokenScanner, out DictionaryToken annot)
-                            || annot.GetNameOrDefault(NameToken.Subtype) == NameToken.Link) continue;
-                        annot.TryGetOptionalStringDirect(NameToken.Contents, pdf.Structure.TokenScanner, out string? content);
-                        AddLines(lines, content, commentLoc, n, false, true, idx++, DocPartKind.Body, -1, 0, 0,
-                            DocAnchorUnit.Page, domCapped: true);
+                        if (!DirectObjectFinder.TryGet(item, pdf.Structure.TokenScanner, out DictionaryToken annot)) continue;
+                        if (annot.GetNameOrDefault(NameToken.Subtype) == NameToken.Link)
+                        {
+                            if (scope.Has(SearchContentKind.LinkUrls)
+                                && annot.TryGetOptionalTokenDirect(NameToken.A, pdf.Structure.TokenScanner, out DictionaryToken action)
+                                && action.TryGetOptionalStringDirect(NameToken.Uri, pdf.Structure.TokenScanner, out string? uri))
+                                uris.Add(uri);
+                            continue;
+                        }
+                        if (scope.Has(SearchContentKind.Comments)
+                            && annot.TryGetOptionalStringDirect(NameToken.Contents, pdf.Structure.TokenScanner, out string? content))
+                            AddLines(lines, content, commentLoc, n, false, true, idx, DocPartKind.Body, -1, 0, 0,
+                                DocAnchorUnit.Page, domCapped: true);
+                        if (scope.Has(SearchContentKind.CommentAuthor)
+                            && annot.TryGetOptionalStringDirect(NameToken.T, pdf.Structure.TokenScanner, out string? author)
+                            && authors.Add(author.Trim()))
+                            AddLines(lines, author.Trim(), authorLoc, n, false, true, idx, DocPartKind.Body, -1, 0, 0,
+                                DocAnchorUnit.Page, domCapped: true, kindOverride: SearchContentKind.CommentAuthor);
+                        idx++;
                     }
+                    AddOdfLinkLines(lines, uris, string.Empty, n, DocPartKind.Body, DocAnchorUnit.Page, 0, 0);
                 }
                 if (onImage != null) EmitPdfPageImages(page, pageCount, filePath, scope, onImage);
             }

@@ -179,7 +179,8 @@ public sealed class DocSearchTests : IDisposable
     }
 
     // C7: LibreOffice writes each comment as a /Text annotation followed by a /Popup without /Rect
-    // (the shape LibreOffice 7.4 exports); the second comment and the bookmark still count.
+    // (the shape LibreOffice 7.4 exports); the second comment, its author, the link's address and
+    // the bookmark still count.
     [Fact]
     public void PdfCommentPopupsWithoutRectCostNothing()
     {
@@ -187,23 +188,25 @@ public sealed class DocSearchTests : IDisposable
         File.WriteAllText(path, @"%PDF-1.4
 1 0 obj <</Type/Catalog/Pages 2 0 R/Outlines 9 0 R>> endobj
 2 0 obj <</Type/Pages/Kids[3 0 R]/Count 1>> endobj
-3 0 obj <</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Resources<</Font<</F1<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>>>>>/Contents 4 0 R/Annots[5 0 R 6 0 R 7 0 R 8 0 R]>> endobj
+3 0 obj <</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Resources<</Font<</F1<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>>>>>/Contents 4 0 R/Annots[11 0 R 5 0 R 6 0 R 7 0 R 8 0 R]>> endobj
 4 0 obj <</Length 37>> stream
 BT /F1 12 Tf 50 760 Td (needle) Tj ET
 endstream endobj
 5 0 obj <</Type /Annot /Subtype /Text /Rect[74.05 757.589 74.1 771.389] /Popup 6 0 R /Contents (needle remark)>> endobj
 6 0 obj <</Type /Annot /Subtype /Popup /Parent 5 0 R >> endobj
-7 0 obj <</Type /Annot /Subtype /Text /Rect[74.05 743.789 74.1 757.589] /Popup 8 0 R /Contents (needle second)>> endobj
+7 0 obj <</Type /Annot /Subtype /Text /Rect[74.05 743.789 74.1 757.589] /Popup 8 0 R /Contents (needle second) /T (needle author)>> endobj
 8 0 obj <</Type /Annot /Subtype /Popup /Parent 7 0 R >> endobj
 9 0 obj <</Count 1/First 10 0 R/Last 10 0 R>> endobj
 10 0 obj <</Count 0/Title(needle top)/Dest[3 0 R/XYZ 50 780 0]/Parent 9 0 R>> endobj
-trailer <</Size 11/Root 1 0 R>>
+11 0 obj <</Type/Annot/Subtype/Link/Rect[50 755 90 770]/A<</S/URI/URI(https://example.com/needle)>>>> endobj
+trailer <</Size 12/Root 1 0 R>>
 %%EOF");
 
         var (hits, skips) = Search(path);
 
         Assert.Empty(skips);
-        Assert.Equal(new[] { "needle", "needle remark", "needle second", "needle top" }, hits.Select(h => h.LineText).OrderBy(t => t));
+        Assert.Equal(new[] { "https://example.com/needle", "needle", "needle author", "needle remark", "needle second", "needle top" },
+            hits.Select(h => h.LineText).OrderBy(t => t, StringComparer.Ordinal));
     }
 
     [Fact]
