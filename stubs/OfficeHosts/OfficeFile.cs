@@ -1,10 +1,33 @@
 // Stand-in support for the Office host programs (Excel, Word, PowerPoint), which are not
 // served here: reads what the stand-ins need (sheet names, paragraph, note and shape texts, names,
 // anchors) out of the OOXML package that a stand-in "opens".
+using System.Collections;
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Xml.Linq;
 
 namespace Sylavo.Stubs.OfficeHosts;
+
+/// <summary>A 1-based collection, indexed as coll[n] and enumerable; an index out of range throws the host's COM error.</summary>
+public class OfficeCollection<T> : IEnumerable
+{
+    private readonly List<T> _items;
+    private readonly string _outOfRange;
+    private readonly int _hresult;
+
+    protected OfficeCollection(List<T> items, string outOfRange, int hresult)
+    {
+        _items = items;
+        _outOfRange = outOfRange;
+        _hresult = hresult;
+    }
+
+    public int Count => _items.Count;
+
+    public T this[int index] => index >= 1 && index <= _items.Count ? _items[index - 1] : throw new COMException(_outOfRange, _hresult);
+
+    public IEnumerator GetEnumerator() => _items.GetEnumerator();
+}
 
 internal static class OfficeFile
 {

@@ -90,19 +90,9 @@ public class PptPresentation
     public PptCollection<PptWindow> Windows { get; }
 }
 
-/// <summary>A 1-based collection, indexed as coll[n] and enumerable.</summary>
-public class PptCollection<T> : IEnumerable
+public class PptCollection<T> : OfficeCollection<T>
 {
-    private readonly List<T> _items;
-    internal PptCollection(List<T> items) => _items = items;
-
-    public int Count => _items.Count;
-
-    public T this[int index] => index >= 1 && index <= _items.Count
-        ? _items[index - 1]
-        : throw new COMException("Integer out of range.", unchecked((int)0x80070057));
-
-    public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    internal PptCollection(List<T> items) : base(items, "Integer out of range.", unchecked((int)0x80070057)) { }
 }
 
 public class PptWindow

@@ -184,19 +184,10 @@ public class WordDocument : WordStory
     }
 }
 
-/// <summary>A 1-based collection, indexed as coll[n] and enumerable.</summary>
-public class WordCollection<T> : IEnumerable
+public class WordCollection<T> : OfficeCollection<T>
 {
-    private readonly List<T> _items;
-    internal WordCollection(List<T> items) => _items = items;
-
-    public int Count => _items.Count;
-
-    public T this[int index] => index >= 1 && index <= _items.Count
-        ? _items[index - 1]
-        : throw new COMException("The requested member of the collection does not exist.", unchecked((int)0x800A1745));
-
-    public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    internal WordCollection(List<T> items)
+        : base(items, "The requested member of the collection does not exist.", unchecked((int)0x800A1745)) { }
 }
 
 public class WordComment
