@@ -641,8 +641,8 @@ internal sealed class PdfPagesView : ScrollableControl
         var all = CommentsOf(index);
         var key = text.Trim();
         var c = byAuthor
-            // 筆者名は完全一致で選ぶ
-            ? all.FirstOrDefault(x => x.Author == key)
+            // 筆者名は前後の空白を除いて完全一致で選ぶ（LibreOffice は末尾に空白を付ける）
+            ? all.FirstOrDefault(x => x.Author.Trim() == key)
             : all.FirstOrDefault(x => x.Contents == key)
               ?? all.FirstOrDefault(x => key.Length > 0 && x.Contents.Contains(key, StringComparison.Ordinal));
         if (c == null) { GoToPage(index); return; }

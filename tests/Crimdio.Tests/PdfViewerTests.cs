@@ -1,4 +1,8 @@
+using System.Reflection;
+using System.Windows.Forms;
 using Sylavo.Core;
+using Sylavo.Core.Models;
+using Sylavo.UI;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
@@ -47,6 +51,40 @@ public class PdfViewerTests : IDisposable
         try { doc.Render(1, 595, 842, pin.AddrOfPinnedObject(), 595 * 4); }
         finally { pin.Free(); }
         Assert.Contains(pixels, b => b < 128); // the text drew dark pixels on the white page
+    }
+
+    // C7, E8: LibreOffice ends a comment's author with a blank; the author row, opened as MainForm
+    // opens it, still pins that comment's popup and frame.
+    [Fact]
+    public void AuthorHitWithTrailingBlankOpensItsComment()
+    {
+        string path = Path.Combine(_dir, "lo.pdf");
+        File.WriteAllText(path, @"%PDF-1.4
+1 0 obj <</Type/Catalog/Pages 2 0 R>> endobj
+2 0 obj <</Type/Pages/Kids[3 0 R]/Count 1>> endobj
+3 0 obj <</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Annots[5 0 R 6 0 R 7 0 R 8 0 R]>> endobj
+5 0 obj <</Type /Annot /Subtype /Text /Rect[74 757 94 771] /Popup 6 0 R /Contents (first remark) /T (Ann Otter, 01/03/26, )>> endobj
+6 0 obj <</Type /Annot /Subtype /Popup /Parent 5 0 R >> endobj
+7 0 obj <</Type /Annot /Subtype /Text /Rect[74 700 94 714] /Popup 8 0 R /Contents (second remark) /T (Rosa Meerkat, 01/03/26, )>> endobj
+8 0 obj <</Type /Annot /Subtype /Popup /Parent 7 0 R >> endobj
+trailer <</Size 9/Root 1 0 R>>
+%%EOF");
+        var hits = new List<DocSearchResult>();
+        DocSearcher.SearchFile(path, "Meerkat", false, false, false, false, hits.Add);
+        var hit = Assert.Single(hits);
+        Assert.Equal(SearchContentKind.CommentAuthor, hit.ContentKind);
+
+        UiThread.Run(() =>
+        {
+            using var viewer = new PdfViewerForm();
+            viewer.LoadRequest(new PdfViewerForm.Request(path, hit.Order, PdfViewerForm.Target.CommentAuthor, hit.LineText, null));
+            viewer.Show();
+            Application.DoEvents();
+            var pages = typeof(PdfViewerForm).GetField("_pages", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(viewer)!;
+            object? Field(string name) => typeof(PdfPagesView).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(pages);
+            Assert.Equal(((int, int)?)(0, 2), Field("_popupKey"));
+            Assert.NotNull(Field("_frame"));
+        });
     }
 
     [Fact]
