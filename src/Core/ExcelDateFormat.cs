@@ -46,7 +46,7 @@ public static class ExcelDateFormat
             {
                 i++;
             }
-            else if (char.ToLowerInvariant(ch) is 'd' or 'h' or 's' or 'y')
+            else if (char.ToLowerInvariant(ch) is 'd' or 'h' or 's' or 'y' or 'm')
             {
                 return true;
             }
