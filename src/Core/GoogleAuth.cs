@@ -727,7 +727,7 @@ public static partial class GoogleAuth
             // status, and the goal of having no live token is met.
             return resp.IsSuccessStatusCode || resp.StatusCode == HttpStatusCode.BadRequest;
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
         catch (Exception) { return false; }
     }
 
