@@ -77,10 +77,11 @@ public static partial class MarkdownSelectionMap
                 if (lm.Success) { i += lm.Length; continue; }
             }
 
-            // An escaped character survives even when it is markup, e.g. \* keeps the *, mapped to
-            // the character rather than the backslash.
+            // An escaped character is consumed with its backslash; a markup one (e.g. \*) is then
+            // dropped just as the rendered side drops it, any other is mapped to the character
+            // rather than the backslash.
             if (c == '\\' && i + 1 < n && IsAsciiPunctuation(raw[i + 1]))
-            { outC.Append(raw[i + 1]); map.Add(i + 1); i += 2; continue; }
+            { if (!IsDropped(raw[i + 1])) { outC.Append(raw[i + 1]); map.Add(i + 1); } i += 2; continue; }
 
             // `![alt](url)`: drop the leading `!` here; the brackets and destination go below.
             if (c == '!' && i + 1 < n && raw[i + 1] == '[') { i++; continue; }
