@@ -78,9 +78,9 @@ public static class ThemeManager
         var t = Current;
         // A new renderer is built from Current on every call, so the strip follows whichever theme
         // is active at that moment.
-        ts.Renderer = new ToolStripProfessionalRenderer(new ThemeColorTable(t)) { RoundedEdges = false };
+        ts.Renderer = new ThemeRenderer(t) { RoundedEdges = false };
         ts.BackColor = t.Header;
-        ts.ForeColor = t.Text;
+        ts.ForeColor = t.HeaderText;
         // Only items and their drop-down children are recoloured. The drop-down background comes
         // from the colour table.
         foreach (ToolStripItem item in ts.Items) ApplyMenuItem(item, t);
@@ -106,15 +106,15 @@ public static class ThemeManager
         (c => c is MenuStrip,    (c, t) =>
         {
             var ts = (ToolStrip)c;
-            ts.Renderer = new ToolStripProfessionalRenderer(new ThemeColorTable(t)) { RoundedEdges = false };
-            ts.BackColor = t.Header; ts.ForeColor = t.Text;
+            ts.Renderer = new ThemeRenderer(t) { RoundedEdges = false };
+            ts.BackColor = t.Header; ts.ForeColor = t.HeaderText;
             foreach (ToolStripItem item in ts.Items) ApplyMenuItem(item, t);
         }),
         (c => c is ToolStrip,    (c, t) =>
         {
             var ts = (ToolStrip)c;
-            ts.Renderer = new ToolStripProfessionalRenderer(new ThemeColorTable(t)) { RoundedEdges = false };
-            ts.BackColor = t.Header; ts.ForeColor = t.Text;
+            ts.Renderer = new ThemeRenderer(t) { RoundedEdges = false };
+            ts.BackColor = t.Header; ts.ForeColor = t.HeaderText;
             foreach (ToolStripItem item in ts.Items) ApplyMenuItem(item, t);
         }),
         (c => c is DataGridView, (c, t) => ApplyGrid((DataGridView)c, t)),
@@ -164,7 +164,7 @@ public static class ThemeManager
         (c => c is CheckBox,     (c, t) => { var cb = (CheckBox)c; cb.BackColor = Color.Transparent; cb.ForeColor = t.Text; ThemeManager.AttachHover(cb); }),
         (c => c is RadioButton,  (c, t) => { var rb = (RadioButton)c; rb.BackColor = Color.Transparent; rb.ForeColor = t.Text; ThemeManager.AttachHover(rb); }),
         (c => c is LinkLabel,    (c, t) => { var ll = (LinkLabel)c; ll.BackColor = Color.Transparent; ll.ForeColor = t.Text; ll.LinkColor = t.Accent; ll.ActiveLinkColor = t.Accent; ll.VisitedLinkColor = t.Accent; }),
-        (c => c is Label lb2 && lb2.Tag as string != "cell", (c, t) => { var lb = (Label)c; lb.BackColor = Color.Transparent; lb.ForeColor = t.Text; }),
+        (c => c is Label lb2 && lb2.Tag as string != "cell", (c, t) => { var lb = (Label)c; lb.BackColor = Color.Transparent; lb.ForeColor = lb.Parent?.Tag as string == "cardHeader" ? t.HeaderText : t.Text; }),
         (c => c is GroupBox,     (c, t) => { var g = (GroupBox)c; g.BackColor = t.Window; g.ForeColor = t.Text; ApplyToControls(g.Controls, t); }),
         (c => c is TableLayoutPanel, (c, t) => ApplyToControls(((TableLayoutPanel)c).Controls, t)),
         (c => c is CardPanel,    (c, t) => { var p = (CardPanel)c; p.BackColor = t.Surface; p.ForeColor = t.Text; ApplyToControls(p.Controls, t); p.Invalidate(); }),
@@ -219,6 +219,19 @@ public static class ThemeManager
         g.RowHeadersDefaultCellStyle.SelectionBackColor = t.Header; g.RowHeadersDefaultCellStyle.SelectionForeColor = t.HeaderText;
     }
 
+    /// <summary>
+    /// A hovered or open menu item is filled with MenuHover, which pairs with Text as a hovered
+    /// button does; other items keep HeaderText on Header.
+    /// </summary>
+    private sealed class ThemeRenderer(ColorTheme t) : ToolStripProfessionalRenderer(new ThemeColorTable(t))
+    {
+        protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e)
+        {
+            if (e.Item.Selected || e.Item.Pressed) e.TextColor = t.Text;
+            base.OnRenderItemText(e);
+        }
+    }
+
     private sealed class ThemeColorTable : ProfessionalColorTable
     {
         private readonly ColorTheme _t;
@@ -254,7 +267,7 @@ public static class ThemeManager
     private static void ApplyMenuItem(ToolStripItem item, ColorTheme t)
     {
         // Recursion follows DropDownItems to any depth, so nested submenus get the same colours.
-        item.BackColor = t.Header; item.ForeColor = t.Text;
+        item.BackColor = t.Header; item.ForeColor = t.HeaderText;
         if (item is ToolStripDropDownItem dd)
             foreach (ToolStripItem sub in dd.DropDownItems) ApplyMenuItem(sub, t);
     }

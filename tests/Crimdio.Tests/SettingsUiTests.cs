@@ -91,6 +91,37 @@ public class SettingsUiTests : IDisposable
         Assert.Equal("Light", settings.ThemeKey);
     });
 
+    // F3: a theme the edition allows, picked in the theme window, recolours the main window; the
+    // toolbar's items take the header text colour on the header, so a dark header stays readable.
+    [Fact]
+    public void PickedThemeDrawsTheToolbarInHeaderText() => UiThread.Run(() =>
+    {
+        using var pro = EditionService.OverrideProForTest(true);
+        AppSettings.Load().Update(s => { s.WelcomeShown = true; s.UiMode = "advanced"; });
+        var settings = AppSettings.Load(out var outcome);
+        settings.Apply();
+        using var form = new MainForm(settings, outcome, null);
+        form.Show();
+        var applyTheme = typeof(MainForm).GetMethod("ApplyTheme", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        using var dlg = new ThemeForm(settings, () => applyTheme.Invoke(form, null));
+        dlg.Show();
+        try
+        {
+            All(dlg).OfType<RadioButton>().Single(r => (string)r.Tag! == "Steel").Checked = true;
+
+            var steel = ThemeManager.Current;
+            Assert.Equal("Steel", steel.Key);
+            var toolbar = All(form).OfType<ToolStrip>().First();
+            Assert.All(toolbar.Items.OfType<ToolStripDropDownButton>(), b => Assert.Equal(steel.HeaderText, b.ForeColor));
+        }
+        finally
+        {
+            ThemeManager.SetTheme("Light");
+            settings.Update(s => s.ThemeKey = "Light");
+            form.Close();
+        }
+    });
+
     // A7: the settings-recovery notice shows its whole text, wrapped, above the button.
     [Fact]
     public void MessageBoxWrapsLongTextAboveItsButton() => UiThread.Run(() =>
