@@ -30,9 +30,6 @@ internal static class ExcelDefinedNameJump
             text = text[1..];
         if (text.Contains("#REF!", StringComparison.Ordinal))
             return false; // a deleted range can never be selected; the nav cell is the only honest landing
-        // A function allocates no storage and is not selectable; a row or column (`A:A`) still lands.
-        if (text.Contains('('))
-            return false;
         // Text inside a quoted sheet name may legally hold '!', so the reference's own '!' is the
         // first one outside them. A '[' before it marks an external workbook — unselectable here.
         int bang = -1;
@@ -42,7 +39,12 @@ internal static class ExcelDefinedNameJump
             char ch = text[i];
             // A doubled quote inside a sheet name toggles twice, so the quoted state stays right.
             if (ch == '\'') { quoted = !quoted; continue; }
-            if (ch == '!' && !quoted) { bang = i; break; }
+            // A function allocates no storage and is not selectable; a row or column (`A:A`) still lands.
+            // A '(' inside a quoted sheet name is only part of the name.
+            if (ch == '(' && !quoted)
+                return false;
+            if (ch == '!' && !quoted && bang < 0)
+                bang = i;
         }
         // A '!' at the start leaves no sheet part, and one at the end, as in "Sheet1!", leaves no
         // address.

@@ -302,7 +302,7 @@ public class ExcelName
         {
             int bang = RefersTo.LastIndexOf('!');
             string sheet = bang > 1 ? RefersTo.Substring(1, bang - 1).Trim('\'').Replace("''", "'") : "";
-            if (bang < 0 || RefersTo.Contains('(')) throw new COMException("Application-defined or object-defined error", unchecked((int)0x800A03EC));
+            if (bang < 0 || (bang > 1 && RefersTo[1] == '\'' ? RefersTo.Substring(bang) : RefersTo).Contains('(')) throw new COMException("Application-defined or object-defined error", unchecked((int)0x800A03EC));
             return new ExcelRange(_book.Worksheets[sheet], RefersTo.Substring(bang + 1));
         }
     }

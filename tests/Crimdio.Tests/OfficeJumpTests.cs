@@ -72,13 +72,16 @@ public class OfficeJumpTests : IDisposable
         Assert.Equal("Diagramm0.ChartTitle", ExcelApplication.Current!.SelectedObject);
     }
 
-    // E2: a defined-name hit selects the whole range the name refers to, not only its first cell.
-    [Fact]
-    public void ExcelDefinedNameJumpSelectsTheNamedRange()
+    // E2: a defined-name hit selects the whole range the name refers to, not only its first cell,
+    // also on a copied sheet, whose name holds a parenthesis.
+    [Theory]
+    [InlineData("Data")]
+    [InlineData("Data (2)")]
+    public void ExcelDefinedNameJumpSelectsTheNamedRange(string sheet)
     {
-        Assert.Equal(ExcelJumpResult.Jumped, ExcelNavigator.OpenAtDefinedName(MakeRichBook(), "Data", "PlumCells", "A2"));
+        Assert.Equal(ExcelJumpResult.Jumped, ExcelNavigator.OpenAtDefinedName(MakeRichBook(sheet), sheet, "PlumCells", "A2"));
 
-        Assert.Equal(("Data", "A2:A3"), (ExcelApplication.Current!.SelectedSheet, ExcelApplication.Current.SelectedAddress));
+        Assert.Equal((sheet, "A2:A3"), (ExcelApplication.Current!.SelectedSheet, ExcelApplication.Current.SelectedAddress));
     }
 
     // E2: a comment hit selects the cell and, the note being hidden, asks for comments to be shown.
@@ -210,11 +213,11 @@ public class OfficeJumpTests : IDisposable
     }
 
     /// <summary>A sheet with a text box, a titled chart, a defined name, a hidden note, a table and a pivot table.</summary>
-    private string MakeRichBook()
+    private string MakeRichBook(string sheetName = "Data")
     {
         var path = Path.Combine(_dir, "rich.xlsx");
         using var wb = new XSSFWorkbook();
-        var sheet = (XSSFSheet)wb.CreateSheet("Data");
+        var sheet = (XSSFSheet)wb.CreateSheet(sheetName);
         for (int r = 0; r < 3; r++)
         {
             var row = sheet.CreateRow(r);
@@ -226,7 +229,7 @@ public class OfficeJumpTests : IDisposable
         drawing.CreateChart(new XSSFClientAnchor(0, 0, 0, 0, 8, 1, 14, 12)).SetTitle("Plum sales");
         var name = wb.CreateName();
         name.NameName = "PlumCells";
-        name.RefersToFormula = "Data!$A$2:$A$3";
+        name.RefersToFormula = $"'{sheetName}'!$A$2:$A$3";
         var note = drawing.CreateCellComment(wb.GetCreationHelper().CreateClientAnchor());
         note.String = new XSSFRichTextString("plum note");
         sheet.GetRow(2).GetCell(1).CellComment = note;
