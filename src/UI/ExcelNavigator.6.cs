@@ -21,7 +21,7 @@ internal static partial class ExcelNavigator
         try
         {
             bool navigated = false;
-            if (chartName.Length > 0)
+            if (!string.IsNullOrEmpty(chartName))
             {
                 // A null result means the chart object could not be found or activated, so element
                 // selection is skipped.
@@ -37,7 +37,7 @@ internal static partial class ExcelNavigator
             }
             // Anchor cell fallback: only when no chart element can be selected, so the
             // selection coordinates are not overridden by a later cell selection.
-            if (!navigated && anchorCell.Length > 0)
+            if (!navigated && !string.IsNullOrEmpty(anchorCell))
                 ws.Range[anchorCell].Select();
             FinishForeground(wb, maximize);
             return ExcelJumpResult.Jumped;
