@@ -92,7 +92,7 @@ internal static partial class WordNavigator
             if (start <= 0)
                 sel.HomeKey(6);
             else
-                sel.Select(doc.Range(start, start));
+                doc.Range(start, start).Select();
             return true;
         }
         catch (Exception ex)
