@@ -212,7 +212,7 @@ public partial class MainForm : Form
         var bounds = _resultTabs.GetTabRect(e.Index);
         bool selected = e.Index == _resultTabs.SelectedIndex;
         Color back = selected ? t.Accent : t.Header;
-        Color fore = selected ? t.AccentText : t.Text;
+        Color fore = selected ? t.AccentText : t.HeaderText;
 
         using (var bg = new SolidBrush(back)) e.Graphics.FillRectangle(bg, bounds);
 
