@@ -52,7 +52,7 @@ public static class DocSearcher
         Action<ImageRef>? onImage = null)
     {
         // Size cap: an oversized file is skipped whole.
-        long? cap = maxBytesOverride ?? (string.Equals(Path.GetExtension(filePath), ".pdf", StringComparison.OrdinalIgnoreCase) ? 256L * 1024 * 1024 : null);
+        long? cap = maxBytesOverride ?? (string.Equals(Path.GetExtension(filePath), ".pdf", StringComparison.OrdinalIgnoreCase) ? Limits.PdfMaxBytes : null);
         // Only .pdf has a default cap (256 MiB); other extensions are unbounded unless
         // maxBytesOverride is given.
         if (cap is { } size && Limits.ExceedsSizeLimit(filePath, size))
@@ -63,7 +63,7 @@ public static class DocSearcher
         }
 
         // Build the matcher once per file.
-        var matcher = LineMatcher.Create(query, exactMatch, caseSensitive, ignoreWidth, useRegex, unifyKana, budget ?? new RegexTimeoutBudget(10));
+        var matcher = LineMatcher.Create(query, exactMatch, caseSensitive, ignoreWidth, useRegex, unifyKana, budget ?? new RegexTimeoutBudget(Limits.RegexTimeoutsPerFileMax));
         // A null matcher means the query cannot be searched, so the file is dropped silently with
         // no skip report.
         if (matcher is null) return;

@@ -10,7 +10,7 @@ public sealed class ExportTooManyRowsException : Exception
     /// <summary>
     /// This is the row limit of one xlsx sheet and is used only in the message text.
     /// </summary>
-    private const int MaxRows = 1048576;
+    private const int MaxRows = Limits.XlsxMaxRows;
 
     public int Rows { get; }
 
