@@ -437,8 +437,8 @@ namespace Sylavo.Core
             // 脚注・文末脚注。番号は本文の参照の出現順で振る（区切り線などの特殊な注記は除く）。
             foreach (var (refName, noteName, relSuffix, kind, posTag) in new[]
             {
-            ((XName)(NsW + "footnoteReference"), (XName)(NsW + "footnote"), "footnotes", DocPartKind.Footnote, "LocFootnote"),
-            ((XName)(NsW + "endnoteReference"), (XName)(NsW + "endnote"), "endnotes", DocPartKind.Endnote, "LocEndnote")
+            (NsW + "footnoteReference", NsW + "footnote", "footnotes", DocPartKind.Footnote, "LocFootnote"),
+            (NsW + "endnoteReference", NsW + "endnote", "endnotes", DocPartKind.Endnote, "LocEndnote")
             })
             {
                 // Notes parts are found by file name in the relationships rather than by
