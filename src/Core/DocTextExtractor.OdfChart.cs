@@ -33,7 +33,6 @@ public static partial class DocTextExtractor
     {
         var scope = default(OdfChartScope);
         scope.nsText = (XNamespace)"urn:oasis:names:tc:opendocument:xmlns:text:1.0";
-        var nsTable = (XNamespace)"urn:oasis:names:tc:opendocument:xmlns:table:1.0";
         var nsSvg = (XNamespace)"urn:oasis:names:tc:opendocument:xmlns:svg-compatible:1.0";
 
         // Only the first chart:chart in the document is read; with no chart element the sequence
@@ -57,16 +56,16 @@ public static partial class DocTextExtractor
 
         // 範囲参照の解決に使う埋め込み表（列の繰り返しは展開し、説明は先頭セルにだけ付ける）。
         scope.grid = new List<List<(string, string?)>>();
-        if (chart.Element(nsTable + "table") is { } tbl)
-               foreach (var row in tbl.Descendants(nsTable + "table-row"))
+        if (chart.Element(NsOdfTable + "table") is { } tbl)
+               foreach (var row in tbl.Descendants(NsOdfTable + "table-row"))
                {
                    var cells = new List<(string, string?)>();
-                   foreach (var cell in row.Elements(nsTable + "table-cell"))
+                   foreach (var cell in row.Elements(NsOdfTable + "table-cell"))
                    {
                        // A repeated count is expanded into separate cells so that range addresses
                        // index real columns; the clamp keeps a hostile or huge count to at most
                        // 1024 copies per cell.
-                       var repeat = (int?)cell.Attribute(nsTable + "number-columns-repeated") ?? 1;
+                       var repeat = (int?)cell.Attribute(NsOdfTable + "number-columns-repeated") ?? 1;
                        var n = Math.Clamp(repeat, 1, 1024);
                        var text = string.Join("\n", cell.Elements(scope.nsText + "p").Select(p => p.Value));
                        var desc = cell.Descendants(nsSvg + "desc").FirstOrDefault()?.Value;
@@ -82,7 +81,7 @@ public static partial class DocTextExtractor
                .Select(a => a.Element(NsChart + "categories"))
                .FirstOrDefault(c => c is not null);
         var categoryIndex = 0;
-        foreach (var text in ParseRange(categories?.Attribute(nsTable + "cell-range-address")?.Value, ref scope))
+        foreach (var text in ParseRange(categories?.Attribute(NsOdfTable + "cell-range-address")?.Value, ref scope))
             yield return new ChartText(ChartElement.Category, -1, categoryIndex++, text);
 
         {

@@ -425,20 +425,18 @@ public static partial class DocTextExtractor
     private static void ExtractPptNotesPart(ZipArchive zip, string partPath, int slideNum,
         List<DocLine> lines, SearchScope scope)
     {
-        var presNs = (XNamespace)"http://schemas.openxmlformats.org/presentationml/2006/main";
-        var aNs = (XNamespace)NsADml;
         var doc = LoadPart(zip, partPath);
         if (doc == null) return;
-        if (scope.Has(SearchContentKind.SpeakerNotes)) foreach (var sp in doc.Descendants(presNs + "sp"))
+        if (scope.Has(SearchContentKind.SpeakerNotes)) foreach (var sp in doc.Descendants(NsP + "sp"))
         {
-            string? phType = (string?)sp.Descendants(presNs + "ph").FirstOrDefault()?.Attribute("type");
+            string? phType = (string?)sp.Descendants(NsP + "ph").FirstOrDefault()?.Attribute("type");
             // Shapes with a listed placeholder type are skipped, such as the slide image or header
             // placeholders on a notes page; shapes with no placeholder are kept.
             if (phType != null && PptNonNotesPlaceholders.Contains(phType)) continue;
-            foreach (var p in sp.Descendants(aNs + "p"))
+            foreach (var p in sp.Descendants(NsA + "p"))
             {
                 var sb = new StringBuilder();
-                foreach (var t in p.Descendants(aNs + "t")) sb.Append(t.Value);
+                foreach (var t in p.Descendants(NsA + "t")) sb.Append(t.Value);
                 // Each paragraph is added separately, even if it is empty; the line helper decides
                 // whether an empty line is kept.
                 AddLines(lines, sb.ToString(), LocaleManager.Get("LocNotes"), slideNum, false, false, -1, DocPartKind.Notes,
