@@ -117,7 +117,7 @@ public static partial class DocTextExtractor
                         int seq = commentSeq++;
                         OdfCommentAuthor(lines, ann, slide, DocAnchorUnit.Slide, seq);
                         if (scope.Has(SearchContentKind.Comments))
-                            AddLines(lines, OdfAnnotationText(ann), LocaleManager.Get("LocComment"), slide, false, true, seq, DocPartKind.Body, -1, 0, 0, DocAnchorUnit.Slide, domCapped: true);
+                            AddLines(lines, OdfAnnotationText(ann), LocaleManager.Get("LocComment"), slide, false, true, seq, DocPartKind.Body, -1, 0, 0, DocAnchorUnit.Slide, collapseMatches: true);
                     }
                     if (scope.Has(SearchContentKind.SpeakerNotes))
                     foreach (var tf in page.Descendants().Where(OdpNotesFrame))
@@ -153,7 +153,7 @@ public static partial class DocTextExtractor
                                 // an empty control name.
                                 pageCtrl.TryGetValue(OdfFormControlId(el), out var shape);
                                 AddLines(lines, val, LocaleManager.Get("CellFormControl"), slide, false, false, -1,
-                                    DocPartKind.Body, -1, 0, 0, DocAnchorUnit.Slide, domCapped: true, kindOverride: SearchContentKind.FormControls,
+                                    DocPartKind.Body, -1, 0, 0, DocAnchorUnit.Slide, collapseMatches: true, kindOverride: SearchContentKind.FormControls,
                                     controlName: (string?)shape?.Attribute(nsd + "name") ?? string.Empty);
                             }
                     }
@@ -225,7 +225,7 @@ public static partial class DocTextExtractor
                         // though body text may still be wanted.
                         if (!scope.Has(SearchContentKind.Revisions)) continue;
                         if (kind == WordRevisionKind.Deleted)
-                            AddLines(lines, text, revDel, lineInRoute, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph, domCapped: true, strikethrough: true, kindOverride: SearchContentKind.Revisions);
+                            AddLines(lines, text, revDel, lineInRoute, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph, collapseMatches: true, strikethrough: true, kindOverride: SearchContentKind.Revisions);
                         else
                             AddLines(lines, text, revIns, lineInRoute, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph, kindOverride: SearchContentKind.Revisions);
                     }
@@ -272,7 +272,7 @@ public static partial class DocTextExtractor
                         int at = anchor != null ? paragraphs.IndexOf(anchor) + 1 : 0;
                         AddLines(lines, val, LocaleManager.Get("CellFormControl"), at, false, false, -1,
                             DocPartKind.Body, -1, 0, 0, at > 0 ? DocAnchorUnit.Paragraph : DocAnchorUnit.None,
-                            domCapped: true, kindOverride: SearchContentKind.FormControls,
+                            collapseMatches: true, kindOverride: SearchContentKind.FormControls,
                             controlName: (string?)shape?.Attribute(nsd + "name") ?? string.Empty);
                     }
             }
@@ -297,7 +297,7 @@ public static partial class DocTextExtractor
                     OdfCommentAuthor(lines, ann, at, DocAnchorUnit.Paragraph, seq);
                     if (scope.Has(SearchContentKind.Comments))
                         AddLines(lines, OdfAnnotationText(ann), LocaleManager.Get("LocComment"), at, false, true,
-                            seq, DocPartKind.Body, -1, 0, 0, at > 0 ? DocAnchorUnit.Paragraph : DocAnchorUnit.None, domCapped: true);
+                            seq, DocPartKind.Body, -1, 0, 0, at > 0 ? DocAnchorUnit.Paragraph : DocAnchorUnit.None, collapseMatches: true);
                 }
             if (scope.Has(SearchContentKind.LinkUrls))
             {

@@ -220,7 +220,7 @@ public static partial class DocTextExtractor
         string? name = ann.Element(NsOdfDc + "creator")?.Value.Trim();
         if (string.IsNullOrEmpty(name) || seenAuthors?.Add(name + "|" + order) == false) return;
         AddLines(lines, name, authorLoc ?? LocaleManager.Get("LocCommentAuthor"), order, false, true, seq, DocPartKind.Body,
-            -1, 0, 0, order > 0 ? unit : DocAnchorUnit.None, domCapped: true, kindOverride: SearchContentKind.CommentAuthor);
+            -1, 0, 0, order > 0 ? unit : DocAnchorUnit.None, collapseMatches: true, kindOverride: SearchContentKind.CommentAuthor);
     }
 
     // ---- Links ----
@@ -261,7 +261,7 @@ public static partial class DocTextExtractor
         {
             int n = g.Count();
             AddLines(lines, g.Key, n > 1 ? loc + string.Format(occFmt, n) : loc, order, false, false, -1, part, -1, row, col,
-                order > 0 ? unit : DocAnchorUnit.None, domCapped: true, kindOverride: SearchContentKind.LinkUrls);
+                order > 0 ? unit : DocAnchorUnit.None, collapseMatches: true, kindOverride: SearchContentKind.LinkUrls);
         }
     }
 
@@ -339,7 +339,7 @@ public static partial class DocTextExtractor
                 ?? string.Concat(formula.Descendants().Where(e => e.Name.Namespace == NsMathMl && !e.HasElements).Select(e => e.Value));
             if (scope.Has(SearchContentKind.BodyText))
                 AddLines(lines, text, LocaleManager.Get("LocMath"), contentOrder, false, false, -1, DocPartKind.Body, -1, 0, 0,
-                    contentUnit, domCapped: true, isMathObject: true);
+                    contentUnit, collapseMatches: true, isMathObject: true);
         }
         else if (scope.Has(SearchContentKind.Shapes))
         {
@@ -408,7 +408,7 @@ public static partial class DocTextExtractor
                 string? cls = (string?)p.Ancestors().FirstOrDefault(a => a.Attribute(nsp + "class") != null)?.Attribute(nsp + "class");
                 if (cls != null && cls != "footer") continue;
                 AddLines(lines, OdfBodyText(p, nsd), loc, 0, false, false, -1, DocPartKind.Body, -1, 0, 0, DocAnchorUnit.None,
-                    domCapped: true, kindOverride: SearchContentKind.MasterLayout);
+                    collapseMatches: true, kindOverride: SearchContentKind.MasterLayout);
             }
     }
 

@@ -65,12 +65,12 @@ public static partial class DocTextExtractor
 
     /// <summary>
     /// テキストを改行（\r\n・\r・\n）で行に分け、空白だけの行を除いて同じ属性で追加する。
-    /// 数式・ルビの範囲は各行の範囲へ切り直す。<paramref name="domCapped"/> は 1 要素 1 件（一致を折りたたむ）。
+    /// 数式・ルビの範囲は各行の範囲へ切り直す。<paramref name="collapseMatches"/> は 1 要素 1 件（一致を折りたたむ）。
     /// </summary>
     private static void AddLines(List<DocLine> lines, string? text, string location, int order,
         bool isShape = false, bool isComment = false, int commentIndex = -1, DocPartKind part = DocPartKind.Body,
         int partIndex = -1, int tableRow = 0, int tableColumn = 0, DocAnchorUnit anchorUnit = DocAnchorUnit.None,
-        IReadOnlyList<DocMathSpan>? mathSpans = null, bool isSmartArt = false, bool domCapped = false, bool isChart = false,
+        IReadOnlyList<DocMathSpan>? mathSpans = null, bool isSmartArt = false, bool collapseMatches = false, bool isChart = false,
         ChartElement chartElement = ChartElement.None, int chartSeriesIndex = -1, int chartPointIndex = -1,
         bool isParagraphSideText = false, string bookmarkName = "", WordRevisionKind revisionKind = WordRevisionKind.None,
         bool hiddenText = false, bool isRuby = false, IReadOnlyList<DocRubySpan>? rubySpans = null,
@@ -88,7 +88,7 @@ public static partial class DocTextExtractor
             string line = text.Substring(start, len);
             if (line.Trim().Length > 0)
                 lines.Add(new DocLine(location, order, line, isShape, isComment, commentIndex, part, partIndex,
-                    tableRow, tableColumn, anchorUnit, DocMathSpan.Slice(mathSpans, start, len), isSmartArt, domCapped,
+                    tableRow, tableColumn, anchorUnit, DocMathSpan.Slice(mathSpans, start, len), isSmartArt, collapseMatches,
                     isChart, chartElement, chartSeriesIndex, chartPointIndex, isParagraphSideText, bookmarkName,
                     revisionKind, hiddenText, isRuby, DocRubySpan.Slice(rubySpans, start, len), kindOverride,
                     kindOverride == SearchContentKind.AltText, controlName, IsMathObject: isMathObject));
@@ -350,7 +350,7 @@ public static partial class DocTextExtractor
                 AddLines(lines, body.ToString(), loc, order, inBox, false, -1, DocPartKind.Body, -1, row, row > 0 ? col : 0, unit);
                 AddLines(lines, hidden.ToString(), hiddenLoc, order, inBox, false, -1, DocPartKind.Body, -1, row, row > 0 ? col : 0, unit, hiddenText: true);
                 AddLines(lines, deleted.ToString(), RevLocationOf(WordRevisionKind.Deleted), order, false, false, -1, DocPartKind.Body, -1,
-                    row, row > 0 ? col : 0, unit, domCapped: true, revisionKind: WordRevisionKind.Deleted);
+                    row, row > 0 ? col : 0, unit, collapseMatches: true, revisionKind: WordRevisionKind.Deleted);
                 foreach (var (ins, sb) in inserted)
                 {
                     var kind = ins.Name.LocalName == "moveTo" ? WordRevisionKind.MovedTo : WordRevisionKind.Inserted;
@@ -422,11 +422,11 @@ public static partial class DocTextExtractor
             int at = anchorOf.TryGetValue((string?)c.Attribute(NsW + "id") ?? "", out int n) && n > 0 ? n : 0;
             var unit = at > 0 ? DocAnchorUnit.Paragraph : DocAnchorUnit.None;
             string text = string.Join("\n", c.Elements(NsW + "p").Select(p => ParagraphText(p, txbx)));
-            AddLines(lines, text, loc, at, false, true, index, DocPartKind.Body, -1, 0, 0, unit, domCapped: true);
+            AddLines(lines, text, loc, at, false, true, index, DocPartKind.Body, -1, 0, 0, unit, collapseMatches: true);
             string? author = (string?)c.Attribute(NsW + "author");
             if (!string.IsNullOrWhiteSpace(author) && seen.Add(author + "|" + at))
                 AddLines(lines, author, authorLoc, at, false, true, index, DocPartKind.Body, -1, 0, 0, unit,
-                    domCapped: true, kindOverride: SearchContentKind.CommentAuthor);
+                    collapseMatches: true, kindOverride: SearchContentKind.CommentAuthor);
             index++;
         }
     }
@@ -483,12 +483,12 @@ public static partial class DocTextExtractor
                         if (scope.Has(SearchContentKind.Comments)
                             && annot.TryGetOptionalStringDirect(NameToken.Contents, pdf.Structure.TokenScanner, out string? content))
                             AddLines(lines, content, commentLoc, n, false, true, idx, DocPartKind.Body, -1, 0, 0,
-                                DocAnchorUnit.Page, domCapped: true);
+                                DocAnchorUnit.Page, collapseMatches: true);
                         if (scope.Has(SearchContentKind.CommentAuthor)
                             && annot.TryGetOptionalStringDirect(NameToken.T, pdf.Structure.TokenScanner, out string? author)
                             && authors.Add(author.Trim()))
                             AddLines(lines, author.Trim(), authorLoc, n, false, true, idx, DocPartKind.Body, -1, 0, 0,
-                                DocAnchorUnit.Page, domCapped: true, kindOverride: SearchContentKind.CommentAuthor);
+                                DocAnchorUnit.Page, collapseMatches: true, kindOverride: SearchContentKind.CommentAuthor);
                         idx++;
                     }
                     AddOdfLinkLines(lines, uris, string.Empty, n, DocPartKind.Body, DocAnchorUnit.Page, 0, 0);
@@ -502,7 +502,7 @@ public static partial class DocTextExtractor
                 {
                     int target = node is UglyToad.PdfPig.Outline.DocumentBookmarkNode d ? d.PageNumber : 0;
                     AddLines(lines, node.Title, loc, target, anchorUnit: target > 0 ? DocAnchorUnit.Page : DocAnchorUnit.None,
-                        domCapped: true, kindOverride: SearchContentKind.PdfBookmarks);
+                        collapseMatches: true, kindOverride: SearchContentKind.PdfBookmarks);
                 }
             }
             if (scope.Has(SearchContentKind.FormControls) && pdf.TryGetForm(out var form))
@@ -519,7 +519,7 @@ public static partial class DocTextExtractor
                     };
                     int at = field.PageNumber ?? 0;
                     AddLines(lines, value, loc, at, anchorUnit: at > 0 ? DocAnchorUnit.Page : DocAnchorUnit.None,
-                        domCapped: true, kindOverride: SearchContentKind.FormControls,
+                        collapseMatches: true, kindOverride: SearchContentKind.FormControls,
                         controlName: field.Information.PartialName ?? string.Empty);
                 }
             }
@@ -530,7 +530,7 @@ public static partial class DocTextExtractor
                 foreach (var (key, value) in new[] { ("PropTitle", info.Title), ("PropSubject", info.Subject),
                     ("PropAuthor", info.Author), ("PropKeywords", info.Keywords) })
                     AddLines(lines, value?.Trim(), string.Format(loc, LocaleManager.Get(key)), 0, part: DocPartKind.Property,
-                        domCapped: true);
+                        collapseMatches: true);
             }
         }
         catch (OperationCanceledException) { throw; }
