@@ -456,7 +456,7 @@ public static partial class DocTextExtractor
     // properties (cNvPr).
     private static void CollectPptLinks(XDocument doc, PptLinkCounter links)
     {
-        string? lastAid = null;
+        string? lastRid = null;
         foreach (var el in doc.Descendants())
         {
             bool isA = el.Name.Namespace == NsA;
@@ -464,15 +464,15 @@ public static partial class DocTextExtractor
             {
                 // A new paragraph ends any run of link ids, so the same link in two paragraphs
                 // counts twice.
-                case "p" when isA: lastAid = null; break;
+                case "p" when isA: lastRid = null; break;
                 case "r" or "fld" when isA:
-                    string? tag = aid(el.Element(NsA + "rPr"));
-                    if (tag == null) { lastAid = null; continue; }
+                    string? rid = HyperlinkRid(el.Element(NsA + "rPr"));
+                    if (rid == null) { lastRid = null; continue; }
                     // Consecutive runs with the same link count as one occurrence; a run without a
                     // link breaks the sequence.
-                    if (tag != lastAid) links.Add(tag); lastAid = tag;
+                    if (rid != lastRid) links.Add(rid); lastRid = rid;
                     break;
-                case "cNvPr" when aid(el) is { } tag2: links.Add(tag2); break;
+                case "cNvPr" when HyperlinkRid(el) is { } shapeRid: links.Add(shapeRid); break;
             }
         }
     }

@@ -33,9 +33,6 @@ public static partial class DocTextExtractor
     private static readonly Regex fieldString = new(
         @"^\s*\S+\s+(?:""([^""]*)""|([^\s\\""]+))", RegexOptions.CultureInvariant);
 
-    /// <summary>要素に付いたハイパーリンク（クリック、なければホバー）の関係 ID。</summary>
-    private static string? aid(XElement? holder) => HyperlinkRid(holder);
-
     /// <summary>
     /// 文書から検索用の行を取り出す。拡張子で形式を選ぶ。コメント・補助部品を外すと、その群をスコープから除く。
     /// 開けない・読めないファイルは例外で返し、読み始めた後の失敗は <paramref name="onFailure"/> へ渡して
