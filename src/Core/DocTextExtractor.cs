@@ -51,7 +51,7 @@ namespace Sylavo.Core
 
                 // Format string for table cells; it is filled with the 1-based row and column,
                 // e.g. the second cell of the third row gives row 3, column 2.
-                string posTag = LocaleManager.Get("LocTableCell");
+                string cellFmt = LocaleManager.Get("LocTableCell");
             bool wantsAltText = scope.Has(SearchContentKind.AltText);
             // Slide numbers with show="0"; used after all passes to flag notes, comments and chart
             // lines of those slides too, not only body text.
@@ -95,11 +95,11 @@ namespace Sylavo.Core
                     // bookkeeping in cNvPr.
                     var partBlips = onImage != null ? new List<PartBlip>() : null;   // このスライドが参照する画像
                     string partName = "";
-                    int partGid = 0;
+                    int partShapeId = 0;
                     bool partHidden = false;
 
                     // mc:Fallback は AlternateContent の代替側。同じ画像を二重に拾わないよう、その中の深さを数える。
-                    int alt = 0;
+                    int fallbackDepth = 0;
 
                     // Namespace flags are recomputed for every node, including end elements, so
                     // EndElement cases can test them too.
@@ -162,7 +162,7 @@ namespace Sylavo.Core
                                             partName = reader.GetAttribute("name") ?? "";
                                             partHidden = isHidden;
                                             // A missing or non-numeric id becomes 0.
-                                            partGid = int.TryParse(reader.GetAttribute("id"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int gid) ? gid : 0;
+                                            partShapeId = int.TryParse(reader.GetAttribute("id"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int gid) ? gid : 0;
                                         }
                                         // 代替テキスト（スクリーンリーダーが読み上げる文言）。
                                         if (wantsAltText)
@@ -208,18 +208,18 @@ namespace Sylavo.Core
                                     case "blip" when isA:   // 画像参照（<a:blip r:embed>）← 直前の cNvPr の名前・ID を使う
                                         // Images inside mc:Fallback are skipped because the Choice
                                         // branch already references the same picture.
-                                        if (partBlips != null && alt == 0)
+                                        if (partBlips != null && fallbackDepth == 0)
                                         {
                                             string? e = reader.GetAttribute("embed", NsR.NamespaceName);
                                             // The image is hidden when its own cNvPr says so or
                                             // when its enclosing shape is hidden.
-                                            if (e != null && e.Length > 0) partBlips.Add(new PartBlip(e, partName, partHidden || (inShape && shapeHidden), partGid, 0));
+                                            if (e != null && e.Length > 0) partBlips.Add(new PartBlip(e, partName, partHidden || (inShape && shapeHidden), partShapeId, 0));
                                         }
                                         break;
                                     // Only a non-empty Fallback is counted, so every increment is
                                     // matched by an end element.
                                     case "Fallback" when reader.NamespaceURI == NsMc.NamespaceName && !reader.IsEmptyElement:
-                                        alt++;
+                                        fallbackDepth++;
                                         break;
                                     case "tbl" when isA && !reader.IsEmptyElement:   // 表
                                         // Each table pushes a fresh (0,0); rows and columns are
@@ -260,8 +260,8 @@ namespace Sylavo.Core
                                     case "tbl" when isA && tableStack.Count > 0:
                                         tableStack.RemoveAt(tableStack.Count - 1);
                                         break;
-                                    case "Fallback" when reader.NamespaceURI == NsMc.NamespaceName && alt > 0:
-                                        alt--;
+                                    case "Fallback" when reader.NamespaceURI == NsMc.NamespaceName && fallbackDepth > 0:
+                                        fallbackDepth--;
                                         break;
                                     case "rPr" when isA:
                                         inRunProps = false;
@@ -287,7 +287,7 @@ namespace Sylavo.Core
                                             // Table cell text is governed by BodyText alone,
                                             // whether or not the table sits in a shape.
                                             if (scope.Has(SearchContentKind.BodyText))
-                                                AddLines(lines, currentLine.ToString(), string.Format(posTag, cur.rows, cur.cols), slideNo,
+                                                AddLines(lines, currentLine.ToString(), string.Format(cellFmt, cur.rows, cur.cols), slideNo,
                                                     false, false, -1, DocPartKind.Body, -1, cur.rows, cur.cols, DocAnchorUnit.Slide,
                                                     null, false, false, false, ChartElement.None, -1, -1, false, "", WordRevisionKind.None,
                                                     false, false, null, null, "", false);
