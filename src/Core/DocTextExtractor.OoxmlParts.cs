@@ -200,7 +200,7 @@ public static partial class DocTextExtractor
     {
         if (data?.Root == null) return;
         string loc = LocaleManager.Get("LocSmartArt");
-        int signal = 0;
+        int pointIndex = 0;
         foreach (var point in data.Descendants(NsDgm + "pt"))
         {
             var t = point.Element(NsDgm + "t");
@@ -219,7 +219,7 @@ public static partial class DocTextExtractor
             }
             var text = sb.ToString();
             // Each non-empty point gets the next sequence number.
-            if (text.Trim().Length > 0) { AddLines(lines, text, loc, order, true, false, -1, DocPartKind.Body, signal, 0, 0, anchorUnit, null, true, false, false); signal++; }
+            if (text.Trim().Length > 0) { AddLines(lines, text, loc, order, true, false, -1, DocPartKind.Body, pointIndex, 0, 0, anchorUnit, null, true, false, false); pointIndex++; }
         }
     }
 
@@ -512,7 +512,7 @@ public static partial class DocTextExtractor
         // is reported.
         if (hyperlinks.Count == 0) return;
         string linkFmt = LocaleManager.Get("LocLink");
-        string overwritten = LocaleManager.Get("LocLinkNoLoc");
+        string noLocLabel = LocaleManager.Get("LocLinkNoLoc");
         string occFmt = LocaleManager.Get("LocOccurrences");
         var totals = new Dictionary<string, int>(StringComparer.Ordinal);
         var order = new List<string>();
@@ -527,7 +527,7 @@ public static partial class DocTextExtractor
         foreach (var target in order)
         {
             // An empty base location uses the fixed no-location label instead of the link format.
-            string loc = baseLoc.Length == 0 ? overwritten : string.Format(linkFmt, baseLoc);
+            string loc = baseLoc.Length == 0 ? noLocLabel : string.Format(linkFmt, baseLoc);
             // The occurrence suffix is added only when the merged count is above 1.
             if (totals[target] > 1) loc += string.Format(occFmt, totals[target]);
             AddLines(lines, target, loc, slideNum, false, false, -1, part, -1, 0, 0, DocAnchorUnit.Slide,
@@ -541,9 +541,9 @@ public static partial class DocTextExtractor
     {
         var presentation = LoadPart(zip, "ppt/presentation.xml");
         if (presentation?.Root == null) return;
-        var sldIds = LoadPptSlideOrder(zip);
+        var slideOrder = LoadPptSlideOrder(zip);
         var map = new Dictionary<string, int>(StringComparer.Ordinal); // slide id -> slide number
-        var guidMap = LoadRelationships(zip, "ppt/_rels/presentation.xml.rels", "ppt");
+        var rels = LoadRelationships(zip, "ppt/_rels/presentation.xml.rels", "ppt");
         int idx = 0;
         foreach (var sldId in presentation.Root.Element(NsP + "sldIdLst")?.Elements(NsP + "sldId") ?? Enumerable.Empty<XElement>())
         {
@@ -554,9 +554,9 @@ public static partial class DocTextExtractor
             if (id == null) continue;
             string? rId = (string?)sldId.Attribute(NsR + "id");
             int number = -1;
-            if (rId != null && guidMap.TryGetValue(rId, out string? sldTarget))
-                number = sldIds != null && sldIds.TryGetValue(sldTarget, out int guideOrder)
-                    ? guideOrder : SlideNumber(sldTarget);
+            if (rId != null && rels.TryGetValue(rId, out string? sldTarget))
+                number = slideOrder != null && slideOrder.TryGetValue(sldTarget, out int orderNo)
+                    ? orderNo : SlideNumber(sldTarget);
             map[id] = number > 0 ? number : idx;
         }
         string loc = LocaleManager.Get("LocSection");
