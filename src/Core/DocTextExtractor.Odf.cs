@@ -177,14 +177,14 @@ public static partial class DocTextExtractor
             // segments refer to the same change id.
             var emittedRevisedIds = new HashSet<string>(StringComparer.Ordinal);
             var revDel = RevLocationOf(WordRevisionKind.Deleted); var revIns = RevLocationOf(WordRevisionKind.Inserted);
-            int lineInRoute = 0;
+            int paraNo = 0;
             bool wantBody = scope.HasAny(SearchContentKind.BodyText, SearchContentKind.Revisions);
             foreach (var para in paragraphs)
             {
                 token.ThrowIfCancellationRequested();
                 // The counter advances for every paragraph, even when body text is out of scope,
                 // so anchors stay equal to list position + 1.
-                lineInRoute++;
+                paraNo++;
                 if (wantBody)
                 {
                     bool isCell = odfCells.TryGetValue(para, out var cell);
@@ -195,7 +195,7 @@ public static partial class DocTextExtractor
                     if (hiddenPara)
                     {
                         if (scope.Has(SearchContentKind.HiddenText))
-                            AddLines(lines, OdfBodyText(para, nsd), LocaleManager.Get("LocHidden"), lineInRoute, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph, hiddenText: true);
+                            AddLines(lines, OdfBodyText(para, nsd), LocaleManager.Get("LocHidden"), paraNo, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph, hiddenText: true);
                     }
                     else
                     {
@@ -204,7 +204,7 @@ public static partial class DocTextExtractor
                         {
                             if (scope.Has(SearchContentKind.HiddenText))
                                 foreach (var hs in hiddenSpans)
-                                    AddLines(lines, hs.Value, LocaleManager.Get("LocHidden"), lineInRoute, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph, hiddenText: true);
+                                    AddLines(lines, hs.Value, LocaleManager.Get("LocHidden"), paraNo, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph, hiddenText: true);
                             // Hidden spans are removed from a copy, so the body text excludes them
                             // while the loaded document keeps them for the later passes (links,
                             // images, anchors).
@@ -218,16 +218,16 @@ public static partial class DocTextExtractor
                         if (kind == WordRevisionKind.None)
                         {
                             if (scope.Has(SearchContentKind.BodyText))
-                                AddLines(lines, text, isCell ? string.Format(cellFmt, cell.Row, cell.Col) : string.Empty, lineInRoute, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph);
+                                AddLines(lines, text, isCell ? string.Format(cellFmt, cell.Row, cell.Col) : string.Empty, paraNo, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph);
                             continue;
                         }
                         // Revision segments are dropped when Revisions is out of scope, even
                         // though body text may still be wanted.
                         if (!scope.Has(SearchContentKind.Revisions)) continue;
                         if (kind == WordRevisionKind.Deleted)
-                            AddLines(lines, text, revDel, lineInRoute, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph, collapseMatches: true, strikethrough: true, kindOverride: SearchContentKind.Revisions);
+                            AddLines(lines, text, revDel, paraNo, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph, collapseMatches: true, strikethrough: true, kindOverride: SearchContentKind.Revisions);
                         else
-                            AddLines(lines, text, revIns, lineInRoute, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph, kindOverride: SearchContentKind.Revisions);
+                            AddLines(lines, text, revIns, paraNo, false, false, -1, DocPartKind.Body, -1, rowN, colN, DocAnchorUnit.Paragraph, kindOverride: SearchContentKind.Revisions);
                     }
                     }
                 }
