@@ -71,7 +71,7 @@ public static partial class DocTextExtractor
             // with a row/column label and skipped by the general shape path.
             var odfCells = MapOdfTableCells(doc, nst, OdfCellInComment);
             var cellFmt = LocaleManager.Get("LocTableCell");
-            int chartSeq = 0, groupSeq = 0, xlNoCachedCount = 0;
+            int chartSeq = 0, groupSeq = 0, unreadableObjectCount = 0;
 
             if (presentation)
             {
@@ -141,7 +141,7 @@ public static partial class DocTextExtractor
                     // Embedded objects are not filtered by scope here. The slide number is passed
                     // both as the object's own anchor and as the anchor of its contents.
                     foreach (var obj in page.Descendants(nsd + "object").Where(ObjectElements))
-                        ExtractOdfEmbeddedObject(za, obj, nxl, lines, ref chartSeq, ref groupSeq, ref xlNoCachedCount,
+                        ExtractOdfEmbeddedObject(za, obj, nxl, lines, ref chartSeq, ref groupSeq, ref unreadableObjectCount,
                             scope, slide, DocAnchorUnit.Slide, slide, DocAnchorUnit.Slide);
                     if (scope.Has(SearchContentKind.FormControls))
                     {
@@ -256,7 +256,7 @@ public static partial class DocTextExtractor
             {
                 var anchor = obj.Ancestors().FirstOrDefault(OdtBodyParagraph);
                 int at = anchor != null ? paragraphs.IndexOf(anchor) + 1 : 0;
-                ExtractOdfEmbeddedObject(za, obj, nxl, lines, ref chartSeq, ref groupSeq, ref xlNoCachedCount,
+                ExtractOdfEmbeddedObject(za, obj, nxl, lines, ref chartSeq, ref groupSeq, ref unreadableObjectCount,
                     scope, 0, DocAnchorUnit.None, at, at > 0 ? DocAnchorUnit.Paragraph : DocAnchorUnit.None);
             }
             if (scope.Has(SearchContentKind.FormControls))

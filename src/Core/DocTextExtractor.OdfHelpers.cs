@@ -311,7 +311,7 @@ public static partial class DocTextExtractor
     /// 中身の XML を持たない（他形式の OLE で代替画像だけの）ものは数えるだけ。
     /// </summary>
     private static void ExtractOdfEmbeddedObject(ZipArchive za, XElement obj, XNamespace nxl, List<DocLine> lines,
-        ref int chartSeq, ref int groupSeq, ref int xlNoCachedCount, SearchScope scope,
+        ref int chartSeq, ref int groupSeq, ref int unreadableObjectCount, SearchScope scope,
         int objOrder, DocAnchorUnit objUnit, int contentOrder, DocAnchorUnit contentUnit)
     {
         string? dir = ZipImageRefs.OdfHrefToEntry((string?)obj.Attribute(nxl + "href"))?.TrimEnd('/');
@@ -320,7 +320,7 @@ public static partial class DocTextExtractor
         XElement? body = content?.Root?.Element(NsOdfOffice + "body");
         if (body == null)
         {
-            xlNoCachedCount++;
+            unreadableObjectCount++;
             AppLog.Debug("DocTextExtractor.ExtractOdfEmbeddedObject", "no readable content: " + dir);
             return;
         }
