@@ -131,7 +131,7 @@ public static partial class DocTextExtractor
                             DocPartKind.Notes, DocAnchorUnit.Slide, 0, 0);
                     }
                     if (scope.Has(SearchContentKind.AltText))
-                        foreach (var obj in OdfAltTextElements(page, nsd, nsc).Where(OdfAltTextOps))
+                        foreach (var obj in OdfAltTextElements(page, nsd, nsc).Where(OdfAltTextTarget))
                         {
                             int at = lines.Count;
                             AddAltTextLines(lines, (string?)obj.Element(nsc + "desc"), (string?)obj.Element(nsc + "title"),
@@ -140,7 +140,7 @@ public static partial class DocTextExtractor
                         }
                     // Embedded objects are not filtered by scope here. The slide number is passed
                     // both as the object's own anchor and as the anchor of its contents.
-                    foreach (var obj in page.Descendants(nsd + "object").Where(ObjectElements))
+                    foreach (var obj in page.Descendants(nsd + "object").Where(OdfObjectInPackage))
                         ExtractOdfEmbeddedObject(za, obj, nxl, lines, ref chartSeq, ref groupSeq, ref unreadableObjectCount,
                             scope, slide, DocAnchorUnit.Slide, slide, DocAnchorUnit.Slide);
                     if (scope.Has(SearchContentKind.FormControls))
@@ -252,7 +252,7 @@ public static partial class DocTextExtractor
                     AddLines(lines, tb.Value, shapeLoc, at > 0 ? at : shapeSeq, true, false, -1, DocPartKind.Body, -1, 0, 0, at > 0 ? DocAnchorUnit.Paragraph : DocAnchorUnit.None);
                 if (IsOdfShapeHidden(shape)) MarkHiddenShape(lines, before);
             }
-            foreach (var obj in doc.Descendants(nsd + "object").Where(ObjectElements))
+            foreach (var obj in doc.Descendants(nsd + "object").Where(OdfObjectInPackage))
             {
                 var anchor = obj.Ancestors().FirstOrDefault(OdtBodyParagraph);
                 int at = anchor != null ? paragraphs.IndexOf(anchor) + 1 : 0;
@@ -278,7 +278,7 @@ public static partial class DocTextExtractor
             }
             // 代替テキストは所属する本文段落があればその段落へ、なければ文書先頭へ結び付ける。
             if (scope.Has(SearchContentKind.AltText))
-                foreach (var el in OdfAltTextElements(doc.Root, nsd, nsc).Where(OdfAltTextOps))
+                foreach (var el in OdfAltTextElements(doc.Root, nsd, nsc).Where(OdfAltTextTarget))
                 {
                     var sh = el.Ancestors().FirstOrDefault(OdtBodyParagraph);
                     int at = sh != null ? paragraphs.IndexOf(sh) + 1 : 0;

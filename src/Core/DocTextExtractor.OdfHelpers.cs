@@ -205,7 +205,7 @@ public static partial class DocTextExtractor
         && !img.Ancestors(NsOdfOffice + "annotation").Any();
 
     /// <summary>代替テキストの対象にする描画要素（ページ・レイヤー・注釈内は除く）。</summary>
-    private static bool OdfAltTextOps(XElement e) =>
+    private static bool OdfAltTextTarget(XElement e) =>
         e.Name.LocalName is not ("page" or "layer" or "layer-set") && !e.Ancestors(NsOdfOffice + "annotation").Any();
 
     // ---- Comments ----
@@ -300,7 +300,7 @@ public static partial class DocTextExtractor
     // ---- Embedded objects ----
 
     /// <summary>パッケージ内に中身を持つ埋め込みオブジェクト（外部 URL は除く）。</summary>
-    private static bool ObjectElements(XElement obj)
+    private static bool OdfObjectInPackage(XElement obj)
     {
         string? href = (string?)obj.Attribute(NsOdfXlink + "href");
         return !string.IsNullOrWhiteSpace(href) && !href!.Contains(':');
