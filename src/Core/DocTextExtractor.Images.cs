@@ -228,17 +228,17 @@ public static partial class DocTextExtractor
         var imgCounter = new Dictionary<(int Order, DocAnchorUnit Unit), int>();  // アンカー片ごとの通し N
         foreach (XElement image in images)
         {
-            XElement? sibling = image.Parent;
-            bool ole = sibling != null && sibling.Name == nsDraw + "frame";
+            XElement? parent = image.Parent;
+            bool ole = parent != null && parent.Name == nsDraw + "frame";
             // Once one image in a frame has been emitted, later images in the same frame are
             // skipped.
-            if (ole && pictureFramed.Contains(sibling!)) continue;  // 同じ frame の図は掲出済み
+            if (ole && pictureFramed.Contains(parent!)) continue;  // 同じ frame の図は掲出済み
 
             (int Order, DocAnchorUnit Unit) = place(image);
             int imageNo;
             // A later image in a frame seen before, such as an OLE replacement, reuses the current
             // number instead of taking a new one, so a frame uses only one image number.
-            if (ole && !oleFramed.Add(sibling!))
+            if (ole && !oleFramed.Add(parent!))
                 imageNo = imgCounter.GetValueOrDefault((Order, Unit));
             else
                 imageNo = imgCounter[(Order, Unit)] = imgCounter.GetValueOrDefault((Order, Unit)) + 1;
@@ -251,10 +251,10 @@ public static partial class DocTextExtractor
 
             // The frame is marked only after an image has actually been emitted, so a frame whose
             // first image failed can still emit a later one.
-            if (sibling != null) pictureFramed.Add(sibling);
+            if (parent != null) pictureFramed.Add(parent);
             onImage(pic with {
-                ShapeName = (string?)sibling?.Attribute(nsDraw + "name") ?? "",
-                HiddenShape = sibling != null && IsOdfShapeHidden(sibling),
+                ShapeName = (string?)parent?.Attribute(nsDraw + "name") ?? "",
+                HiddenShape = parent != null && IsOdfShapeHidden(parent),
                 OnHiddenSlide = onHiddenSlide,
                 DocUnit = Unit, DocOrder = Order, ImageNo = imageNo,
             });
