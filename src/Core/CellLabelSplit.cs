@@ -23,24 +23,23 @@ internal static class CellLabelSplit {
         if (cellLen == 0)
             return (string.Empty, label); // 全部が場所: セル列は空
 
-        // Despite its name, location holds the cell part of the label; the leading range list
-        // becomes the Cell element of the result.
-        var location = label.Substring(0, cellLen);
+        // The leading range list becomes the Cell element of the result.
+        var cell = label.Substring(0, cellLen);
         var tail = label.Substring(cellLen);
 
         if (tail.Length == 0)
-            return (location, string.Empty);
+            return (cell, string.Empty);
         // An occurrences note is kept whole so its count and wording stay readable in the location
         // column.
         if (StartsWithOccurrences(tail))
-            return (location, tail);
+            return (cell, tail);
 
         // Only a parenthesised tail loses its outer brackets; text after the matching ')' is kept.
         // Example: "(Sheet1) x" becomes "Sheet1 x". An unmatched '(' leaves the tail as it stands.
         var close = MatchingClose(tail);
         return close >= 0
-            ? (location, tail.Substring(1, close - 1) + tail.Substring(close + 1))
-            : (location, tail);
+            ? (cell, tail.Substring(1, close - 1) + tail.Substring(close + 1))
+            : (cell, tail);
     }
 
     /// <summary>全言語の文字列表から key の訳文（空でないもの）を集める</summary>
