@@ -70,7 +70,7 @@ public static class DocSearcher
 
         // Without an explicit scope, the first and fourth flags are fixed at true and false; only
         // shapes, comments and aux parts follow the caller.
-        var scope0 = scope ?? SearchScope.FromFlags(true, searchShapes, searchComments, false, searchAuxParts);
+        var effectiveScope = scope ?? SearchScope.FromFlags(true, searchShapes, searchComments, false, searchAuxParts);
 
         List<DocLine> lines;
         try
@@ -79,7 +79,7 @@ public static class DocSearcher
             // handled here and no partial results come from a failing file.
             lines = DocTextExtractor.Extract(filePath, searchComments,
                 ex => onSkipped?.Invoke(filePath, SkipReason.Classify(filePath, ex)),
-                searchAuxParts, scope0, token, onImage);
+                searchAuxParts, effectiveScope, token, onImage);
         }
         catch (OperationCanceledException)
         {
@@ -114,7 +114,7 @@ public static class DocSearcher
                 // lineNum counts every extracted line, including ones filtered out below, so line
                 // numbers stay stable across scope settings.
                 lineNum++;
-                if (!scope0.Has(dl.Kind) || !scope0.AllowsHidden(dl))
+                if (!effectiveScope.Has(dl.Kind) || !effectiveScope.AllowsHidden(dl))
                     continue;
                 var text = dl.Text;
                 var loc = dl.Location;
