@@ -36,13 +36,13 @@ public static class MarkdownPreviewBuilder
         () => Convert.ToBase64String(RandomNumberGenerator.GetBytes(NonceBytes));
 
     /// <summary>
-    /// プレビューでリンクとして残す URI スキーム（大文字小文字を区別しない・#525）。
+    /// プレビューでリンクとして残す URI スキーム（大文字小文字を区別しない）。
     /// 相対パスやそれ以外のスキーム（file: など）は含めない。
     /// </summary>
     internal static readonly string[] AllowedLinkSchemes = { "http", "https", "mailto" };
 
     /// <summary>
-    /// リンク URL が許可されたスキームか文書内アンカーかを判定する（#525）。
+    /// リンク URL が許可されたスキームか文書内アンカーかを判定する。
     /// 空白と制御文字を除いてから判定し、空・スキームの無い相対 URL・壊れた URL は不許可とする。
     /// </summary>
     internal static bool IsAllowedLinkUrl(string url)
@@ -69,7 +69,7 @@ public static class MarkdownPreviewBuilder
         return AllowedLinkSchemes.Contains(scheme, StringComparer.OrdinalIgnoreCase);
     }
 
-    /// <summary>許可されないリンクを外し、リンクの文字だけを残す（#525）。画像と e-mail のオートリンクは対象外。</summary>
+    /// <summary>許可されないリンクを外し、リンクの文字だけを残す。画像と e-mail のオートリンクは対象外。</summary>
     private static void NeutralizeUnsafeLinks(MarkdownDocument doc)
     {
         // インラインリンクは子要素を親へ押し上げてからリンク本体を外す。
@@ -123,7 +123,7 @@ public static class MarkdownPreviewBuilder
         var doc = Markdown.Parse(markdown, pipeline);
         // Links are removed before the hit block is chosen, so the block spans and the text
         // searched for the needle match what is shown.
-        NeutralizeUnsafeLinks(doc);             // 許可されないリンクは先に外す（#525）
+        NeutralizeUnsafeLinks(doc);             // 許可されないリンクは先に外す
         // Source-line attributes are added before the hit search so that every render, with or
         // without an anchor, has the mapping used by the scroll and selection scripts.
         AddSourceLineAttributes(doc);           // 全ブロックに data-src-line（行マッピング用）
@@ -322,12 +322,12 @@ public static class MarkdownPreviewBuilder
           table { border-collapse: collapse; }
           th, td { border: 1px solid color-mix(in srgb, {{fg}} 35%, transparent); padding: 4px 10px; }
           th { background: color-mix(in srgb, {{fg}} 10%, transparent); }
-          /* #584 セルの境目（左右 4px）にマウスがあるときは左右矢印のカーソル（ドラッグで列幅を変える・ダブルクリックで自動幅へ戻す）。 */
+          /* セルの境目（左右 4px）にマウスがあるときは左右矢印のカーソル（ドラッグで列幅を変える・ダブルクリックで自動幅へ戻す）。 */
           html.crimdio-col-resize, html.crimdio-col-resize * { cursor: col-resize !important; }
           a { color: inherit; }
           mark#crimdio-mark { background: {{hit}}; color: {{hitFg}}; border-radius: 2px; }
           .crimdio-hitblock { outline: 2px solid {{hit}}; outline-offset: 4px; border-radius: 2px; }
-          /* #588 もう片方の選択を映した範囲（CSS Custom Highlight API＝DOM を変えずに色だけ塗る）と、対応付けできないときの細い選択マーク。
+          /* もう片方の選択を映した範囲（CSS Custom Highlight API＝DOM を変えずに色だけ塗る）と、対応付けできないときの細い選択マーク。
              色はアプリが __mirrorSelect で CSS 変数に入れる（検索ヒットとは別系統の色）。 */
           ::highlight(crimdio-mirror) { background-color: var(--crimdio-mirror-bg); color: var(--crimdio-mirror-fg); }
           #crimdio-mirror-caret { position: absolute; width: 3px; background: var(--crimdio-mirror-mark); pointer-events: none; z-index: 10; }
@@ -368,7 +368,7 @@ public static class MarkdownPreviewBuilder
           window.addEventListener('load', function () { requestAnimationFrame(go); });
         })();
 
-        // ソースペインとのスクロール同期（タブ切替時に最上行を合わせる・#138）。
+        // ソースペインとのスクロール同期（タブ切替時に最上行を合わせる）。
         // data-src-line（ブロック単位）を対応表として、行→要素／表示位置→行 を相互変換する。
         window.__syncToLine = function (line) {
           var els = document.querySelectorAll('[data-src-line]');
@@ -387,7 +387,7 @@ public static class MarkdownPreviewBuilder
           return best;
         };
 
-        // #588 選択の対応付け。文字の突き合わせはアプリ側（MarkdownSelectionMap）が行い、ここは「段落の文字の何文字目」と DOM の位置の変換だけを行う。
+        // 選択の対応付け。文字の突き合わせはアプリ側（MarkdownSelectionMap）が行い、ここは「段落の文字の何文字目」と DOM の位置の変換だけを行う。
         // アプリからは数値と色（16 進）だけを受け取り、ファイルの文字列は受け取らない（スクリプトとして解釈させる余地を作らない）。
         // 同じ行番号の要素が入れ子・並びで複数ある（表の行 tr とその各セル td、リスト項目 li と中の段落 等）ときは、
         // 文書順で最初のもの（行全体を含む外側）を採る。最後のものを採ると表の最後のセルだけが段落扱いになり、他のセルの文字が見つからない。
@@ -469,7 +469,7 @@ public static class MarkdownPreviewBuilder
             window.scrollTo(0, Math.max(0, rect.top + window.scrollY - window.innerHeight / 3));
           return true;
         };
-        // #584 表の列幅をドラッグで変える（すべてのセルの境目・左右 4px）。変えた表は table-layout: fixed＋colgroup の幅で描き、
+        // 表の列幅をドラッグで変える（すべてのセルの境目・左右 4px）。変えた表は table-layout: fixed＋colgroup の幅で描き、
         // 折り返しはブラウザ部品が計算し直す。境目のダブルクリックで自動幅へ戻す。アプリは描き直しの直前に __getColWidths で読み取り、
         // 次の HTML の crimdioColInit（数値だけの JSON）で戻す（ビューアを閉じるまで保持・設定へは保存しない）。
         (function () {

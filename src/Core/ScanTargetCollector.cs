@@ -61,7 +61,7 @@ namespace Sylavo.Core
                 // they never fall through into the text or image checks.
                 if (IsIn(FileScanner.GSheetExtensions, ext))
                 {
-                    // D-1: 種別が切られていれば単一ファイルでもカテゴリ内で判定する
+                    // 種別が切られていれば単一ファイルでもカテゴリ内で判定する
                     if (excelExt.Contains(ext)) gsheet.Add(p);
                     continue;
                 }
@@ -208,10 +208,10 @@ namespace Sylavo.Core
 
         private static (HashSet<string> Excel, HashSet<string> Text, HashSet<string> Doc) BuildExtensionSets(ScanTargetOptions options)
         {
-            // D-1: 4カテゴリ＋カテゴリ内拡張子で行う
+            // 4カテゴリ＋カテゴリ内拡張子で行う
             var disabled = options.DisabledTargets;
             var tableExt = SearchTargets.EnabledExtensions("table", disabled);
-            // D-6: カスタム拡張子は「文章」扱い
+            // カスタム拡張子は「文章」扱い
             var textExt = SearchTargets.EnabledExtensions("text", disabled);
             // Custom extensions are normalised first. An entry that normalises to empty is dropped
             // instead of being added as a blank extension.
