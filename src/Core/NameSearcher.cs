@@ -45,7 +45,7 @@ public static class NameSearcher
         // A null matcher ends the search with a success result and onMatch never called.
         if (matcher is null) return true; // nothing to match — the results box stays empty
 
-        foreach ((string path, bool isFile) in FileScanner.EnumerateNames(folder, recursive))
+        foreach ((string path, bool isDirectory) in FileScanner.EnumerateNames(folder, recursive))
         {
             if (token.IsCancellationRequested) break;
 
@@ -71,7 +71,7 @@ public static class NameSearcher
             }
             // Only the first hit per name is reported, so each file or folder yields at most one
             // result.
-            if (col > 0) onMatch(new NameSearchResult(path, isFile, col, len));
+            if (col > 0) onMatch(new NameSearchResult(path, isDirectory, col, len));
         }
         return true;
     }
