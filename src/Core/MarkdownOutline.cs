@@ -67,10 +67,10 @@ public static class MarkdownOutline
             }
 
             // 文字位置から行番号（1 始まり）を求める。
-            int liTime = lineStarts.BinarySearch(global::System.Math.Max(0, node.Span.Start));
+            int lineIndex = lineStarts.BinarySearch(global::System.Math.Max(0, node.Span.Start));
             // Example: for "a\n# b", lineStarts is [0,2]. Offset 2 is found at index 1, giving
             // line 2. Offset 3 is not found, so ~result - 1 is also 1, giving line 2 again.
-            int line1 = (liTime >= 0 ? liTime : ~liTime - 1) + 1;
+            int line1 = (lineIndex >= 0 ? lineIndex : ~lineIndex - 1) + 1;
 
             result.Add(new Heading(node.Level, title, line1));
             // Collection stops once 5000 headings have been added.
