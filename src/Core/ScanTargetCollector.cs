@@ -259,10 +259,10 @@ namespace Sylavo.Core
         {
             token.ThrowIfCancellationRequested();
             var result = new List<string>();
-            var files_ = 0;
+            var entries = 0;
             foreach (var f in files)
             {
-                if (++files_ % CancelCheckInterval == 0) token.ThrowIfCancellationRequested();
+                if (++entries % CancelCheckInterval == 0) token.ThrowIfCancellationRequested();
                 if (enabled.Contains(Path.GetExtension(f))) result.Add(f);
             }
             return result;
