@@ -106,7 +106,7 @@ public sealed class OcrEngine : IOcrTextReader
         {
             token.ThrowIfCancellationRequested();
             var crop = Crop(work, box);
-            if (Upside(crop, run, token)) crop = crop.Rotate180();
+            if (IsUpsideDown(crop, run, token)) crop = crop.Rotate180();
             var (text, score) = Recognize(crop, run, token);
             text = text.Trim();
             if (text.Length == 0 || score < TextScoreThreshold) continue;
@@ -231,7 +231,7 @@ public sealed class OcrEngine : IOcrTextReader
         return h >= w * 1.5 ? crop.RotateLeft() : crop;
     }
 
-    private bool Upside(Pixels crop, RunOptions run, CancellationToken token)
+    private bool IsUpsideDown(Pixels crop, RunOptions run, CancellationToken token)
     {
         var input = crop.Resize(ClsWidth, ClsHeight).ToTensor(ClsWidth, ImageNetMean, ImageNetStd);
         var p = Run(_cls!, input, run, token, out _);
