@@ -127,16 +127,16 @@ public static class GoogleSheetsSearcher
                         // セル値。表示値と生の値の両方で照合する
                         if (scope.Has(SearchContentKind.CellValue))
                         {
-                            var (shown, prev, vtype) = Detail(cell);
+                            var (shown, formatted, vtype) = Detail(cell);
                             // A cell hits if either the converted value or the display text
                             // matches. Cells where both are empty are never tested, so an empty
                             // query cannot match every blank cell.
-                            if ((shown.Length > 0 || prev.Length > 0) && (matches(shown) || matches(prev)))
+                            if ((shown.Length > 0 || formatted.Length > 0) && (matches(shown) || matches(formatted)))
                             {
                                 emit(new SearchResult(filePath, sheetTitle, a1,
                                     shown, HitKind.Cell,
                                     WebUrl: CellUrl(docId, gid, a1),
-                                    FormattedValue: prev, ValueType: vtype,
+                                    FormattedValue: formatted, ValueType: vtype,
                                     HiddenSheet: sheetHidden, HiddenCell: hiddenRow || hiddenCol));
                             }
                         }
@@ -428,21 +428,21 @@ public static class GoogleSheetsSearcher
     /// <summary>
     /// セルから取り出す値。1つ目は有効値の文字列、2つ目は書式付きの表示値（なければ1つ目と同じ）、3つ目は値の型。
     /// </summary>
-    internal static (string Shown, string Raw, CellValueType Type) Detail(CellData cell)
+    internal static (string Shown, string Formatted, CellValueType Type) Detail(CellData cell)
     {
         // FormattedValue is the display text. Each branch returns it as the second element when it
         // is non-empty, and otherwise falls back to the converted value, so neither element is
         // ever null.
-        var rawStr = cell.FormattedValue ?? string.Empty;
+        var formatted = cell.FormattedValue ?? string.Empty;
         var ev = cell.EffectiveValue;
-        if (ev == null) return (rawStr, rawStr, CellValueType.String);
+        if (ev == null) return (formatted, formatted, CellValueType.String);
 
         if (ev.BoolValue.HasValue)
         {
             // Booleans are compared as the fixed invariant words "True" and "False", not the
             // locale-formatted text, which is still offered as the second element.
             var s = ev.BoolValue.Value ? "True" : "False";
-            return (s, rawStr.Length > 0 ? rawStr : s, CellValueType.Boolean);
+            return (s, formatted.Length > 0 ? formatted : s, CellValueType.Boolean);
         }
 
         if (ev.NumberValue.HasValue)
@@ -461,12 +461,12 @@ public static class GoogleSheetsSearcher
                 catch (ArgumentException) { converted = num.ToString(CultureInfo.InvariantCulture); numberType = ""; }
             }
             else converted = num.ToString(CultureInfo.InvariantCulture);
-            return (converted, rawStr.Length > 0 ? rawStr : converted,
+            return (converted, formatted.Length > 0 ? formatted : converted,
                 numberType is "DATE" or "TIME" or "DATE_TIME" ? CellValueType.Date : CellValueType.Number);
         }
 
-        var str = ev.StringValue ?? rawStr;
-        return (str, rawStr.Length > 0 ? rawStr : str, CellValueType.String);
+        var str = ev.StringValue ?? formatted;
+        return (str, formatted.Length > 0 ? formatted : str, CellValueType.String);
     }
 
     /// <summary>セルへのリンクURL</summary>
