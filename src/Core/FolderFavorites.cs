@@ -38,7 +38,7 @@ public static class FolderFavorites {
     /// The cap applies only when adding in Toggle; a list that already holds more than 15 is left
     /// as is, and removal still works.
     /// </summary>
-    const int MaxFavorites = 15; // 件数のハードリミット
+    const int MaxFavorites = Limits.FavoriteFolderMax; // 件数のハードリミット
 
     /// <summary>
     /// お気に入りに入っていなければ末尾に追加し、入っていれば取り除くトグル処理。

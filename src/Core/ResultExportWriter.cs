@@ -15,7 +15,7 @@ public static class ResultExportWriter
     public enum Format { Csv, Xlsx, Json, Markdown }
 
     /// <summary>1 シートに書ける行数（見出し行を含む）。</summary>
-    private const int XlsxMaxRows = 1048576;
+    private const int XlsxMaxRows = Limits.XlsxMaxRows;
 
     /// <summary>保存ダイアログで選んだ拡張子から形式を決める。知らない拡張子は CSV。</summary>
     public static Format FormatFromExtension(string? extension) => extension?.ToLowerInvariant() switch
