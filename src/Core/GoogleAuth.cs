@@ -743,7 +743,7 @@ public static partial class GoogleAuth
             var fi = new FileInfo(filePath);
             // Files over 64 KiB are rejected before reading, so a large file is not loaded whole
             // into memory and parsed.
-            if (fi.Length > 65536)   // OOM 対策
+            if (fi.Length > Limits.GoogleShortcutMaxBytes)   // OOM 対策
             {
                 AppLog.Warn("GoogleAuth.ParseDocId", "サイズ上限超過: " + filePath);
                 return (null, null);

@@ -66,7 +66,7 @@ public static class GoogleSheetsSearcher
         if (ExceedsCellLimit(estimated))
         {
             AppLog.Info("GoogleSheetsSearcher.SizeLimit: " + filePath,
-                $"セル数の見積もり {estimated:N0} が上限 {1000000L:N0} を超えるため見送りました。");
+                $"セル数の見積もり {estimated:N0} が上限 {Limits.GSheetCellsMax:N0} を超えるため見送りました。");
             onSkipped?.Invoke(filePath, "ScanSkipTooLarge");
             return;
         }
@@ -535,5 +535,5 @@ public static class GoogleSheetsSearcher
     /// The bound is strict, so an estimate of exactly 1,000,000 cells is still fetched. The figure
     /// matches the one written to the log in SearchAsync, so both must change together.
     /// </summary>
-    internal static bool ExceedsCellLimit(long cells) => cells > 1000000L;
+    internal static bool ExceedsCellLimit(long cells) => cells > Limits.GSheetCellsMax;
 }

@@ -43,9 +43,9 @@ namespace Sylavo.Core
                 var size = new FileInfo(path).Length;
                 // Files larger than 4 MiB (4,194,304 bytes) are rejected before being read into
                 // memory.
-                if (size > 4 * 1024 * 1024)
+                if (size > Limits.SearchHistoryMaxBytes)
                 {
-                    AppLog.Warn("SearchHistory.Load.SizeLimit", $"file size {size} exceeds limit {4 * 1024 * 1024}: {path}");
+                    AppLog.Warn("SearchHistory.Load.SizeLimit", $"file size {size} exceeds limit {Limits.SearchHistoryMaxBytes}: {path}");
                     return empty;
                 }
                 var json = File.ReadAllText(path);
@@ -68,15 +68,15 @@ namespace Sylavo.Core
         /// </summary>
         private static List<string> Sanitize(List<string>? items)
         {
-            var result = new List<string>(15);
+            var result = new List<string>(Limits.SearchHistoryMax);
             if (items is null) return result;
             foreach (var q in items)
             {
                 if (string.IsNullOrWhiteSpace(q)) continue;
-                if (q.Length > 10000) continue;
+                if (q.Length > Limits.SearchQueryMaxChars) continue;
                 if (result.Contains(q, StringComparer.Ordinal)) continue;
                 result.Add(q);
-                if (result.Count >= 15) break;
+                if (result.Count >= Limits.SearchHistoryMax) break;
             }
             return result;
         }
@@ -86,13 +86,13 @@ namespace Sylavo.Core
         {
             if (!Enabled) return false;
             if (string.IsNullOrWhiteSpace(query)) return false;
-            if (query.Length > 10000) return false;
+            if (query.Length > Limits.SearchQueryMaxChars) return false;
             // Moves a repeated query to the front instead of storing it twice.
             Queries.Remove(query);
             Queries.Insert(0, query);
             // Keeps the 15 newest queries. For example, a 16th query removes the entry at index
             // 15.
-            if (Queries.Count > 15) Queries.RemoveRange(15, Queries.Count - 15);
+            if (Queries.Count > Limits.SearchHistoryMax) Queries.RemoveRange(Limits.SearchHistoryMax, Queries.Count - Limits.SearchHistoryMax);
             Save();
             return true;
         }

@@ -54,7 +54,7 @@ public sealed class StartupArgs
             return null;
 
         // Overlong strings are rejected before GetFullPath.
-        if (raw.Length > 4096)
+        if (raw.Length > Limits.StartupPathMaxChars)
             return null;
 
         // "C:\" のように引用されたドライブ直下は、末尾の \" が引用符と解釈されて C:" で届くため補正する。

@@ -12,7 +12,7 @@ internal static class TempHitFileCleaner
     internal static void CleanOldFiles()
     {
         // The cutoff is in UTC, like the last-write time it is compared with.
-        var cutoffUtc = DateTime.UtcNow.AddHours(-24);
+        var cutoffUtc = DateTime.UtcNow.AddHours(-Limits.TempHitFileRetentionHours);
         CleanOlderThan(Path.GetTempPath(), cutoffUtc);
     }
 

@@ -67,7 +67,7 @@ public static class TextSearcher
         {
             // A budget passed in by the caller is shared across calls; otherwise each file gets
             // its own.
-            var matcher = LineMatcher.Create(query, exactMatch, caseSensitive, ignoreWidth, useRegex, unifyKana, budget ?? new RegexTimeoutBudget(10));
+            var matcher = LineMatcher.Create(query, exactMatch, caseSensitive, ignoreWidth, useRegex, unifyKana, budget ?? new RegexTimeoutBudget(Limits.RegexTimeoutsPerFileMax));
             // A null matcher ends the search with no callback.
             if (matcher is null)
                 return;

@@ -28,8 +28,8 @@ public static class WindowStateGuard
             }
         }
 
-        int needW = Math.Min(80, saved.Width);
-        int needH = Math.Min(80, saved.Height);
+        int needW = Math.Min(Limits.WindowOffScreenGuardPx, saved.Width);
+        int needH = Math.Min(Limits.WindowOffScreenGuardPx, saved.Height);
         // A window smaller than 80 pixels only has to be visible at its own size, so for a 50×300
         // window the need is 50×80.
         if (visible.Width < needW || visible.Height < needH) return null;

@@ -32,7 +32,7 @@ public sealed partial class OcrCache
 {
     public const string FolderName = "ocr-cache";
 
-    public OcrCache(string root, long maxBytes = 200L * 1024 * 1024)
+    public OcrCache(string root, long maxBytes = Limits.OcrCacheMaxBytes)
     {
         ArgumentException.ThrowIfNullOrEmpty(root);
         if (!Path.IsPathFullyQualified(root))
