@@ -69,13 +69,11 @@ public static class GoogleDocsSearcher
             order++;
             // The order is one-based and counts every extracted line in extraction order, not only
             // the lines that match.
-            int capturedOrder = order;
-            var capturedLine = line;
             // タブ識別子が無い行は文書そのものの URL で開く
             string url = string.IsNullOrEmpty(tabId)
                 ? GoogleUrls.Document(docId)
                 : GoogleUrls.DocumentTab(docId, tabId);
-            EmitMatches(matcher, capturedLine, capturedOrder, filePath, url, onMatch, scope);
+            EmitMatches(matcher, line, order, filePath, url, onMatch, scope);
         }
     }
 

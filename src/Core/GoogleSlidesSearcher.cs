@@ -64,11 +64,10 @@ public static class GoogleSlidesSearcher
             // The index counts extracted lines across the whole presentation, starting at 1, and
             // is passed as the line position for each match.
             index++;
-            int currentIndex = index;
             // The link opens the slide that owns the line, including lines taken from its notes
             // page, because every line carries the slide's objectId.
             string? docUrl = GoogleUrls.Slide(docId!, eid);
-            GoogleDocsSearcher.EmitMatches(matcher, docLine, currentIndex, filePath, docUrl, onMatch, scope);
+            GoogleDocsSearcher.EmitMatches(matcher, docLine, index, filePath, docUrl, onMatch, scope);
         }
     }
 

@@ -283,7 +283,7 @@ public static class ThemeManager
     private static void HoverEnter(object? sender, EventArgs e)
     { var t = Current; if (sender is CheckBox cb) cb.BackColor = t.MenuHover; else if (sender is RadioButton rb) rb.BackColor = t.MenuHover; }
     private static void HoverLeave(object? sender, EventArgs e)
-    { _ = Current; if (sender is CheckBox cb) cb.BackColor = Color.Transparent; else if (sender is RadioButton rb) rb.BackColor = Color.Transparent; }
+    { if (sender is CheckBox cb) cb.BackColor = Color.Transparent; else if (sender is RadioButton rb) rb.BackColor = Color.Transparent; }
 
     private static void AttachButtonHover(Button b)
     {
