@@ -3,7 +3,7 @@ using static System.FormattableString;
 
 namespace Sylavo.UI;
 
-// Heading outline rail (issue 11).
+// Heading outline rail.
 public partial class MarkdownViewerForm
 {
     private void InitOutline()

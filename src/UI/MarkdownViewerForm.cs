@@ -14,7 +14,7 @@ namespace Sylavo.UI;
 
 /// <summary>
 /// Markdown viewer/editor: preview and source modes, splittable side by side, the side layout
-/// swappable (W5)
+/// swappable
 /// </summary>
 public partial class MarkdownViewerForm : Form
 {
@@ -50,7 +50,7 @@ public partial class MarkdownViewerForm : Form
 
     private string _sourceText = "";
 
-    /// <summary>file path → previewed table col-width memo (C2): a reopen seeds its first
+    /// <summary>file path → previewed table col-width memo: a reopen seeds its first
     /// render with the columns the file was last displayed with</summary>
     private readonly Dictionary<string, IReadOnlyList<MarkdownTableWidths.Table>> _colWidths =
         new(StringComparer.OrdinalIgnoreCase);
@@ -115,7 +115,7 @@ public partial class MarkdownViewerForm : Form
     /// </summary>
     private bool _following;
 
-    // Custom source caret (the RichTextBox's own caret is hidden on blur, §F3);
+    // Custom source caret (the RichTextBox's own caret is hidden on blur);
     // _sourceCaretIndex < 0 ⇒ none. Colors: ThemeManager.MirrorColors.
     private const int SourceCaretLogicalWidth = 3;
     private Panel? _sourceCaret;
@@ -143,7 +143,7 @@ public partial class MarkdownViewerForm : Form
     // (a hostile huge document still resolves instantly).
     private const int MirrorSearchWindowChars = 20000;
 
-    // Heading outline (issue 11): left pane of preview / source tabs.
+    // Heading outline: left pane of preview / source tabs.
     private const int OutlineLogicalWidth = 260;
     private const int OutlineExpandAllMaxNodes = 300;
     private const int OutlineTrackIntervalMs = 300;
@@ -159,7 +159,7 @@ public partial class MarkdownViewerForm : Form
     private bool _outlineSelecting;
     private bool _outlineTracking;
 
-    // Scroll-hold pin (issue 11 follow-up): after a manual jump, stub headings that cannot
+    // Scroll-hold pin: after a manual jump, stub headings that cannot
     // scroll to their own top get pulled past by the tracker; hold tracking until the
     // pane visibly moves away from the jump position (real user scroll, viewport change).
     private bool _outlineHold;
@@ -381,7 +381,7 @@ public partial class MarkdownViewerForm : Form
     }
 
     /// <summary>
-    /// W5: interchanges preview and source within split mode, persists the left side as
+    /// Interchanges preview and source within split mode, persists the left side as
     /// MdViewerPreviewLeft and mirrors the divider position
     /// </summary>
     private void SwapSides()
@@ -500,7 +500,7 @@ public partial class MarkdownViewerForm : Form
     /// <summary>Current text of the mode button</summary>
     internal string ModeButtonTextForTest => _modeBtn.Text;
 
-    /// <summary>Whether the W5 side-layout toggle is currently shown</summary>
+    /// <summary>Whether the side-layout toggle is currently shown</summary>
     internal bool SwapButtonVisibleForTest => _swapShown;
 
     /// <summary>Whether the mode button is currently usable</summary>
@@ -677,7 +677,7 @@ public partial class MarkdownViewerForm : Form
     }
 
     /// <summary>
-    /// C2: asks the rendered page for its table col-widths and memoizes them under the file
+    /// Asks the rendered page for its table col-widths and memoizes them under the file
     /// path for the next render of the same viewer
     /// </summary>
     private async Task CaptureColWidthsAsync()
@@ -777,9 +777,9 @@ public partial class MarkdownViewerForm : Form
     }
 
     /// <summary>
-    /// Tab switch (D11): switching tabs opens the counterpart of the visible spot (the preview
+    /// Tab switch: switching tabs opens the counterpart of the visible spot (the preview
     /// syncs to the source top line, the source scrolls to the preview's top line), then the
-    /// selection mirror is carried across (F3).
+    /// selection mirror is carried across.
     /// </summary>
     private void Tabs_SelectedIndexChanged(object? sender, EventArgs e)
     {
@@ -955,11 +955,11 @@ public partial class MarkdownViewerForm : Form
     /// </summary>
     private static string Hex(System.Drawing.Color c) => $"#{c.R:X2}{c.G:X2}{c.B:X2}";
 
-    // ---- mutual selection mirror (F3) ----
+    // ---- mutual selection mirror ----
 
     /// <summary>
     /// Wires the selection mirror: the overlay caret Panel (a readonly RichTextBox's own
-    /// caret is hidden on blur, F3) and the clear triggers. Any user selection change marks
+    /// caret is hidden on blur) and the clear triggers. Any user selection change marks
     /// the source selection dirty; a mouse or key release clears a painted source mirror
     /// whole while keeping the user's own selection.
     /// </summary>

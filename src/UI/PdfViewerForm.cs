@@ -21,14 +21,14 @@ public sealed class PdfViewerForm : Form
     private const int MinLogicalWidth = 600;
     private const int MinLogicalHeight = 400;
 
-    /// <summary>D-12: しおりを全部ツリー表示にする上限ノード数（FR-30）。</summary>
+    /// <summary>しおりを全部ツリー表示にする上限ノード数。</summary>
     private const int ExpandAllMaxNodes = 300;
 
-    /// <summary>開く文書とフォーカス対象（D-12: FR-30）。</summary>
+    /// <summary>開く文書とフォーカス対象。</summary>
     public sealed record Request(string FilePath, int Page, Target FocusOn,
         string? LineText, SearchOptions? Options, int ImageNo = 0, OcrLine? ImageLine = null);
 
-    /// <summary>フォーカスの意味（D-12: FR-30）。</summary>
+    /// <summary>フォーカスの意味。</summary>
     public enum Target { Page, Properties, Bookmark, Comment, CommentAuthor, Link, FormField, Image }
 
     private readonly Label _pathLabel;
@@ -183,7 +183,7 @@ public sealed class PdfViewerForm : Form
         _sideTabs = new TabControl { Dock = DockStyle.Fill };
         _sideTabs.TabPages.AddRange([_propsTab, _bookmarksTab]);
 
-        // スクロール等で変わったページをツールバーへ反映する（D-12: FR-30）。
+        // スクロール等で変わったページをツールバーへ反映する。
         _pages.CurrentPageChanged += (_, _) => UpdatePageBox();
 
         _split = new SplitContainer
@@ -237,7 +237,7 @@ public sealed class PdfViewerForm : Form
         _openBtn.Location = new Point(bar.ClientSize.Width - bar.Padding.Right - _openBtn.Width, y);
     }
 
-    /// <summary>開くファイルとフォーカス要求を受け取る（D-12: FR-30）。</summary>
+    /// <summary>開くファイルとフォーカス要求を受け取る。</summary>
     public void LoadRequest(Request req)
     {
         // 検索条件からコアと同じマッチャを作る（本文・プロパティ・しおりの強調に使う）。
@@ -283,7 +283,7 @@ public sealed class PdfViewerForm : Form
         }
     }
 
-    /// <summary>対象ページへ移動し、確認対象を囲んで表示する（D-12: FR-30）。</summary>
+    /// <summary>対象ページへ移動し、確認対象を囲んで表示する。</summary>
     /// <remarks>
     /// 注釈本文・コメント著者はその注釈を、リンク・フォーム欄はその範囲を、OCR ヒットは画像と行を囲む。
     /// それ以外は最初のハイライトへスクロールする。
@@ -307,16 +307,16 @@ public sealed class PdfViewerForm : Form
         }
         else if (req.FocusOn == Target.Image && FocusOcrHit(index, req, size))
         {
-            // OCR ヒットは画像と該当 OCR 行を囲んだ（D-49）。
+            // OCR ヒットは画像と該当 OCR 行を囲んだ。
         }
         else
         {
-            // 通常表示は最初のハイライトへスクロールする（D-12）。
+            // 通常表示は最初のハイライトへスクロールする。
             _pages.GoToPage(index, _pages.FirstHighlight(index));
         }
     }
 
-    /// <summary>OCR ヒットを画像と OCR 行で囲む（D-49）。両方に意味がなければ false。</summary>
+    /// <summary>OCR ヒットを画像と OCR 行で囲む。両方に意味がなければ false。</summary>
     private bool FocusOcrHit(int index, Request req, Size size)
     {
         // ImageNo is 1-based, and 0 means no image. The engine takes a 0-based image index.
@@ -333,7 +333,7 @@ public sealed class PdfViewerForm : Form
         return true;
     }
 
-    /// <summary>指定パスの PDF を開き直す（変更時だけ）。読めたら true（D-12: FR-30）。</summary>
+    /// <summary>指定パスの PDF を開き直す（変更時だけ）。読めたら true。</summary>
     private bool OpenDocument(string path)
     {
         // The same path (compared case-insensitively) keeps the open document. Only the matcher
@@ -401,7 +401,7 @@ public sealed class PdfViewerForm : Form
         _docPath = null;
     }
 
-    /// <summary>ページへ移動する（番号は 0 始まり）。範囲外は最寄りへ丸める（D-12: FR-30）。</summary>
+    /// <summary>ページへ移動する（番号は 0 始まり）。範囲外は最寄りへ丸める。</summary>
     private void GoTo(int index)
     {
         if (_doc is null || _doc.PageCount == 0) return;
@@ -439,7 +439,7 @@ public sealed class PdfViewerForm : Form
     }
 
     /// <summary>
-    /// 文書のプロパティを太字の見出しと本文で表示し、本文の一致箇所を強調する（D-26）。
+    /// 文書のプロパティを太字の見出しと本文で表示し、本文の一致箇所を強調する。
     /// </summary>
     private void FillProperties()
     {
@@ -500,7 +500,7 @@ public sealed class PdfViewerForm : Form
 
     /// <summary>
     /// しおり（ブックマーク）を木で表示し、要求された見出しがあれば選択する
-    /// （FR-30。しおりが無ければ案内を出す）。
+    /// （しおりが無ければ案内を出す）。
     /// </summary>
     private void FillBookmarks(string? focusTitle)
     {
@@ -537,7 +537,7 @@ public sealed class PdfViewerForm : Form
             }
             else
             {
-                // D-12: 上限以下なら ExpandAll で全部開く。超える時は一致のあるノードだけ見せる（FR-30）。
+                // 上限以下なら ExpandAll で全部開く。超える時は一致のあるノードだけ見せる。
                 if (total <= PdfViewerForm.ExpandAllMaxNodes) _bookmarkTree.ExpandAll();
                 else
                 {
@@ -546,7 +546,7 @@ public sealed class PdfViewerForm : Form
                 if (focus is not null)
                 {
                     _bookmarkTree.SelectedNode = focus;
-                    focus.EnsureVisible(); // 要求された見出しを見せる（FR-30）
+                    focus.EnsureVisible(); // 要求された見出しを見せる
                 }
                 else if (_bookmarkTree.Nodes.Count > 0)
                 {
@@ -562,7 +562,7 @@ public sealed class PdfViewerForm : Form
     }
 
     /// <summary>
-    /// しおりの行の一致箇所を強調色で描く（D-26）。一致が無い行は既定の描画に任せる。
+    /// しおりの行の一致箇所を強調色で描く。一致が無い行は既定の描画に任せる。
     /// </summary>
     private void BookmarkTree_DrawNode(object? sender, DrawTreeNodeEventArgs e)
     {
