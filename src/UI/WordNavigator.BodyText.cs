@@ -29,7 +29,7 @@ internal static partial class WordNavigator
             dynamic find = body.Find;
             // Configure plain (literal) matching — critical so a "." issue matches the period itself,
             // not "any character", and regex metacharacters in the text don't hijack the search.
-            ConfigureLiteralFind(find, 0);
+            ConfigureLiteralFind(find, WdFindStop);
             find.Text = searchText;
             if (!((bool)find.Execute())) return false;
 
@@ -75,7 +75,7 @@ internal static partial class WordNavigator
             for (int i = 1; i <= occ; i++)
             {
                 dynamic f = one.Find;
-                ConfigureLiteralFind(f, 0);   // literal — keep "." as a literal period
+                ConfigureLiteralFind(f, WdFindStop);   // literal — keep "." as a literal period
                 f.Text = pattern;
                 if (!((bool)f.Execute())) return false;
                 if (i == occ) { one.Select(); return true; }

@@ -22,7 +22,7 @@ namespace Sylavo.UI
             try
             {
                 dynamic find = range.Find;
-                ConfigureLiteralFind(find, 0);
+                ConfigureLiteralFind(find, WdFindStop);
                 find.Text = t;
                 // On success Word's Find.Execute narrows the searched range to the match, so the
                 // following Select highlights only the found passage.
@@ -54,7 +54,7 @@ namespace Sylavo.UI
             {
                 var body = app.ActiveDocument.Content;
                 var find = body.Find;
-                ConfigureLiteralFind(find, 0);
+                ConfigureLiteralFind(find, WdFindStop);
                 find.Text = t;
                 // Content yields a fresh range held in body; a successful Execute narrows it to
                 // the match before selecting.

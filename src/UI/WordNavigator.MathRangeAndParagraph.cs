@@ -66,7 +66,7 @@ namespace Sylavo.UI
                 for (int occ = 1; occ <= target; occ++)
                 {
                     dynamic find = pRange.Find;
-                    ConfigureLiteralFind(find, 0);
+                    ConfigureLiteralFind(find, WdFindStop);
                     find.Text = needle;
                     if (!(bool)find.Execute()) return false;
                     if (occ == target) { pRange.Select(); return true; }

@@ -54,7 +54,7 @@ internal static partial class WordNavigator
             // for the later fallbacks.
             dynamic scan = range.Duplicate;
             dynamic find = scan.Find;
-            ConfigureLiteralFind(find, 0);
+            ConfigureLiteralFind(find, WdFindStop);
             find.Text = line;
             if (!(bool)find.Execute())
                 return false;

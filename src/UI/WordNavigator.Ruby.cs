@@ -49,7 +49,7 @@ internal static partial class WordNavigator
                 // Find is read again on each pass because r now covers a different span than on
                 // the last pass.
                 dynamic find = r.Find;
-                ConfigureLiteralFind(find, 0);
+                ConfigureLiteralFind(find, WdFindStop);
                 find.Text = literal;
                 if (!(bool)find.Execute()) return false;
                 if (found == occurrences)
@@ -81,7 +81,7 @@ internal static partial class WordNavigator
             if (spot.ParagraphNumber > (int)paragraphs.Count) return false;
             dynamic r = paragraphs[spot.ParagraphNumber].Range;
             dynamic find = r.Find;
-            ConfigureLiteralFind(find, 0);
+            ConfigureLiteralFind(find, WdFindStop);
             find.Text = literal;
             if (!(bool)find.Execute()) return false;
             // Execute has narrowed r to the found text, so only the match is selected, not the

@@ -72,7 +72,7 @@ internal static partial class WordNavigator
         try
         {
             dynamic find = sel.Find;
-            ConfigureLiteralFind(find, 0);
+            ConfigureLiteralFind(find, WdFindStop);
             find.Text = findText;
             return (bool)find.Execute();
         }

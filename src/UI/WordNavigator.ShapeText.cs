@@ -25,7 +25,7 @@ internal static partial class WordNavigator
                 // If reading Type throws, the shape is treated as non-group and still checked for
                 // its own text.
                 try { isGroup = (int)sObj.GetType().InvokeMember("Type",
-                    System.Reflection.BindingFlags.GetProperty, null, sObj, null)! == 6; }
+                    System.Reflection.BindingFlags.GetProperty, null, sObj, null)! == MsoGroupShapeType; }
                 catch (Exception ex0) { AppLog.Debug("WordNavigator.TrySelectInShapes/Type", ex0); }
                 if (isGroup)
                 {
