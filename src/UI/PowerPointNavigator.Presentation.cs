@@ -20,7 +20,7 @@ internal static partial class PowerPointNavigator
         {
             try
             {
-                OfficeComErrors.Retry(() => _ppt.Version, "PowerPointNavigator.EnsureOpen/Version", 3, 200);
+                OfficeComErrors.Retry(() => _ppt.Version, "PowerPointNavigator.EnsureOpen/Version", OfficeComErrors.DefaultAttempts, OfficeComErrors.DefaultDelayMs);
             }
             catch (Exception ex) when (OfficeComErrors.IsDead(ex))
             { AppLog.Debug("PowerPointNavigator.EnsureOpen/Dead", ex); _ppt = null; } // its process died — start fresh
