@@ -605,7 +605,7 @@ public partial class MarkdownViewerForm : Form
         HighlightSource(hit);
 
         // Oversized source: no preview — the viewer opens as a source text pane alone.
-        if (_sourceText.Length > 1000000)
+        if (_sourceText.Length > Limits.MarkdownPreviewMaxChars)
         {
             DegradePreview(L("MdViewerTooLarge"));
             return;

@@ -25,7 +25,7 @@ public class SearchWorker : IDisposable
     private readonly SearchBackends _backends;
     private const int GoogleConcurrency = 4;
     private const int ProgressThrottleMs = 75;
-    private const int OcrTimeoutMs = 60000;
+    private const int OcrTimeoutMs = Limits.OcrImageTimeoutMs;
 
     /// <summary>Search-source identifier for the Name category.</summary>
     public const string NameKind = "name";
@@ -188,7 +188,7 @@ public class SearchWorker : IDisposable
         var imageRefs = new ConcurrentQueue<ImageRef>();
         var imageRefCount = 0;
         long lastOcrProgressTick = 0;
-        const int maxOcrImages = 1000;
+        const int maxOcrImages = Limits.OcrMaxImagesPerSearch;
         var fileStamps = new ConcurrentDictionary<string, ValueTuple<long, DateTime>>(StringComparer.OrdinalIgnoreCase);
         var googleFailures = new ConcurrentBag<GoogleFileFailure>();
         var revokedAccounts = new ConcurrentDictionary<string, byte>(StringComparer.Ordinal);
@@ -528,7 +528,7 @@ public class SearchWorker : IDisposable
         // The sort groups each file's refs together, which the per-file dedup map below relies on.
         // It also makes the cut at 1000 stable across runs.
         var refs = collected.OrderBy(r => r.FilePath, StringComparer.OrdinalIgnoreCase).ToList();
-        const int maxOcrImages = 1000;
+        const int maxOcrImages = Limits.OcrMaxImagesPerSearch;
         // For example, with 1250 refs, 1000 are analysed and imageLimitSkipped is 250.
         var imageCount = Math.Min(refs.Count, maxOcrImages);
         var imageLimitSkipped = refs.Count - imageCount;
