@@ -159,7 +159,7 @@ public class ThemeForm : Form
         _pvMenu = new Label { Left = 0, Top = 0, Width = PreviewWindowWidth - 2, Height = UiLayout.Px(24), TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(UiLayout.Px(8), 0, 0, 0), Text = L("ThemeMenu") };
         int inputsTop = _pvMenu.Bottom + UiLayout.Px(8);
 
-        int btnWidth = UiLayout.Px(64);
+        int btnWidth = UiLayout.CompactButtonWidth;
         _pvButton = new Panel { Left = pad + winContentW - btnWidth, Top = inputsTop, Width = btnWidth, Height = UiLayout.ControlHeight };
         int focusInset = UiLayout.ControlCornerRadius + 1;
         _pvButtonText = new Label { Left = focusInset, Top = focusInset, Width = btnWidth - focusInset * 2, Height = UiLayout.ControlHeight - focusInset * 2, TextAlign = ContentAlignment.MiddleCenter, Text = L("SearchBtn") };
