@@ -25,15 +25,15 @@ internal static partial class WordNavigator
     /// </summary>
     private static Sylavo.Core.Models.JumpOutcome TryOpenAtAltTextShape(string filePath, Sylavo.Core.Models.MatchSpot spot)
     {
-        var app = OfficeProgId.TypeFor("Word.Application");
-        if (app is null)
+        var wordType = OfficeProgId.TypeFor("Word.Application");
+        if (wordType is null)
             return Sylavo.Core.Models.JumpOutcome.NotOpened;
 
         try
         {
             // A null result means the document could not be opened; nothing is selected and
             // NotOpened is returned.
-            var open = EnsureOpen(app, filePath);
+            var open = EnsureOpen(wordType, filePath);
             if (open == null)
                 return Sylavo.Core.Models.JumpOutcome.NotOpened;
 
@@ -104,13 +104,13 @@ internal static partial class WordNavigator
     private static Sylavo.Core.Models.JumpOutcome TryOpenAtImage(string filePath, Sylavo.Core.Models.MatchSpot spot,
         Sylavo.Core.Models.DocPartKind part, string shapeName, int shapeId, int imageNo)
     {
-        var app = OfficeProgId.TypeFor("Word.Application");
-        if (app is null)
+        var wordType = OfficeProgId.TypeFor("Word.Application");
+        if (wordType is null)
             return Sylavo.Core.Models.JumpOutcome.NotOpened;
 
         try
         {
-            var open = EnsureOpen(app, filePath);
+            var open = EnsureOpen(wordType, filePath);
             if (open == null)
                 return Sylavo.Core.Models.JumpOutcome.NotOpened;
 

@@ -31,28 +31,28 @@ internal static partial class WordNavigator
         }
 
         (int, int) scope = ParagraphScopeOf(doc, spot);
-        int ssS = scope.Item1;
-        int ssE = scope.Item2;
+        int scopeStart = scope.Item1;
+        int scopeEnd = scope.Item2;
         string word = WordFindText.Sanitize(Truncate(spot.LineText));
         // The line search only counts when the caret starts at the paragraph scope and the found
         // selection stays within its end.
         if (word.Length > 0
-            && MoveCaretTo(doc, sel, ssS)
+            && MoveCaretTo(doc, sel, scopeStart)
             && SelectionFind(sel, word)
-            && WithinLimit(sel, ssE))
+            && WithinLimit(sel, scopeEnd))
         {
             (int, int) found = RangeOf(sel);
-            int foundS = found.Item1;
-            int foundE = found.Item2;
+            int foundStart = found.Item1;
+            int foundEnd = found.Item2;
             // A found range of -1 means its bounds could not be read, so nothing is selected.
-            if (foundS == -1) return false;
+            if (foundStart == -1) return false;
             // Without position data, the found line stays selected as the match.
             if (!spot.HasPosition) return true;
-            if (TrySelectAtFrom(doc, foundS, spot)) return true;
-            if (TrySelectNthFrom(doc, sel, spot, foundS, foundE)) return true;
+            if (TrySelectAtFrom(doc, foundStart, spot)) return true;
+            if (TrySelectNthFrom(doc, sel, spot, foundStart, foundEnd)) return true;
         }
 
         // 단락 범위 기준 n번째 매칭으로 폴백
-        return TrySelectNthFrom(doc, sel, spot, ssS, ssE);
+        return TrySelectNthFrom(doc, sel, spot, scopeStart, scopeEnd);
     }
 }

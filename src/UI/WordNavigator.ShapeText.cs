@@ -26,7 +26,7 @@ internal static partial class WordNavigator
                 // its own text.
                 try { isGroup = (int)sObj.GetType().InvokeMember("Type",
                     System.Reflection.BindingFlags.GetProperty, null, sObj, null)! == MsoGroupShapeType; }
-                catch (Exception ex0) { AppLog.Debug("WordNavigator.TrySelectInShapes/Type", ex0); }
+                catch (Exception ex) { AppLog.Debug("WordNavigator.TrySelectInShapes/Type", ex); }
                 if (isGroup)
                 {
                     if (TrySelectInShapes(
@@ -47,7 +47,7 @@ internal static partial class WordNavigator
                 // including 1, counts as no text.
                 try { hasText = (int)tf!.GetType().InvokeMember("HasText",
                     System.Reflection.BindingFlags.GetProperty, null, tf, null)! == -1; }
-                catch (Exception ex2) { AppLog.Debug("WordNavigator.TrySelectInShapes", ex2); hasText = false; }
+                catch (Exception ex) { AppLog.Debug("WordNavigator.TrySelectInShapes", ex); hasText = false; }
                 if (!hasText) continue;
 
                 string? shapeText;

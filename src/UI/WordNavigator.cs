@@ -11,24 +11,24 @@ internal static partial class WordNavigator
       dynamic doc,
       MatchSpot spot)
     {
-      AppSettingRequest restored = AppSettingRequest.None;
+      AppSettingRequest request = AppSettingRequest.None;
       string text = Truncate(spot.MatchedText);
       WordSideTextPlan sidePlan = WordSideTextJump.Plan(spot);
 
       if (spot.IsHidden &&
         !HiddenTextShown(doc))
-        restored = AppSettingRequest.WordHiddenText;
+        request = AppSettingRequest.WordHiddenText;
       else if (WordRevisionJump.NeedsAllMarkup(
         spot.RevisionKind) &&
         !AppSettingCheck.WordRevisionsOk(
           spot.RevisionKind,
           RevisionsMarkupOf(doc),
           RevisionsShownOf(doc)))
-        restored = AppSettingRequest.WordRevisions;
+        request = AppSettingRequest.WordRevisions;
 
       // Hidden text that Word is not showing cannot be selected, so this only lands on the
       // paragraph. Any searches below would fail or pick a wrong visible match.
-      if (restored == AppSettingRequest.WordHiddenText)
+      if (request == AppSettingRequest.WordHiddenText)
         LandOnParagraph(doc, spot);
       else if (spot.HasMath)
       {
@@ -42,7 +42,7 @@ internal static partial class WordNavigator
       }
       else if (!sidePlan.AllowBodyFind)
         SelectSideText(doc, spot, sidePlan);
-      else if (restored == AppSettingRequest.WordRevisions)
+      else if (request == AppSettingRequest.WordRevisions)
       {
         TrySelectInRevision(doc, spot);
         // The revision search result is ignored, and the paragraph landing always follows. Only
@@ -63,6 +63,6 @@ internal static partial class WordNavigator
       }
 
       // None means no Word view setting needs changing.
-      return restored;
+      return request;
     }
 }
