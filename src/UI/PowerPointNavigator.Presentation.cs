@@ -115,10 +115,9 @@ internal static partial class PowerPointNavigator
 
     internal static dynamic? FindAltTextShape(dynamic shapes, string shapeName, string altText)
     {
-        dynamic? unbuilt = null;
-        dynamic? otherDeckBuild = null;
-        // An exact alt-text match wins; otherwise the unbuilt match, then one from another deck's
-        // build.
-        return FindAltTextIn(shapes, shapeName, altText, ref unbuilt, ref otherDeckBuild) ?? unbuilt ?? otherDeckBuild;
+        dynamic? byAlt = null;
+        dynamic? byName = null;
+        // An exact alt-text match wins; otherwise the byAlt match, then the byName one.
+        return FindAltTextIn(shapes, shapeName, altText, ref byAlt, ref byName) ?? byAlt ?? byName;
     }
 }
