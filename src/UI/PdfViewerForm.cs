@@ -604,10 +604,10 @@ public sealed class PdfViewerForm : Form
             int width = TextRenderer.MeasureText(e.Graphics, part, font,
                 new Size(int.MaxValue, e.Bounds.Height),
                 TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter).Width;
-            Rectangle part2 = new(x, e.Bounds.Y, width, e.Bounds.Height);
+            Rectangle partBounds = new(x, e.Bounds.Y, width, e.Bounds.Height);
             if (hit)
-                using (SolidBrush hb = new(theme.Accent)) e.Graphics.FillRectangle(hb, part2);
-            TextRenderer.DrawText(e.Graphics, part, font, part2, hit ? theme.AccentText : fore,
+                using (SolidBrush hb = new(theme.Accent)) e.Graphics.FillRectangle(hb, partBounds);
+            TextRenderer.DrawText(e.Graphics, part, font, partBounds, hit ? theme.AccentText : fore,
                 TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
             x += width;
             pos = end;
