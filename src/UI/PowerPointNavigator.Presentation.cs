@@ -61,7 +61,7 @@ internal static partial class PowerPointNavigator
         // Arguments are ReadOnly, Untitled, WithWindow; only WithWindow is true (-1), so the deck
         // opens editable under its own name.
         existing ??= app.Presentations.Open(filePath, 0, 0, -1);
-        return (app, existing!, (dynamic?)WindowOf(app, existing!));
+        return (app, existing!, WindowOf(app, existing!));
     }
 
     // The deck's first window, activated; otherwise the application's active
