@@ -66,8 +66,7 @@ namespace Sylavo.UI
                         string txt;
                         try { txt = (string)oMath.Range.Text; }
                         catch (Exception exRangeText) { AppLog.Debug("WordNavigator.TrySelectInMath/RangeText", exRangeText); continue; }
-                        bool contains = txt.Contains(target, StringComparison.Ordinal);
-                        if (contains)
+                        if (txt.Contains(target, StringComparison.Ordinal))
                         {
                             bestMatch = oMath;
                             hits++;

@@ -41,8 +41,7 @@ internal static partial class WordNavigator
         try
         {
             dynamic view = doc.ActiveWindow.View;
-            bool showAll = (bool)view.ShowAll;
-            return AppSettingCheck.WordHiddenTextOk(showAll, (bool)view.ShowHiddenText);
+            return AppSettingCheck.WordHiddenTextOk((bool)view.ShowAll, (bool)view.ShowHiddenText);
         }
         catch (Exception ex)
         {

@@ -25,8 +25,7 @@ internal static partial class WordNavigator
         // No needle can be built for this spot, so this strategy gives up and leaves the choice to
         // the caller.
         if (needle is null) return false;
-        string s = Truncate(needle);
-        string literal = WordFindText.Sanitize(s);
+        string literal = WordFindText.Sanitize(Truncate(needle));
         if (literal.Length == 0) return false;
         try
         {
