@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices.ComTypes;
 using Sylavo.Core;
 
 namespace Sylavo.UI;

@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Win32;
 using Sylavo.Core;
 using Sylavo.Core.Models;
 

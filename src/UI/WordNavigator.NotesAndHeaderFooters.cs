@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Sylavo.Core;
 using Sylavo.Core.Models;
 

@@ -1,14 +1,6 @@
 using System;
-using System.Net.Http.Json;
-using System.Text.Json;
-using Google.Apis.Auth.OAuth2;
-using Google.Apis.Docs.v1;
-using NPOI.SS.UserModel;
-using NPOI.XSSF.Streaming;
-using NPOI.XSSF.UserModel;
 using Sylavo.Core;
 using Sylavo.Core.Models;
-using Sylavo.UI;
 using AppLog = Sylavo.Core.AppLog;
 
 namespace Sylavo.UI;

@@ -1,8 +1,5 @@
 using System;
-using System.Drawing.Text;
 using Sylavo.Core.Models;
-using NPOI.HSSF.UserModel;
-using NPOI.POIFS.FileSystem;
 
 namespace Sylavo.UI;
 
