@@ -27,12 +27,12 @@ internal static partial class PowerPointNavigator
             var (app, pres, win) = opened.Value;
             // The view is read before navigating; anything but Normal skips chart selection and
             // asks for a view change.
-            Sylavo.Core.Models.AppSettingRequest how = AppSettingCheck.PptNormalOk(ViewTypeOf(win))
+            Sylavo.Core.Models.AppSettingRequest request = AppSettingCheck.PptNormalOk(ViewTypeOf(win))
                 ? Sylavo.Core.Models.AppSettingRequest.None
                 : Sylavo.Core.Models.AppSettingRequest.PptNormal;
             GotoSlide(win, slideNumber);
             // チャートの選択は Normal ビューでのみ行う。
-            if (how == Sylavo.Core.Models.AppSettingRequest.None)
+            if (request == Sylavo.Core.Models.AppSettingRequest.None)
             {
                 // A failed selection is only logged. The jump still reports success.
                 try
@@ -47,7 +47,7 @@ internal static partial class PowerPointNavigator
                 }
             }
             BringToFront(app, win);
-            return new Sylavo.Core.Models.JumpOutcome(true, how);
+            return new Sylavo.Core.Models.JumpOutcome(true, request);
         }
         catch (Exception ex)
         {

@@ -17,10 +17,10 @@ internal static partial class PowerPointNavigator
             return JumpOutcome.NotOpened; // PowerPoint not installed
         try
         {
-            var ok = EnsureOpen(t, filePath);
-            if (ok is null)
+            var opened = EnsureOpen(t, filePath);
+            if (opened is null)
                 return JumpOutcome.NotOpened;
-            var (app, pres, win) = ok.Value;
+            var (app, pres, win) = opened.Value;
 
             // Selecting a shape is attempted only when the view passes PptNormalOk; otherwise the
             // outcome carries PptNormal so the caller can report that the window needs a
