@@ -12,11 +12,11 @@ internal static partial class ExcelNavigator
     /// </summary>
     private static ExcelJumpResult TryOpenAtChartElement(string filePath, string sheetName, string chartName, string anchorCell, ChartElement element, int seriesIndex, int pointIndex, string text, bool maximize)
     {
-        var ws = OpenWorksheet(filePath, sheetName, out var wb, out bool alreadyOpen, out var fail);
+        var ws = OpenWorksheet(filePath, sheetName, out var wb, out bool hiddenSheet, out var fail);
         if (ws == null) return fail;
         // A workbook the user already has open is only shown, never reselected, so the user's
         // current selection is kept.
-        if (alreadyOpen) return ShowOpenedBook(wb, maximize);
+        if (hiddenSheet) return ShowOpenedBook(wb, maximize);
 
         try
         {

@@ -14,14 +14,14 @@ internal static partial class ExcelNavigator
         string navCell,
         bool maximize)
     {
-        dynamic sheet = OpenWorksheet(filePath, sheetName, out dynamic book, out bool isExisting, out ExcelJumpResult failure);
+        dynamic sheet = OpenWorksheet(filePath, sheetName, out dynamic book, out bool hiddenSheet, out ExcelJumpResult failure);
 
         if (sheet == null)
         {
             return failure;
         }
 
-        if (isExisting)
+        if (hiddenSheet)
         {
             return ShowOpenedBook(book, maximize);
         }

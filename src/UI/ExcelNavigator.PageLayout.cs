@@ -12,14 +12,14 @@ internal static partial class ExcelNavigator
     /// </summary>
     private static ExcelJumpResult TryOpenSheetInPageLayout(string filePath, string sheetName, bool maximize)
     {
-        var worksheet = OpenWorksheet(filePath, sheetName, out var workbook, out bool alreadyOpen, out var openFailure);
+        var worksheet = OpenWorksheet(filePath, sheetName, out var workbook, out bool hiddenSheet, out var openFailure);
 
         if (worksheet == null)
         {
             return openFailure;
         }
 
-        if (alreadyOpen)
+        if (hiddenSheet)
         {
             return ShowOpenedBook(workbook, maximize);
         }

@@ -23,12 +23,12 @@ internal static partial class ExcelNavigator
         bool maximize)
     {
         dynamic app;
-        bool opened;
+        bool hiddenSheet;
         ExcelJumpResult earlyExit;
-        dynamic ws = OpenWorksheet(filePath, sheetName, out app, out opened, out earlyExit);
+        dynamic ws = OpenWorksheet(filePath, sheetName, out app, out hiddenSheet, out earlyExit);
         if (ws == null) return earlyExit;
 
-        if (opened)
+        if (hiddenSheet)
             return ShowOpenedBook(app, maximize);
 
         try

@@ -14,11 +14,11 @@ internal static partial class ExcelNavigator
         string shapeName, string anchorCell, bool maximize, ShapeTextMatch match)
     {
         dynamic sheetObj = OpenWorksheet(filePath, sheetName,
-            out dynamic workbook, out bool created, out ExcelJumpResult earlyReturn);
+            out dynamic workbook, out bool hiddenSheet, out ExcelJumpResult earlyReturn);
         if (sheetObj == null) return earlyReturn;
 
         // A workbook that was newly opened is only shown, without selecting any shape or cell.
-        if (created)
+        if (hiddenSheet)
             return ShowOpenedBook(workbook, maximize);
 
         try

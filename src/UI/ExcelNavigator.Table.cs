@@ -14,13 +14,13 @@ internal static partial class ExcelNavigator
     {
         // A null worksheet means opening failed or was handled elsewhere; openOutcome already
         // carries the result to return.
-        dynamic? ws = OpenWorksheet(filePath, sheetName, out dynamic? app, out bool reusedBook, out ExcelJumpResult openOutcome);
+        dynamic? ws = OpenWorksheet(filePath, sheetName, out dynamic? app, out bool hiddenSheet, out ExcelJumpResult openOutcome);
         if (ws == null)
             return openOutcome;
 
         // When the workbook was already open, nothing is selected; the window is only brought
         // forward so the user's current position is kept.
-        if (reusedBook)
+        if (hiddenSheet)
             return ShowOpenedBook(app, maximize);
 
         try

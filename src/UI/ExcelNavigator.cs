@@ -24,18 +24,18 @@ internal static partial class ExcelNavigator
         bool maximize)
     {
         dynamic? excel;
-        bool alreadyOpen;
+        bool hiddenSheet;
         ExcelJumpResult fail;
 
         dynamic? worksheet = OpenWorksheet(filePath, sheetName, out excel,
-            out alreadyOpen, out fail);
+            out hiddenSheet, out fail);
         // When the sheet cannot be reached, the failure filled in by OpenWorksheet is returned as
         // is.
         if (worksheet == null)
             return new ExcelJumpOutcome(fail, AppSettingRequest.None);
 
         // すでに開いているブックはそのまま前面に出すだけ
-        if (alreadyOpen)
+        if (hiddenSheet)
             return new ExcelJumpOutcome(ShowOpenedBook(excel, maximize), AppSettingRequest.None);
 
         try
