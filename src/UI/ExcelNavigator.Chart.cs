@@ -12,11 +12,11 @@ internal static partial class ExcelNavigator
     /// </summary>
     private static ExcelJumpResult TryOpenAtChartElement(string filePath, string sheetName, string chartName, string anchorCell, ChartElement element, int seriesIndex, int pointIndex, string text, bool maximize)
     {
-        var ws = OpenWorksheet(filePath, sheetName, out var wb, out bool hiddenSheet, out var fail);
+        var ws = OpenWorksheet(filePath, sheetName, out var excel, out bool hiddenSheet, out var fail);
         if (ws == null) return fail;
         // A workbook the user already has open is only shown, never reselected, so the user's
         // current selection is kept.
-        if (hiddenSheet) return ShowOpenedBook(wb, maximize);
+        if (hiddenSheet) return ShowOpenedBook(excel, maximize);
 
         try
         {
@@ -39,14 +39,14 @@ internal static partial class ExcelNavigator
             // selection coordinates are not overridden by a later cell selection.
             if (!navigated && !string.IsNullOrEmpty(anchorCell))
                 ws.Range[anchorCell].Select();
-            FinishForeground(wb, maximize);
+            FinishForeground(excel, maximize);
             return ExcelJumpResult.Jumped;
         }
         catch (Exception ex)
         {
             // Reached once the workbook is open, so the failure handler gets the workbook along
             // with the error.
-            return AfterOpenFailure(ex, wb, maximize, "ExcelNavigator.TryOpenAtChartElement");
+            return AfterOpenFailure(ex, excel, maximize, "ExcelNavigator.TryOpenAtChartElement");
         }
     }
 

@@ -14,7 +14,7 @@ internal static partial class ExcelNavigator
         string navCell,
         bool maximize)
     {
-        dynamic sheet = OpenWorksheet(filePath, sheetName, out dynamic book, out bool hiddenSheet, out ExcelJumpResult failure);
+        dynamic sheet = OpenWorksheet(filePath, sheetName, out dynamic excel, out bool hiddenSheet, out ExcelJumpResult failure);
 
         if (sheet == null)
         {
@@ -23,7 +23,7 @@ internal static partial class ExcelNavigator
 
         if (hiddenSheet)
         {
-            return ShowOpenedBook(book, maximize);
+            return ShowOpenedBook(excel, maximize);
         }
 
         try
@@ -40,14 +40,14 @@ internal static partial class ExcelNavigator
                 sheet.Range[navCell].Select();
             }
 
-            FinishForeground(book, maximize);
+            FinishForeground(excel, maximize);
             return ExcelJumpResult.Jumped;
         }
         catch (Exception ex)
         {
             // Failures after opening still go through the book, so it can be shown before the
             // result is returned.
-            return AfterOpenFailure(ex, book, maximize, "ExcelNavigator.TryOpenAtDefinedName");
+            return AfterOpenFailure(ex, excel, maximize, "ExcelNavigator.TryOpenAtDefinedName");
         }
     }
 }

@@ -12,7 +12,7 @@ internal static partial class ExcelNavigator
     /// </summary>
     private static ExcelJumpResult TryOpenSheetInPageLayout(string filePath, string sheetName, bool maximize)
     {
-        var worksheet = OpenWorksheet(filePath, sheetName, out var workbook, out bool hiddenSheet, out var openFailure);
+        var worksheet = OpenWorksheet(filePath, sheetName, out var excel, out bool hiddenSheet, out var openFailure);
 
         if (worksheet == null)
         {
@@ -21,7 +21,7 @@ internal static partial class ExcelNavigator
 
         if (hiddenSheet)
         {
-            return ShowOpenedBook(workbook, maximize);
+            return ShowOpenedBook(excel, maximize);
         }
 
         try
@@ -30,7 +30,7 @@ internal static partial class ExcelNavigator
             // the jump still counts as done.
             try
             {
-                dynamic activeWindow = workbook.ActiveWindow;
+                dynamic activeWindow = excel.ActiveWindow;
                 // 3 is the page layout view value.
                 activeWindow.View = 3;
                 activeWindow.ScrollRow = 1;
@@ -41,12 +41,12 @@ internal static partial class ExcelNavigator
                 AppLog.Debug("ExcelNavigator.OpenSheetInPageLayout/View", ex);
             }
 
-            FinishForeground(workbook, maximize);
+            FinishForeground(excel, maximize);
             return ExcelJumpResult.Jumped;
         }
         catch (Exception ex)
         {
-            return AfterOpenFailure(ex, workbook, maximize, "ExcelNavigator.TryOpenSheetInPageLayout");
+            return AfterOpenFailure(ex, excel, maximize, "ExcelNavigator.TryOpenSheetInPageLayout");
         }
     }
 

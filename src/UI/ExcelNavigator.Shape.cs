@@ -14,12 +14,12 @@ internal static partial class ExcelNavigator
         string shapeName, string anchorCell, bool maximize, ShapeTextMatch match)
     {
         dynamic sheetObj = OpenWorksheet(filePath, sheetName,
-            out dynamic workbook, out bool hiddenSheet, out ExcelJumpResult earlyReturn);
+            out dynamic excel, out bool hiddenSheet, out ExcelJumpResult earlyReturn);
         if (sheetObj == null) return earlyReturn;
 
         // A workbook that was newly opened is only shown, without selecting any shape or cell.
         if (hiddenSheet)
-            return ShowOpenedBook(workbook, maximize);
+            return ShowOpenedBook(excel, maximize);
 
         try
         {
@@ -51,12 +51,12 @@ internal static partial class ExcelNavigator
             if (!selectedShape && anchorCell.Length > 0)
                 sheetObj.Range[anchorCell].Select();
 
-            FinishForeground(workbook, maximize);
+            FinishForeground(excel, maximize);
             return ExcelJumpResult.Jumped;
         }
         catch (Exception ex)
         {
-            return AfterOpenFailure(ex, workbook, maximize, "ExcelNavigator.TryOpenAtShape");
+            return AfterOpenFailure(ex, excel, maximize, "ExcelNavigator.TryOpenAtShape");
         }
     }
 
