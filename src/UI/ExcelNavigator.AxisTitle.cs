@@ -27,10 +27,10 @@ internal static partial class ExcelNavigator
             try
             {
                 dynamic axis = ((dynamic)chart).Axes(a);
-                bool has = (bool)axis.HasTitle;
+                bool hasTitle = (bool)axis.HasTitle;
                 // A missing AxisTitle.Text is stored as an empty string, so PickAxisIndex never
                 // receives null text.
-                axes.Add((a, has, has ? (string)axis.AxisTitle.Text ?? string.Empty : string.Empty));
+                axes.Add((a, hasTitle, hasTitle ? (string)axis.AxisTitle.Text ?? string.Empty : string.Empty));
             }
             catch (Exception ex)
             {
