@@ -286,10 +286,10 @@ public partial class MainForm : Form {
     private void UpdateActionButtons() {
         // Export needs a results tab with hits and no running search; the scan tab never counts.
         // Table view is also off on the name tab, while Clear looks at results across all tabs.
-        bool has = !_isSearching && _resultTabs.SelectedTab != _scanTab
+        bool canExport = !_isSearching && _resultTabs.SelectedTab != _scanTab
                         && ActiveTabResultCount() > 0;
-        _exportBtn.Enabled = has;
-        _tableBtn.Enabled = has && _resultTabs.SelectedTab != _nameTab;
+        _exportBtn.Enabled = canExport;
+        _tableBtn.Enabled = canExport && _resultTabs.SelectedTab != _nameTab;
         _clearBtn.Enabled = !_isSearching && HasAnyResult();
         StyleActionButtons();
     }

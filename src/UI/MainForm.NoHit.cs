@@ -99,13 +99,13 @@ public partial class MainForm
         bool regex = _regexChk.Checked;
         bool exact = _exactMatchChk.Checked;
         // True when some kind that is available in this mode has been turned off by the user.
-        bool kind = Enumerable.Range(0, _kind.Length).Any(i => !_kind[i] && KindAvailable(i));
+        bool someKindOff = Enumerable.Range(0, _kind.Length).Any(i => !_kind[i] && KindAvailable(i));
         bool image = ImageTabAvailable();
         return new NoHitHints.State(
             NoFilesScanned: searched,
             UseRegex: regex,
             ExactMatch: exact,
-            SomeKindOff: kind,
+            SomeKindOff: someKindOff,
             RecursiveOff: !_recursiveChk.Checked,
             SomeFormatOff: _settings.DisabledSearchTargets.Count > 0,
             CaseSensitive: _caseSensitiveChk.Checked,
