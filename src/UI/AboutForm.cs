@@ -111,17 +111,17 @@ public class AboutForm : Form
         }
 
         // 説明文（上の行を踏まえた top 位置・幅が決まる）
-        var parseWidth = clientW - (pad * 2);
+        var textWidth = clientW - (pad * 2);
         var descText = L("AboutDescription");
         // First measurement uses the 440px base width; it is redone below once the button row
         // width is known.
-        var descSize = TextRenderer.MeasureText(descText, Font, new Size(parseWidth, int.MaxValue), TextFormatFlags.WordBreak);
+        var descSize = TextRenderer.MeasureText(descText, Font, new Size(textWidth, int.MaxValue), TextFormatFlags.WordBreak);
         int descHeight = descSize.Height + 4;
         var desc = new Label
         {
             Left = pad,
             Top = y,
-            Width = parseWidth,
+            Width = textWidth,
             Height = descHeight,
             AutoSize = false,
             Text = descText,
@@ -145,11 +145,11 @@ public class AboutForm : Form
         // The dialog widens only when the button row does not fit; for example buttons ending at
         // 500px with a 12px margin give a client width of 512.
         int clientWFinal = Math.Max(clientW, rowRight);
-        parseWidth = clientWFinal - (pad * 2);
-        desc.Width = parseWidth;
+        textWidth = clientWFinal - (pad * 2);
+        desc.Width = textWidth;
         // Wrapping at a wider width can change the description height, so the buttons are moved by
         // the difference to stay just below it.
-        descSize = TextRenderer.MeasureText(descText, Font, new Size(parseWidth, int.MaxValue), TextFormatFlags.WordBreak);
+        descSize = TextRenderer.MeasureText(descText, Font, new Size(textWidth, int.MaxValue), TextFormatFlags.WordBreak);
         desc.Height = descSize.Height + 4;
         int rowShift = desc.Bottom + UiLayout.LabelGap - helpBtn.Top;
         foreach (var b in new[] { helpBtn, formatsBtn, licensesBtn })
@@ -168,13 +168,13 @@ public class AboutForm : Form
         var noteFont = UiFont.Get(LocaleManager.UiFontFamily, UiFont.SizeNote);
         // The note is measured with the final width so it wraps the same as the description.
         var tmText = TrademarksText(L("AboutTrademarks"), AppFeatures.GoogleEnabled);
-        var tmSize = TextRenderer.MeasureText(tmText, noteFont, new Size(parseWidth, int.MaxValue), TextFormatFlags.WordBreak);
+        var tmSize = TextRenderer.MeasureText(tmText, noteFont, new Size(textWidth, int.MaxValue), TextFormatFlags.WordBreak);
         int tmHeight = tmSize.Height + 4;
         var tmLabel = new Label
         {
             Left = pad,
             Top = y,
-            Width = parseWidth,
+            Width = textWidth,
             Height = tmHeight,
             AutoSize = false,
             Font = noteFont,

@@ -214,7 +214,7 @@ internal sealed class GoogleFileErrorsForm : Form
             Dock = DockStyle.Fill,
             Text = text
         };
-        var gridPadX = UiLayout.Px(BodyTextInsetPx);
+        var textInset = UiLayout.Px(BodyTextInsetPx);
         var bodyPanel = new Panel
         {
             Left = textLeft,
@@ -222,7 +222,7 @@ internal sealed class GoogleFileErrorsForm : Form
             Width = textWidth,
             Height = Math.Min(contentHeight, UiLayout.Px(BodyMaxHeightPx)),
             BorderStyle = BorderStyle.FixedSingle,
-            Padding = new Padding(gridPadX, 0, 0, 0)
+            Padding = new Padding(textInset, 0, 0, 0)
         };
         bodyPanel.Controls.Add(bodyBox);
         // The vertical bar appears only when the text is taller than the panel, which is capped at
@@ -275,11 +275,11 @@ internal sealed class GoogleFileErrorsForm : Form
         else if (FitsBesideOk(ok, reauth, rightEdge, m))
         {
             // 専用行を増やさず OK の横に置く。
-            var hint = reauth[0];
-            hint.Left = ok.Left - UiLayout.ControlGap - hint.Width;
-            hint.Top = bodyBottom;
+            var reauthBtn = reauth[0];
+            reauthBtn.Left = ok.Left - UiLayout.ControlGap - reauthBtn.Width;
+            reauthBtn.Top = bodyBottom;
             ok.Top = bodyBottom;
-            Controls.Add(hint);
+            Controls.Add(reauthBtn);
         }
         else
         {
@@ -304,9 +304,9 @@ internal sealed class GoogleFileErrorsForm : Form
             actualPanel.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
         }
         // パネル内のボタンは上右に、OK の横に置いたボタンは下右に固定する。
-        foreach (var hint in reauth)
+        foreach (var reauthBtn in reauth)
         {
-            hint.Anchor = hint.Parent is Panel
+            reauthBtn.Anchor = reauthBtn.Parent is Panel
                 ? AnchorStyles.Top | AnchorStyles.Right
                 : AnchorStyles.Bottom | AnchorStyles.Right;
         }
