@@ -40,7 +40,7 @@ internal static partial class ExcelNavigator
         }
         int index = ExcelChartPivotJump.PickAxisIndex(axes, text);
         // PickAxisIndex uses 0 to mean no match.
-        if (index == 0) return false;   // 맞는 축 제목 없음
+        if (index == ExcelChartPivotJump.NoAxis) return false;   // 맞는 축 제목 없음
         // 축 본체가 아니라 축 제목 개체를 선택한다.
         ((dynamic)chart).Axes(index).AxisTitle.Select();
         return true;

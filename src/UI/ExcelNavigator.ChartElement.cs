@@ -31,7 +31,7 @@ internal static partial class ExcelNavigator
                     return TrySelectAxisTitle(chart, text);
                 case ChartJumpStep.SelectCategoryAxis:
                     // Axes(1) asks for the category axis by its automation constant.
-                    chart.Axes(1).Select();
+                    chart.Axes(ExcelChartPivotJump.CategoryAxisIndex).Select();
                     return true;
                 case ChartJumpStep.SelectSeries:
                     chart.SeriesCollection(ExcelChartPivotJump.ComIndex(seriesIndex)).Select();

@@ -43,7 +43,7 @@ internal static partial class ExcelNavigator
                 dynamic? navWs = target.Worksheet;
                 // Excel reports a visible sheet as -1, so hidden and very hidden sheets are
                 // skipped rather than activated.
-                if ((int)navWs.Visible != -1) return false;
+                if ((int)navWs.Visible != XlSheetVisible) return false;
                 navWs.Activate();
                 target.Select();
                 return true;

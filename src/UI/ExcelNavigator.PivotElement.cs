@@ -28,7 +28,7 @@ internal static partial class ExcelNavigator
                     case PivotJumpStep.PivotSelectField:
                     case PivotJumpStep.PivotSelectItem:
                         // 1 = xlLabelOnly
-                        ((dynamic)pivot).PivotSelect(ExcelChartPivotJump.PivotSelectName(element, fieldName, text), 1);
+                        ((dynamic)pivot).PivotSelect(ExcelChartPivotJump.PivotSelectName(element, fieldName, text), ExcelChartPivotJump.XlLabelOnly);
                         return true;
                     case PivotJumpStep.SelectFieldLabelRange:
                         ((dynamic)pivot).PivotFields(text).LabelRange.Select();

@@ -36,7 +36,7 @@ internal static partial class ExcelNavigator
         index = ExcelChartPivotJump.FindTableColumn(names, text);
         // FindTableColumn returns a 1-based position, with 0 meaning no match, so it can feed the
         // 1-based Excel Cells call below directly.
-        if (index == 0) return false;
+        if (index == ExcelChartPivotJump.NoTableColumn) return false;
 
         try
         {
