@@ -385,17 +385,17 @@ public partial class MainForm : Form
         // The cases follow this grid's column indexes 0 to 10, and any other index compares equal.
         return idx switch
         {
-            0 => string.Compare(a.FileName, b.FileName, StringComparison.OrdinalIgnoreCase),
-            1 => string.Compare(a.Extension, b.Extension, StringComparison.OrdinalIgnoreCase),
-            2 => string.Compare(FolderSortKey(a.FilePath), FolderSortKey(b.FilePath), StringComparison.OrdinalIgnoreCase),
-            3 => string.Compare(a.SheetName, b.SheetName, StringComparison.OrdinalIgnoreCase),
-            4 => CompareCellAddress(a.CellColumn, b.CellColumn),
-            5 => string.Compare(a.CategoryColumn, b.CategoryColumn, StringComparison.OrdinalIgnoreCase),
-            6 => a.ValueType.CompareTo(b.ValueType),
-            7 => string.Compare(a.Display, b.Display, StringComparison.OrdinalIgnoreCase),
-            8 => string.Compare(a.CellValue, b.CellValue, StringComparison.OrdinalIgnoreCase),
-            9 => CompareTimestamp(a.FilePath, b.FilePath, created: true),
-            10 => CompareTimestamp(a.FilePath, b.FilePath, created: false),
+            ColFileName => string.Compare(a.FileName, b.FileName, StringComparison.OrdinalIgnoreCase),
+            ColExt => string.Compare(a.Extension, b.Extension, StringComparison.OrdinalIgnoreCase),
+            ColFolder => string.Compare(FolderSortKey(a.FilePath), FolderSortKey(b.FilePath), StringComparison.OrdinalIgnoreCase),
+            ColSheet => string.Compare(a.SheetName, b.SheetName, StringComparison.OrdinalIgnoreCase),
+            ColCell => CompareCellAddress(a.CellColumn, b.CellColumn),
+            ColCategory => string.Compare(a.CategoryColumn, b.CategoryColumn, StringComparison.OrdinalIgnoreCase),
+            ColType => a.ValueType.CompareTo(b.ValueType),
+            ColValueFmt => string.Compare(a.Display, b.Display, StringComparison.OrdinalIgnoreCase),
+            ColValueRaw => string.Compare(a.CellValue, b.CellValue, StringComparison.OrdinalIgnoreCase),
+            ColCreated => CompareTimestamp(a.FilePath, b.FilePath, created: true),
+            ColModified => CompareTimestamp(a.FilePath, b.FilePath, created: false),
             _ => 0
         };
     }
@@ -627,8 +627,8 @@ public partial class MainForm : Form
     // Slash marks a cell that isn't there, as opposed to an empty value.
     private bool IsEmptySlashColumn(DataGridView g, int col, int row)
     {
-        return (g == _grid && (col == 3 || col == 4 || col == 7))
-               || (g == _docGrid && col == 3)
+        return (g == _grid && (col == ColSheet || col == ColCell || col == ColValueFmt))
+               || (g == _docGrid && col == DocColPage)
                || (g == _allGrid && IsAllSlashCell(col, row));
     }
 }

@@ -462,12 +462,12 @@ public partial class MainForm
         DocSearchResult r = _imageView[e.RowIndex];
         e.Value = e.ColumnIndex switch
         {
-            0 => FolderText(r.FilePath),
-            1 => r.FileName,
-            2 => r.Extension,
-            3 => CreatedText(r.FilePath),
-            4 => ModifiedText(r.FilePath),
-            5 => r.LineText, // 文字列ブロック 1 件
+            ImageColFolder => FolderText(r.FilePath),
+            ImageColFile => r.FileName,
+            ImageColExt => r.Extension,
+            ImageColCreated => CreatedText(r.FilePath),
+            ImageColModified => ModifiedText(r.FilePath),
+            ImageColText => r.LineText, // 文字列ブロック 1 件
             _ => null,
         };
     }
@@ -528,12 +528,12 @@ public partial class MainForm
 
     private static int KeyCompareImage(int idx, DocSearchResult a, DocSearchResult b) => idx switch
     {
-        0 => string.Compare(FolderSortKey(a.FilePath), FolderSortKey(b.FilePath), StringComparison.OrdinalIgnoreCase),
-        1 => string.Compare(a.FileName, b.FileName, StringComparison.OrdinalIgnoreCase),
-        2 => string.Compare(a.Extension, b.Extension, StringComparison.OrdinalIgnoreCase),
-        3 => CompareTimestamp(a.FilePath, b.FilePath, true),
-        4 => CompareTimestamp(a.FilePath, b.FilePath, false),
-        5 => string.Compare(a.LineText, b.LineText, StringComparison.OrdinalIgnoreCase),
+        ImageColFolder => string.Compare(FolderSortKey(a.FilePath), FolderSortKey(b.FilePath), StringComparison.OrdinalIgnoreCase),
+        ImageColFile => string.Compare(a.FileName, b.FileName, StringComparison.OrdinalIgnoreCase),
+        ImageColExt => string.Compare(a.Extension, b.Extension, StringComparison.OrdinalIgnoreCase),
+        ImageColCreated => CompareTimestamp(a.FilePath, b.FilePath, true),
+        ImageColModified => CompareTimestamp(a.FilePath, b.FilePath, false),
+        ImageColText => string.Compare(a.LineText, b.LineText, StringComparison.OrdinalIgnoreCase),
         _ => 0,
     };
 

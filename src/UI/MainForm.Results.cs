@@ -15,17 +15,17 @@ public partial class MainForm
         var r = _view[e.RowIndex];
         switch (e.ColumnIndex)
         {
-            case 0: e.Value = r.FileName; break;
-            case 1: e.Value = r.Extension; break;
-            case 2: e.Value = FolderText(r.FilePath); break;
-            case 3: e.Value = r.SheetDisplay; break;
-            case 4: e.Value = r.CellColumn; break;
-            case 5: e.Value = r.CategoryColumn; break;
-            case 6: e.Value = TypeLabel(r.ValueType); break;
-            case 7: e.Value = r.Display; break;
-            case 8: e.Value = r.CellValue; break;
-            case 9: e.Value = CreatedText(r.FilePath); break;
-            case 10: e.Value = ModifiedText(r.FilePath); break;
+            case ColFileName: e.Value = r.FileName; break;
+            case ColExt: e.Value = r.Extension; break;
+            case ColFolder: e.Value = FolderText(r.FilePath); break;
+            case ColSheet: e.Value = r.SheetDisplay; break;
+            case ColCell: e.Value = r.CellColumn; break;
+            case ColCategory: e.Value = r.CategoryColumn; break;
+            case ColType: e.Value = TypeLabel(r.ValueType); break;
+            case ColValueFmt: e.Value = r.Display; break;
+            case ColValueRaw: e.Value = r.CellValue; break;
+            case ColCreated: e.Value = CreatedText(r.FilePath); break;
+            case ColModified: e.Value = ModifiedText(r.FilePath); break;
             default: e.Value = null; break;
         }
     }

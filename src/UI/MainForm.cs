@@ -473,10 +473,10 @@ namespace Sylavo.UI
                 _allView[row].Kind,
                 (_allView[row].Item as NameSearchResult)?.IsDirectory == true,
                 col,
-                2,
-                5,
-                6,
-                7);
+                AllColExt,
+                AllColPlace,
+                AllColCategory,
+                AllColContent);
 
         // One LEAF string per 全シート column (dates rendered in the chosen
         // format — export writes this text for every column).
