@@ -384,13 +384,13 @@ public partial class MainForm
     private bool IsTabAvailable(string key) => key != "image" || ImageTabAvailable();
 
     /// <summary>チェックボックスの種別単位の利用可否: 画像ブロックは画像解析が利用可能なときだけ対象 (文書解析のチェックには影響しない)。</summary>
-    private bool KindAvailable(int k) => k != 4 || ImageTabAvailable();
+    private bool KindAvailable(int k) => k != ImageKindIndex || ImageTabAvailable();
 
     /// <summary>ボタン可否判定用: 利用可能な種別のチェックが 1 つでも入っているか (画像ブロックだけの選択でもボタンを有効にする)。</summary>
     private bool AnyAvailableKindOn() => Enumerable.Range(0, _kind.Length).Any(i => _kind[i] && KindAvailable(i));
 
     /// <summary>画像ブロックのチェック状態 (画像解析タブをユーザーが非表示にしていれば OFF 扱い)。</summary>
-    private bool ImageKindSelected() => _kind[4] && !ImageTabHiddenByUser();
+    private bool ImageKindSelected() => _kind[ImageKindIndex] && !ImageTabHiddenByUser();
 
     private bool ImageTabHiddenByUser() =>
         TabVisibility.Normalize(_settings.ResultHiddenTabs).Contains("image");

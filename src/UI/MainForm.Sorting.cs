@@ -253,7 +253,7 @@ public partial class MainForm : Form
         if (page == _docTab) return 1;
         if (page == _textTab) return 2;
         if (page == _nameTab) return 3;
-        if (page == _imageTab) return 4;
+        if (page == _imageTab) return ImageKindIndex;
         return -1;
     }
 
