@@ -277,23 +277,23 @@ public partial class MainForm
         bool showTry = _guideStep == 0 || lastStep;
         _guide.TryButton.Visible = showTry;
 
-        int pad = UiLayout.Px(12);
-        int gap = UiLayout.Px(8);
+        int pad = UiLayout.Px(GuidePadding);
+        int gap = UiLayout.Px(GuideButtonGap);
         Size nextText = TextRenderer.MeasureText(_guide.NextButton.Text, _guide.NextButton.Font);
         Size tryText = TextRenderer.MeasureText(_guide.TryButton.Text, _guide.TryButton.Font);
-        int nextWidth = Math.Max(UiLayout.Px(72), nextText.Width + UiLayout.Px(20));
-        int tryWidth = Math.Max(UiLayout.Px(72), tryText.Width + UiLayout.Px(20));
+        int nextWidth = Math.Max(UiLayout.Px(GuideButtonMinWidth), nextText.Width + UiLayout.Px(GuideButtonTextPadding));
+        int tryWidth = Math.Max(UiLayout.Px(GuideButtonMinWidth), tryText.Width + UiLayout.Px(GuideButtonTextPadding));
         int buttonHeight = Math.Max(UiLayout.Px(GuideButtonMinHeight), Math.Max(nextText.Height, tryText.Height) + gap);
 
         int needed = pad * 2 + _guide.SkipLink.Width + gap + nextWidth + (showTry ? tryWidth + gap : 0);
         int available = ClientSize.Width - UiLayout.FormMargin * 2;
         // Width is at least GuideMaxWidth, or wider if the buttons need it, then clamped to the
         // client width, but never below 240 px even if that overflows a narrow form.
-        int width = Math.Max(UiLayout.Px(240), Math.Min(Math.Max(UiLayout.Px(GuideMaxWidth), needed), available));
+        int width = Math.Max(UiLayout.Px(GuideMinWidth), Math.Min(Math.Max(UiLayout.Px(GuideMaxWidth), needed), available));
         int textWidth = Math.Max(1, width - pad * 2);
         Size message = TextRenderer.MeasureText(_guide.Message.Text, _guide.Message.Font,
             new Size(textWidth, int.MaxValue), TextFormatFlags.WordBreak);
-        int buttonTop = pad + message.Height + UiLayout.Px(10);
+        int buttonTop = pad + message.Height + UiLayout.Px(GuideRowGap);
         int height = buttonTop + buttonHeight + pad;
 
         _guide.Size = new Size(width, height);
@@ -319,11 +319,11 @@ public partial class MainForm
     /// <summary>対象コントロールの下 (入り切らなければ上) に、フォームからはみ出さない位置を返す。</summary>
     private Point GuideLocationFor(Control target, Size size)
     {
-        int top = target.Bottom + UiLayout.Px(8);
+        int top = target.Bottom + UiLayout.Px(GuideTargetGap);
         // Place the balloon below the target; if it would run past the bottom margin, put it above
         // instead. The top margin clamp then wins when neither position fits.
         if (top + size.Height > ClientSize.Height - UiLayout.FormMargin)
-            top = target.Top - UiLayout.Px(8) - size.Height;
+            top = target.Top - UiLayout.Px(GuideTargetGap) - size.Height;
         top = Math.Max(UiLayout.FormMargin, top);
         // Keep the balloon's left edge aligned with the target, shifted left only when that would
         // overflow the right margin, and never beyond the left margin.
