@@ -43,7 +43,7 @@ public partial class MainForm
         var state = BuildNoHitState();
         _noHitHint.Body.Text = string.Join(
             Environment.NewLine,
-            NoHitHints.Select(state).Select(key => "・" + L(key)));
+            NoHitHints.Select(state).Select(key => HintBullet + L(key)));
         _noHitHint.CloseButton.AccessibleName = L("HintClose");
 
         var area = ResultAreaBounds();
@@ -52,22 +52,22 @@ public partial class MainForm
         int maxWidth = Math.Max(1, area.Width - UiLayout.Px(HintMargin) * 2);
         // The width is capped at HintMaxWidth but never goes below 240 logical px, even if that
         // overflows a narrow area; the position clamp below then pins it to the left edge.
-        int width = Math.Max(UiLayout.Px(240), Math.Min(UiLayout.Px(HintMaxWidth), maxWidth));
-        int textWidth = Math.Max(1, width - UiLayout.Px(12) * 2);
+        int width = Math.Max(UiLayout.Px(HintMinWidth), Math.Min(UiLayout.Px(HintMaxWidth), maxWidth));
+        int textWidth = Math.Max(1, width - UiLayout.Px(HintPadding) * 2);
         // The title leaves room for the 20 px close button plus an 8 px gap beside it, so long
         // titles wrap instead of running under the button.
-        int titleWidth = Math.Max(1, textWidth - UiLayout.Px(20) - UiLayout.Px(8));
+        int titleWidth = Math.Max(1, textWidth - UiLayout.Px(HintCloseSize) - UiLayout.Px(HintCloseGap));
         var titleSize = TextRenderer.MeasureText(_noHitHint.Title.Text, titleFont, new Size(titleWidth, int.MaxValue), TextFormatFlags.WordBreak);
         var bodySize = TextRenderer.MeasureText(_noHitHint.Body.Text, bodyFont, new Size(textWidth, int.MaxValue), TextFormatFlags.WordBreak);
         // Stack: 12 px top padding, title, 8 px gap, body, 12 px bottom padding; the height on the
         // next line follows this same sum.
-        int bodyTop = UiLayout.Px(12) + titleSize.Height + UiLayout.Px(8);
-        int height = bodyTop + bodySize.Height + UiLayout.Px(12);
+        int bodyTop = UiLayout.Px(HintPadding) + titleSize.Height + UiLayout.Px(HintRowGap);
+        int height = bodyTop + bodySize.Height + UiLayout.Px(HintPadding);
         _noHitHint.Size = new Size(width, height);
-        _noHitHint.Title.Bounds = new Rectangle(UiLayout.Px(12), UiLayout.Px(12), titleWidth, titleSize.Height);
-        _noHitHint.Body.Bounds = new Rectangle(UiLayout.Px(12), bodyTop, textWidth, bodySize.Height);
-        _noHitHint.CloseButton.Size = new Size(UiLayout.Px(20), UiLayout.Px(20));
-        _noHitHint.CloseButton.Location = new Point(width - UiLayout.Px(12) - UiLayout.Px(20), UiLayout.Px(12));
+        _noHitHint.Title.Bounds = new Rectangle(UiLayout.Px(HintPadding), UiLayout.Px(HintPadding), titleWidth, titleSize.Height);
+        _noHitHint.Body.Bounds = new Rectangle(UiLayout.Px(HintPadding), bodyTop, textWidth, bodySize.Height);
+        _noHitHint.CloseButton.Size = new Size(UiLayout.Px(HintCloseSize), UiLayout.Px(HintCloseSize));
+        _noHitHint.CloseButton.Location = new Point(width - UiLayout.Px(HintPadding) - UiLayout.Px(HintCloseSize), UiLayout.Px(HintPadding));
         // Prefers the margin inset from the area's top-left, but shifts left or up so the hint
         // stays inside the area, and never goes below 0.
         int left = Math.Max(0, Math.Min(area.Left + UiLayout.Px(HintMargin), area.Right - width));
