@@ -20,7 +20,7 @@ public partial class MainForm : Form
             if (name == "AContent")
             {
                 // 内容列は残り幅を埋める（最小幅は骨組み幅と 200px の大きい方）。
-                column.MinimumWidth = Math.Max(baseW, UiLayout.Px(200));
+                column.MinimumWidth = Math.Max(baseW, UiLayout.Px(SimpleContentMinWidth));
                 column.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
                 continue;
             }
@@ -42,7 +42,7 @@ public partial class MainForm : Form
     {
         // Takes the smaller of the grid's row count and the view count, so an index never passes
         // either side, and caps it at 200 rows to keep the cost bounded.
-        int n = Math.Min(Math.Min(_allGrid.RowCount, _allView.Count), 200);
+        int n = Math.Min(Math.Min(_allGrid.RowCount, _allView.Count), SimpleFitSampleRows);
         var font = _allGrid.Font;
         int maxW = 0;
         for (int i = 0; i < n; i++)
