@@ -15,9 +15,9 @@ public partial class MainForm : Form
 
     private readonly System.Windows.Forms.Timer _adRotateTimer = new()
     {
-        Interval = 120000
+        Interval = AdRotateIntervalMs
     };
-    private int _adBannerHeight = 72;
+    private int _adBannerHeight = AdBannerHeightMin;
 
     // Wall-clock cap for the current search.
     private readonly System.Windows.Forms.Timer _timeLimitTimer = new()

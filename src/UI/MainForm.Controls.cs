@@ -455,9 +455,9 @@ public partial class MainForm : Form
         _adBanner = new Panel
         {
             Left = UiLayout.Px(10),
-            Top = ClientSize.Height - UiLayout.Px(10) - UiLayout.Px(72),
+            Top = ClientSize.Height - UiLayout.Px(10) - UiLayout.Px(AdBannerHeightMin),
             Width = ClientSize.Width - UiLayout.Px(20),
-            Height = UiLayout.Px(72),
+            Height = UiLayout.Px(AdBannerHeightMin),
             Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
             Padding = ScaledPadding(10, 6, 10, 6)
         };

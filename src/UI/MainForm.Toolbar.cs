@@ -386,7 +386,7 @@ public partial class MainForm : Form
     /// <summary>広告文の折り返し高さに合わせて帯の高さを決める（上限 <see cref="AdBannerHeightMax"/>、超過分は省略記号）。</summary>
     private void UpdateAdBannerHeight()
     {
-        int height = 72;
+        int height = AdBannerHeightMin;
         if (_adLabel.Visible && !string.IsNullOrEmpty(_adLabel.Text))
         {
             int textWidth = _adBanner.ClientSize.Width
@@ -397,7 +397,7 @@ public partial class MainForm : Form
             if (textWidth > 0)
             {
                 Size measured = TextRenderer.MeasureText(_adLabel.Text, _adLabel.Font, new Size(textWidth, int.MaxValue), TextFormatFlags.WordBreak);
-                height = Math.Max(72, measured.Height + _adBanner.Padding.Vertical + 4);
+                height = Math.Max(AdBannerHeightMin, measured.Height + _adBanner.Padding.Vertical + AdBannerTextMargin);
             }
         }
         bool overflow = height > AdBannerHeightMax;
