@@ -363,7 +363,7 @@ public partial class MainForm : Form
         };
         // One more pixel is held back so the total column width stays inside the client area and
         // the horizontal scrollbar does not appear.
-        var w = g.ClientSize.Width - borderWidth * 2 - 1;
+        var w = g.ClientSize.Width - borderWidth * 2 - ColumnAreaSlackPx;
         if (g.RowHeadersVisible) w -= g.RowHeadersWidth;
         // The width only drops while the vertical scrollbar shows, which is why its visibility
         // change also triggers a refill.

@@ -29,7 +29,7 @@ public partial class MainForm : Form
                 var t = ThemeManager.Current;
                 UiLayout.DrawEmptyCellSlash(e.Graphics, e.CellBounds,
                     ThemeManager.Blend(t.Border, t.Text, EmptyCellSlashBlend), Math.Max(1f, DeviceDpi / 96f),
-                    LogicalToDeviceUnits(3));
+                    LogicalToDeviceUnits(EmptyCellSlashInset));
                 e.Handled = true;
             }
             return;

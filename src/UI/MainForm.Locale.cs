@@ -41,7 +41,7 @@ namespace Sylavo.UI
             if (favorite)
             {
                 var starRect = new RectangleF(
-                    e.Bounds.Left + 3,
+                    e.Bounds.Left + FavoriteItemGlyphPad,
                     e.Bounds.Top + (e.Bounds.Height - starSize) / 2f,
                     starSize, starSize);
                 UiLayout.DrawStar(e.Graphics, starRect, true, FavoriteStarColor);
