@@ -120,7 +120,7 @@ public partial class MainForm : Form
         // Each queue is drained by at most 2000 items per timer tick, so a burst of hits never
         // blocks the UI thread for long. Any remainder waits for later ticks. Capacity is reserved
         // for just this tick's batch.
-        int maxItems = Math.Min(_pending.Count, 2000);
+        int maxItems = Math.Min(_pending.Count, FlushBatchLimit);
         if (maxItems > 0)
         {
             _results.EnsureCapacity(_results.Count + maxItems);
@@ -128,7 +128,7 @@ public partial class MainForm : Form
         }
         bool changed = false;
         int n = 0;
-        while (n < 2000 && _pending.TryDequeue(out var r))
+        while (n < FlushBatchLimit && _pending.TryDequeue(out var r))
         {
             _results.Add(r);
             AddAllRow(ResultKind.Table, r);
@@ -144,7 +144,7 @@ public partial class MainForm : Form
         }
         if (changed) _grid.RowCount = _view.Count;
 
-        int textMax = Math.Min(_textPending.Count, 2000);
+        int textMax = Math.Min(_textPending.Count, FlushBatchLimit);
         if (textMax > 0)
         {
             _textResults.EnsureCapacity(_textResults.Count + textMax);
@@ -152,7 +152,7 @@ public partial class MainForm : Form
         }
         bool textChanged = false;
         int t = 0;
-        while (t < 2000 && _textPending.TryDequeue(out var tr))
+        while (t < FlushBatchLimit && _textPending.TryDequeue(out var tr))
         {
             _textResults.Add(tr);
             AddAllRow(ResultKind.Text, tr);
@@ -166,7 +166,7 @@ public partial class MainForm : Form
         }
         if (textChanged) _textGrid.RowCount = _textView.Count;
 
-        int docMax = Math.Min(_docPending.Count, 2000);
+        int docMax = Math.Min(_docPending.Count, FlushBatchLimit);
         if (docMax > 0)
         {
             _docResults.EnsureCapacity(_docResults.Count + docMax);
@@ -178,7 +178,7 @@ public partial class MainForm : Form
         // Image hits arrive on the document queue. They go to the image view instead of the
         // document lists but still count as document activity, so the all-tab row count is
         // refreshed.
-        while (dn < 2000 && _docPending.TryDequeue(out var dr))
+        while (dn < FlushBatchLimit && _docPending.TryDequeue(out var dr))
         {
             AddAllRow(ResultKind.Doc, dr);
             if (IsImageFileResult(dr))
@@ -203,7 +203,7 @@ public partial class MainForm : Form
         if (docChanged) _docGrid.RowCount = _docView.Count;
         if (imageChanged) _imageGrid.RowCount = _imageView.Count;
 
-        int nameMax = Math.Min(_namePending.Count, 2000);
+        int nameMax = Math.Min(_namePending.Count, FlushBatchLimit);
         if (nameMax > 0)
         {
             _nameResults.EnsureCapacity(_nameResults.Count + nameMax);
@@ -212,7 +212,7 @@ public partial class MainForm : Form
         bool nameChanged = false;
         int nn = 0;
         // Name hits are not added to _hitCounts, unlike the other three kinds.
-        while (nn < 2000 && _namePending.TryDequeue(out var nr))
+        while (nn < FlushBatchLimit && _namePending.TryDequeue(out var nr))
         {
             _nameResults.Add(nr);
             AddAllRow(ResultKind.Name, nr);
