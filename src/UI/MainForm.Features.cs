@@ -151,7 +151,7 @@ public partial class MainForm
         // AutoScrollMinSize and MinimumSize are refreshed together.
         MinimumSize = new Size(UiLayout.Px(MinWindowWidth), UiLayout.Px(MinWindowHeight));
         // 200 = minimum result-tabs height; the extra padding keeps the banner whole.
-        int tabsBottom = _resultTabs.Top + UiLayout.Px(200) + UiLayout.Px(10);
+        int tabsBottom = _resultTabs.Top + UiLayout.Px(ResultTabsMinHeight) + UiLayout.Px(AutoScrollBottomMargin);
         // With ads shown the scroll minimum also covers the banner and its gap, so scrolling can
         // always bring the whole banner into view.
         if (EditionService.ShowAds) tabsBottom += _adBannerHeight + UiLayout.Px(8);
