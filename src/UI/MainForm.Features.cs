@@ -35,7 +35,7 @@ public partial class MainForm
                     rows, includeCol2: false, modes, false);
                 // Limits of 300,000 estimated cells or 3,000,000 estimated bytes; either one alone
                 // blocks the export before any file is written.
-                if (estCells > 300_000 || estBytes > 3_000_000L)
+                if (estCells > Limits.HitRowTableMaxCells || estBytes > Limits.HitRowTableMaxChars)
                 {
                     // We cannot show a dialog from Task.Run, so we record the flag
                     // and re-check below.

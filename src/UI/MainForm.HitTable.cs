@@ -83,7 +83,7 @@ public partial class MainForm
                 // Abandon the table when the estimated size exceeds 300,000 or any single cell
                 // exceeds 3,000,000 (units as Measure reports them); the flag is raised here and
                 // the message is shown on the UI thread once the worker returns.
-                if (approx > 300000L || maxCell > 3000000L)
+                if (approx > Limits.HitRowTableMaxCells || maxCell > Limits.HitRowTableMaxChars)
                 {
                     tooLarge = true;
                     return null;

@@ -517,7 +517,7 @@ namespace Sylavo.UI
                 // This is a quick cell-count guard: the data rows plus a header row, times 7
                 // columns, must stay within 300,000 cells. For example, 42,857 hits give 300,006
                 // cells and are refused. The multiplication uses long so it cannot overflow.
-                if ((_allView.Count + 1) * 7L > 300_000)
+                if ((_allView.Count + 1) * 7L > Limits.HitRowTableMaxCells)
                 {
                     Msg.Info(this, "MsgTableTooLarge");
                     return; // finally re-enables the button
@@ -537,7 +537,7 @@ namespace Sylavo.UI
                     // When it is over, the worker sets tooLarge and returns null. This has to be
                     // checked before path, because null also means there were no hit rows.
                     if (HitRowTableWriter.MeasureAll(rows, modes)
-                        .Item2 > 3_000_000L)
+                        .Item2 > Limits.HitRowTableMaxChars)
                     {
                         tooLarge = true;
                         return null;
