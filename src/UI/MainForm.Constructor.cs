@@ -249,9 +249,9 @@ public partial class MainForm : Form
 
         // At most 50000 rows are copied; the status line says so only after the clipboard write
         // succeeded.
-        var truncated = rows.Count > 50000;
+        var truncated = rows.Count > Limits.TsvClipboardCopyMaxRows;
         if (truncated)
-            rows = rows.GetRange(0, 50000);
+            rows = rows.GetRange(0, Limits.TsvClipboardCopyMaxRows);
 
         var tsv = TsvClipboardFormatter.Format(BuildTsvSourceRows(g, rows));
 
@@ -267,7 +267,7 @@ public partial class MainForm : Form
             return;
         }
         if (truncated)
-            _statusLabel.Text = string.Format(L("StatusCopyTruncated"), 50000);
+            _statusLabel.Text = string.Format(L("StatusCopyTruncated"), Limits.TsvClipboardCopyMaxRows);
     }
 
     // Selected rows in row order, or the current cell's row when no row is selected.

@@ -224,7 +224,7 @@ public partial class MainForm : Form
         {
             Left = UiLayout.Px(130), Top = UiLayout.Px(78), Width = UiLayout.Px(MinWindowHeight),
             Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
-            DropDownStyle = ComboBoxStyle.DropDown, MaxLength = 10000,
+            DropDownStyle = ComboBoxStyle.DropDown, MaxLength = Limits.SearchQueryMaxChars,
             DrawMode = DrawMode.OwnerDrawFixed
         };
 

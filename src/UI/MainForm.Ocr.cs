@@ -19,7 +19,7 @@ public partial class MainForm
         {
             if (ocr.NotAnalyzed > 0)
                 parts.Add(string.Format(L("StatusOcrNotAnalyzed"), ocr.NotAnalyzed,
-                    1000.ToString("N0", System.Globalization.CultureInfo.InvariantCulture)));
+                    Limits.OcrMaxImagesPerSearch.ToString("N0", System.Globalization.CultureInfo.InvariantCulture)));
             if (ocr.Unreadable > 0)
                 parts.Add(string.Format(L("StatusOcrUnreadable"), ocr.Unreadable));
         }

@@ -481,7 +481,7 @@ public partial class MainForm : Form
         {
             // The limit of 15 shown in the message must match the limit enforced by
             // ToggleFavoriteFolder.
-            Msg.Warn(this, "MsgFavoriteFolderLimit", 15);
+            Msg.Warn(this, "MsgFavoriteFolderLimit", Limits.FavoriteFolderMax);
             return;
         }
 
