@@ -127,7 +127,7 @@ namespace Sylavo.Core
         // SaveTo は別のオプションで書く。
         private static readonly JsonSerializerOptions SettingsReadOptions = new()
         {
-            MaxDepth = 32
+            MaxDepth = Limits.SettingsJsonMaxDepth
         };
 
         // 変換の表。添字 v の要素がバージョン v から v+1 への変換。
@@ -241,10 +241,10 @@ namespace Sylavo.Core
                 var length = new FileInfo(path).Length;
                 // The limit is 1 MiB (1048576 bytes). Larger files are treated as unreadable and
                 // passed to the backup fallback.
-                if (length > 1048576L)
+                if (length > Limits.SettingsMaxBytes)
                 {
                     AppLog.Warn("AppSettings.Load.SizeLimit",
-                        $"file size {length} exceeds limit {1048576L}: {path}");
+                        $"file size {length} exceeds limit {Limits.SettingsMaxBytes}: {path}");
                     return null;
                 }
             }
@@ -553,7 +553,7 @@ namespace Sylavo.Core
             try
             {
                 // 読み込みと同じ深さ上限で解析する。最上位がオブジェクトでなければ空として扱う。
-                return JsonNode.Parse(json, documentOptions: new() { MaxDepth = 32 }) as JsonObject
+                return JsonNode.Parse(json, documentOptions: new() { MaxDepth = Limits.SettingsJsonMaxDepth }) as JsonObject
                     ?? new JsonObject();
             }
             catch (JsonException ex)
