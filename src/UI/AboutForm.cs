@@ -74,7 +74,7 @@ public class AboutForm : Form
             Top = title.Top + title.PreferredHeight + UiLayout.Px(2),
             AutoSize = true,
             Font = Font,
-            Text = $"{L("AboutVersion")} 1.2.0",
+            Text = $"{L("AboutVersion")} {AppInfo.Version}",
         };
         var maker = new Label
         {
@@ -82,7 +82,7 @@ public class AboutForm : Form
             Top = version.Top + version.PreferredHeight + UiLayout.Px(4),
             AutoSize = true,
             Font = Font,
-            Text = $"{L("AboutPublisher")} Lorvivex",
+            Text = $"{L("AboutPublisher")} {AppInfo.Publisher}",
         };
         var copyright = new Label
         {
@@ -90,7 +90,7 @@ public class AboutForm : Form
             Top = maker.Top + maker.PreferredHeight + UiLayout.Px(4),
             AutoSize = true,
             Font = Font,
-            Text = "© 2026 Lorvivex",
+            Text = $"© {AppInfo.CopyrightYear} {AppInfo.Publisher}",
         };
 
         // The next row starts below whichever is taller, the icon or the text column beside it.

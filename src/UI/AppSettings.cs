@@ -506,7 +506,7 @@ namespace Sylavo.Core
         {
             SettingsVersion = CurrentSettingsVersion;
             // A fixed string, written on every save no matter which build does the save.
-            SavedByAppVersion = "1.2.0";
+            SavedByAppVersion = AppInfo.Version;
         }
 
         // いまの型より新しい版で書かれた設定ファイルは、未知の項目が逆シリアライズで欠け落ちるため、
