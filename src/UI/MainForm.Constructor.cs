@@ -460,9 +460,8 @@ public partial class MainForm : Form
 
     private void WireColumnFillEvents()
     {
-        foreach (var innerGrid in ColumnFillGrids)
+        foreach (var g in ColumnFillGrids)
         {
-            var g = innerGrid;
             g.ColumnWidthChanged += AnyGrid_ColumnWidthChanged;
             g.Resize += (_, _) => FillColumnSlack(g);
 

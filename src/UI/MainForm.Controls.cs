@@ -181,11 +181,7 @@ public partial class MainForm : Form
         _targetsBtn.DropDownItems.AddRange([_targetsTargetsItem, _targetsLaunchItem]);
         _themeBtn = new ToolStripButton(L("ThemeMenu")) { Image = ToolbarIcons.Palette(), DisplayStyle = ToolStripItemDisplayStyle.ImageAndText };
         _langBtn = new ToolStripDropDownButton(L("LanguageMenu")) { Image = ToolbarIcons.Globe(), DisplayStyle = ToolStripItemDisplayStyle.ImageAndText };
-        _langItems = Enum.GetValues<AppLanguage>().Select(lang =>
-        {
-            var item = new ToolStripMenuItem(LanguageSelfName(lang)) { Tag = lang };
-            return item;
-        }).ToArray();
+        _langItems = Enum.GetValues<AppLanguage>().Select(lang => new ToolStripMenuItem(LanguageSelfName(lang)) { Tag = lang }).ToArray();
         _langBtn.DropDownItems.AddRange(_langItems);
         ApplyLanguageMenuState();
         _helpBtn = new ToolStripDropDownButton(L("HelpBtn")) { Image = ToolbarIcons.Help(), DisplayStyle = ToolStripItemDisplayStyle.ImageAndText };

@@ -96,21 +96,18 @@ public partial class MainForm
         // `searched` is true when no file was searched, matching what NoHitHints reads as its
         // Searched flag.
         bool searched = SearchedFileCount == 0;
-        bool regex = _regexChk.Checked;
-        bool exact = _exactMatchChk.Checked;
         // True when some kind that is available in this mode has been turned off by the user.
         bool someKindOff = Enumerable.Range(0, _kind.Length).Any(i => !_kind[i] && KindAvailable(i));
-        bool image = ImageTabAvailable();
         return new NoHitHints.State(
             NoFilesScanned: searched,
-            UseRegex: regex,
-            ExactMatch: exact,
+            UseRegex: _regexChk.Checked,
+            ExactMatch: _exactMatchChk.Checked,
             SomeKindOff: someKindOff,
             RecursiveOff: !_recursiveChk.Checked,
             SomeFormatOff: _settings.DisabledSearchTargets.Count > 0,
             CaseSensitive: _caseSensitiveChk.Checked,
             DistinguishWidth: IsLaidOut(_fullWidthChk) && _fullWidthChk.Checked,
             SomeCellTargetOff: !_cellChk.Checked || !_shapeChk.Checked || !_commentChk.Checked,
-            ImageTabShown: image);
+            ImageTabShown: ImageTabAvailable());
     }
 }

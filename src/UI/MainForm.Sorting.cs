@@ -415,10 +415,9 @@ public partial class MainForm : Form
         var toggles = new List<ToolStripMenuItem>();
         foreach (var key in TabOrder.Default.Where(IsTabAvailable))
         {
-            var k = key;
-            var it = new ToolStripMenuItem(TabNameOf(k)) { Tag = k };
+            var it = new ToolStripMenuItem(TabNameOf(key)) { Tag = key };
             // The click flips the tab's current state, so the same item both hides and shows it.
-            it.Click += (_, __) => SetTabHidden(k, _resultTabs.TabPages.Contains(TabOfKey(k)));
+            it.Click += (_, __) => SetTabHidden(key, _resultTabs.TabPages.Contains(TabOfKey(key)));
             toggles.Add(it);
             visibility.DropDownItems.Add(it);
         }
@@ -447,8 +446,7 @@ public partial class MainForm : Form
             var visible = VisibleTabKeys();
             foreach (var it in toggles)
             {
-                bool vis = visible.Contains((string)it.Tag!);
-                it.Checked = vis;
+                it.Checked = visible.Contains((string)it.Tag!);
                 it.Enabled = TabVisibility.CanHide(visible, (string)it.Tag!);
             }
             // "Show all" is enabled only while some available tab is still hidden.
