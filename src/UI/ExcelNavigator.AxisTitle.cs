@@ -55,8 +55,7 @@ internal static partial class ExcelNavigator
         bool maximize = false)
     {
         // Finish runs on the result only after ComRelease.Run has returned.
-        ExcelJumpResult raw = ComRelease.Run(() =>
-            TryOpenAtPivot(filePath, sheetName, pivotName, element, fieldName, text, navCell, maximize));
-        return Finish(filePath, raw);
+        return Finish(filePath, ComRelease.Run(() =>
+            TryOpenAtPivot(filePath, sheetName, pivotName, element, fieldName, text, navCell, maximize)));
     }
 }
