@@ -14,8 +14,7 @@ internal static partial class ExcelNavigator
     {
         var ws = OpenWorksheet(filePath, sheetName, out var excel, out bool hiddenSheet, out var fail);
         if (ws == null) return fail;
-        // A workbook the user already has open is only shown, never reselected, so the user's
-        // current selection is kept.
+        // A hidden sheet cannot be shown, so its book is only shown and nothing is selected.
         if (hiddenSheet) return ShowOpenedBook(excel, maximize);
 
         try

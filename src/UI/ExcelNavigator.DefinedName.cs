@@ -4,8 +4,8 @@ internal static partial class ExcelNavigator
 {
     /// <summary>
     /// Opens the workbook and jumps to the defined name, falling back to navCell when the name is
-    /// not selected. A workbook that was already open is only brought forward, with no selection
-    /// made.
+    /// not selected. A hidden sheet cannot be shown, so the book is only brought forward, with no
+    /// selection made.
     /// </summary>
     private static ExcelJumpResult TryOpenAtDefinedName(
         string filePath,

@@ -7,8 +7,8 @@ namespace Sylavo.UI;
 internal static partial class ExcelNavigator
 {
     /// <summary>
-    /// Opens the sheet and, for a book opened here, switches it to page layout view scrolled to the
-    /// top-left before bringing it forward; a book that was already open keeps its current view.
+    /// Opens the sheet and switches it to page layout view scrolled to the top-left before bringing
+    /// it forward; a hidden sheet cannot be shown, so its book keeps its current view.
     /// </summary>
     private static ExcelJumpResult TryOpenSheetInPageLayout(string filePath, string sheetName, bool maximize)
     {

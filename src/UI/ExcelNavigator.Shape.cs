@@ -17,7 +17,7 @@ internal static partial class ExcelNavigator
             out dynamic excel, out bool hiddenSheet, out ExcelJumpResult earlyReturn);
         if (sheetObj == null) return earlyReturn;
 
-        // A workbook that was newly opened is only shown, without selecting any shape or cell.
+        // A hidden sheet cannot be shown: the book is only shown, without selecting any shape or cell.
         if (hiddenSheet)
             return ShowOpenedBook(excel, maximize);
 

@@ -18,8 +18,8 @@ internal static partial class ExcelNavigator
         if (ws == null)
             return openOutcome;
 
-        // When the workbook was already open, nothing is selected; the window is only brought
-        // forward so the user's current position is kept.
+        // A hidden sheet cannot be shown, so nothing is selected; the window is only brought
+        // forward.
         if (hiddenSheet)
             return ShowOpenedBook(app, maximize);
 

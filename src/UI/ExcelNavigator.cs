@@ -34,7 +34,7 @@ internal static partial class ExcelNavigator
         if (worksheet == null)
             return new ExcelJumpOutcome(fail, AppSettingRequest.None);
 
-        // すでに開いているブックはそのまま前面に出すだけ
+        // 非表示のシートは表示できないので、ブックを前面に出すだけ
         if (hiddenSheet)
             return new ExcelJumpOutcome(ShowOpenedBook(excel, maximize), AppSettingRequest.None);
 
