@@ -463,9 +463,8 @@ namespace Sylavo.UI
         }
 
         /// <summary>
-        /// These numbers are the positions of the extension, place, category and content columns
-        /// (AllColExt, AllColPlace, AllColCategory, AllColContent). They must be kept in step with
-        /// the AllCol* constants, because they are written here as plain numbers.
+        /// The positions of the extension, place, category and content columns are passed as
+        /// AllColExt, AllColPlace, AllColCategory and AllColContent.
         /// </summary>
         private bool IsAllSlashCell(int col, int row) =>
             row >= 0 && row < _allView.Count
