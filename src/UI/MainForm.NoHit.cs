@@ -93,13 +93,11 @@ public partial class MainForm
 
     private NoHitHints.State BuildNoHitState()
     {
-        // `searched` is true when no file was searched, matching what NoHitHints reads as its
-        // Searched flag.
-        bool searched = SearchedFileCount == 0;
+        bool noFilesScanned = SearchedFileCount == 0;
         // True when some kind that is available in this mode has been turned off by the user.
         bool someKindOff = Enumerable.Range(0, _kind.Length).Any(i => !_kind[i] && KindAvailable(i));
         return new NoHitHints.State(
-            NoFilesScanned: searched,
+            NoFilesScanned: noFilesScanned,
             UseRegex: _regexChk.Checked,
             ExactMatch: _exactMatchChk.Checked,
             SomeKindOff: someKindOff,
